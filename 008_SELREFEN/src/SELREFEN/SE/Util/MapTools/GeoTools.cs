@@ -1,0 +1,9 @@
+namespace SELREFEN.SE.Util.MapTools
+{
+    internal class GeoTools
+    {
+        public GeoTools()
+        {
+        }
+    }
+}

@@ -6,11 +6,12 @@ using System.ServiceModel.Configuration;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
-using SELREFEN.Util.Configuration.Logging;
 using SELREFEN.Util.Logging;
 
 namespace SELREFEN.Util.Configuration
 {
+    using SELREFEN.Util.Configuration.Logging;
+
     /// <summary>
     /// Root of the XML configuration. Subclasses add their own settings and override Configure.
     /// </summary>
@@ -184,7 +185,7 @@ namespace SELREFEN.Util.Configuration
             // registered.
             foreach (LogHandler handler in LogHandlers)
             {
-                LogWriter writer = handler.Make();
+                Log.IHandler writer = handler.Make();
                 Log.AddHandler(writer);
             }
         }

@@ -16,6 +16,7 @@ namespace SELREFEN.Util.JobProcessor
         internal IJob Job;
         internal bool Running = false;
         internal AutoResetEvent CompletedSignal;
+        internal Exception Failure;
 
         private JobQueue targetQueue = null;
 

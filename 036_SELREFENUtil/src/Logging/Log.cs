@@ -487,7 +487,7 @@ namespace SELREFEN.Util.Logging
         public static void AsyncStop(bool immediateStop = true)
         {
             if (AsynchWritesAreEnabled)
-                asynchLogWriter.Stop(immediateStop ? AsynchronousLogWriter.StopMethod.ImmediateNoDisposeAdds : AsynchronousLogWriter.StopMethod.DisposeNewAdds);
+                asynchLogWriter.Stop(immediateStop ? AsynchronousLogWriter.StopMethod.ImmediateStop : AsynchronousLogWriter.StopMethod.FlushAndStop);
         }
 
         public static bool AsyncWaitTillDone(int timeoutms = 0)

@@ -2,6 +2,8 @@ using System;
 
 namespace SELREFEN.Util.StateMachine
 {
+    using EventHandler = System.EventHandler;
+
     public class State
     {
         private readonly string name;

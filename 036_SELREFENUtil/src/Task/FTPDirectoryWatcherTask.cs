@@ -98,7 +98,7 @@ namespace SELREFEN.Util.Task
 
                 // The local name is the last segment of the URL path. A URL ending in "/" gives ""
                 // and nothing is copied.
-                filename = Path.GetFileName(request.RequestUri.AbsolutePath);
+                filename = System.IO.Path.GetFileName(request.RequestUri.AbsolutePath);
                 if (filename.Length > 0)
                 {
                     fullname = destDir + "\\" + filename;

@@ -69,7 +69,7 @@ namespace SELREFEN.Util.JobProcessor.JobFactories
                 try
                 {
                     var ms = new MemoryStream(bytes);
-                    return XamlReader.Load(ms);
+                    return System.Xaml.XamlServices.Load(ms);
                 }
 
                 catch (Win32Exception ex)

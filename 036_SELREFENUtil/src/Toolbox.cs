@@ -1,0 +1,175 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+using Mono.Unix;
+using Mono.Unix.Native;
+
+namespace SELREFEN.Util
+{
+    /// <summary>
+    /// Small helpers shared by the applications: paths relative to the install root, temporary
+    /// files, date parsing, stream copying and the console control handler.
+    /// </summary>
+    public static class Toolbox
+    {
+        private static string root;
+
+        /// <summary>
+        /// Relative paths are resolved against this folder; until SetRoot or RootFromAssembly is
+        /// called it is the current directory.
+        /// </summary>
+        public static string Root
+        {
+            get { return root ?? Directory.GetCurrentDirectory(); }
+        }
+
+        public static void SetRoot(string path)
+        {
+            root = path;
+        }
+
+        /// <summary>
+        /// Makes the folder of the entry assembly the root (a service starts in the system folder).
+        /// </summary>
+        public static void RootFromAssembly()
+        {
+            Assembly asm = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            SetRoot(Path.GetDirectoryName(asm.Location));
+        }
+
+        /// <summary>
+        /// An absolute path is returned as it is; a relative one is joined to the root.
+        /// </summary>
+        public static string GetFilePath(string path)
+        {
+            if (string.IsNullOrEmpty(path) || Path.IsPathRooted(path))
+            {
+                return path;
+            }
+            return Path.Combine(Root, path);
+        }
+
+        public static string GetTempFileName(string dir, string prefix)
+        {
+            return GetTempFileName(dir, prefix, ".tmp");
+        }
+
+        /// <summary>
+        /// Creates an empty file with a unique name in dir (created if missing) and returns its path.
+        /// </summary>
+        public static string GetTempFileName(string dir, string prefix, string ext)
+        {
+            string folder = GetFilePath(dir);
+            Directory.CreateDirectory(folder);
+            while (true)
+            {
+                string file = Path.Combine(folder, prefix + Guid.NewGuid().ToString("N") + ext);
+                try
+                {
+                    using (new FileStream(file, FileMode.CreateNew)) { }
+                    return file;
+                }
+                catch (IOException)
+                {
+                    if (File.Exists(file)) continue;
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Parses a time written in the given .NET format, e.g. "201101101100" with "yyyyMMddHHmm".
+        /// </summary>
+        public static DateTime StringToDateTime(string text, string format, bool isUtc)
+        {
+            DateTimeStyles style = isUtc
+                ? DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal
+                : DateTimeStyles.AssumeLocal;
+            return DateTime.ParseExact(text.Trim(), format, CultureInfo.InvariantCulture, style);
+        }
+
+        public static void CopyStream(Stream input, Stream output)
+        {
+            byte[] buffer = new byte[32768];
+            int read;
+            while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                output.Write(buffer, 0, read);
+            }
+        }
+
+        #region console control handler
+
+        public enum CtrlTypes
+        {
+            CTRL_C_EVENT = 0,
+            CTRL_BREAK_EVENT = 1,
+            CTRL_CLOSE_EVENT = 2,
+            CTRL_LOGOFF_EVENT = 5,
+            CTRL_SHUTDOWN_EVENT = 6
+        }
+
+        public delegate bool HandlerRoutine(CtrlTypes CtrlType);
+
+        [DllImport("kernel32", EntryPoint = "SetConsoleCtrlHandler")]
+        private static extern bool Win32SetConsoleCtrlHandler(HandlerRoutine handler, bool add);
+
+        private static HandlerRoutine unixHandler;
+        private static Thread signalThread;
+
+        /// <summary>
+        /// On Windows this is kernel32's SetConsoleCtrlHandler. Elsewhere Ctrl+C reaches the
+        /// handler as CTRL_C_EVENT and SIGTERM as CTRL_SHUTDOWN_EVENT.
+        /// </summary>
+        public static bool SetConsoleCtrlHandler(HandlerRoutine handler, bool add)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                return Win32SetConsoleCtrlHandler(handler, add);
+            }
+            if (!add)
+            {
+                if (unixHandler == handler) unixHandler = null;
+                return true;
+            }
+            unixHandler = handler;
+            lock (typeof(Toolbox))
+            {
+                if (signalThread == null)
+                {
+                    Console.CancelKeyPress += (s, e) => { e.Cancel = Raise(CtrlTypes.CTRL_C_EVENT); };
+                    signalThread = new Thread(WaitForTerm) { IsBackground = true, Name = "SIGTERM" };
+                    signalThread.Start();
+                }
+            }
+            return true;
+        }
+
+        private static bool Raise(CtrlTypes type)
+        {
+            HandlerRoutine h = unixHandler;
+            return h != null && h(type);
+        }
+
+        private static void WaitForTerm()
+        {
+            using (var term = new UnixSignal(Signum.SIGTERM))
+            {
+                while (true)
+                {
+                    term.WaitOne();
+                    if (!Raise(CtrlTypes.CTRL_SHUTDOWN_EVENT))
+                    {
+                        Environment.Exit(143);
+                    }
+                }
+            }
+        }
+
+        #endregion
+    }
+}

@@ -511,7 +511,7 @@ namespace SELREFEN.ProcessMonitor
             // The applications are actually started asynchronously by the watch thread, so
             // "Started" is signalled once the thread is launched, not once the applications are
             // up.
-            ProcessStateChangeHandler(degradedThisProcess ? SETools.ProcessChangeStates.StartAfterDegrade : SETools.ProcessChangeStates.Starting);
+            ProcessStateChangeHandler(degradedThisProcess ? SETools.ProcessChangeStates.PRELEVELCHANGE : SETools.ProcessChangeStates.PRESTART);
 
             try
             {
@@ -531,12 +531,12 @@ namespace SELREFEN.ProcessMonitor
             this.watchThread = new Thread(new ThreadStart(WatchThread));
             this.watchThread.Start();
 
-            ProcessStateChangeHandler(degradedThisProcess ? SETools.ProcessChangeStates.StartedAfterDegrade : SETools.ProcessChangeStates.Started);
+            ProcessStateChangeHandler(degradedThisProcess ? SETools.ProcessChangeStates.POSTLEVELCHANGE : SETools.ProcessChangeStates.POSTSTART);
         }
 
         private void StopProcesses()
         {
-            ProcessStateChangeHandler(SETools.ProcessChangeStates.Stopping);
+            ProcessStateChangeHandler(SETools.ProcessChangeStates.PRESTOP);
 
             try
             {
@@ -572,7 +572,7 @@ namespace SELREFEN.ProcessMonitor
                 System.Threading.Monitor.Exit(locked);
             }
 
-            ProcessStateChangeHandler(SETools.ProcessChangeStates.Stopped);
+            ProcessStateChangeHandler(SETools.ProcessChangeStates.POSTSTOP);
         }
 
         private void StopProcesses(IEnumerable<MonitoredProcess> processesToStop)

@@ -165,7 +165,7 @@ namespace prov
             Logger.Info("Calling Provisioner Global");
             ConnectionInfo connInfo = new ConnectionInfo()
             {
-                ConnectionType = ConnectionType.Tcp,
+                ConnectionType = ConnectionType.NetTcp,
                 Host = localIp,
                 Port = localPort,
                 Service = "ProvClient"
@@ -208,7 +208,7 @@ namespace prov
             
             ConnectionInfo connInfo = new ConnectionInfo()
             {
-                ConnectionType = ConnectionType.Tcp,
+                ConnectionType = ConnectionType.NetTcp,
                 Host = localIp,
                 Port = localPort,
                 Service = "ProvClient"

@@ -6,6 +6,7 @@ using System.Net;
 using SELREFEN.Util.Task;
 using System.Web;
 using System.IO;
+using SELREFEN.Util;
 using SELREFEN.Util.Logging;
 
 namespace SELREFEN.SE.Util.Web

@@ -257,7 +257,7 @@ namespace SELREFEN.I2.RenderController
           theEvent.SafeWaitHandle.DangerousGetHandle(),
           tsTime.hour, tsTime.minute, tsTime.second, tsTime.frame);
 
-        board.SignalAtTimeCode(tsTime, theEvent.SafeWaitHandle.DangerousGetHandle(), SELREFEN.Tsii.TimeSource.Render);
+        board.SignalAtTimeCode(tsTime, theEvent.SafeWaitHandle.DangerousGetHandle(), SELREFEN.Tsii.TimeSource.RenderTime);
 
         // Wakes the timer thread so it rebuilds its wait list to include the new event.
         eventNotifications.Set();
@@ -292,7 +292,7 @@ namespace SELREFEN.I2.RenderController
 
           try
           {
-            board.CancelTimeCode(tsTime, wh.SafeWaitHandle.DangerousGetHandle(), SELREFEN.Tsii.TimeSource.Render);
+            board.CancelTimeCode(tsTime, wh.SafeWaitHandle.DangerousGetHandle(), SELREFEN.Tsii.TimeSource.RenderTime);
           }
           catch (Exception e)
           {

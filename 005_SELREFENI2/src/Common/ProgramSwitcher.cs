@@ -40,7 +40,7 @@ namespace SELREFEN.I2.Common
 		public static SwitchProgramResults lastProgramSwitchStatus = SwitchProgramResults.SwitchProgramRc_NotNeeded;
 		static int currentProgram = 0;
 		static int currentNielsenId = 0;
-		static SwitchProgramFlags flags = SwitchProgramFlags.CheckForBug75400 | SwitchProgramFlags.CheckResultCode;
+		static SwitchProgramFlags flags = SwitchProgramFlags.SwitchProgramFlag_CheckForBug75400 | SwitchProgramFlags.SwitchProgramFlag_CheckResultCode;
 		static string I2TypeName;
 
 		public static int CurrentProgram { get { return currentProgram; } }
@@ -75,7 +75,7 @@ namespace SELREFEN.I2.Common
 			try
 			{
 				Board.setPlatform(SetI2TypeName(Config.Platform));
-				Board board = new Board(Permissions.Read);
+				Board board = new Board(Permissions.Status);
 				// Switch in 1 second.
 				VideoTimeCode vtcSwitch = new VideoTimeCode();
 				// One second ahead in UTC. Only hour, minute and second are set, so 23:59:59.4
@@ -85,7 +85,7 @@ namespace SELREFEN.I2.Common
 				vtcSwitch.minute = (byte)(delayedTime.Minute);
 				vtcSwitch.second = (byte)delayedTime.Second;
 				Log.Info("SwitchProgram for {0}: nielsen id {1}, program id {2} - occurs in 1 sec", I2TypeName, nielsenId, programId);
-				using (var switcher = new Switcher(board, Permissions.Read))
+				using (var switcher = new Switcher(board, Permissions.Status))
 				{
 					// The raw code is cast to the enum, so values outside it read as "Unknown
 					// failure".

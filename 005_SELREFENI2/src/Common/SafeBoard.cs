@@ -10,7 +10,7 @@ namespace SELREFEN.I2.Common
 	/// </summary>
 	public class SafeBoard : IDisposable
 	{
-		public SafeBoard(Permissions p = Permissions.Read) {}
+		public SafeBoard(Permissions p = Permissions.Status) {}
 
 		/// <summary>
 		/// Does nothing on purpose, so a using block never closes the shared board.

@@ -225,14 +225,14 @@ namespace SELREFEN.I2.Util
 					loadFileId);
 				
 				// Setup the input switch
-				using (SafeBoard board = new SafeBoard(Tsii.Permissions.Full))
-				using (Tsii.Switcher switcher = new Tsii.Switcher(board, Tsii.Permissions.Full)) {
+				using (SafeBoard board = new SafeBoard(Tsii.Permissions.Control))
+				using (Tsii.Switcher switcher = new Tsii.Switcher(board, Tsii.Permissions.Control)) {
 					// convert switcher file Id from string to uint
 					uint fileId; 
 					// An unparsable loadFileId switches to file ID 0.
 					uint.TryParse(loadFileId, out fileId);
 					switcher.SwitchInputById(switchStartTimeCode, switchEndTimeCode, 
-						Tsii.InputSource.File, 
+						Tsii.InputSource.OfflineDecoder, 
 						(uint)videoPid, (uint)audioPid,
 						fileId);
 				}
@@ -250,11 +250,11 @@ namespace SELREFEN.I2.Util
 		{
 			Log.Info("forcing input src to online decoder now");
 			// Immediate permission here and in the flush, unlike the scheduled switch, which opens
-			// the board with Full.
+			// the board with Control.
 			using (SafeBoard board = new SafeBoard(Tsii.Permissions.Immediate))
-			using (Tsii.Switcher switcher = new Tsii.Switcher(board, Tsii.Permissions.Full))
+			using (Tsii.Switcher switcher = new Tsii.Switcher(board, Tsii.Permissions.Control))
 			{
-				switcher.ForceSwitch(Tsii.InputSource.Decoder,
+				switcher.ForceSwitch(Tsii.InputSource.OnlineDecoder,
 					OnlineVpid, OnlineApid);
 			}
 		}
@@ -263,7 +263,7 @@ namespace SELREFEN.I2.Util
 		{
 			Log.Info("flushing input src");
 			using (SafeBoard board = new SafeBoard(Tsii.Permissions.Immediate))
-			using (Tsii.Switcher switcher = new Tsii.Switcher(board, Tsii.Permissions.Full))
+			using (Tsii.Switcher switcher = new Tsii.Switcher(board, Tsii.Permissions.Control))
 			{
 				switcher.ForceSwitch((Tsii.InputSource)FlushInputSource,
 					FlushVpid, FlushApid);

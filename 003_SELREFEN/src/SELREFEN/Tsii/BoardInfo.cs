@@ -15,6 +15,11 @@ namespace SELREFEN.Tsii
             bi = b.GetBoardInfo();
         }
 
+        public unsafe bool useFilePlayer()
+        {
+            return bi->useFilePlayer();
+        }
+
         private void ReleaseResources()
         {
         }

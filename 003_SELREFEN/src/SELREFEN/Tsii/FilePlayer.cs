@@ -36,6 +36,11 @@ namespace SELREFEN.Tsii
             loadFile(filePath, fmt, enc, bcstPgm, FilePlayerFlags.FilePlayerFlag_UseId, id);
         }
 
+        public unsafe void loadFile(string filePath, FilePlayerFmt fmt, FilePlayerEnc enc, int bcstPgm, FilePlayerFlags flags, uint id)
+        {
+            fp->loadFile(Board.Ansi(filePath), ((int)fmt), ((int)enc), bcstPgm, ((int)flags), id);
+        }
+
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
         {
             if (b)

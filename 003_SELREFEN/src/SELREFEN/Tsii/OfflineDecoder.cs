@@ -8,6 +8,22 @@ namespace SELREFEN.Tsii
     {
         unsafe private tsii.OfflineDecoder* _decoder;
 
+        unsafe public OfflineDecoder(Board b, Permissions p)
+        {
+            _decoder = b.GetOfflineDecoder(p);
+        }
+
+        /// <summary>
+        /// Hands the whole buffer to the native decoder in one write.
+        /// </summary>
+        public unsafe void Write(byte[] data)
+        {
+            fixed (byte* bytes = data)
+            {
+                _decoder->Write(bytes, (uint)data.Length);
+            }
+        }
+
         private void ReleaseResources()
         {
         }

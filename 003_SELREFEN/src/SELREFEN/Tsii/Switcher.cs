@@ -36,6 +36,27 @@ namespace SELREFEN.Tsii
             SwitchInput(startTime, endTime, input, videoPid, audioPid, SwitchInputFlags.SwitchInputFlag_UseId, id);
         }
 
+        public unsafe void SwitchInput(VideoTimeCode startTime, VideoTimeCode endTime, InputSource input, uint videoPid, uint audioPid, SwitchInputFlags flags, uint id)
+        {
+            _switcher->SwitchInput(*(tsii.VideoTimeCode*)&startTime, *(tsii.VideoTimeCode*)&endTime, ((int)input), videoPid, audioPid, ((int)flags), id);
+        }
+
+        /// <summary>
+        /// Switches immediately, with no time codes.
+        /// </summary>
+        public unsafe void ForceSwitch(InputSource input, uint videoPid, uint audioPid)
+        {
+            _switcher->ForceSwitch(((int)input), videoPid, audioPid);
+        }
+
+        /// <summary>
+        /// Returns the native result code: 0 when switched, -1 when the program is already on.
+        /// </summary>
+        public unsafe int SwitchProgram(SwitchProgramFlags flags, VideoTimeCode switchTime, int nielsenId, int programId)
+        {
+            return _switcher->SwitchProgram(((int)flags), *(tsii.VideoTimeCode*)&switchTime, nielsenId, programId);
+        }
+
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
         {
             if (b)

@@ -6,13 +6,15 @@ namespace SELREFEN.Tsii
     {
         FilePlayerEnc_H264 = 2,
         FilePlayerEnc_Mpeg2 = 1,
-        FilePlayerEnc_Default = 0
+        FilePlayerEnc_Default = 0,
+        FilePlayerEnc_Unknown = -1
     }
 
     public enum FilePlayerFlags : int
     {
         FilePlayerFlag_ = 2,
-        FilePlayerFlag_UseId = 1
+        FilePlayerFlag_UseId = 1,
+        FilePlayerFlag_None = 0
     }
 
     public enum FilePlayerFmt : int
@@ -20,7 +22,8 @@ namespace SELREFEN.Tsii
         FilePlayerFmt_Hd = 3,
         FilePlayerFmt_Sd720 = 2,
         FilePlayerFmt_Sd704 = 1,
-        FilePlayerFmt_Default = 0
+        FilePlayerFmt_Default = 0,
+        FilePlayerFmt_Unknown = -1
     }
 
     public enum InputSource : int
@@ -48,6 +51,8 @@ namespace SELREFEN.Tsii
     /// </summary>
     public enum Permissions : int
     {
+        Immediate = 3,
+        Sink = 2,
         Control = 1,
         Status = 0
     }
@@ -68,6 +73,8 @@ namespace SELREFEN.Tsii
     [Flags]
     public enum SwitchProgramFlags : int
     {
+        SwitchProgramFlag_CheckResultCode = 32,
+        SwitchProgramFlag_CheckForBug75400 = 16,
         SwitchProgramFlag_ = 8,
         SwitchProgramFlag_Immediate = 4,
         SwitchProgramFlag_Broadcast = 2,

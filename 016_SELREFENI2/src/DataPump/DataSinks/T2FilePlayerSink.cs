@@ -26,10 +26,10 @@ namespace SELREFEN.I2.DataPump.DataSinks
             var enc = SELREFEN.I2.Util.Config.DefaultFileEncoding;
             int prg = SELREFEN.I2.Util.Config.DefaultProgram;
 
-            if (fmt == FilePlayerFmt.SelrefenUnknown)
-                fmt=FilePlayerFmt.SelrefenAuto;
-            if (enc == FilePlayerEnc.SelrefenEncUnknown)
-                enc = FilePlayerEnc.SelrefenEncNone;
+            if (fmt == FilePlayerFmt.FilePlayerFmt_Unknown)
+                fmt=FilePlayerFmt.FilePlayerFmt_Default;
+            if (enc == FilePlayerEnc.FilePlayerEnc_Unknown)
+                enc = FilePlayerEnc.FilePlayerEnc_Default;
             if(prg <0)
                 prg = 1;
 
@@ -45,7 +45,7 @@ namespace SELREFEN.I2.DataPump.DataSinks
             {
                 using (FilePlayer fp = new FilePlayer(board))
                 {
-                    fp.loadFile(filename, fmt, enc, prg, FilePlayerFlags.SelrefenFlagNone, (uint)id);
+                    fp.loadFile(filename, fmt, enc, prg, FilePlayerFlags.FilePlayerFlag_None, (uint)id);
                 }
             }
         }

@@ -52,7 +52,7 @@ namespace IRDMonitor
                 // are all passed on.
                 if (string.IsNullOrEmpty(nicName))
                 {
-                    irdInterface = new SELREFEN.SE.SNMP.IrdInterface(irdIpAddress, replySourceCheck);
+                    irdInterface = new SELREFEN.SE.SNMP.IrdInterface(irdIpAddress, !replySourceCheck);
                     if (verbose)
                     {
                         Console.WriteLine(
@@ -62,7 +62,7 @@ namespace IRDMonitor
                 else
                 {
                     irdInterface =
-                        new SELREFEN.SE.SNMP.IrdInterface(irdIpAddress, nicName, nicPort, false, replySourceCheck);
+                        new SELREFEN.SE.SNMP.IrdInterface(irdIpAddress, nicName, nicPort, false, !replySourceCheck);
                     if (verbose)
                     {
                         Console.WriteLine("IrdInterface configured for NIC {0} port {1}, 'Check reply source IP' = {2}.",

@@ -16,7 +16,7 @@ namespace prov
         private static bool isRunning = true;
         internal static string CurrentDirectory = @"C:\Program Files\SELREFEN\I2";
         internal static double timeout = 10;
-        private static Wcf.GlobalType globalType = Wcf.GlobalType.All;
+        private static Wcf.GlobalType globalType = Wcf.GlobalType.ALL;
 
         private static string headendId;
         private static string remoteIp;
@@ -159,15 +159,15 @@ namespace prov
                         break;
                     case "-m":
                     case "-M":
-                        globalType = Wcf.GlobalType.Managed;
+                        globalType = Wcf.GlobalType.MANAGED;
                         break;
                     case "-c":
                     case "-C":
-                        globalType = Wcf.GlobalType.Content;
+                        globalType = Wcf.GlobalType.CONTENT;
                         break;
                     case "-d":
                     case "-D":
-                        globalType = Wcf.GlobalType.Data;
+                        globalType = Wcf.GlobalType.DATA;
                         break;
                     // Any unrecognised flag aborts the whole run before anything is started.
                     default:

@@ -513,7 +513,7 @@ namespace SELREFEN.SE.SNMP
 
         private void searchForModel(int modelIndex)
         {
-            string oidPwr = snmpBaseOid + typeOids[myDsrIndex] + modelOids[myDsrIndex];
+            string oidPwr = snmpBaseOid + typeOids[modelIndex] + modelOids[modelIndex];
             string result = string.Empty;
 
             try
@@ -522,8 +522,6 @@ namespace SELREFEN.SE.SNMP
                 // determineIRDModel judges the probe by ErrorInfo.
                 result = GetStringOidValue(oidPwr);
                 myDsrIndex = modelIndex;
-
-                ErrorInfo = string.Empty;// no error will corrupt the 'searching'. we only want final results.
             }
             catch (Exception xcp)
             {

@@ -9,13 +9,13 @@ using System.Collections.Generic;
 using System.Reflection;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.Configuration;
-using SELREFEN.Util.Configuration.Logging;
 using SELREFEN.I2.MsgEncode.ProcessingSteps;
-using SELREFEN.I2.MsgEncode.Message;
 using SELREFEN.Tsii;
 
 namespace SELREFEN.I2.Util
 {
+  using SELREFEN.Util.Configuration.Logging;
+
   public static class Config
   {
     public sealed class Application
@@ -132,8 +132,8 @@ namespace SELREFEN.I2.Util
     private static bool defaultMovieEnabled = false;
     private static XmlNode defaultMoviesNode = null;
     private static int abortPumpBlockSecs = 120;
-    private static FilePlayerFmt defaultFileFormat = FilePlayerFmt.PlayerIndependent;
-    private static FilePlayerEnc defaultFileEncoding = FilePlayerEnc.EncodingIndependent;
+    private static FilePlayerFmt defaultFileFormat = FilePlayerFmt.FilePlayerFmt_Unknown;
+    private static FilePlayerEnc defaultFileEncoding = FilePlayerEnc.FilePlayerEnc_Unknown;
     private static int defaultProgram = 1;
     private static long defaultVideoPid = -1;
     private static long defaultAudioPid = -1;
@@ -963,7 +963,7 @@ namespace SELREFEN.I2.Util
 
       cs = (XmlElement)doc.SelectSingleNode("/Config/AsynchronousLogging");
       // The related asynchronous settings are read only when AsynchronousLogging is "true" in any
-      // case. Unparseable values fall back to BelowNormal priority, Compress, and a queue limit of
+      // case. Unparseable values fall back to BelowNormal priority, Drop, and a queue limit of
       // 10000.
       if (cs != null && cs.InnerText.Equals("true", StringComparison.CurrentCultureIgnoreCase))
       {
@@ -978,7 +978,7 @@ namespace SELREFEN.I2.Util
         cs = (XmlElement)doc.SelectSingleNode("/Config/AsynchronousQueueFullProcessingOption");
         if (cs == null || !Enum.TryParse(cs.InnerText, out queueFullProcessingOption))
         {
-          queueFullProcessingOption = AsynchronousLogWriter.QueueFullProcessingOption.Compress;
+          queueFullProcessingOption = AsynchronousLogWriter.QueueFullProcessingOption.Drop;
         }
 
         int queueMaxDepthLimit;
@@ -1433,6 +1433,7 @@ namespace SELREFEN.I2.Util
         // Must stay after the VolatileRoot override above, because it copies the effective value
         // at this moment. A later change to VolatileRoot does not reach it.
         MsgDecryptEncryptBase.TempFolder = Config.VolatileRoot;
+        SELREFEN.SE.Util.BackChannelEvents.EventLogger.EventFolder = Config.EventRoot;
       }
     }
     #endregion

@@ -6,8 +6,6 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using SELREFEN.I2.Util;
 using SELREFEN.I2.Util.DataAccess;
-using SELREFEN.I2.Util.TypedDataFeeds;
-using SELREFEN.SE.Config;
 using SELREFEN.Util.Logging;
 
 namespace SELREFEN.I2.AirportDelay

@@ -14,6 +14,13 @@ namespace SELREFEN.I2.JobFactory
         Test,
         I2HDConfiguration,
 		I2JRConfiguration,
+		Audio,
+		Diagnostic,
+		PPV,
+		StarBundles,
+		StarBundleMaintenance,
+		System,
+		Universal,
 		Undefined
 
 	}

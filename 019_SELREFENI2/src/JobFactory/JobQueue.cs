@@ -6,17 +6,27 @@ namespace SELREFEN.I2.JobFactory
 	/// </summary>
 	public enum JobQueue 
 	{
-		Admin,
-		Heartbeat,
-		HighPriority,
-		HighPriorityData,
-		RoutineData,
-		HighPriorityImage,
-		RoutineImage,
-		Status,
-		BackChannel,
-		StarBundle,
-		Background,
-        Command
+		Jobs1,
+		ProcessingAnf,
+		Publishing,
+		ReschedulingK2s,
+		FeedingNowCasts,
+		Other,
+		SystemJobs,
+		L3ProgramUploadAid,
+		LaserPlus,
+		InteractiveControls,
+		VideoGenerating,
+		IdleJobs,
+		Burst,
+		Data,
+		Standard,
+		Provisioning,
+		Metadata,
+		Site,
+		IBossIo,
+		DCP,
+		T2,
+		Low
 	}
 }

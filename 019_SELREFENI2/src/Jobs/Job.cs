@@ -1,6 +1,5 @@
 using SELREFEN.I2.Util;
 using SELREFEN.I2.Util.DataAccess;
-using SELREFEN.I2.Util.DataAccess.DataView;
 using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
 using SELREFEN.Util.JobProcessor.Jobs;

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 
-using prov = SELREFEN.I2.Util.Providers;
 
 namespace SELREFEN.I2.Util
 {

@@ -129,7 +129,7 @@ namespace prov
             Uri address = new Uri(String.Format(PROVCLIENT_WCF, localIp, localPort));
             serviceHost = new ServiceHost(typeof(Wcf), new Uri[] {});
             serviceHost.AddServiceEndpoint(typeof(IStarProvisioningClient), binding, address);
-            serviceHost.Faulted += new EventHandler(serviceHost_Faulted);
+            serviceHost.Faulted += new System.EventHandler(serviceHost_Faulted);
             serviceHost.UnknownMessageReceived += new EventHandler<UnknownMessageReceivedEventArgs>(serviceHost_UnknownMessageReceived);
 
             serviceHost.Open();

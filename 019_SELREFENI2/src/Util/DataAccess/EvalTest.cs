@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SELREFEN.I2.Rulesets;
 
 namespace SELREFEN.I2.Util.DataAccess
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-using prov = SELREFEN.I2.Util.Providers;
 
 namespace SELREFEN.I2.Util.ImageConfig
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
+using System.Linq;
 using System.Xml;
 using SELREFEN.Util.Logging;
 
@@ -35,6 +34,7 @@ namespace SELREFEN.I2.Util.Python
 
                 // Create wrapper appdomain and python executor within it
                 children = AppDomain.CreateDomain(childName, AppDomain.CurrentDomain.Evidence, AppDomain.CurrentDomain.SetupInformation);
+                children.SetData("PythonExecutorRoot", logRootDir);
                 var psType = typeof(PythonExecutor);
                 var psInstance = (PythonExecutor)children.CreateInstanceAndUnwrap(psType.Assembly.FullName, psType.FullName);
 
@@ -124,17 +124,17 @@ namespace SELREFEN.I2.Util.Python
                     {
                         // The script must define a global Run function. Its return value becomes
                         // the result.
-                        var runFunc = module.Globals["Run"] as IronPython.Runtime.Calls.PythonFunction;
+                        var runFunc = module.GetVariable("Run") as IronPython.Runtime.PythonFunction;
                         if (runFunc != null)
                         {
                             // Inside the child, this turns serialized wrappers back into real
                             // XmlDocuments for the script. The call after Run serializes them
                             // again into the same wrappers.
                             var localArgs = CopyArgs(AppDomain.CurrentDomain.FriendlyName, args);
-                            result = runFunc.Call(localArgs);
+                            result = module.Engine.Operations.Invoke(runFunc, localArgs);
                             CopyArgs(AppDomain.CurrentDomain.FriendlyName, localArgs, args);
 
-                            module.Globals.Clear();
+                            foreach (string name in module.GetVariableNames().ToList()) module.RemoveVariable(name);
                         }
                         else
                         {
@@ -258,7 +258,7 @@ namespace SELREFEN.I2.Util.Python
 
         public static string GetRootTempFolder()
         {
-            return "C:/Program Files/SELREFEN/I2/Volatile/PythonExecutor/";
+            return (string)AppDomain.CurrentDomain.GetData("PythonExecutorRoot") ?? Path.Combine(Config.VolatileRoot, "PythonExecutor");
         }
     }
 }

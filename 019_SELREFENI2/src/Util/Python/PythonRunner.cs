@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using IronPython.Hosting;
-using IronPython.Modules;
+using Microsoft.Scripting.Hosting;
 using SELREFEN.Util;
 using SELREFEN.Util.Logging;
 
@@ -10,8 +12,9 @@ namespace SELREFEN.I2.Util.Python
 public class PythonRunner : Disposable
 {
   private CompiledCode script;
-  private ClrModule clr;
-  private PythonEngine pe;
+  private ScriptScope clr;
+  private ScriptEngine pe;
+  private ScriptScope defaultModule;
   private string fileName;
 
   public PythonRunner(){
@@ -25,8 +28,9 @@ public class PythonRunner : Disposable
 
   private void Init() {
     script = null;
-    pe = new PythonEngine();
-    clr = (ClrModule) pe.Import("clr");
+    pe = IronPython.Hosting.Python.CreateEngine();
+    defaultModule = pe.CreateScope(new Dictionary<string, object>());
+    clr = pe.ImportModule("clr");
   }
 
   /// <summary>
@@ -35,10 +39,8 @@ public class PythonRunner : Disposable
   protected override void DisposeManaged()
   {
     script = null;
-    clr.Dispose();
     clr = null;
-    pe.Shutdown();
-    pe.Dispose();
+    pe.Runtime.Shutdown();
     pe = null;
   }
 
@@ -50,39 +52,41 @@ public class PythonRunner : Disposable
       fileName = value;
       // Setting the file name compiles at once, so a missing or invalid file throws here rather
       // than at run time.
-      script = pe.CompileFile(fileName);
+      script = pe.CreateScriptSourceFromFile(fileName).Compile();
     }
   }
 
   public IDictionary<string, object> DefaultGlobals
   {
-    get { return pe.DefaultModule.Globals; }
+    get { return defaultModule.GetItems().ToDictionary(i => i.Key, i => (object)i.Value); }
   }
 
   public void AddReference(string assemblyName)
   {
-    clr.AddReference(assemblyName);
+    pe.Runtime.LoadAssembly(Assembly.Load(assemblyName));
   }
 
   public void AddImportStatement(string statement)
   {
-    pe.Import(statement);
+    pe.Execute("import " + statement, defaultModule);
   }
 
   public void AddToPath(string pythonLibPath)
   {
-    pe.AddToPath(pythonLibPath);
+    var paths = pe.GetSearchPaths();
+    paths.Add(pythonLibPath);
+    pe.SetSearchPaths(paths);
   }
 
   public void AddDefaultModuleGlobal(string name, object value)
   {
-    pe.DefaultModule.Globals[name] = value;
+    defaultModule.SetVariable(name, value);
   }
 
-  public EngineModule CreateModule(string moduleName, IDictionary<string, object> globals, 
+  public ScriptScope CreateModule(string moduleName, IDictionary<string, object> globals, 
                                    bool publishMode)
   {
-    return pe.CreateModule(moduleName, globals, publishMode);
+    return pe.CreateScope(globals);
   }
 
   public bool Run(PythonContext context)
@@ -99,9 +103,7 @@ public class PythonRunner : Disposable
     var ret = true;
     // Each run gets its own unnamed module seeded with a copy of the default globals, so values
     // set by one run never reach the defaults or a later run.
-    var mod = pe.CreateModule("",
-                              new Dictionary<string, object>(pe.DefaultModule.Globals),
-                              false);
+    var mod = CreateModule("", DefaultGlobals, false);
     try
     {
       ApplyContext(mod, context);
@@ -119,20 +121,15 @@ public class PythonRunner : Disposable
     {
       // Clearing the per-run globals on both success and failure drops references to context
       // values as soon as the run ends.
-      mod.Globals.Clear();
-      // Resets the engine's recorded exception state after every run, whether or not the script
-      // threw.
-      pe.Sys.ClearException();
+      foreach (string name in mod.GetVariableNames().ToList()) mod.RemoveVariable(name);
     }
 
     return ret;
   }
 
-  public EngineModule RunScript(PythonContext context)
+  public ScriptScope RunScript(PythonContext context)
   {
-    EngineModule mod = pe.CreateModule("",
-                              new Dictionary<string, object>(pe.DefaultModule.Globals),
-                              false);
+    ScriptScope mod = CreateModule("", DefaultGlobals, false);
     return RunScript(context, mod);
   }
 
@@ -140,7 +137,7 @@ public class PythonRunner : Disposable
   /// Returns null on failure after logging the message; unlike Run, the module's globals are kept
   /// so the caller can read script results.
   /// </summary>
-  public EngineModule RunScript(PythonContext context, EngineModule module)
+  public ScriptScope RunScript(PythonContext context, ScriptScope module)
   {
     try
     {
@@ -154,7 +151,6 @@ public class PythonRunner : Disposable
     }
     finally
     {
-      pe.Sys.ClearException();
     }
 
     return module;
@@ -164,15 +160,14 @@ public class PythonRunner : Disposable
   {
     try
     {
-      pe.Execute(code);
+      pe.Execute(code, defaultModule);
     }
     finally
     {
-      pe.Sys.ClearException();
     }
   }
 
-  public void Execute(string code, EngineModule mod)
+  public void Execute(string code, ScriptScope mod)
   {
     try
     {
@@ -180,7 +175,6 @@ public class PythonRunner : Disposable
     }
     finally
     {
-      pe.Sys.ClearException();
     }
   }
 
@@ -188,23 +182,21 @@ public class PythonRunner : Disposable
   {
     try
     {
-      return pe.EvaluateAs<T>(expression);
+      return pe.Execute<T>(expression, defaultModule);
     }
     finally
     {
-      pe.Sys.ClearException();
     }
   }
 
-  public T EvaluateAs<T>(string expression, EngineModule mod)
+  public T EvaluateAs<T>(string expression, ScriptScope mod)
   {
     try
     {
-      return pe.EvaluateAs<T>(expression, mod);
+      return pe.Execute<T>(expression, mod);
     }
     finally
     {
-      pe.Sys.ClearException();
     }
   }
 
@@ -220,7 +212,7 @@ public class PythonRunner : Disposable
   /// <summary>
   /// A null Props leaves the module unchanged; existing globals with the same key are overwritten.
   /// </summary>
-  private static void ApplyContext(EngineModule module, PythonContext context)
+  private static void ApplyContext(ScriptScope module, PythonContext context)
   {
     if (context.Props == null)
     {
@@ -229,7 +221,7 @@ public class PythonRunner : Disposable
 
     foreach (var prop in context.Props)
     {
-      module.Globals[prop.Key] = prop.Value;
+      module.SetVariable(prop.Key, prop.Value);
     }
   }
 }

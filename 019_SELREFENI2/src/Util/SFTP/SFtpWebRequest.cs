@@ -6,7 +6,6 @@ using SELREFEN.Util;
 using System.IO;
 using System.Threading;
 
-using prov = SELREFEN.I2.Util.Providers;
 
 namespace SELREFEN.I2.Util.SFTP
 {
@@ -139,7 +138,7 @@ namespace SELREFEN.I2.Util.SFTP
             psftp.StandardInput.AutoFlush = true;
 
             psftp.EnableRaisingEvents = true;
-            psftp.Exited += new EventHandler(psftp_Exited);
+            psftp.Exited += new System.EventHandler(psftp_Exited);
 
             // Separate reader threads drain stdout and stderr so that neither pipe fills and
             // blocks psftp.

@@ -471,11 +471,11 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 		/// </summary>
 		private string GetPyNodeValue(PyNode field, Dictionary<string, string> viewParameters) {
 			PythonRunner pyRunner;
-			EngineModule module;
+			Microsoft.Scripting.Hosting.ScriptScope module;
 			if (!string.IsNullOrEmpty(field.Script)) {
 				pyRunner = pyScriptRunners.Get(Path.Combine(Path.Combine(Config.DataViewDescriptorsRoot, "Py"), field.Script));
 				module = LoadData(pyRunner, field.ScriptParams, viewParameters);
-				((IDictionary<string, object>)module.Globals).Add("dal", Dal);
+				module.SetVariable("dal", Dal);
 				module = pyRunner.RunScript(new PythonContext(), module);
 			} else {
 				InitPythonCodeRunner();
@@ -484,7 +484,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 				// Values are escaped before being substituted into Python source so quotes and
 				// newlines in data stay inside string literals.
 				string code = DoMacroSubstitution(field.Code, EscapePyParameters(viewParameters));
-				((IDictionary<string, object>)module.Globals).Add("dal", Dal);
+				module.SetVariable("dal", Dal);
 				pyRunner.Execute(code, module);
 			}
 
@@ -506,7 +506,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 			return escaped;
 		}
 
-		private EngineModule LoadData(PythonRunner pyRunner, IEnumerable<KeyValuePair<string, string>> scriptParams, Dictionary<string, string> viewParameters) {
+		private Microsoft.Scripting.Hosting.ScriptScope LoadData(PythonRunner pyRunner, IEnumerable<KeyValuePair<string, string>> scriptParams, Dictionary<string, string> viewParameters) {
 			StringBuilder str = new StringBuilder();
 			str.AppendFormat("param = Data()\n");
 			foreach (KeyValuePair<string, string> kvp in scriptParams) {
@@ -519,7 +519,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 
 			string code = str.ToString();
 			{
-				EngineModule paramModule = pyRunner.CreateModule("", new Dictionary<string, object>(pyRunner.DefaultGlobals), false);
+				Microsoft.Scripting.Hosting.ScriptScope paramModule = pyRunner.CreateModule("", new Dictionary<string, object>(pyRunner.DefaultGlobals), false);
 				pyRunner.Execute(code, paramModule);
 				return paramModule;
 			}

@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Xml.Schema;
 
-using SELREFEN.Util.Xml;
 using SELREFEN.Util.Logging;
 
 

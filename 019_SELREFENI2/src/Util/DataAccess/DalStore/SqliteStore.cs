@@ -138,7 +138,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 		protected void OpenAndInitDb()
 		{
 			string connStr = string.Format(
-				"data source={0}; Cache Size=250; page size=32768;Synchronous=Full;",
+				"data source={0}; Cache Size=250; page size=32768;Synchronous=Full;Enlist=False;",
 				dbFile);
 
 			try
@@ -159,7 +159,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 			{
 				// Only a corrupt or non-database file is rebuilt; any other open failure is
 				// wrapped and rethrown with the connection string.
-				if (e.ErrorCode == SQLiteErrorCode.Corrupt || e.ErrorCode == SQLiteErrorCode.NonDBFile)
+				if (e.ResultCode == SQLiteErrorCode.Corrupt || e.ResultCode == SQLiteErrorCode.NotADb)
 				{
 					RecreateDatabase("Failed during OpenAndInitDb()", e);
 					Log.Warning("SqliteStore.OpenAndInitDb() on '{0}' - Database required recreate during Open. \r\nEx: {1}", _dbConnection.ConnectionString, e);
@@ -214,7 +214,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 			{
 				try
 				{
-					if (result.HasRows)
+					if (result.Read())
 					{
 						string data = result.GetValue(0).ToString();
 						bool isItCompressed = (bool) result.GetValue(1);
@@ -223,7 +223,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 				}
 				catch (SQLiteException se)
 				{
-					if (se.ErrorCode == SQLiteErrorCode.Corrupt)
+					if (se.ResultCode == SQLiteErrorCode.Corrupt)
 					{
 						RecreateDatabase(GenSqlCommandLogText(_getCmd), se);
 					}
@@ -353,7 +353,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 				}
 				catch (SQLiteException se)
 				{
-					if (se.ErrorCode == SQLiteErrorCode.Corrupt)
+					if (se.ResultCode == SQLiteErrorCode.Corrupt)
 					{
 						RecreateDatabase(GenSqlCommandLogText(query), se);
 					}
@@ -476,7 +476,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 			}
 			catch (SQLiteException se)
 			{
-				if (se.ErrorCode == SQLiteErrorCode.Corrupt)
+				if (se.ResultCode == SQLiteErrorCode.Corrupt)
 				{
 					RecreateDatabase(GenSqlCommandLogText(cmd), se);
 				}
@@ -516,7 +516,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 			}
 			catch (SQLiteException se)
 			{
-				if (se.ErrorCode == SQLiteErrorCode.Corrupt)
+				if (se.ResultCode == SQLiteErrorCode.Corrupt)
 				{
 					RecreateDatabase(GenSqlCommandLogText(cmd), se);
 				}
@@ -559,8 +559,8 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 				{
 					// Only Busy, Locked, or CantOpen while the file exists are retried; every
 					// other SQLite error goes straight back to the caller.
-					if ((sqlEx.ErrorCode != SQLiteErrorCode.Busy) && (sqlEx.ErrorCode != SQLiteErrorCode.Locked) &&
-					    !(sqlEx.ErrorCode == SQLiteErrorCode.CantOpen && File.Exists(dbFile))) throw;
+					if ((sqlEx.ResultCode != SQLiteErrorCode.Busy) && (sqlEx.ResultCode != SQLiteErrorCode.Locked) &&
+					    !(sqlEx.ResultCode == SQLiteErrorCode.CantOpen && File.Exists(dbFile))) throw;
 
 					// Try until max count is reached...
 					if (retries++ > maxRetries)

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using SELREFEN.I2.Util;
+
+namespace SELREFEN.Tests.I2
+{
+    /// <summary>
+    /// A copy of the shipped install tree in a temporary folder, loaded as the services load it.
+    /// </summary>
+    public static class InstallTree
+    {
+        public static readonly string Shipped = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "install"));
+        public static readonly string Programs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "bin"));
+
+        public static string Make()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "i2-" + Path.GetRandomFileName());
+            Copy(Shipped, root);
+            string config = Path.Combine(root, "Config", "I2AppConfig.xml");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("<RootPath>.</RootPath>", "<RootPath>" + root + "</RootPath>"));
+            Config.LoadConfigFile(config);
+            return root;
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+    }
+}

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Text;
 using System.Xml;
 using SELREFEN.I2.Rulesets;
 using SELREFEN.I2.PlaylistManagement;
 using SELREFEN.Util;
+using SELREFEN.I2.Util;
 using SELREFEN.I2.Util.DataAccess;
 
 namespace rseval
@@ -137,7 +139,8 @@ namespace rseval
 
 		static void Init()
 		{
-			Toolbox.SetRoot(@"c:\Program Files\SELREFEN\I2\");
+			Config.LoadConfigFile(Toolbox.GetFilePath(ConfigurationManager.AppSettings["I2AppConfig"]));
+			Toolbox.SetRoot(Config.RootPath);
 
 			xmlSettings.Indent = true;
 			xmlSettings.OmitXmlDeclaration = true;
@@ -199,7 +202,7 @@ namespace rseval
 			foreach (var dataRef in list)
 			{
 				cfg.LoadData(dataRef, dal);
-				Debug("data: {0} = {1}", dataRef.Key, PrintXml(dataRef.Data.DocumentElement));
+				Debug("data: {0} = {1}", dataRef.Key, dataRef.Data == null ? null : PrintXml(dataRef.Data.DocumentElement));
 				// Data is keyed by Name, so a later Ref with the same name replaces an earlier
 				// one.
 				data[dataRef.Name] = dataRef.Data;

@@ -15,7 +15,7 @@ namespace SharpSceneExport
 {
     public class SharpSceneExport
     {
-        private const string LOG_NAME = @"c:\temp\GALVAVIKRenamePaths.log";
+        private static readonly string LOG_NAME = Path.Combine(Path.GetTempPath(), "GALVAVIKRenamePaths.log");
         /// <summary>
         /// A Sequence group entry.
         /// </summary>
@@ -2999,7 +2999,7 @@ namespace SharpSceneExport
         }
 
         /// <summary>
-        /// Only primitive output fields that have a key and whose name starts with '#' are listed.
+        /// Only data pool output fields that have a key and whose name starts with '#' are listed.
         /// Each key keeps its field names in first-seen order, without duplicates.
         /// </summary>
         private string ExportGraph()
@@ -3014,7 +3014,7 @@ namespace SharpSceneExport
             {
                 foreach (DataGraph.DataGraphNode.DataField field in node.OutputFields)
                 {
-                    if (field.key == null || field.dataType != DataGraph.DataGraphNode.DataField.DataType.primitive)
+                    if (field.key == null || field.dataType != DataGraph.DataGraphNode.DataField.DataType.DataPool)
                     {
                         continue;
                     }
@@ -3770,9 +3770,9 @@ namespace SharpSceneExport
         {
             // The folder is created on each write, so Log works even if ResetLog was never called.
             // ResetLog itself does not create the folder.
-            if (!Directory.Exists(@"C:\Temp"))
+            if (!Directory.Exists(Path.GetDirectoryName(LOG_NAME)))
             {
-                Directory.CreateDirectory(@"C:\Temp");
+                Directory.CreateDirectory(Path.GetDirectoryName(LOG_NAME));
             }
             File.AppendAllText(LOG_NAME, DateTime.Now.ToString("MM/dd/yy H:mm:ss") + " : " + msg + Environment.NewLine);
         }

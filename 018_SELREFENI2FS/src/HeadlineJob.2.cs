@@ -379,6 +379,52 @@ namespace SELREFEN.I2.FS
             return OptionModule.Map(new ToHeadlineInfo(doc, type, phenom, signif, action), lookUpPriority(hlt, phenom, signif, action, type));
         }
 
+        /// <summary>
+        /// The configured priority of a headline of this kind, or None when the table has none.
+        /// </summary>
+        internal static FSharpOption<int> lookUpPriority(HeadlineInfoTable hlt, string phenom, string signif, string action, string type)
+        {
+            var info = hlt.GetHeadlineInfo(phenom, signif, action, type);
+            return info == null ? null : FSharpOption<int>.Some(int.Parse(info.Priority));
+        }
+
+        /// <summary>
+        /// Reads every derived headline in the DAL that has not expired (expired ones read as null)
+        /// and has a configured priority.
+        /// </summary>
+        internal static FSharpList<HeadlineInfo> loadHeadlines(DataAccessLayer dal)
+        {
+            var hlt = new HeadlineInfoTable();
+            var headlines = new List<HeadlineInfo>();
+            foreach (string key in dal.GetDataKeysList("DerivedBEHeadline"))
+            {
+                XmlDocument doc = dal.Get("DerivedBEHeadline", key);
+                FSharpOption<HeadlineInfo> hln = doc == null ? null : convertDocToOption(hlt, doc);
+                if (hln != null) headlines.Add(hln.Value);
+            }
+            return ListModule.OfSeq(headlines);
+        }
+
+        internal static FSharpOption<DateTime> getEarliestExpiration(FSharpList<HeadlineInfo> hls)
+        {
+            return JobCommon.tryFindMin(SeqModule.Map(new HeadlineExpiration(), hls));
+        }
+
+        /// <summary>
+        /// Wakes the job when the earliest headline expires, so that it drops out; with no headline
+        /// the timer is stopped. The expiry is UTC read as it stands (see ToHeadlineInfo).
+        /// </summary>
+        internal static void RescheduleHeadlineJob(FSharpOption<DateTime> exp)
+        {
+            if (exp == null)
+            {
+                hlnTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                return;
+            }
+            TimeSpan due = exp.Value - DateTime.UtcNow;
+            hlnTimer.Change(due < TimeSpan.Zero ? TimeSpan.Zero : due, Timeout.InfiniteTimeSpan);
+        }
+
         private static int combineHash(int hash, int value)
         {
             // Each field's hash is mixed into the running hash; the field order here is part of

@@ -3,6 +3,7 @@ using Microsoft.FSharp.Core;
 using SELREFEN.I2.Jobs;
 using SELREFEN.I2.JobFactory;
 using SELREFEN.Util.JobProcessor;
+using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 
 namespace SELREFEN.I2.FS
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.JobProcessor;
+using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 using System.Runtime.InteropServices;
 using SELREFEN.SE.Util;
 using Microsoft.FSharp.Core;

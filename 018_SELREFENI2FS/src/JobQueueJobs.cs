@@ -15,10 +15,9 @@ namespace SELREFEN.I2.FS
     using Microsoft.FSharp.Control;
     using Microsoft.FSharp.Core;
     using Microsoft.FSharp.Linq;
-    using SELREFEN.I2.EmailNotificationManagment;
     using SELREFEN.I2.JobFactory;
-    using SELREFEN.I2.Security;
     using SELREFEN.Util.JobProcessor;
+    using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 
     [CompilationMapping(SourceConstructFlags.Module)]
     public static partial class JobQueueJobs

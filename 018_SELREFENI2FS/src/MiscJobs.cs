@@ -3,9 +3,9 @@ namespace SELREFEN.I2.FS
   using System;
   using System.IO;
   using System.Xml;
-  using SELREFEN.I2.Bulletin.Common;
   using SELREFEN.I2.JobFactory;
   using SELREFEN.Util.JobProcessor;
+  using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
   using Microsoft.FSharp.Core;
 
   public static class MiscJobs

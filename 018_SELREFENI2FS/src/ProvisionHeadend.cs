@@ -13,6 +13,7 @@ using SELREFEN.I2.WCF;
 using SELREFEN.SE.Util;
 using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
+using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.Security;
 

@@ -7,8 +7,8 @@ using SELREFEN.I2.JobFactory;
 using SELREFEN.I2.Util;
 using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
+using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 using SELREFEN.Util.Logging;
-using SELREFEN.Util.Security;
 
 
 namespace SELREFEN.I2.FS

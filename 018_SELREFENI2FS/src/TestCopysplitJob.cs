@@ -6,6 +6,7 @@ namespace SELREFEN.I2.FS
   using SELREFEN.I2.JobFactory;
   using SELREFEN.I2.Util;
   using SELREFEN.Util.JobProcessor;
+  using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
   using Microsoft.FSharp.Control;
   using SELREFEN.I2.WCF;
   using Microsoft.FSharp.Core;

@@ -7,6 +7,7 @@ using SELREFEN.I2.PlaylistManagement;
 using SELREFEN.I2.Util;
 using SELREFEN.SE.Audio;
 using SELREFEN.Util.JobProcessor;
+using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 
 #region Files for verifying Text-To-Speech against the Soundscan Client (SELREFEN.SE.Audio)
 public static partial class TextToSpeechJobs

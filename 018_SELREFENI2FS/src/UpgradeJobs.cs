@@ -16,6 +16,7 @@ using SELREFEN.SE.Audio;
 using SELREFEN.SE.Util;
 using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
+using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.Security;
 

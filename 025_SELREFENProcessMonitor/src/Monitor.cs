@@ -12,12 +12,11 @@ using System.Xml;
 using System.Xml.Serialization;
 using SELREFEN.SE.Util;
 using SELREFEN.SE.Util.BackChannelEvents;
-using SELREFEN.Util.Database;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.Task;
 using System.Linq.Expressions;
 using SELREFEN.Util;
-using SELREFEN.Util.Remoting;
+using EventHandler = System.EventHandler;
 
 namespace SELREFEN.ProcessMonitor
 {
@@ -988,16 +987,17 @@ namespace SELREFEN.ProcessMonitor
 
         private void PingProcess(Config.Application processName, MonitoredProcess process)
         {
-            II2Process proxy = process.GetProcessProxy();
-            if (proxy == null)
-            {
-                return;
-            }
-            
             Boolean pingSuccess = false; //var to capture and log exception cases in ping
             int ftCount;
             try
             {
+                // Created inside the try: Mono's net.tcp channel connects as it is created, so a
+                // refused connection is a failed ping.
+                II2Process proxy = process.GetProcessProxy();
+                if (proxy == null)
+                {
+                    return;
+                }
                 pingSuccess = proxy.Ping();
                 if (pingSuccess == true)
                 {

@@ -35,6 +35,12 @@ namespace SELREFEN.ProcessMonitor.Stop
 
 			// Throws on non-numeric or negative input, which ends this copy.
 			var processId = uint.Parse(args[0]);
+			// Under Mono on Linux there is no console to join: Ctrl+C is SIGINT to the process.
+			if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
+			{
+				Mono.Unix.Native.Syscall.kill((int)processId, Mono.Unix.Native.Signum.SIGINT);
+				return;
+			}
 			var result = AttachConsole(processId);
 
 			if (!result)

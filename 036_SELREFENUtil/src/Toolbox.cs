@@ -122,8 +122,8 @@ namespace SELREFEN.Util
         private static Thread signalThread;
 
         /// <summary>
-        /// On Windows this is kernel32's SetConsoleCtrlHandler. Elsewhere Ctrl+C reaches the
-        /// handler as CTRL_C_EVENT and SIGTERM as CTRL_SHUTDOWN_EVENT.
+        /// On Windows this is kernel32's SetConsoleCtrlHandler. Elsewhere Ctrl+C (SIGINT) reaches
+        /// the handler as CTRL_C_EVENT and SIGTERM as CTRL_SHUTDOWN_EVENT.
         /// </summary>
         public static bool SetConsoleCtrlHandler(HandlerRoutine handler, bool add)
         {
@@ -141,8 +141,7 @@ namespace SELREFEN.Util
             {
                 if (signalThread == null)
                 {
-                    Console.CancelKeyPress += (s, e) => { e.Cancel = Raise(CtrlTypes.CTRL_C_EVENT); };
-                    signalThread = new Thread(WaitForTerm) { IsBackground = true, Name = "SIGTERM" };
+                    signalThread = new Thread(WaitForSignals) { IsBackground = true, Name = "Signals" };
                     signalThread.Start();
                 }
             }
@@ -155,17 +154,19 @@ namespace SELREFEN.Util
             return h != null && h(type);
         }
 
-        private static void WaitForTerm()
+        /// <summary>
+        /// Signals are watched with Mono's UnixSignal, which also works without a terminal (a
+        /// service started by the process monitor gets Ctrl+C as SIGINT).
+        /// </summary>
+        private static void WaitForSignals()
         {
-            using (var term = new UnixSignal(Signum.SIGTERM))
+            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+            while (true)
             {
-                while (true)
+                int which = UnixSignal.WaitAny(signals);
+                if (!Raise(which == 0 ? CtrlTypes.CTRL_C_EVENT : CtrlTypes.CTRL_SHUTDOWN_EVENT))
                 {
-                    term.WaitOne();
-                    if (!Raise(CtrlTypes.CTRL_SHUTDOWN_EVENT))
-                    {
-                        Environment.Exit(143);
-                    }
+                    Environment.Exit(128 + (int)signals[which].Signum);
                 }
             }
         }

@@ -7,7 +7,7 @@ using Galvavik.Remoting;
 /// These wrappers carry only the engine's numeric object id; all other members come from the base
 /// class.
 /// </summary>
-public class ImageImpl : Image
+public partial class ImageImpl : Image
 {
   int id;
 
@@ -25,7 +25,7 @@ public class ImageImpl : Image
   #endregion
 }
 
-public class FontImpl : Font
+public partial class FontImpl : Font
 {
   int id;
   string loc;
@@ -54,7 +54,7 @@ public class FontImpl : Font
 
 #region functions
 
-public class FunctionImpl : Function
+public partial class FunctionImpl : Function
 {
   int id;
 
@@ -73,7 +73,7 @@ public class FunctionImpl : Function
   #endregion
 }
 
-public class PositionImpl : Position
+public partial class PositionImpl : Position
 {
   int id;
 
@@ -91,7 +91,7 @@ public class PositionImpl : Position
   #endregion
 }
 
-public class RotationImpl : Rotation
+public partial class RotationImpl : Rotation
 {
   int id;
 
@@ -109,7 +109,7 @@ public class RotationImpl : Rotation
   #endregion
 }
 
-public class ScalingImpl : Scaling
+public partial class ScalingImpl : Scaling
 {
   int id;
 
@@ -127,7 +127,7 @@ public class ScalingImpl : Scaling
   #endregion
 }
 
-public class CenterImpl : Center
+public partial class CenterImpl : Center
 {
   int id;
 
@@ -145,7 +145,7 @@ public class CenterImpl : Center
   #endregion
 }
 
-public class AlphaImpl : Alpha
+public partial class AlphaImpl : Alpha
 {
   int id;
 
@@ -167,7 +167,7 @@ public class AlphaImpl : Alpha
 
 #region containers
 
-public class ContainerImpl : Container
+public partial class ContainerImpl : Container
 {
   int id;
 
@@ -195,7 +195,7 @@ public class ContainerImpl : Container
   #endregion
 }
 
-public class SceneImpl : Scene
+public partial class SceneImpl : Scene
 {
   int id;
 
@@ -234,11 +234,11 @@ public class SceneImpl : Scene
 
 #region directories and files
 
-public class CurrentImpl : Current
+public partial class CurrentImpl : Current
 {
 }
 
-public class DirectoryImpl : Directory
+public partial class DirectoryImpl : Directory
 {
   string path;
 

@@ -5,7 +5,7 @@ using System.Diagnostics;
 /// Every root property returns a new wrapper object on each access, which is consistent with the
 /// SingleCall mode that discards the instance after each call.
 /// </summary>
-public class GalvavikRemotingService : GalvavikRemoteInterface
+public partial class GalvavikRemotingService : GalvavikRemoteInterface
 {
   #region GalvavikRemoteInterface Members
 

@@ -5,7 +5,7 @@ using System.Runtime.Remoting.Channels;
 /// <summary>
 /// Helper class for the remoting service
 /// </summary>
-class RemotingService
+public class RemotingService
 {
   private string address;
   private Type serviceType;
@@ -26,7 +26,8 @@ class RemotingService
     // deserialize service types.
     domain.AssemblyResolve += new ResolveEventHandler(RemotingResolveEventHandler);
 
-    ChannelServices.RegisterChannel(channel, true);
+    // Secured where the channel can be (Mono's channels can't, and refuse registration if asked).
+    ChannelServices.RegisterChannel(channel, channel is ISecurableChannel);
     // SingleCall makes a fresh service object for every call, so no state survives between calls.
     RemotingConfiguration.RegisterWellKnownServiceType(serviceType, address, WellKnownObjectMode.SingleCall);
   }

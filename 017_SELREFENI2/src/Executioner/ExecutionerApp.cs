@@ -8,7 +8,6 @@ using SELREFEN.I2.Util;
 using SELREFEN.Util.JobProcessor;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.Task;
-using SELREFEN.Util.WCF;
 using NetTcpBinding = System.ServiceModel.NetTcpBinding;
 
 using SELREFEN.I2.WCF;
@@ -80,6 +79,13 @@ namespace SELREFEN.I2.Executioner
          Processor.AddJobQueue(Enum.GetName(typeof(JobQueue), JobQueue.VideoGenerating), ThreadPriority.BelowNormal);
 
          Processor.AddJobQueue(Enum.GetName(typeof(JobQueue), JobQueue.IdleJobs), ThreadPriority.Lowest);
+
+         // Every other queue that a job may name runs at normal priority.
+         foreach (JobQueue q in Enum.GetValues(typeof(JobQueue)))
+         {
+            if (!Processor.GetQueues().Exists(existing => existing.Name == q.ToString()))
+               Processor.AddJobQueue(q.ToString(), ThreadPriority.Normal);
+         }
 
          // The processor starts before WCF so remote requests never reach a processor that is not
          // running.

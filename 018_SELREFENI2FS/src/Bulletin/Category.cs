@@ -66,6 +66,24 @@ namespace SELREFEN.I2.FS.Bulletin
                 : (FSharpOption<DateTime>)null;
         }
 
+        internal static bool underMaxDisplay(DateTime now, BCommon.BulletinRecord br)
+        {
+            FSharpOption<DateTime> maxTime = getMaxDisplayTime(br);
+            return (maxTime == null) || (now <= maxTime.Value);
+        }
+
+        /// <summary>
+        /// Where now falls in the record's show/pause cycle, which starts at its issue time (uw).
+        /// A record with no show interval, or not yet issued, has no cycle: Choice1Of3 with no value.
+        /// </summary>
+        internal static FSharpChoice<FSharpOption<T>, DateTime, DateTime> inShowInterval<T>(DateTime now, BCommon.BulletinRecord br)
+        {
+            DateTime issueTime = SELREFEN.Util.Toolbox.StringToDateTime(br.uw, "yyyyMMddHHmm", false);
+            if ((br.vh.IntervalOnSeconds <= 0) || (now < issueTime))
+                return FSharpChoice<FSharpOption<T>, DateTime, DateTime>.NewChoice1Of3((FSharpOption<T>)null);
+            return findInterval<T>(now, br, TimeSpan.FromSeconds(br.vh.IntervalOnSeconds), TimeSpan.FromSeconds(br.vh.IntervalOffSeconds), issueTime, issueTime);
+        }
+
         /// <summary>
         /// A record is shown only if it has not passed the time in uy, inShowInterval does not
         /// report a pause (Choice3Of3), and underMaxDisplay agrees. The checks short-circuit left
@@ -95,7 +113,7 @@ namespace SELREFEN.I2.FS.Bulletin
             // Compression is all or nothing. With CompressThreshold 5, a list of 5 active records
             // is compressed in full and a list of 4 is returned unchanged. A threshold of 0 or
             // below compresses every list. The unchanged path does not run macroSub.
-            return (len >= BCommon.bullCfg.CompressThreshold)
+            return (len >= BCommon.bulletinInfo.CompressThreshold)
                 ? ListModule.Map<BCommon.BulletinRecord, BCommon.BulletinRecord>((FSharpFunc<BCommon.BulletinRecord, BCommon.BulletinRecord>)new CompressAndSubstitute(productCfg), newActiveBulletins)
                 : newActiveBulletins;
         }
@@ -159,126 +177,6 @@ namespace SELREFEN.I2.FS.Bulletin
                 : (FSharpOption<int>)null;
         }
 
-        [Serializable]
-        internal class TimePredicate1 : FSharpFunc<BCommon.BulletinRecord, bool>
-        {
-            public DateTime now;
-
-            internal TimePredicate1(DateTime now)
-            {
-                this.now = now;
-            }
-        }
-
-        [Serializable]
-        internal class FilterClosure1 : FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<BCommon.BulletinRecord, bool> predicate;
-
-            internal FilterClosure1(FSharpFunc<BCommon.BulletinRecord, bool> predicate)
-            {
-                this.predicate = predicate;
-            }
-        }
-
-        [Serializable]
-        internal class RecordProjection : FSharpFunc<BCommon.BulletinRecord, int>
-        {
-            internal RecordProjection()
-            {
-            }
-        }
-
-        [Serializable]
-        internal class SortClosure : FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<BCommon.BulletinRecord, int> projection;
-
-            internal SortClosure(FSharpFunc<BCommon.BulletinRecord, int> projection)
-            {
-                this.projection = projection;
-            }
-        }
-
-        [Serializable]
-        internal class ComposeClosure1 : FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> g;
-
-            internal ComposeClosure1(FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f, FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> g)
-            {
-                this.f = f;
-                this.g = g;
-            }
-        }
-
-        [Serializable]
-        internal class ListClosure : FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f;
-
-            internal ListClosure(FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f)
-            {
-                this.f = f;
-            }
-        }
-
-        [Serializable]
-        internal class TimePredicate2 : FSharpFunc<BCommon.BulletinRecord, bool>
-        {
-            public DateTime now;
-
-            internal TimePredicate2(DateTime now)
-            {
-                this.now = now;
-            }
-        }
-
-        [Serializable]
-        internal class TryFindClosure : FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpOption<BCommon.BulletinRecord>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<BCommon.BulletinRecord, bool> predicate;
-
-            internal TryFindClosure(FSharpFunc<BCommon.BulletinRecord, bool> predicate)
-            {
-                this.predicate = predicate;
-            }
-        }
-
-        [Serializable]
-        internal class ComposeFindClosure : FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpOption<BCommon.BulletinRecord>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpOption<BCommon.BulletinRecord>> g;
-
-            internal ComposeFindClosure(FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f, FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpOption<BCommon.BulletinRecord>> g)
-            {
-                this.f = f;
-                this.g = g;
-            }
-        }
-
-        [Serializable]
-        internal class FindToIntClosure : FSharpFunc<FSharpList<BCommon.BulletinRecord>, int>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpOption<BCommon.BulletinRecord>> f;
-
-            internal FindToIntClosure(FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpOption<BCommon.BulletinRecord>> f)
-            {
-                this.f = f;
-            }
-        }
-
         internal class CompressAndSubstitute : FSharpFunc<BCommon.BulletinRecord, BCommon.BulletinRecord>
         {
             public SELREFEN.I2.PlaylistManagement.ProductConfig productCfg;
@@ -299,60 +197,6 @@ namespace SELREFEN.I2.FS.Bulletin
                 BCommon.BulletinRecord br1 = Category.setCmprAttribs(br);
                 string text = Formatting.macroSub(br1, productCfg);
                 return new BCommon.BulletinRecord(br1.us, br1.ut, br1.uu, br1.uw, br1.ux, br1.uy, br1.uz, br1.va, br1.vb, br1.vc, br1.vd, text, br1.vf, br1.vg, br1.vh, br1.vj, br1.vk, br1.vl);
-            }
-        }
-
-        [Serializable]
-        internal class OptionDateClosure : FSharpFunc<FSharpOption<DateTime>, FSharpOption<DateTime>>
-        {
-            internal OptionDateClosure()
-            {
-            }
-        }
-
-        [Serializable]
-        internal class ExpirationFolder : OptimizedClosures.FSharpFunc<FSharpList<DateTime>, DateTime, FSharpList<DateTime>>
-        {
-            public FSharpList<DateTime> possibleExpirations;
-
-            internal ExpirationFolder(FSharpList<DateTime> possibleExpirations)
-            {
-                this.possibleExpirations = possibleExpirations;
-            }
-        }
-
-        [Serializable]
-        internal class ExpirationChooser : FSharpFunc<BCommon.BulletinRecord, FSharpOption<DateTime>>
-        {
-            public DateTime now;
-
-            internal ExpirationChooser(DateTime now)
-            {
-                this.now = now;
-            }
-        }
-
-        [Serializable]
-        internal class ChooseClosure : FSharpFunc<IEnumerable<BCommon.BulletinRecord>, IEnumerable<DateTime>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<BCommon.BulletinRecord, FSharpOption<DateTime>> chooser;
-
-            internal ChooseClosure(FSharpFunc<BCommon.BulletinRecord, FSharpOption<DateTime>> chooser)
-            {
-                this.chooser = chooser;
-            }
-        }
-
-        [Serializable]
-        internal class MinClosure : FSharpFunc<IEnumerable<BCommon.BulletinRecord>, FSharpOption<DateTime>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<IEnumerable<BCommon.BulletinRecord>, IEnumerable<DateTime>> f;
-
-            internal MinClosure(FSharpFunc<IEnumerable<BCommon.BulletinRecord>, IEnumerable<DateTime>> f)
-            {
-                this.f = f;
             }
         }
 
@@ -413,67 +257,6 @@ namespace SELREFEN.I2.FS.Bulletin
             public override FSharpOption<DateTime> Invoke(IEnumerable<BCommon.BulletinRecord> x)
             {
                 return JobCommon.tryFindMin<DateTime>(f.Invoke(x));
-            }
-        }
-
-        [Serializable]
-        internal class TimePredicate3 : FSharpFunc<BCommon.BulletinRecord, bool>
-        {
-            public DateTime now;
-
-            internal TimePredicate3(DateTime now)
-            {
-                this.now = now;
-            }
-        }
-
-        [Serializable]
-        internal class FilterClosure2 : FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>
-        {
-            [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
-            public FSharpFunc<BCommon.BulletinRecord, bool> predicate;
-
-            internal FilterClosure2(FSharpFunc<BCommon.BulletinRecord, bool> predicate)
-            {
-                this.predicate = predicate;
-            }
-        }
-
-        [Serializable]
-        internal class HighCategoryPredicate : FSharpFunc<BCommon.BulletinRecord, bool>
-        {
-            public int hiCat;
-
-            internal HighCategoryPredicate(int hiCat)
-            {
-                this.hiCat = hiCat;
-            }
-        }
-
-        [Serializable]
-        internal class PartitionClosure : FSharpFunc<FSharpList<BCommon.BulletinRecord>, Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<BCommon.BulletinRecord, bool> predicate;
-
-            internal PartitionClosure(FSharpFunc<BCommon.BulletinRecord, bool> predicate)
-            {
-                this.predicate = predicate;
-            }
-        }
-
-        [Serializable]
-        internal class ComposePartitionClosure : FSharpFunc<FSharpList<BCommon.BulletinRecord>, Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpList<BCommon.BulletinRecord>, Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>> g;
-
-            internal ComposePartitionClosure(FSharpFunc<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> f, FSharpFunc<FSharpList<BCommon.BulletinRecord>, Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>> g)
-            {
-                this.f = f;
-                this.g = g;
             }
         }
 
@@ -612,20 +395,5 @@ namespace SELREFEN.I2.FS.Bulletin
             }
         }
 
-        [Serializable]
-        internal class RecordComparer : OptimizedClosures.FSharpFunc<BCommon.BulletinRecord, BCommon.BulletinRecord, int>
-        {
-            internal RecordComparer()
-            {
-            }
-        }
-
-        [Serializable]
-        internal class DateCombiner : OptimizedClosures.FSharpFunc<DateTime, DateTime, DateTime>
-        {
-            internal DateCombiner()
-            {
-            }
-        }
     }
 }

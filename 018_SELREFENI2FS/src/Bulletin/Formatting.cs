@@ -199,6 +199,58 @@ namespace SELREFEN.I2.FS.Bulletin
             return text;
         }
 
+        /// <summary>
+        /// The narrative (or the override element) with its lines joined; "" when the override
+        /// element is missing.
+        /// </summary>
+        internal static string getBulletinText(BCommon.BulletinRecord br)
+        {
+            XmlNode node = tryGetOverrideText(br);
+            return (node == null) ? "" : combineTextNodes(node);
+        }
+
+        /// <summary>
+        /// The location of the record's own derived key (its first part), which is named first.
+        /// </summary>
+        internal static IEnumerable<XmlNode> getMatchingLocNodes<a>(a @record) where a : XmlNode
+        {
+            string bLocCd = ((XmlElement)@record.SelectSingleNode("/*")).GetAttribute("derivedKey").Split('_')[0];
+            return SeqModule.Cast<XmlNode>(@record.SelectNodes("//BEHdr/bLocations[bLocCd='" + bLocCd + "']"));
+        }
+
+        internal static string combineList(BCommon.LocationDef v)
+        {
+            return joinLocationNames(v, v.vu);
+        }
+
+        internal static FSharpList<c> uj<a, b, c>(FSharpOption<global::System.Tuple<a, b>> found) where b : IEnumerable<c>
+        {
+            return (found == null) ? FSharpList<c>.Empty : ListModule.OfSeq<c>(found.Value.Item2);
+        }
+
+        /// <summary>
+        /// Replaces {EXPIRE} by the event's end time, {COUNTIES} by the names of the bulletin's
+        /// locations (counties first, then the other types), then each {key} by the product config's
+        /// value. A text with a key the config lacks is left with its keys.
+        /// </summary>
+        internal static string macroSub(BCommon.BulletinRecord br, SELREFEN.I2.PlaylistManagement.ProductConfig productCfg)
+        {
+            string text = substituteExpiration(br.vg, br.ve);
+            if (text.Contains("{COUNTIES}"))
+            {
+                var locations = new List<global::System.Tuple<string, BCommon.LocationDef>>();
+                foreach (LocationPair pair in buildLocPairs(br.vg))
+                {
+                    global::System.Tuple<string, string> words = BCommon.locationWords[pair.Item1];
+                    locations.Add(global::System.Tuple.Create(pair.Item1, new BCommon.LocationDef(ListModule.OfSeq(pair.Item2), words.Item1, words.Item2)));
+                }
+                FSharpMap<string, BCommon.LocationDef> table = MapModule.OfSeq(locations);
+                string counties = table.ContainsKey("counties") ? combineList(table["counties"]) : "";
+                text = text.Replace("{COUNTIES}", combineLocations<string>(counties, "counties").Invoke(table));
+            }
+            return text.Contains("{") ? (productCfg.FindKey(text) ?? text) : text;
+        }
+
         [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
         internal static void appendBulletinNodes(XmlNode root, int idx, BCommon.BulletinRecord add)
         {

@@ -6,7 +6,13 @@ namespace SELREFEN.I2.FS.Bulletin
     using System.Collections.Generic;
     using System.Runtime.CompilerServices;
     using System.Xml;
+    using System.Linq;
+    using System.Text.RegularExpressions;
+    using System.Threading;
     using SELREFEN.I2.Bulletin;
+    using SELREFEN.I2.JobFactory;
+    using SELREFEN.Util.JobProcessor;
+    using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 
     [CompilationMapping(SourceConstructFlags.Module)]
     public static partial class CurrentBulletins
@@ -52,7 +58,7 @@ namespace SELREFEN.I2.FS.Bulletin
             if (string.Equals(doc.SelectSingleNode("DerivedBECrawl/BEData/bLang").InnerText, "ENG"))
             {
                 BCommon.BulletinRecord derivedFields = getDerivedFields(doc);
-                return genBulletinRecord(derivedFields, BCommon.bullCfg.GetBulletinInfo(derivedFields.vc, derivedFields.vb, derivedFields.vj), isPrimary);
+                return genBulletinRecord(derivedFields, BCommon.bulletinInfo.GetBulletinInfo(derivedFields.vc, derivedFields.vb, derivedFields.vj), isPrimary);
             }
             return null;
         }
@@ -62,7 +68,7 @@ namespace SELREFEN.I2.FS.Bulletin
             // Looks up each key and drops those with no record, then keeps the first record for
             // each vk. Item1 holds records whose action code is not RemoveActionCd (additions) and
             // Item2 holds the removals.
-            return FSharpFunc<IEnumerable<string>, Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>>.FromConverter(seqStr => ListModule.Partition(FSharpFunc<BCommon.BulletinRecord, bool>.FromConverter(br => !string.Equals(br.vj, BCommon.bullCfg.RemoveActionCd)), SeqModule.ToList<BCommon.BulletinRecord>(SeqModule.DistinctBy(FSharpFunc<BCommon.BulletinRecord, string>.FromConverter(bk => bk.vk), SeqModule.Choose(FSharpFunc<string, FSharpOption<BCommon.BulletinRecord>>.FromConverter(bkey => getDerivedCrawlFromDal(isPrimary, bkey)), seqStr)))));
+            return FSharpFunc<IEnumerable<string>, Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>>>.FromConverter(seqStr => ListModule.Partition(FSharpFunc<BCommon.BulletinRecord, bool>.FromConverter(br => !string.Equals(br.vj, BCommon.bulletinInfo.RemoveActionCd)), SeqModule.ToList<BCommon.BulletinRecord>(SeqModule.DistinctBy(FSharpFunc<BCommon.BulletinRecord, string>.FromConverter(bk => bk.vk), SeqModule.Choose(FSharpFunc<string, FSharpOption<BCommon.BulletinRecord>>.FromConverter(bkey => getDerivedCrawlFromDal(isPrimary, bkey)), seqStr)))));
         }
 
         internal static Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> getSecondaryAddsRemoves(PlaylistManagement.ProductConfig productCfg)
@@ -72,6 +78,99 @@ namespace SELREFEN.I2.FS.Bulletin
             // an empty list or by stray commas.
             string[] strArray = (productCfg.FindKey("secondaryCounties") + "," + productCfg.FindKey("secondaryZones")).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             return readCurrentBulletins(isPrimary, JobCommon.filterNullAndEmpty(strArray));
+        }
+
+        internal static Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> getPrimaryAddsRemoves(PlaylistManagement.ProductConfig productCfg)
+        {
+            bool isPrimary = true;
+            string[] strArray = (productCfg.FindKey("primaryCounty") + "," + productCfg.FindKey("primaryZone")).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            return readCurrentBulletins(isPrimary, JobCommon.filterNullAndEmpty(strArray));
+        }
+
+        /// <summary>
+        /// The current bulletins of these locations: the DerivedBECrawl records whose keys start
+        /// with a location code and '_'.
+        /// </summary>
+        internal static Tuple<FSharpList<BCommon.BulletinRecord>, FSharpList<BCommon.BulletinRecord>> readCurrentBulletins(bool isPrimary, IEnumerable<string> locations)
+        {
+            IEnumerable<string> keys = locations.SelectMany(loc => BCommon.Dal.GetDataKeysList("DerivedBECrawl", "^" + Regex.Escape(loc.Trim()) + "_"));
+            return separateCurrAddsRemoves(isPrimary).Invoke(keys.ToList());
+        }
+
+        /// <summary>
+        /// None when the record has expired (it reads as null) or is not shown (see getRecordFields).
+        /// </summary>
+        internal static FSharpOption<BCommon.BulletinRecord> getDerivedCrawlFromDal(bool isPrimary, string bkey)
+        {
+            XmlDocument doc = BCommon.Dal.Get("DerivedBECrawl", bkey);
+            return (doc == null) ? null : getRecordFields(doc, isPrimary);
+        }
+
+        /// <summary>
+        /// Gives the record its settings. A bulletin with no settings or not enabled is not shown,
+        /// nor one of a secondary location unless its settings are for several areas (MultiArea).
+        /// </summary>
+        internal static FSharpOption<BCommon.BulletinRecord> genBulletinRecord(BCommon.BulletinRecord br, BulletinInfo info, bool isPrimary)
+        {
+            if ((info == null) || !info.Enabled || !(isPrimary || info.MultiArea))
+                return null;
+            return FSharpOption<BCommon.BulletinRecord>.Some(new BCommon.BulletinRecord(br.us, br.ut, br.uu, br.uw, br.ux, br.uy, br.uz, br.va, br.vb, br.vc, br.vd, br.ve, br.vf, br.vg, info, br.vj, br.vk, br.vl));
+        }
+
+        /// <summary>
+        /// The next time the crawl changes: the earliest expiration, end of display, end of a show
+        /// window or end of a pause (getMinExpForHighCat) of the records after now.
+        /// </summary>
+        internal static FSharpOption<DateTime> getNextRun(DateTime now, FSharpList<BCommon.BulletinRecord> records)
+        {
+            var times = new List<DateTime>();
+            foreach (BCommon.BulletinRecord br in records)
+            {
+                times.Add(SELREFEN.Util.Toolbox.StringToDateTime(br.uy, "yyyyMMddHHmm", false));
+                FSharpOption<DateTime> maxTime = Category.getMaxDisplayTime(br);
+                if (maxTime != null) times.Add(maxTime.Value);
+                var interval = Category.inShowInterval<object>(now, br) as FSharpChoice<FSharpOption<object>, DateTime, DateTime>.Choice2Of3;
+                if (interval != null) times.Add(interval.Item);
+            }
+            FSharpOption<DateTime> pauseEnd = Category.getMinExpForHighCat(now).Invoke(records);
+            if (pauseEnd != null) times.Add(pauseEnd.Value);
+            return JobCommon.tryFindMin(times.Where(t => t > now));
+        }
+
+        /// <summary>
+        /// The context of the startup run; the timer enqueues the next run through its processor.
+        /// </summary>
+        internal static JobContext startupContext;
+
+        internal static readonly Timer bulletinTimer = new Timer(state => startupContext.Processor.EnqueueJob("bulletinJob"));
+
+        /// <summary>
+        /// Builds the bulletin crawl: the current bulletins of the primary and secondary locations
+        /// that may show now, formatted, without duplicates, highest priority first, compressed
+        /// when there are many, stored as the BulletinCrawls record "active" that expires when the
+        /// crawl next changes. The startup run also wakes the job at that time.
+        /// </summary>
+        [JobFactory("bulletinJob", JobQueue.Data)]
+        [JobFactorySummary("Bulletin Job", "Build and store the bulletin crawl from the current bulletins.")]
+        [JobFactorySecurity(JobSecurityLevel.None)]
+        public static XmlDocument bulletinJob(JobContext context,
+            [JobFuncParameter("True for the run at startup, which times the later runs.", false)] bool startup)
+        {
+            if (startup) startupContext = context;
+            // The bulletin times are UTC strings read as they stand, so they compare with UtcNow.
+            DateTime now = DateTime.UtcNow;
+            PlaylistManagement.ProductConfig productCfg = PlaylistManagement.ProductConfig.LoadConfig(new string[0], null, BCommon.Dal);
+            // Removals (Item2) are left out of the crawl. One record for each event: a primary
+            // location's before a secondary one's.
+            FSharpList<BCommon.BulletinRecord> current = SeqModule.ToList(SeqModule.DistinctBy(FSharpFunc<BCommon.BulletinRecord, string>.FromConverter(br => br.vk), ListModule.Append(getPrimaryAddsRemoves(productCfg).Item1, getSecondaryAddsRemoves(productCfg).Item1)));
+            FSharpList<BCommon.BulletinRecord> active = Category.filterDuplicates.Invoke(Category.getNewActiveBulletins(now, productCfg).Invoke(current));
+            active = Category.checkForCompression(productCfg, ListModule.OfSeq(active.OrderByDescending(br => br.vh.Priority)));
+            FSharpOption<DateTime> nextRun = getNextRun(now, current);
+            XmlDocument doc = Formatting.formatBulletinCrawls(active, (nextRun == null) ? DateTime.MaxValue : nextRun.Value);
+            BCommon.Dal.Store(doc);
+            if (startupContext != null)
+                bulletinTimer.Change((nextRun == null) ? Timeout.InfiniteTimeSpan : nextRun.Value - now, Timeout.InfiniteTimeSpan);
+            return doc;
         }
     }
 }

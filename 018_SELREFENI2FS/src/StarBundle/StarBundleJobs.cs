@@ -13,6 +13,7 @@ using SELREFEN.I2.JobFactory;
 using SELREFEN.I2.Util;
 using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
+using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 
 namespace SELREFEN.I2.FS.StarBundle
 {

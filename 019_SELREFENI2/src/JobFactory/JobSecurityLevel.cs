@@ -9,10 +9,10 @@ namespace SELREFEN.I2.JobFactory
 	{
 		None,
 		Admin,
+		NormalUser,
 		Support,
 		Medium,
 		TrustedClient,
-		NormalUser,
 		Status,
 		System,
 		Public

@@ -13,7 +13,6 @@ namespace SELREFEN.I2.PlaylistManagement
 	using SELREFEN.I2.Util;
 	using SELREFEN.I2.Util.DataAccess;
 	using SELREFEN.Util.JobProcessor;
-	using SELREFEN.SE.ContentAdmin.StarPresentation.Domain;
 	using SELREFEN.I2.Common;
 
     /// <summary>

@@ -223,8 +223,13 @@ namespace SELREFEN.Util.JobProcessor
         public void EnqueueAndWait(WorkRequest r)
         {
            // Contexts are handled one after another, so each wait ends before the next context is
-           // enqueued.
-           ActOn(r, ctx => { queues[ctx.JobQueueName(false)].EnqueueAndWait(ctx); });
+           // enqueued. A waiting caller is told when the request made no job at all.
+           var contexts = GenerateJobContexts(r);
+           if (contexts.Count == 0)
+           {
+               throw new InvalidOperationException(string.Format("No job for work request '{0}': the job or its queue does not exist", r));
+           }
+           contexts.ForEach(ctx => { queues[ctx.JobQueueName(false)].EnqueueAndWait(ctx); });
 		}
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace SELREFEN.Util.JobProcessor
             }
             catch (Exception e)
             {
-                ctx.Failure = e;
+                ctx.Failure = e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e;
                 Log.Error("job queue {0}: {1} failed: {2}", Name, ctx.Description, e);
             }
             finally

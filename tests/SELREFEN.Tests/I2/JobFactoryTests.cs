@@ -60,7 +60,7 @@ namespace SELREFEN.Tests.I2
                 processor.EnqueueJobAndWait("testClassJob(Text=hello)");
                 processor.EnqueueJobAndWait("testFuncJob(filename=a.xml)");
                 processor.EnqueueJobAndWait("testFuncJob(FileName=b.xml, Count=5)");
-                processor.EnqueueJobAndWait("noSuchJob(FileName=c.xml)");
+                Assert.Throws<System.InvalidOperationException>(() => processor.EnqueueJobAndWait("noSuchJob(FileName=c.xml)"));
                 lock (Seen)
                 {
                     Assert.Contains("class:hello", Seen);

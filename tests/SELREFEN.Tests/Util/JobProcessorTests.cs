@@ -69,8 +69,9 @@ namespace SELREFEN.Tests.Util
             var processor = MakeProcessor();
             try
             {
-                processor.EnqueueJobAndWait("noSuchJob(A=1)");
-                processor.EnqueueJobAndWait("missingQueue(Text=never)");
+                Assert.Throws<InvalidOperationException>(() => processor.EnqueueJobAndWait("noSuchJob(A=1)"));
+                Assert.Throws<InvalidOperationException>(() => processor.EnqueueJobAndWait("missingQueue(Text=never)"));
+                processor.EnqueueJob("noSuchJob(A=1)");
                 lock (EchoJob.Runs) Assert.DoesNotContain("never", EchoJob.Runs);
             }
             finally { processor.Stop(); }

@@ -148,7 +148,10 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 
 				RetryLoop(rc => {
 					_dbConnection = new SQLiteConnection(connStr);
-					_dbConnection.Open();
+					// Open reads the ambient transaction, which Mono leaves completed on a thread
+					// that has closed a WCF channel: no ambient transaction is wanted here.
+					using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+						_dbConnection.Open();
 				},
 					rc => Log.Debug("SqliteStore.OpenAndInitDb().OnBusy() - Retry # {0}", rc),
 					rc => Log.Debug("SqliteStore.OpenAndInitDb().OnRetrySuccess() - Success on retry # {0}", rc), maxRetries, retryWait);

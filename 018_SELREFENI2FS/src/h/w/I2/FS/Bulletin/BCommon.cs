@@ -3,19 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-using h.w.I2.FS.Common;
-
 using SELREFEN.I2.Bulletin;
 using SELREFEN.I2.PlaylistManagement;
 using SELREFEN.I2.Util.DataAccess;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
-using SELREFEN.I2.Service.Util;
 using SELREFEN.Util.JobProcessor;
 
-namespace h.w.I2.FS.Bulletin
+namespace SELREFEN.I2.FS.Bulletin
 {
-    internal static partial class BCommon
+    public static partial class BCommon
     {
         internal static readonly List<string> remGroupsPrimary = new List<string>(new string[] { "domestic/BulletinCrawl" });
         internal static readonly List<string> remGroupsSD = new List<string>(new string[] { "domesticSD/BulletinCrawl" });
@@ -33,15 +30,6 @@ namespace h.w.I2.FS.Bulletin
         internal static readonly FSharpRef<int> Slp_SoakModePollInterval_MSec = new FSharpRef<int>(-1);
 
 
-        internal static readonly FSharpRef<CrawlInfo> crawlInfo = new FSharpRef<CrawlInfo>(CrawlInfo.Default);
-
-
         internal static int StopCount = 0;
-        internal static readonly FSharpFunc<FSharpList<BulletinRecord>, FSharpSet<String>> diffRecords = new DiffRecordsFunc();
-        internal static readonly FSharpFunc<FSharpList<BulletinRecord>, IEnumerable<string>> getClosures =
-            FSharpFunc<FSharpList<BulletinRecord>, IEnumerable<string>>.FromConverter(
-                (FSharpList<BulletinRecord> records) => BCreateXML.Scraper(from s in records select s.Closure));
-        internal static readonly FSharpFunc<BulletinRecord, string> getClosureFunc =
-            FSharpFunc<BulletinRecord, string>.FromConverter((BulletinRecord record) => record.Closure);
     }
 }

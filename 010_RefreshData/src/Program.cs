@@ -181,7 +181,7 @@ namespace RefreshData
                 {
                     UpdateProcessTimes(doc, prefix);
                     // Store runs only once the document has been found and re-stamped.
-                    dal.Store(recordType);
+                    dal.Store(doc);
                 }
                 else
                 {
@@ -199,6 +199,8 @@ namespace RefreshData
         private static void Main(string[] args)
         {
             bool all = false;
+            // The install tree is the working folder, as for the services.
+            Config.LoadConfigFile(System.IO.Path.Combine("Config", "I2AppConfig.xml"));
             // With no arguments, only the usage text is shown and the program exits without
             // waiting for a key.
             if (args.Length == 0)

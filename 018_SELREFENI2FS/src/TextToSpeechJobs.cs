@@ -1,7 +1,6 @@
 using System;
 using Microsoft.FSharp.Core;
 using SELREFEN.I2.Bulletin;
-using SELREFEN.I2.Bulletin.Process;
 using SELREFEN.I2.JobFactory;
 using SELREFEN.I2.PlaylistManagement;
 using SELREFEN.I2.Util;

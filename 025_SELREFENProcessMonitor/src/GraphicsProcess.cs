@@ -81,13 +81,13 @@ namespace SELREFEN.ProcessMonitor
         /// </summary>
         public virtual bool Attach()
         {
-            string fileName = FileName ?? CreateStartInfo().FileName;
+            string fileName = Path.GetFullPath(FileName ?? CreateStartInfo().FileName);
             foreach (Process candidate in Process.GetProcesses())
             {
                 try
                 {
                     bool found = (Environment.OSVersion.Platform == PlatformID.Unix)
-                        ? File.ReadAllText("/proc/" + candidate.Id + "/cmdline").Split('\0').Contains(Path.GetFullPath(fileName))
+                        ? File.ReadAllText("/proc/" + candidate.Id + "/cmdline").Split('\0').Contains(fileName)
                         : String.Equals(candidate.ProcessName, Path.GetFileNameWithoutExtension(fileName), StringComparison.OrdinalIgnoreCase);
                     if (found && !candidate.HasExited)
                     {

@@ -6,7 +6,6 @@ using SELREFEN.Util;
 using System.Xml;
 using SELREFEN.I2.RenderController.RenderingEngines;
 using SELREFEN.I2.RenderController.Galvavik;
-using SELREFEN.I2.Util.AdApproval;
 using SELREFEN.SE.Util.BackChannelEvents;
 using SELREFEN.I2.Util;
 

@@ -8,7 +8,6 @@ using SELREFEN.I2.RenderController.RemoteRenderProducer;
 using SELREFEN.I2.RenderController.Galvavik;
 using SELREFEN.I2.Util;
 using SELREFEN.I2.WCF;
-using SELREFEN.ProcessMonitor;
 using SELREFEN.SE.Util;
 using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
@@ -69,6 +68,10 @@ namespace SELREFEN.I2.RenderController
 			base.Start();
 			
             plm = PlaylistManager.Init(new GalvavikEngine());
+            if (Config.PerformanceMonitorEnabled)
+            {
+                taskManager.StartTask(new GalvavikPerfListener(GalvavikConnection.Instance().PerfPort));
+            }
 
             Log.Info("RenderController Started");
             this.SignalStart();
@@ -79,7 +82,7 @@ namespace SELREFEN.I2.RenderController
 		{
             // The processor is stopped before the instance is cleared, so running jobs still find
             // it.
-            taskManager.StopTask(processor);
+            taskManager.StopAllTasks();
             lock (Locker)
             {
                 instance = null;
@@ -88,7 +91,7 @@ namespace SELREFEN.I2.RenderController
 			this.SignalStop();
 		}
 		
-        public Playlist GetPlaylist(string id)
+        public RenderingEngines.Playlist GetPlaylist(string id)
         {
             return plm.GetPlaylist(id);
         }

@@ -71,8 +71,8 @@ namespace SELREFEN.I2.RenderController
 
                     try
                     {
-                        zipUtility.ExtractAll("C:\\");
-                        renderControl.ProcessDoc(@"C:\playlist.xml");
+                        zipUtility.ExtractAll(Config.RenderControlDocsRoot);
+                        renderControl.ProcessDoc(Path.Combine(Config.RenderControlDocsRoot, "playlist.xml"));
 
                     }
                     finally

@@ -93,10 +93,10 @@ namespace SELREFEN.SE.Audio
         {
             // Two stages: MP3 to the decoder's PCM format, then, only if that differs, to the
             // requested rate, bits and channels.
-            Mp3FileReader wfr = new Mp3FileReader(fileName);
+            WaveStream wfr = new Mp3PcmStream(fileName);
             
             // first make certain we are dealing with PCM, then convert to the desired format:
-            WaveFormatConversionStream pcmStream = (WaveFormatConversionStream)WaveFormatConversionStream.CreatePcmStream(wfr);
+            WaveStream pcmStream = WaveFormatConversionStream.CreatePcmStream(wfr);
 
             WaveFormat f = new WaveFormat(rate, bits, channels);
             
@@ -105,7 +105,7 @@ namespace SELREFEN.SE.Audio
                 // Stream format is different from the format the composer/player expects
                 // So we must convert the stream to the expected format.
 
-                reader = new WaveFormatConversionStream(f,pcmStream);
+                reader = new PcmConversionStream(f,pcmStream);
             }
             else
             {
@@ -126,12 +126,12 @@ namespace SELREFEN.SE.Audio
         /// </summary>
         private void LoadFileInfo(string fn)
         {
-            Mp3FileReader wfr = new Mp3FileReader(fn);
+            WaveStream wfr = new Mp3PcmStream(fn);
         
 
             //first make certain we are dealing with PCM
 
-            WaveFormatConversionStream du = ((WaveFormatConversionStream)WaveFormatConversionStream.CreatePcmStream(wfr));
+            WaveStream du = WaveFormatConversionStream.CreatePcmStream(wfr);
 
             totalTime = du.TotalTime;
             format = du.WaveFormat;

@@ -40,13 +40,13 @@ namespace SELREFEN.SE.Audio
                 {
                     // Read mp3 magic number for ID3 Tag
                     result = Id3v2Tag.ReadTag(fs) != null;
-                    // If there is no ID3v2 tag, the check falls back to parsing an MPEG frame
-                    // header. A FormatException there means the file is treated as not MP3.
+                    // If there is no ID3v2 tag, the check falls back to finding an MPEG frame
+                    // header. None found means the file is treated as not MP3.
                     if (!result)
                     {
                         //Try to create one frame
-                        Mp3Frame f = new Mp3Frame(fs);
-                        result = true;
+                        Mp3Frame f = Mp3Frame.LoadFromStream(fs);
+                        result = f != null;
                     }
                 }
                 catch (FormatException)

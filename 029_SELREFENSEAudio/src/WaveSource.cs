@@ -107,7 +107,7 @@ namespace SELREFEN.SE.Audio
                 // Stream format is different from the format the composer/player expects
                 // So we must convert the stream to the expected format.
 
-                reader = new WaveFormatConversionStream(f, wfr);
+                reader = new PcmConversionStream(f, wfr);
             }
             else
             {

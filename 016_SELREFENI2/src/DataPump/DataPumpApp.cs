@@ -74,7 +74,7 @@ namespace SELREFEN.I2.DataPump
 		{
 			var filename = string.Empty;
 			ulong id = 0;
-			while (string.IsNullOrEmpty(filename))
+			while (string.IsNullOrEmpty(filename) && !dptask.IsStopCalled)
 			{
 				enqueueFileSema4.WaitOne();
 				lock (filesToSend)
@@ -94,7 +94,7 @@ namespace SELREFEN.I2.DataPump
 		public static string WaitForFlush()
 		{
 			var filename=string.Empty;
-			while (string.IsNullOrEmpty(filename))
+			while (string.IsNullOrEmpty(filename) && !dptask.IsStopCalled)
 			{
 				dequeueFileSema4.WaitOne();
 				lock (filesToSend)
@@ -119,6 +119,15 @@ namespace SELREFEN.I2.DataPump
 			}
 
 			return filename;
+		}
+
+		/// <summary>
+		/// Wakes the threads waiting for a file or a flush, so that they see the task stop.
+		/// </summary>
+		public static void WakeWaiters()
+		{
+			enqueueFileSema4.Release();
+			dequeueFileSema4.Release();
 		}
 
 		protected override void Setup (string[] args)

@@ -41,6 +41,7 @@ namespace SELREFEN.I2.DataPump
 			var dpif = new DataPumpInterface();
 			dpif.ForceInputSwitch();
 			base.Stop();
+			DataPumpApp.WakeWaiters();
 			taskStopEvent.WaitOne();
 		}
 
@@ -118,8 +119,7 @@ namespace SELREFEN.I2.DataPump
 					if (data == null)
 					{
 						flushTimer.Enabled = false;
-						base.Stop ();
-						break;
+						continue;
 					}
 
 					DataPumpApp.Trace ("Write data");

@@ -1,16 +1,14 @@
 namespace SELREFEN.I2.FS.DataProcessors {
-  using DataProcessor;
+  using static DataProcessor;
   using Microsoft.FSharp.Collections;
   using System;
   using System.Collections.Generic;
   using System.Diagnostics;
   using System.Linq;
-  using SELREFEN.Iface.Infrastructure;
-  using SELREFEN.Iface.WX.Common;
   using System.Xml;
   using System.Xml.XPath;
   using System.Xml.Xsl;
-  using DataProcessor;
+  using static DataProcessor;
   using SELREFEN.I2.FS.DataProcessors;
   using Microsoft.FSharp.Core;
   using System.Runtime.CompilerServices;
@@ -115,7 +113,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
       else
         innerText5 = xmlNode.InnerText;
       string innerText6 = innerText5;
-      JobCommon.aef<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, Unit>>>>>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, Unit>>>>>>, Unit, String, Unit, Tuple<string, string, string, string, string, string>>) new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, Unit>>>>>>, Unit, string, Unit, Tuple<string, string, string, string, string, string>>("StoreDerivedBEHeadline with key: %A_%s_%s_%s_%s and type %s")).Invoke(bLocCd).Invoke(innerText1).Invoke(innerText3).Invoke(innerText4).Invoke(innerText6).Invoke(headlineType);
+      JobCommon.logInfo<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, Unit>>>>>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, Unit>>>>>>, Unit, String, Unit, Tuple<string, string, string, string, string, string>>) new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, Unit>>>>>>, Unit, string, Unit, Tuple<string, string, string, string, string, string>>("StoreDerivedBEHeadline with key: %A_%s_%s_%s_%s and type %s")).Invoke(bLocCd).Invoke(innerText1).Invoke(innerText3).Invoke(innerText4).Invoke(innerText6).Invoke(headlineType);
       Tuple<string, string> data1 = new Tuple<string, string>("eOfficeId", innerText1);
       Tuple<string, string> data2 = new Tuple<string, string>("ePhenom", innerText2);
       Tuple<string, string> data3 = new Tuple<string, string>("eSgnfcnc", innerText3);
@@ -161,7 +159,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
       // Keys are matched by suffix office_phenomenon_significance_ETN with any prefix, e.g.
       // ".*KXYZ_WS_W_0005". The field values go into the pattern unescaped.
       string pattern = ".*" + innerText1 + "_" + innerText2 + "_" + innerText3 + "_" + innerText4;
-      List<string> dataKeysList = ctx.aau.GetDataKeysList(recordName, pattern);
+      List<string> dataKeysList = ctx.dataAccessLayer.GetDataKeysList(recordName, pattern);
       // A work request is emitted ahead of the deletes only when matching keys exist; otherwise no
       // action is returned.
       if (!SeqModule.IsEmpty<string>((IEnumerable<string>) dataKeysList))

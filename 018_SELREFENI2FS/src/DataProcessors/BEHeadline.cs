@@ -36,7 +36,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
         // example, 2 events and 3 locations give 6 actions.
         result = JobCommon.collecti<XmlNode, IEnumerable<DataProcessor.Action>, DataProcessor.Action>(_arg2, SeqModule.Cast<XmlNode>(((XmlNode)val_doc.DocumentElement).SelectNodes("BEHdr/bEvent")));
       } catch (Exception ex) {
-        JobCommon.aei<FSharpFunc<Exception, Unit>>(new PrintfFormat<FSharpFunc<Exception, Unit>, Unit, string, Unit, Exception>("could not store derived be headline %A")).Invoke(ex);
+        JobCommon.logError<FSharpFunc<Exception, Unit>>(new PrintfFormat<FSharpFunc<Exception, Unit>, Unit, string, Unit, Exception>("could not store derived be headline %A")).Invoke(ex);
         result = SeqModule.Empty<DataProcessor.Action>();
       }
      return result;

@@ -1,5 +1,5 @@
 namespace SELREFEN.I2.FS.DataProcessors {
-  using DataProcessor;
+  using static DataProcessor;
   using Microsoft.FSharp.Core;
   using System;
   using System.Xml;

@@ -9,7 +9,6 @@ using SELREFEN.I2.Util.DataAccess;
 using System.Web;
 using System.Globalization;
 using System.Runtime.Serialization;
-using Common;
 
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;

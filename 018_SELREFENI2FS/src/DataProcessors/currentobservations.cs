@@ -4,12 +4,13 @@ using System.Xml;
 using System.Xml.Xsl;
 using SELREFEN.I2.Util.DataAccess;
 using SELREFEN.Util;
+using SELREFEN.SE.Audio;
 
 using Microsoft.FSharp.Core;
 using System.Collections;
 
 namespace SELREFEN.I2.FS.DataProcessors {
-    public static class CurrentObservations {
+    public static partial class CurrentObservations {
 
         
 
@@ -82,7 +83,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
             // "12252024" give "K1-12252024". This gives one actuals record per location per day.
             var actualsKey = recordKey + "-" + sDay;
 
-            var derivedActualsDoc = ctx.DataAccessClient.Get("DerivedActualsRecord", actualsKey);
+            var derivedActualsDoc = ctx.dataAccessLayer.Get("DerivedActualsRecord", actualsKey);
 
             return FSharpOption<Tuple<string, string, string, string, string, XmlDocument>>.Some(new Tuple<string, string, string, string, string, XmlDocument>(sDay, sTemp, sObsProcTm, recordKey, actualsKey, derivedActualsDoc));
         }

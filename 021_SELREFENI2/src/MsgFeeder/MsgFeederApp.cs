@@ -7,7 +7,6 @@ using SELREFEN.I2.MsgFeeder.WCF;
 using SELREFEN.I2.Util;
 using SELREFEN.I2.WCF;
 using SELREFEN.Util;
-using SELREFEN.Util.Control;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.Task;
 using ServiceModel = System.ServiceModel.Syndication;

@@ -50,6 +50,12 @@ namespace SELREFEN.I2.MsgIngester
         private UdpClient udpClient;
         private uint packetCnt;
 
+        /// <summary>Linux's IP_ADD_SOURCE_MEMBERSHIP, at level IPPROTO_IP (0).</summary>
+        private const int IP_ADD_SOURCE_MEMBERSHIP = 39;
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int setsockopt(IntPtr socket, int level, int optionName, byte[] optionValue, int optionLength);
+
         public delegate void OnMessageReceivedEvent(string path);
 
         public PacketIngester(string workDir, int port, bool priority)
@@ -148,8 +154,9 @@ namespace SELREFEN.I2.MsgIngester
             udpClient = new UdpClient();
             udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             
-            // for specific interface
-            IPEndPoint localEP = new IPEndPoint(IfAddr ?? IPAddress.Any, port);
+            // for specific interface; Linux hands multicast only to a socket bound to the group (or any address)
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+            IPEndPoint localEP = new IPEndPoint(joinMcastGroup && unix ? ipaddr : IfAddr ?? IPAddress.Any, port);
             udpClient.Client.Bind(localEP);
 
             if (joinMcastGroup)
@@ -173,9 +180,17 @@ namespace SELREFEN.I2.MsgIngester
                     {
                         byte[] membership = new byte[(sizeof(uint) * 3)];
                         ipaddr.GetAddressBytes().CopyTo(membership, 0);
-                        SrcAddr.GetAddressBytes().CopyTo(membership, 4);
-                        IfAddr.GetAddressBytes().CopyTo(membership, 8);
-                        socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddSourceMembership, membership);
+                        // ip_mreq_source: Windows puts the source before the interface, Linux after it
+                        SrcAddr.GetAddressBytes().CopyTo(membership, unix ? 8 : 4);
+                        IfAddr.GetAddressBytes().CopyTo(membership, unix ? 4 : 8);
+                        if (!unix)
+                        {
+                            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddSourceMembership, membership);
+                        }
+                        else if (setsockopt(socket.Handle, 0, IP_ADD_SOURCE_MEMBERSHIP, membership, membership.Length) != 0) // Mono lacks the option
+                        {
+                            throw new SocketException(Marshal.GetLastWin32Error());
+                        }
                     }
                   
                 }

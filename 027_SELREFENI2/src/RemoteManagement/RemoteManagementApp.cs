@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration.Install;
 using System.IO;
+using System.Xml;
 
 using SELREFEN.I2.Util;
 using SELREFEN.I2.RemoteManagement.WebApplications;
@@ -33,6 +34,9 @@ namespace SELREFEN.I2.RemoteManagement
 		public const int ADMIN_PORT = 9091;
 		public readonly string[] SUPPORT_USERS = new string[] { "i2Admin", "i2Support" };
 		public readonly string[] ADMIN_USERS = new string[] { "i2Admin" };
+		private int statusPort = STATUS_PORT;
+		private int supportPort = SUPPORT_PORT;
+		private int adminPort = ADMIN_PORT;
 		private HttpListenerTask webserver1;
 		private HttpListenerTask webserver2;
 		private HttpListenerTask webserver3;
@@ -46,6 +50,7 @@ namespace SELREFEN.I2.RemoteManagement
 
 			// Do the base types initialization
 			base.Setup(args);
+			ReadPorts(args);
 
 			#region Start Webserver 1 - Status
 
@@ -54,7 +59,7 @@ namespace SELREFEN.I2.RemoteManagement
 
 			//Create and add the HttpListenerTask
 			webserver1 = new HttpListenerTask(
-				STATUS_PORT,
+				statusPort,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
 				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
@@ -65,12 +70,12 @@ namespace SELREFEN.I2.RemoteManagement
 			webserver1.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
 
 			webserver1.AddApplication(new StatusWebApplication());
-			webserver1.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.LOOSE));
+			webserver1.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.Status));
 
 			#endregion
 
 			webserver2 = new HttpListenerTask(
-				SUPPORT_PORT,
+				supportPort,
 				true, SUPPORT_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
@@ -81,10 +86,10 @@ namespace SELREFEN.I2.RemoteManagement
 
 			webserver2.AddApplication(new StatusWebApplication());
 			webserver2.AddApplication(new LogWebApplication());
-			webserver2.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.RESTRICTED));
+			webserver2.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.Support));
 
 			webserver3 = new HttpListenerTask(
-				ADMIN_PORT,
+				adminPort,
 				true, ADMIN_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
@@ -94,11 +99,30 @@ namespace SELREFEN.I2.RemoteManagement
 
 			webserver3.AddApplication(new StatusWebApplication());
 			webserver3.AddApplication(new LogWebApplication());
-			webserver3.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.NONE));
+			webserver3.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.None));
 
 			TaskManager.StartTask(webserver1);
 			TaskManager.StartTask(webserver2);
 			TaskManager.StartTask(webserver3);
+		}
+
+		/// <summary>
+		/// The ports may be set in the config file given with "/c":
+		/// &lt;RemoteManagement&gt;&lt;Ports status="8080" support="9090" admin="9091" /&gt;&lt;/RemoteManagement&gt;
+		/// </summary>
+		private void ReadPorts(string[] args)
+		{
+			int c = Array.IndexOf(args, "/c");
+			if (c < 0 || c + 1 >= args.Length)
+				return;
+			XmlDocument doc = new XmlDocument();
+			doc.Load(SELREFEN.Util.Toolbox.GetFilePath(args[c + 1]));
+			XmlElement ports = (XmlElement)doc.SelectSingleNode("/Config/RemoteManagement/Ports");
+			if (ports == null)
+				return;
+			statusPort = Convert.ToInt32(ports.GetAttribute("status"));
+			supportPort = Convert.ToInt32(ports.GetAttribute("support"));
+			adminPort = Convert.ToInt32(ports.GetAttribute("admin"));
 		}
 
 	}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SELREFEN.Util.Logging;
-using SELREFEN.Util.Exceptions;
 using SELREFEN.I2.Util;
 using SELREFEN.I2.RenderController.RenderingEngines;
 using SELREFEN.I2.RenderController.Galvavik.DataRef;

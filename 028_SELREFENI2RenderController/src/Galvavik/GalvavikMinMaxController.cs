@@ -3,7 +3,6 @@ using System;
 using SELREFEN.I2.RenderController.RenderingEngines;
 using SELREFEN.I2.Util;
 
-using SELREFEN.Util.Exceptions;
 
 using SELREFEN.Util.Logging;
 

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 
-using SELREFEN.Util.ChunkReader;
 using SELREFEN.Util.Logging;
 using SELREFEN.Util.Task;
 

@@ -511,7 +511,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
                     foreach (GalvavikPlaylistScrollerContainer container in this.containers)
                     {
                         int itemNumber = 0;
-                        string cmd = string.Format("{0} {1}*TREE*{2}*FUNCTION*ControlDPObject*input SET {3}_{4}",
+                        string cmd = string.Format("T{0} {1}*TREE*{2}*FUNCTION*ControlDPObject*input SET {3}_{4}",
                                             now.Time, this.scene.GalvavikPath, container.Path, this.playlist.Id, itemNumber);
                         commands.Add(new GalvavikTimedCommand(now, cmd));
                     }

@@ -13,7 +13,6 @@ using ICSharpCode.SharpZipLib.Core;
 using SELREFEN.SE.Util.Zip;
 using SELREFEN.Util;
 using SELREFEN.Util.Logging;
-using SELREFEN.Util.Exceptions;
 
 namespace SELREFEN.I2.RenderController.RemoteRenderProducer
 {

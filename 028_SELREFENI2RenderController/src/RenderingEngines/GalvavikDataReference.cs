@@ -1,6 +1,5 @@
 using System;
 using SELREFEN.Util.Logging;
-using SELREFEN.I2.RenderController.Datasource;
 
 namespace SELREFEN.I2.RenderController.RenderingEngines
 {

@@ -84,6 +84,10 @@ namespace SELREFEN.I2.RenderController.RenderingEngines
             // Adding a reference claims it for this scene, replacing any earlier parent.
             r.ParentScene = this;
         }
+        public IList<DataReference> DataReferences
+        {
+            get { return drl; }
+        }
         public DataReference GetDataReference(string name)
         {
             // Names may repeat; the first match wins, and an unknown name gives null.

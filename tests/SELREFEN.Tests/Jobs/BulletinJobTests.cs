@@ -60,7 +60,7 @@ namespace SELREFEN.Tests.Jobs
             return dal;
         }
 
-        [Fact(Skip = "bulletinJob builds once text to speech [O] brings TextToSpeechJobs.TextToSpeech")]
+        [Fact]
         public void BulletinJobStoresTheCrawlOfTheBulletinsThatMayShow()
         {
             DataAccessLayer dal = Store(

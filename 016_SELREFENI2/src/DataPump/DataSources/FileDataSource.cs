@@ -64,6 +64,10 @@ namespace SELREFEN.I2.DataPump.DataSources
 				while (bytes == null)
 				{
 					WaitForFile();
+					if (string.IsNullOrEmpty(Filename))
+					{
+						break;
+					}
 
 					if (I2.Common.SafeBoard.UseFilePlayer)
 					{
@@ -195,6 +199,10 @@ namespace SELREFEN.I2.DataPump.DataSources
 				var fileInfo = DataPumpApp.WaitForFile();
 				Filename = fileInfo.FileName;
 				Id = fileInfo.Id;
+				if (string.IsNullOrEmpty(Filename))
+				{
+					return;
+				}
 
 				Log.Info("processing source file: {0}", Filename);
 

@@ -28,7 +28,7 @@ namespace SELREFEN.I2.FS.DataProcessors.Startup {
   }
 }
 namespace SELREFEN.I2.FS.DataProcessors {
-  using DataProcessor;
+  using static DataProcessor;
   using Microsoft.FSharp.Collections;
   using System;
   using System.Collections;
@@ -36,11 +36,9 @@ namespace SELREFEN.I2.FS.DataProcessors {
   using System.Diagnostics;
   using System.Linq;
   using System.Text.RegularExpressions;
-  using SELREFEN.Iface.Infrastructure;
-  using SELREFEN.Iface.WX.Common;
   using System.Xml;
   using System.Xml.Xsl;
-  using DataProcessor;
+  using static DataProcessor;
   using System.Xml.XPath;
   using SELREFEN.I2.FS.DataProcessors;
   using Microsoft.FSharp.Core;

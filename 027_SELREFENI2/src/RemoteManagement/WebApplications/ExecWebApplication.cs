@@ -31,6 +31,7 @@ internal class ExecWebApplication : IApplication
 		filters.Add(new Regex(@"^/exec/\$status/?$"));
 		filters.Add(new Regex(@"^/exec/\$cancel/?$"));
 		filters.Add(new Regex(@"^/exec/\$result/?$"));
+		filters.Add(new Regex(@"^/exec/\$help$"));
 		XmlDocument doc = GetJobInfo(null, securityLevel);
 
 		foreach (XmlElement elem in doc.SelectNodes(@"//job/workRequest"))
@@ -227,7 +228,7 @@ internal class ExecWebApplication : IApplication
 				elem.SetAttribute("inFront", inFront.ToString());
 				response.AppendChild(elem);
 			}
-			return (SELREFEN.SE.Util.Web.Response.returnString(response.InnerXml, MediaType.XML));
+			return (SELREFEN.SE.Util.Web.Response.returnString(response.InnerXml, MediaType.Xml));
 		}
 		catch (Exception)
 		{
@@ -280,7 +281,7 @@ internal class ExecWebApplication : IApplication
 				// load the output file as XML first
 				XmlDocument doc = new XmlDocument();
 				doc.Load(outFile);
-				return (SELREFEN.SE.Util.Web.Response.returnFile(outFile, MediaType.XML));
+				return (SELREFEN.SE.Util.Web.Response.returnFile(outFile, MediaType.Xml));
 			}
 			catch
 			{
@@ -303,7 +304,7 @@ internal class ExecWebApplication : IApplication
 			return null;
 		if (request.AbsolutePath == "/exec/$help")
 		{
-			return (SELREFEN.SE.Util.Web.Response.returnString(GetJobInfo(null, JobFactory.JobSecurityLevel.NONE).InnerXml, MediaType.XML));
+			return (SELREFEN.SE.Util.Web.Response.returnString(GetJobInfo(null, JobFactory.JobSecurityLevel.None).InnerXml, MediaType.Xml));
 		}
 		else if (request.AbsolutePath == "/exec/$result")
 			return (HandleFinishedWorkRequest(request.Parameters["token"]));

@@ -81,7 +81,7 @@ namespace SELREFEN.I2.RemoteManagement.WebApplications
 							resultRoot.Append(node.OuterXml);
 						resultRoot.Append("</log>");
 
-						return (SELREFEN.SE.Util.Web.Response.returnString(resultRoot.ToString().Replace('\0',' '), MediaType.XML));
+						return (SELREFEN.SE.Util.Web.Response.returnString(resultRoot.ToString().Replace('\0',' '), MediaType.Xml));
 					}
 
 					return (SELREFEN.SE.Util.Web.Response.Error);

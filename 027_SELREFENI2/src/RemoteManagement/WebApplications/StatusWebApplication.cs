@@ -32,7 +32,7 @@ namespace SELREFEN.I2.RemoteManagement.WebApplications
 
 		protected float LookupCounterValue(string categoryName, string counterName, string instanceName)
 		{
-			PerformanceCounter counter = PerformanceCounterManager.Instance.GetCounter(counterName, categoryName, instanceName, true);
+			PerformanceCounter counter = SELREFEN.Util.Performance.PerformanceCounterManager.Instance.GetCounter(counterName, categoryName, instanceName, true);
 			// returns the first value it can lay its hands on. (may be a little out to lunch first time)
 			return (counter.NextValue());
 		}
@@ -57,10 +57,10 @@ namespace SELREFEN.I2.RemoteManagement.WebApplications
 						new ChannelFactory<WCF.II2Service>(new NetTcpBinding(),
 						                            new EndpointAddress(new Uri(Config.I2Service.RemotingUri))))
 					{
-						WCF.II2Service proxy = factory.CreateChannel();
 						string statusFile = SELREFEN.Util.Toolbox.GetTempFileName(Config.VolatileRoot, "status");
 						try
 						{
+							WCF.II2Service proxy = factory.CreateChannel();
 							XmlDocument statusxml = new XmlDocument();
 							proxy.WriteStatus(statusFile);
 							statusxml.Load(statusFile);
@@ -69,7 +69,12 @@ namespace SELREFEN.I2.RemoteManagement.WebApplications
 							foreach (XmlNode node in counters.DocumentElement.ChildNodes)
 								statusxml.DocumentElement.AppendChild(statusxml.ImportNode(node, true));
 
-							return SELREFEN.SE.Util.Web.Response.returnString(statusxml.InnerXml, MediaType.XML);
+							return SELREFEN.SE.Util.Web.Response.returnString(statusxml.InnerXml, MediaType.Xml);
+						}
+						catch (Exception ex) when (ex is EndpointNotFoundException || ex is System.Net.Sockets.SocketException)
+						{
+							string message = "I2Service is not running at " + Config.I2Service.RemotingUri + ": " + ex.Message;
+							return new Response(ResponseCode.Error, MediaType.Text, Response.returnString(message).Data);
 						}
 						finally
 						{

@@ -282,7 +282,7 @@ namespace SELREFEN.I2.RenderController.Galvavik.DataRef
             // Always set the scroll time before setting the data
             // otherwise we will get funny movement.
 
-            cmdStr = string.Format( "{0}*TREE*{1}*FUNCTION*I2Scroller*ScrollTime SET {2})",
+            cmdStr = string.Format( "{0}*TREE*{1}*FUNCTION*I2Scroller*ScrollTime SET {2}",
                 GalvavikScenePath,RefContainer, Duration );
             response = GalvavikConnection.Instance().SendGenericCmd( cmdStr, ConnectionSessionId );
 

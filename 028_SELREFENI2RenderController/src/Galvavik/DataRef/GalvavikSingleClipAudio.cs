@@ -2,10 +2,8 @@ using System;
 using System.Data;
 using System.IO;
 using SELREFEN.I2.RenderController.RenderingEngines;
-using SELREFEN.I2.RenderController.Datasource;
 using SELREFEN.I2.Util;
 using SELREFEN.SE.Audio;
-using SELREFEN.SE.Audio.Timing;
 using SELREFEN.Util.Logging;
 
 namespace SELREFEN.I2.RenderController.Galvavik.DataRef

@@ -1,0 +1,15 @@
+using System.Xml;
+
+namespace SELREFEN.I2.MsgEncode
+{
+    /// <summary>
+    /// The inverse of the decode step with the same Tag; it may add what decoding needs to the descriptor.
+    /// </summary>
+    public interface IMsgEncodeStep
+    {
+        string Tag { get; }
+
+        /// <returns>the encoded file</returns>
+        string Encode(string payloadFile, XmlElement descriptor);
+    }
+}

@@ -219,9 +219,15 @@ namespace SELREFEN.SE.Util.Web
         {
             bool isAuthorized = true;
             // With NTLM set, context.User is filled in by the listener; in anonymous mode the user
-            // is never read.
+            // is never read. A listener that could not log the caller in (Mono has no NTLM) gives
+            // no user, which is refused.
             if (httpListener.AuthenticationSchemes != AuthenticationSchemes.Anonymous)
             {
+                if (context.User == null)
+                {
+                    SendAccessDeniedResponse(context);
+                    return false;
+                }
                 string identityName = context.User.Identity.Name;
                 // The domain is stripped: "CORP\\jsmith" becomes "jsmith". Names with no
                 // backslash, or one at index 0, are kept whole.

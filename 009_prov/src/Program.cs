@@ -14,7 +14,7 @@ namespace prov
         /// one sleep late or later.
         /// </summary>
         private static bool isRunning = true;
-        internal static string CurrentDirectory = @"C:\Program Files\SELREFEN\I2";
+        internal static string CurrentDirectory = Directory.GetCurrentDirectory();
         internal static double timeout = 10;
         private static Wcf.GlobalType globalType = Wcf.GlobalType.ALL;
 
@@ -156,6 +156,7 @@ namespace prov
                     case "-t":
                     case "-T":
                         timeout = Convert.ToDouble(names[i]);
+                        Wcf.TIMEOUT = timeout;
                         break;
                     case "-m":
                     case "-M":

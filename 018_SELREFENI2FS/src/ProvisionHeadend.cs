@@ -15,7 +15,6 @@ using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
 using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 using SELREFEN.Util.Logging;
-using SELREFEN.Util.Security;
 
 namespace SELREFEN.I2.FS
 {

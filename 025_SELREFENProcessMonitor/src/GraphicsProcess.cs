@@ -6,8 +6,9 @@ using System.Linq;
 namespace SELREFEN.ProcessMonitor
 {
     /// <summary>
-    /// A program the monitor starts from the start info that CreateStartInfo gives, adopts when
-    /// it already runs, and stops by closing its main window. Subclasses give their own start info.
+    /// A program the monitor starts from the start info that CreateStartInfo gives (in the
+    /// monitor's working folder), adopts when it already runs, and stops by closing its main
+    /// window. Subclasses give their own start info.
     /// </summary>
     public class GraphicsProcess : IProcess
     {
@@ -44,7 +45,6 @@ namespace SELREFEN.ProcessMonitor
         {
             ProcessStartInfo psi = new ProcessStartInfo(FileName, Arguments);
             psi.UseShellExecute = false;
-            psi.WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(FileName));
             return psi;
         }
 

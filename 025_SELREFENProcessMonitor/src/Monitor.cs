@@ -806,9 +806,11 @@ namespace SELREFEN.ProcessMonitor
                 try
                 {
                     this.checkEvent.WaitOne(1000, false);
+                    // Entered outside the try: an abort (Stop) while waiting here must not run the
+                    // Exit below, which would throw and keep the thread alive.
+                    System.Threading.Monitor.Enter(locked);
                     try
                     {
-                        System.Threading.Monitor.Enter(locked);
 
                         if (state == State.StartingServiceMode)
                         {

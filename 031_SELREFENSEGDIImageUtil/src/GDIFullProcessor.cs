@@ -225,15 +225,25 @@ namespace SELREFEN.SE.GDIImageUtil
             // This default constructor creates a 32bpp ARGB bitmap, which the later int-per-pixel
             // copies rely on.
             Bitmap bmp = new Bitmap(finalWidth, finalHeight); //Create The Bitmap in Memory
-            using (Graphics graphic = Graphics.FromImage(bmp))
+            Log.Debug("Crop/Scaling Image Width {0} Height {1} LowerLeftX {2} OriginY {3} CutWidth {4} CutHeight {5}",
+                finalWidth, finalHeight, lowerLeftX, originY, cutWidth, cutHeight);
+            // Nearest neighbour creates no blended colors, so exact-color transparency and
+            // border matching still work after scaling. libgdiplus blends in every interpolation
+            // mode, so each output pixel copies the source pixel under its centre.
+            BitmapData source = ((Bitmap)inputFile).LockBits(new Rectangle(0, 0, inputFile.Width, inputFile.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            BitmapData target = bmp.LockBits(outputBounds, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < finalHeight; y++)
             {
-                Log.Debug("Crop/Scaling Image Width {0} Height {1} LowerLeftX {2} OriginY {3} CutWidth {4} CutHeight {5}",
-                    finalWidth, finalHeight, lowerLeftX, originY, cutWidth, cutHeight);
-                // Nearest neighbour creates no blended colors, so exact-color transparency and
-                // border matching still work after scaling.
-                graphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
-                graphic.DrawImage(inputFile, outputBounds, lowerLeftX, originY, cutWidth, cutHeight, GraphicsUnit.Pixel);
+                int sourceY = (int)Math.Floor(originY + (y + 0.5) * cutHeight / finalHeight);
+                for (int x = 0; x < finalWidth; x++)
+                {
+                    int sourceX = (int)Math.Floor(lowerLeftX + (x + 0.5) * cutWidth / finalWidth);
+                    bool inside = sourceX >= 0 && sourceX < inputFile.Width && sourceY >= 0 && sourceY < inputFile.Height;
+                    Marshal.WriteInt32(target.Scan0, y * target.Stride + x * 4, inside ? Marshal.ReadInt32(source.Scan0, sourceY * source.Stride + sourceX * 4) : 0);
+                }
             }
+            bmp.UnlockBits(target);
+            ((Bitmap)inputFile).UnlockBits(source);
             return bmp;
         }
 

@@ -11,7 +11,7 @@ using FreeImageAPI.Metadata;
 
 namespace FreeImageAPI
 {
-    public enum FREE_IMAGE_FORMAT { FIF_TIFF = 18 }
+    public enum FREE_IMAGE_FORMAT { FIF_TIFF }
 
     public struct FIBITMAP
     {

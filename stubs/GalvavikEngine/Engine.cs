@@ -3,12 +3,12 @@
 // controller sends ("<number> <command>\0", answered "<number> <answer>\0"; number -1 gets no
 // answer), keeps the tree of nodes the commands name and logs every command, so that a run can be
 // read. Commands are "<path> <VERB> [arguments]", the path's parts joined by '*'; a part "#<id>"
-// is the node with that id wherever it is. Verbs: SET (stores the value) and GET (the value, or
-// the node's "#<id>") create the nodes of the path that are missing; ADD (a new child, answers
-// "#<id>"); COPY <path> [where] (copies the node under the other path, answers "#<id>"); LOAD (a
-// new instance of the scene named by the path, under SCENE, answers "#<id>"); UNLOAD and DELETE
-// (remove the node); anything else (INVOKE, CONTINUE, SHOW, GOTO_TRIO ...) is only logged. A path
-// through a "#<id>" that is gone is answered "ERROR".
+// is the node with that id wherever it is. SET stores the value, GET answers it (or the node's
+// "#<id>"), ADD adds a child and LOAD a new instance of the scene named by the path (under SCENE),
+// both answering "#<id>"; COPY <path> copies the node under the other path; UNLOAD and DELETE
+// remove it; other verbs (INVOKE, CONTINUE, SHOW, GOTO_TRIO ...) are only logged. Missing nodes of
+// a path are created, except for COPY, UNLOAD and DELETE, which answer "ERROR" for them, as does a
+// path through a "#<id>" that is gone.
 // "T<hh:mm:ss:ff> <command>" runs the command at that UTC time of day (30 frames a second) and
 // answers "T<hh:mm:ss:ff> <command number>"; "MAIN*GLOBAL*TIMED_COMMAND DELETE <number>" drops a
 // timed command that has not run yet.

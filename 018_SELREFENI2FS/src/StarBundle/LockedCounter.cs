@@ -18,6 +18,18 @@ namespace SELREFEN.I2.FS.StarBundle {
         this.count = 0;
         this.sum = 0.0M;
       }
+
+      /// <summary>
+      /// Counts one more sample and adds its value to the sum.
+      /// </summary>
+      public void Add(decimal value)
+      {
+        lock (this._lock)
+        {
+          this.count++;
+          this.sum += value;
+        }
+      }
     }
 
 

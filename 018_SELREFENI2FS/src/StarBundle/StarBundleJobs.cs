@@ -25,7 +25,7 @@ namespace SELREFEN.I2.FS.StarBundle
     ///         This one will clear the [Type]Version.xml file to it's empty value.
     /// </summary>
     [CompilationMapping(SourceConstructFlags.Module)]
-    public static class StarBundleJobs
+    public static partial class StarBundleJobs
     {
 
         internal static void proc(JobContext context, StarBundleInfo.BundleInfo sbi)
@@ -89,28 +89,28 @@ namespace SELREFEN.I2.FS.StarBundle
             var toDelete = VersionInfo.getAllVersionsOnDisk(bundleType);
 
             //define our deleter helper function
-            var del = FuncConvert.ToFSharpFunc<FSharpList<VersionInfo.FileVersion>, FSharpFunc<VersionInfo.FileVersion, FSharpList<VersionInfo.FileVersion>>>((FSharpList<VersionInfo.FileVersion> acc) => FuncConvert.ToFSharpFunc<VersionInfo.FileVersion, FSharpList<VersionInfo.FileVersion>>((VersionInfo.FileVersion ver) =>
+            var del = FuncConvert.ToFSharpFunc<FSharpList<VersionInfo.Version>, FSharpFunc<VersionInfo.Version, FSharpList<VersionInfo.Version>>>((FSharpList<VersionInfo.Version> acc) => FuncConvert.ToFSharpFunc<VersionInfo.Version, FSharpList<VersionInfo.Version>>((VersionInfo.Version ver) =>
                 {
                     try
                     {
-                        JobCommon.logDebug<FSharpFunc<string, Unit>>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("deleting file %s")).Invoke(ver.file);
-                        File.Delete(Path.Combine(destRoot, ver.file));                           
+                        JobCommon.logDebug<FSharpFunc<string, Unit>>(new PrintfFormat<FSharpFunc<string, Unit>, Unit, string, Unit, string>("deleting file %s")).Invoke(ver.Name);
+                        File.Delete(Path.Combine(destRoot, ver.Name));                           
                         return acc;
                     }
                     catch (Exception ex)
                     {
-                        JobCommon.logError<FSharpFunc<string, FSharpFunc<Exception, Unit>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<Exception, Unit>>, Unit, string, Unit, Tuple<string, Exception>>("could not delete file %s with exception %A")).Invoke(ver.file).Invoke(ex);
+                        JobCommon.logError<FSharpFunc<string, FSharpFunc<Exception, Unit>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<Exception, Unit>>, Unit, string, Unit, Tuple<string, Exception>>("could not delete file %s with exception %A")).Invoke(ver.Name).Invoke(ex);
                         // A failed deletion keeps its entry so the version record still matches
                         // the file left behind. Cons prepends, so kept entries end up in reverse
                         // of their order in toDelete.
-                        return FSharpList<VersionInfo.FileVersion>.Cons(ver, acc);
+                        return FSharpList<VersionInfo.Version>.Cons(ver, acc);
                     }
                 }));
 
             // The fold starts from an empty list and keeps only versions whose file could not be
             // deleted, so the saved list holds exactly the entries still on disk; if every
             // deletion succeeds the saved list is empty.
-            var newVers = ListModule.Fold(del, FSharpList<VersionInfo.FileVersion>.Empty, toDelete);
+            var newVers = ListModule.Fold(del, FSharpList<VersionInfo.Version>.Empty, toDelete);
 
             //actually do the saving
             VersionInfo.saveVersions(bundleType, newVers);
@@ -124,11 +124,11 @@ namespace SELREFEN.I2.FS.StarBundle
         {
             //grab the version information
             var curr = VersionInfo.getAllVersionsOnDisk(bType);
-            var newVers = ListModule.Map(FuncConvert.ToFSharpFunc<VersionInfo.FileVersion, VersionInfo.FileVersion>(delegate(VersionInfo.FileVersion ver)
+            var newVers = ListModule.Map(FuncConvert.ToFSharpFunc<VersionInfo.Version, VersionInfo.Version>(delegate(VersionInfo.Version ver)
             {
                 // Every entry keeps its file name but gets version "0", the false flag and the
                 // current local time in a 12-hour format, e.g. "03/07/2024 02:05:09 PM".
-                return new VersionInfo.FileVersion(ver.file, "0", false, System.DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt"));
+                return new VersionInfo.Version(ver.Name, "0", false, System.DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt"));
             }), curr);
 
             VersionInfo.saveVersions(bType, newVers);
@@ -152,7 +152,7 @@ namespace SELREFEN.I2.FS.StarBundle
             //grab the version information
             var currentVersions = VersionInfo.getAllVersionsOnDisk(versionToBeReset);
 
-            var checkForExists = FuncConvert.ToFSharpFunc<VersionInfo.FileVersion, bool>((VersionInfo.FileVersion rv) => ListModule.Exists(FuncConvert.ToFSharpFunc<VersionInfo.FileVersion, bool>((VersionInfo.FileVersion vo) => string.Equals(vo.file, rv.file)), currentVersions));
+            var checkForExists = FuncConvert.ToFSharpFunc<VersionInfo.Version, bool>((VersionInfo.Version rv) => ListModule.Exists(FuncConvert.ToFSharpFunc<VersionInfo.Version, bool>((VersionInfo.Version vo) => string.Equals(vo.Name, rv.Name)), currentVersions));
 
 
             // The path is relative to the document node, so the root element has to be
@@ -163,8 +163,8 @@ namespace SELREFEN.I2.FS.StarBundle
             // filtered out, so a reset file can never add new files.
             var resetList = SeqModule.ToList(
                 SeqModule.Filter(checkForExists,
-                    SeqModule.DistinctBy(FuncConvert.ToFSharpFunc<VersionInfo.FileVersion, string>((VersionInfo.FileVersion rn) => rn.file),
-                        SeqModule.Map(FuncConvert.ToFSharpFunc<XmlNode, VersionInfo.FileVersion>((XmlNode rn) => new VersionInfo.FileVersion(XmlUtil.GetAttr(rn, "name"), "0", false, DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt"))),
+                    SeqModule.DistinctBy(FuncConvert.ToFSharpFunc<VersionInfo.Version, string>((VersionInfo.Version rn) => rn.Name),
+                        SeqModule.Map(FuncConvert.ToFSharpFunc<XmlNode, VersionInfo.Version>((XmlNode rn) => new VersionInfo.Version(XmlUtil.GetAttr(rn, "name"), "0", false, DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt"))),
                             SeqModule.Cast<XmlNode>(vers)))));
 
             //if we're going to do anything (we may get an empty reset file, then finish the whole thing should be a no-op.
@@ -174,7 +174,7 @@ namespace SELREFEN.I2.FS.StarBundle
                 var appendVersions = ListModule.Append(resetList, currentVersions);
 
                 //actually do the saving of the newVers merged with the old
-                VersionInfo.saveVersions(versionToBeReset, SeqModule.ToList(SeqModule.DistinctBy(FuncConvert.ToFSharpFunc<VersionInfo.FileVersion, string>((VersionInfo.FileVersion v) => v.file), appendVersions)));
+                VersionInfo.saveVersions(versionToBeReset, SeqModule.ToList(SeqModule.DistinctBy(FuncConvert.ToFSharpFunc<VersionInfo.Version, string>((VersionInfo.Version v) => v.Name), appendVersions)));
             }
 
         }

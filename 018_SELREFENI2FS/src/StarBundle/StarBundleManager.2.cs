@@ -4,6 +4,7 @@ namespace SELREFEN.I2.FS.StarBundle {
   using System;
   using SELREFEN.Util;
   using SELREFEN.SE.Util.Zip;
+  using JobProcessor = SELREFEN.Util.JobProcessor;
 
   static partial class StarBundleManager {
     /// <summary>
@@ -35,13 +36,13 @@ namespace SELREFEN.I2.FS.StarBundle {
     /// Private helper that takes a list and one version and returns a list; it is exposed only
     /// through MergeVersionLists.
     /// </summary>
-    private static readonly Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Collections.FSharpList<VersionInfo.qj>, Microsoft.FSharp.Core.FSharpFunc<VersionInfo.qj, Microsoft.FSharp.Collections.FSharpList<VersionInfo.qj>>> addVersion = new pi();
+    private static readonly Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Collections.FSharpList<VersionInfo.Version>, Microsoft.FSharp.Core.FSharpFunc<VersionInfo.Version, Microsoft.FSharp.Collections.FSharpList<VersionInfo.Version>>> addVersion = new pi();
     /// <summary>
     /// Curried merge of two version lists, built on addVersion, which adds one version to a list.
     /// Both lists are immutable F# lists, so the merge returns a new list rather than changing
     /// either input.
     /// </summary>
-    internal static readonly Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Collections.FSharpList<VersionInfo.qj>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Collections.FSharpList<VersionInfo.qj>, Microsoft.FSharp.Collections.FSharpList<VersionInfo.qj>>> MergeVersionLists = new pj(addVersion);
+    internal static readonly Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Collections.FSharpList<VersionInfo.Version>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Collections.FSharpList<VersionInfo.Version>, Microsoft.FSharp.Collections.FSharpList<VersionInfo.Version>>> MergeVersionLists = new pj(addVersion);
     /// <summary>
     /// A plain mutable static field with no lock or interlocked access shown here. Any code that
     /// changes it from more than one thread has to do its own synchronisation.

@@ -17,8 +17,6 @@ using SELREFEN.SE.Util.Zip;
 using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
 
-using I2Common;
-
 using StarBundleInfo = SELREFEN.I2.FS.StarBundleInfo;
 
 namespace SELREFEN.I2.FS.StarBundle
@@ -48,25 +46,25 @@ namespace SELREFEN.I2.FS.StarBundle
         {
             get
             {
-                return zipCacheValue;
+                return ZipCache;
             }
         }
 
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static LockedCounter.Counter filesCounter
+        public static LockedCounter.rp filesCounter
         {
             get
             {
-                return filesCounterValue;
+                return FilesCounter;
             }
         }
 
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static LockedCounter.Counter thruputCounter
+        public static LockedCounter.rp thruputCounter
         {
             get
             {
-                return thruputCounterValue;
+                return ThroughputCounter;
             }
         }
 
@@ -135,7 +133,7 @@ namespace SELREFEN.I2.FS.StarBundle
         {
             get
             {
-                return preProcessorsValue;
+                return PreProcessors;
             }
         }
         [CompilationMapping(SourceConstructFlags.Value)]
@@ -143,7 +141,7 @@ namespace SELREFEN.I2.FS.StarBundle
         {
             get
             {
-                return postProcessorsValue;
+                return PostProcessors;
             }
         }
         /// <summary>

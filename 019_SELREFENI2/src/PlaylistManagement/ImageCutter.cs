@@ -120,7 +120,7 @@ namespace SELREFEN.I2.PlaylistManagement {
 
                            // get the full image filename
                            string fullImageFile = Path.Combine(
-                              Config.ImageRoot + "\\" + d.SubType + "." + d.ImageSeq.Area,
+                              Path.Combine(Config.ImageRoot, d.SubType + "." + d.ImageSeq.Area),
                               Path.GetFileName(imageFile));
                            if(!images.ContainsKey(fullImageFile)) {
                               para.ImageFileName = fullImageFile;
@@ -180,7 +180,7 @@ namespace SELREFEN.I2.PlaylistManagement {
                Exception e = v.Value as Exception;
                if(e != null) {
                   Log.Error(String.Format("Error cutting maps - {0}", e.Message), e);
-                  if(e.GetType().IsAssignableFrom(typeof(OutOfMemoryException))) {
+                  if(e is OutOfMemoryException) {
                      Log.Error("Exiting due to out of memory during map cutting", e);
                      Log.AsyncWaitTillDone(1000);
                      Environment.Exit(1);

@@ -18,7 +18,7 @@ namespace prov
     public class Wcf : IStarProvisioningClient
     {
         #region Constants
-        private const string EXECUTIONER_WCF = "net.tcp://localhost:8082/ExecutionerWCFService";
+        private const string EXECUTIONER_WCF = "net.tcp://localhost:8082/ExecutionerWCFService/";
         private const string PROVISIONER_WCF = "net.tcp://{0}:{1}/Prov";
         private const string PROVCLIENT_WCF = "net.tcp://{0}:{1}/ProvClient";
         #endregion
@@ -31,7 +31,7 @@ namespace prov
         public enum GlobalType { MANAGED, CONTENT, DATA, ALL }
         private static AutoResetEvent are = new AutoResetEvent(false);
         public static string TEMP_FOLDER;
-        public static int TIMEOUT = 180;  //in minutes
+        public static double TIMEOUT = 180;  //in minutes
         #endregion
 
         #region Callback Methods

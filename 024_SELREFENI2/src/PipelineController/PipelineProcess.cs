@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using SELREFEN.ProcessMonitor;
 using SELREFEN.I2.Util;
+using Config = SELREFEN.I2.Util.Config;
 
 namespace SELREFEN.I2.PipelineController
 {
@@ -93,9 +94,9 @@ namespace SELREFEN.I2.PipelineController
         protected override ProcessStartInfo CreateStartInfo()
         {
             // fix up "path" environment variable to allow pipline to launch properly
-            const string sw_root = @"C:\Program Files\SELREFEN";
+            string pipelinePath = Config.PipelineRoot;
+            string sw_root = System.IO.Path.GetDirectoryName(pipelinePath);
 
-            string pipelinePath = System.IO.Path.Combine(sw_root, "I2JrPipeline");
             string folder = System.IO.Path.Combine(sw_root, "SelrefenGstSdk\\bin");
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.CreateNoWindow = false;

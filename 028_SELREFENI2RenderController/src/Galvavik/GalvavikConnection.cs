@@ -78,11 +78,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
         {
             lock (ioLock)
             {
-                if (client != null)
-                {
-                    client.Close();
-                    Log.Info("Closed connection session {0} to {1}", sessionId, Name);
-                }
+                if (client != null) client.Close();
                 client = null;
                 stream = null;
             }

@@ -254,7 +254,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
 
         public void Unload()
         {
-            if (isLoaded)
+            if (galvavikPath != null)
                 GalvavikConnection.Instance().SendGenericCmd(galvavikPath + " UNLOAD", ConnectionSessionId);
             Reset();
         }
@@ -262,6 +262,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
         public void Reset()
         {
             isLoaded = false;
+            galvavikPath = null;
             directors.Clear();
             audio.Clear();
             audioTracks.Clear();

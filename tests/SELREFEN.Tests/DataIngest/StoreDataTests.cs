@@ -36,7 +36,7 @@ namespace SELREFEN.Tests.DataIngest
         }
 
         private static string Text(DataAccessLayer dal, string type, string key, string xpath) =>
-            dal.Get(type, key).SelectSingleNode(xpath)?.InnerText;
+            dal.Get(type, key)?.SelectSingleNode(xpath)?.InnerText;
 
         private static IEnumerable<string> Codes(XmlNode seq) => seq.SelectNodes("entry/@code").Cast<XmlNode>().Select(c => c.Value);
 

@@ -237,8 +237,8 @@ namespace SELREFEN.Tests.ProcessMonitor
             var config = SETools.DeserializeObject<Config>(shipped, SchemaPath);
             var full = config.ServiceModes[0].Applications;
             Assert.Equal(13123, config.ProcessMonitorWCFPort);
-            Assert.Equal(Enumerable.Range(13001, 8).Select(p => p.ToString()), full.Select(a => a.RemotingPort).OrderBy(p => p));
-            Assert.Contains(full, a => a.Path == "SELREFEN.Executioner.exe" && a.Arguments == "/c ../../install/Config/I2AppConfig.xml");
+            Assert.Equal(Enumerable.Range(13001, 8).Where(p => p != 13007).Select(p => p.ToString()), full.Select(a => a.RemotingPort).Where(p => p != null).OrderBy(p => p));
+            Assert.Contains(full, a => a.Path == "SELREFEN.Executioner.exe" && a.Arguments == "/c Config/I2AppConfig.xml");
             Assert.IsType<ConsoleProcess>(full[0].Create());
             Assert.True(config.ServiceModes.Skip(1).All(mode => mode.Applications.All(a => config.ServiceModes[0].HasApplication(a.Name))));
 

@@ -19,7 +19,8 @@ namespace SELREFEN.I2.Util.DataAccess
         private const string KeyPartSeparator = "_";
 
         /// <summary>
-        /// The SQLite stores hold an open database each, so they are shared by all instances.
+        /// The SQLite stores hold an open database each, so they are shared by all instances (one
+        /// per database file).
         /// </summary>
         private static readonly Dictionary<string, IDalStore> recordStores = new Dictionary<string, IDalStore>();
 
@@ -241,9 +242,10 @@ namespace SELREFEN.I2.Util.DataAccess
         private IDalStore GetStore(string dataType)
         {
             IDalStore store;
+            string dbFile = System.IO.Path.Combine(Config.DataAccessLayerRoot, dataType);
             lock (stores)
             {
-                if (stores.TryGetValue(dataType, out store)) return store;
+                if (stores.TryGetValue(dbFile, out store)) return store;
             }
             switch (dataType)
             {
@@ -258,11 +260,11 @@ namespace SELREFEN.I2.Util.DataAccess
                     {
                         lock (recordStores)
                         {
-                            if (!recordStores.TryGetValue(dataType, out store))
+                            if (!recordStores.TryGetValue(dbFile, out store))
                             {
                                 System.IO.Directory.CreateDirectory(Config.DataAccessLayerRoot);
                                 store = new SqliteStore(dataType, (DataRecordDescriptor)descriptor);
-                                recordStores[dataType] = store;
+                                recordStores[dbFile] = store;
                             }
                         }
                     }
@@ -281,7 +283,7 @@ namespace SELREFEN.I2.Util.DataAccess
             store.Init(this);
             lock (stores)
             {
-                stores[dataType] = store;
+                stores[dbFile] = store;
             }
             return store;
         }

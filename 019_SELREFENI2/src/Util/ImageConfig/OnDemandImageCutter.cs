@@ -249,6 +249,11 @@ namespace SELREFEN.I2.Util.ImageConfig
       lowerLeftY = (float)pixelPoint3.Y;
       cutWidth = (float)pixelPoint2.X - (float)pixelPoint1.X;
       cutHeight = (float)pixelPoint1.Y - (float)pixelPoint3.Y;           
+
+      if (lowerLeftX >= icParams.FullImageWidth || lowerLeftX + cutWidth <= 0 || lowerLeftY >= icParams.FullImageHeight || lowerLeftY + cutHeight <= 0)
+      {
+        throw new Exception(string.Format("Map area of {0} lies outside the image {1}", outputFileName, inputImageFileName));
+      }
     }
 
     #endregion

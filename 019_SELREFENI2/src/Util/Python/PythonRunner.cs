@@ -29,7 +29,7 @@ public class PythonRunner : Disposable
   private void Init() {
     script = null;
     pe = IronPython.Hosting.Python.CreateEngine();
-    defaultModule = pe.CreateScope(new Dictionary<string, object>());
+    defaultModule = pe.CreateScope();
     clr = pe.ImportModule("clr");
   }
 
@@ -86,7 +86,9 @@ public class PythonRunner : Disposable
   public ScriptScope CreateModule(string moduleName, IDictionary<string, object> globals, 
                                    bool publishMode)
   {
-    return pe.CreateScope(globals);
+    ScriptScope module = pe.CreateScope();
+    foreach (var global in globals) module.SetVariable(global.Key, global.Value);
+    return module;
   }
 
   public bool Run(PythonContext context)

@@ -1,4 +1,3 @@
-// Belongs to SELREFEN.SE.Audio (029), the namespace its callers name; it stays here until it can move there.
 using System;
 using System.Xml;
 

@@ -117,13 +117,13 @@ namespace tsii
 
         /// <summary>
         /// Signals the event at the next time the given time code comes on the given source (1 is
-        /// render time), within half a day either way; a time code just past signals at once.
+        /// render time); a time code that has just passed comes again the next day.
         /// </summary>
         public void SignalAtTimeCode(VideoTimeCode tc, void* handle, uint source)
         {
             DateTime now = DateTime.UtcNow.AddSeconds(source == 1 ? PrerollSeconds : 0);
             double ms = (new TimeSpan(0, tc.hour, tc.minute, tc.second, tc.frame * 1000 / FramesPerSecond) - now.TimeOfDay).TotalMilliseconds;
-            Wait((IntPtr)handle, ms - Math.Round(ms / Day) * Day);
+            Wait((IntPtr)handle, ms - Math.Floor(ms / Day) * Day);
         }
 
         public void SignalInFrames(uint frames, void* handle, uint source)

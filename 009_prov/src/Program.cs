@@ -124,9 +124,9 @@ namespace prov
                 provType = ProvType.HEADEND;
             }
 
-            // Flags and values are paired by position: the i-th flag takes the i-th remaining
-            // name, so value-less flags such as "-m" or "-q" still consume a slot. With "-m -h 5",
-            // "-h" reads names[1], not "5", and throws if names is too short.
+            // Flags and values are paired in order: each flag that takes a value takes the next
+            // remaining name, so "-m -h 5" gives "-h" the "5".
+            var n = 0;
             for (var i = 0; i < flags.Count; i++)
             {
                 var f = flags[i];
@@ -135,19 +135,19 @@ namespace prov
                 {
                     case "-h":
                     case "-H":
-                        headendId = names[i];
+                        headendId = names[n++];
                         break;
                     case "-l":
                     case "-L":
-                        localIp = names[i];
+                        localIp = names[n++];
                         break;
                     case "-r":
                     case "-R":
-                        remoteIp = names[i];
+                        remoteIp = names[n++];
                         break;
                     case "-u":
                     case "-U":
-                        universe = names[i];
+                        universe = names[n++];
                         break;
                     case "-q":
                     case "-Q":
@@ -155,7 +155,7 @@ namespace prov
                         break;
                     case "-t":
                     case "-T":
-                        timeout = Convert.ToDouble(names[i]);
+                        timeout = Convert.ToDouble(names[n++]);
                         Wcf.TIMEOUT = timeout;
                         break;
                     case "-m":

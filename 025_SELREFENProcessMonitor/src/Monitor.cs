@@ -818,12 +818,14 @@ namespace SELREFEN.ProcessMonitor
                             {
                                 startTime = DateTime.Now;
                                 state = State.WaitingForProcessUptime;
+                                checkEvent.Set();
                             }
                             else
                             {
+                                // The next try waits for the next check, out of the lock, so that
+                                // Stop and the status are not kept waiting by failing tries.
                                 DegradeOnceOrReboot();
                             }
-                            checkEvent.Set();
                         }
                         else if (state == State.WaitingForProcessUptime)
                         {

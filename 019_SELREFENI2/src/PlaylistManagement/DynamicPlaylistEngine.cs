@@ -47,7 +47,7 @@ namespace SELREFEN.I2.PlaylistManagement
             List<Product> candidates = new List<Product>();
             foreach (string dir in prodDirs)
             {
-                Product product = LoadProduct(Path.Combine(Config.ProductRoot, dir), playlistParameters, data);
+                Product product = LoadProduct(Path.Combine(Config.ProductRoot, dir), playlistParameters, data, mapDict);
                 if (product != null)
                 {
                     int bucket = buckets.IndexOf(product.PlProps.DisplayBucket);
@@ -142,7 +142,7 @@ namespace SELREFEN.I2.PlaylistManagement
         /// <summary>
         /// Returns null for a product that its rule set leaves inactive or whose scene lacks data.
         /// </summary>
-        private Product LoadProduct(string dir, PlaylistParameters playlistParameters, DataAccessLayer dal)
+        private Product LoadProduct(string dir, PlaylistParameters playlistParameters, DataAccessLayer dal, Dictionary<string, DataRef> mapDict)
         {
             XmlDocument doc = new XmlDocument();
             doc.Load(Path.Combine(dir, "Product.xml"));
@@ -171,7 +171,15 @@ namespace SELREFEN.I2.PlaylistManagement
             foreach (XmlNode refNode in root.SelectNodes("SceneData/Ref"))
             {
                 DataRef dataRef = DataRef.CreateFromNode(refNode);
-                product.Config.LoadData(dataRef, dal);
+                if (dataRef.DataType == ImageSequenceType)
+                {
+                    // An image sequence is cut for the scene's map: the image cutter gets it.
+                    LoadImageSequence(dataRef, product.Config);
+                    if (dataRef.Data != null)
+                        mapDict[dataRef.SubType + "|" + dataRef.ResolvedKey] = dataRef;
+                }
+                else
+                    product.Config.LoadData(dataRef, dal);
                 if (dataRef.Data == null)
                 {
                     Log.Warning("DynamicPlaylistEngine: product {0} left out, no {1} data for key {2}", product.Name, dataRef.DataType, dataRef.ResolvedKey);
@@ -180,6 +188,37 @@ namespace SELREFEN.I2.PlaylistManagement
                 product.SceneDataRefs.Add(dataRef);
             }
             return product;
+        }
+
+        private const string ImageSequenceType = "LocalImageSequence";
+
+        /// <summary>
+        /// The images of a map's sequence: the newest MaxImages source images of the sequence that
+        /// covers the map's center (ImageRoot/&lt;subType&gt;.&lt;area&gt;/), each with the path
+        /// its cut gets (ImageCutsRoot/&lt;subType&gt;.&lt;area&gt;/&lt;key&gt;/).
+        /// </summary>
+        private void LoadImageSequence(DataRef dataRef, ProductConfig config)
+        {
+            dataRef.ResolvedKey = dataRef.Key.Contains("{") ? config.FindKey(dataRef.Key) : dataRef.Key;
+            float[] center = ImageCutter.ConvertCenterPoint(dataRef.ResolvedKey);
+            dataRef.ImageSeq = imageSeqs.Find(dataRef.SubType, center[0], center[1]);
+            if (dataRef.ImageSeq == null)
+            {
+                Log.Warning("DynamicPlaylistEngine: no {0} image sequence covers {1}", dataRef.SubType, dataRef.ResolvedKey);
+                return;
+            }
+            string folder = dataRef.SubType + "." + dataRef.ImageSeq.Area;
+            string source = Path.Combine(Config.ImageRoot, folder);
+            var images = Directory.Exists(source)
+                ? new DirectoryInfo(source).GetFiles().OrderByDescending(f => f.Name).Take(dataRef.ImageSeq.MaxImages).OrderBy(f => f.Name)
+                : Enumerable.Empty<FileInfo>();
+            XmlDocument doc = new XmlDocument();
+            XmlElement list = XmlUtil.CreateElement(XmlUtil.CreateElement(doc, ImageSequenceType), "Images");
+            foreach (FileInfo image in images)
+            {
+                XmlUtil.CreateAttribute(XmlUtil.CreateElement(list, "Image"), "path", Path.Combine(Config.ImageCutsRoot, folder, dataRef.ResolvedKey, image.Name));
+            }
+            dataRef.Data = doc;
         }
     }
 }

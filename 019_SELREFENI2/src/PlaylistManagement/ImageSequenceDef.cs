@@ -22,7 +22,10 @@ namespace SELREFEN.I2.PlaylistManagement
         public float UpperRightLat { get; set; }
         public int ImageWidth { get; set; }
         public int ImageHeight { get; set; }
-        public double VerticalAdjustment { get; set; }
+        /// <summary>
+        /// The cut's pixel rows are divided by it; 1 (no adjustment) when the file gives none.
+        /// </summary>
+        public double VerticalAdjustment { get; set; } = 1;
         public int Interval { get; set; }
         public int MaxImages { get; set; }
     }

@@ -25,6 +25,19 @@ namespace SELREFEN.Tests.I2Service
             return port;
         }
 
+        private const string Fake = "SELREFEN.Tests.ProcessMonitor.FakeProcess, SELREFEN.Tests";
+
+        // the monitor's config in the install tree
+        private static void WriteMonitorConfig(string root, int serviceModeAttempts, string applications)
+        {
+            File.WriteAllText(Path.Combine(root, "Config", "ProcessMonitorConfig.xml"), "<ProcessMonitorConfig><ProcessMonitorWCFPort>" + FreePort()
+                + "</ProcessMonitorWCFPort><StartupMode>0</StartupMode><StartupWait>0</StartupWait><StartupDuration>100</StartupDuration>"
+                + "<ShutdownDuration>100</ShutdownDuration><ServiceModeAttempts>" + serviceModeAttempts + "</ServiceModeAttempts><RestartAttempts>5</RestartAttempts>"
+                + "<MaxFailedPingCount>3</MaxFailedPingCount><AllowReboot>false</AllowReboot><AppRestartAfterDays>1</AppRestartAfterDays>"
+                + "<RestartDelays><Delay>1000</Delay></RestartDelays><ServiceModes><ServiceMode Name='Full'>" + applications
+                + "</ServiceMode></ServiceModes></ProcessMonitorConfig>");
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             var end = DateTime.Now.AddSeconds(10);
@@ -36,13 +49,7 @@ namespace SELREFEN.Tests.I2Service
         public void TheServiceWritesTheStatusWithItsScriptsRestartsOneProcessAndStopsThemAtShutdown()
         {
             string root = InstallTree.Make();
-            // the monitor's config in the install tree, over one application
-            File.WriteAllText(Path.Combine(root, "Config", "ProcessMonitorConfig.xml"), "<ProcessMonitorConfig><ProcessMonitorWCFPort>" + FreePort()
-                + "</ProcessMonitorWCFPort><StartupMode>0</StartupMode><StartupWait>0</StartupWait><StartupDuration>100</StartupDuration>"
-                + "<ShutdownDuration>100</ShutdownDuration><ServiceModeAttempts>1</ServiceModeAttempts><RestartAttempts>5</RestartAttempts>"
-                + "<MaxFailedPingCount>3</MaxFailedPingCount><AllowReboot>false</AllowReboot><AppRestartAfterDays>1</AppRestartAfterDays>"
-                + "<RestartDelays><Delay>1000</Delay></RestartDelays><ServiceModes><ServiceMode Name='Full'>"
-                + "<Application Name='SvcA' Type='SELREFEN.Tests.ProcessMonitor.FakeProcess, SELREFEN.Tests'/></ServiceMode></ServiceModes></ProcessMonitorConfig>");
+            WriteMonitorConfig(root, 1, "<Application Name='SvcA' Type='" + Fake + "'/>");
             Directory.CreateDirectory(Path.Combine(root, "Managed", "StatusScripts"));
             File.WriteAllText(Path.Combine(root, "Managed", "StatusScripts", "count.py"),
                 "def Run(status):\n    return '%d up' % status.SelectNodes(\"/status/processes/process[@up='true']\").Count\n");
@@ -80,6 +87,22 @@ namespace SELREFEN.Tests.I2Service
                 if (!monitor.IsStopCalled) monitor.Stop();
                 host.Stop();
             }
+        }
+
+        [Fact]
+        public void AMissingProgramKeepsNeitherTheOthersFromRunningNorTheMonitorFromStopping()
+        {
+            WriteMonitorConfig(InstallTree.Make(), 3, "<Application Name='SvcB' Type='" + Fake + "'/><Application Name='SvcMissing' Path='SELREFEN.Missing.exe'/>");
+            FakeProcess.Slots["SvcB"] = new FakeProcess.Slot();
+            var monitor = new I2ProcessMonitor(null);
+            monitor.Start();
+            WaitFor(() => FakeProcess.Slots["SvcB"].Running);
+            Thread.Sleep(3000); // the start of the mode fails again and again
+
+            var stop = System.Threading.Tasks.Task.Run(() => monitor.Stop());
+            Assert.True(stop.Wait(8000));
+            Assert.False(FakeProcess.Slots["SvcB"].Running);
+            Assert.Equal("false", monitor.StatusDoc().SelectSingleNode("/status/processes/process[@name='SvcMissing']/@up").Value);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
 using BitMiracle.LibTiff.Classic;
@@ -87,6 +88,31 @@ namespace SELREFEN.Tests.Images
         }
 
         [Fact]
+        public void PlaylistGenerationCutsTheImagesOfAMapProduct()
+        {
+            string root = NewInstall();
+            string managed = Path.Combine(root, "Managed");
+            File.WriteAllText(Path.Combine(managed, "Config", "ImageSequenceDefs.xml"), @"<ImageSequenceDefs><ImageSequenceDef type='Radar' area='se'>
+                <LowerLeftLong>-90</LowerLeftLong><LowerLeftLat>30</LowerLeftLat><UpperRightLong>-80</UpperRightLong><UpperRightLat>40</UpperRightLat>
+                <ImageWidth>400</ImageWidth><ImageHeight>489</ImageHeight><Interval>300</Interval><MaxImages>2</MaxImages></ImageSequenceDef></ImageSequenceDefs>");
+            Directory.CreateDirectory(Path.Combine(managed, "Products", "RadarMap"));
+            File.WriteAllText(Path.Combine(managed, "Products", "RadarMap", "Product.xml"), @"<Product name='RadarMap' displayName='Radar' scene='Domestic\Radar'>
+                <Ruleset><Rule><PlaylistProps active='true' priority='1' displayOrder='1' min='300' max='300' step='0'/></Rule></Ruleset>
+                <SceneData><Ref name='Map.1.1/1.' key='W85-N35-301' dataType='LocalImageSequence' subType='Radar' mapSize='256,128'/></SceneData></Product>");
+            File.WriteAllText(Path.Combine(managed, "Themes", "Local.xml"), "<Theme><Window id='Main' repeat='false'><ProdGroup>RadarMap</ProdGroup></Window></Theme>");
+            string images = Path.Combine(Config.ImageRoot, "Radar.se");
+            Directory.CreateDirectory(images);
+            foreach (string name in new[] { "r1.tif", "r2.tif", "r3.tif" })
+                using (var image = new Bitmap(400, 489))
+                    image.Save(Path.Combine(images, name), ImageFormat.Tiff);
+
+            XmlDocument playlist = new PlaylistBuilder(new DataAccessLayer(), new PlaylistParameters("p1", "Local", 300)).GeneratePlaylist();
+            Assert.NotNull(playlist.SelectSingleNode("//Ref[@type='LocalImageSequence']/LocalImageSequence/Images/Image"));
+            string cuts = Path.Combine(Config.ImageCutsRoot, "Radar.se", "W85-N35-301");
+            Assert.Equal(new[] { "r2.tif", "r3.tif" }, Directory.GetFiles(cuts).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+        }
+
+        [Fact]
         public void CutsRadarAndSatelliteMapAreasToGeoTiffs()
         {
             string root = NewInstall();
@@ -119,8 +145,8 @@ namespace SELREFEN.Tests.Images
                 FullImageWidth = width, FullImageHeight = height, FinalWidthPixels = finalWidth, FinalHeightPixels = finalHeight, VerticalAdjustment = 1,
                 ImageSequenceDef = new ImageSequenceDef { Type = "Radar", Area = name, Interval = 300, MaxImages = 12 }
             };
-            var radar = area("SE", ImageCutterParams.IMAGE_TYPE.RADAR, -85, 35, 300000, 256, 128);
-            var satellite = area("GA", ImageCutterParams.IMAGE_TYPE.SATELLITE, -83, 37, 200000, 128, 128);
+            var radar = area("SE", ImageCutterParams.IMAGE_TYPE.RADAR, -85, 35, 301, 256, 128);
+            var satellite = area("GA", ImageCutterParams.IMAGE_TYPE.SATELLITE, -83, 37, 200, 128, 128);
             foreach (var cut in new[] { radar, satellite })
             {
                 new OnDemandImageCutter().Process(cut);
@@ -163,7 +189,7 @@ namespace SELREFEN.Tests.Images
             Assert.Equal("40", precipitation.GetAttribute("RainDensity"));
             Assert.Equal("0", precipitation.GetAttribute("SnowScore"));
 
-            var outside = area("West", ImageCutterParams.IMAGE_TYPE.RADAR, -120, 35, 300000, 256, 128);
+            var outside = area("West", ImageCutterParams.IMAGE_TYPE.RADAR, -120, 35, 300, 256, 128);
             Exception error = Assert.ThrowsAny<Exception>(() => new OnDemandImageCutter().Process(outside));
             Assert.Contains("outside the image", error.Message);
             Assert.False(File.Exists(outside.OutputFileName));

@@ -147,7 +147,7 @@ namespace SELREFEN.Tests.SEUtil
             Assert.Equal(-84.4, back.Longitude, 6);
             Assert.Equal(33.7, back.Latitude, 6);
 
-            var cut = MapTool.PerformCut("Mercator", new MapPoint(-84.4, 33.7), 500000, 16.0 / 9);
+            var cut = MapTool.PerformCut("Mercator", new MapPoint(-84.4, 33.7), 500, 16.0 / 9);
             Assert.Equal(500000, MapTool.LongDegreesToMeters(33.7, cut.UpperRight.Longitude - cut.LowerLeft.Longitude), 3);
             var ll = translation.MapToPixel(cut.LowerLeft);
             var ur = translation.MapToPixel(cut.UpperRight);

@@ -11,8 +11,9 @@ namespace SELREFEN.SE.Util.MapTools {
 		}
 
 		/// <summary>
-		/// The map area centred on a point that is horizontalDistance meters wide at the centre's
-		/// latitude and whose width over height is aspectRatio in the projection named.
+		/// The map area centred on a point that is horizontalDistance kilometers wide at the centre's
+		/// latitude (the unit of the smoothing ranges) and whose width over height is aspectRatio in
+		/// the projection named.
 		/// </summary>
 		public static IMapCut PerformCut(string projection, MapPoint center, double horizontalDistance, double aspectRatio) {
 			if (!string.Equals(projection, "Mercator", StringComparison.OrdinalIgnoreCase)) {
@@ -26,7 +27,7 @@ namespace SELREFEN.SE.Util.MapTools {
 				CenterPoint = center;
 				HorizontalDistance = horizontalDistance;
 				AspectRatio = aspectRatio;
-				double halfWidth = horizontalDistance / 2 / LongDegreesToMeters(center.Latitude, 1);
+				double halfWidth = horizontalDistance * 1000 / 2 / LongDegreesToMeters(center.Latitude, 1);
 				// In Mercator the height of the cut is its width over the aspect ratio, in radians
 				// of the projection's y.
 				double halfHeight = halfWidth * MapConstants.Deg2Rad / aspectRatio;

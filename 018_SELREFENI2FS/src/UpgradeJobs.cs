@@ -18,7 +18,7 @@ using SELREFEN.Util;
 using SELREFEN.Util.JobProcessor;
 using JobQueue = SELREFEN.I2.JobFactory.JobQueue;
 using SELREFEN.Util.Logging;
-using SELREFEN.Util.Security;
+using Config = SELREFEN.I2.Util.Config;
 
 
 namespace SELREFEN.I2.FS

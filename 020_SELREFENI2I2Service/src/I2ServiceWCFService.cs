@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.ServiceModel;
+using System.ServiceProcess;
+using System.Threading;
 using System.Xml;
 using SELREFEN.I2.Util.Python;
 using SELREFEN.I2.WCF;
+using SELREFEN.Util;
 using SELREFEN.Util.Logging;
 using Config = SELREFEN.I2.Util.Config;
 
@@ -57,14 +60,84 @@ namespace SELREFEN.I2.I2Service
 
         public void InstallUpdates()
         {
-            Log.Warning("InstallUpdates: the updater is not installed");
-            throw new FaultException("The updater is not installed: no updates installed");
+            Log.Info("Install of the upgrades requested");
+            RunUpdater("install");
         }
 
         public void InstallUpdate(string releaseName)
         {
-            Log.Warning("InstallUpdate {0}: the updater is not installed", releaseName);
-            throw new FaultException("The updater is not installed: release " + releaseName + " not installed");
+            Log.Info("Install of release {0} requested", releaseName);
+            RunUpdater("install", releaseName);
+        }
+
+        /// <summary>
+        /// Runs the Updater (SELREFEN.I2.Updater.exe of the program folder) on a thread of its own
+        /// and returns. It runs in this process, in an application domain of its own, because under
+        /// Mono a named event is shared within its process only. When a package stops the client
+        /// the Updater sets I2Install: the applications are stopped, it installs, and it starts
+        /// them again through its ServiceController "TWCI2Service" (stubs/ServiceController). Its
+        /// other events (I2InstallNoStop, I2NoInstall) leave the applications running.
+        /// </summary>
+        private static void RunUpdater(params string[] args)
+        {
+            new Thread(() =>
+            {
+                using (EventWaitHandle install = new EventWaitHandle(false, EventResetMode.ManualReset, "I2Install"))
+                using (new EventWaitHandle(false, EventResetMode.ManualReset, "I2InstallNoStop"))
+                using (new EventWaitHandle(false, EventResetMode.ManualReset, "I2NoInstall"))
+                {
+                    RegisteredWaitHandle stopping = ThreadPool.RegisterWaitForSingleObject(install, StopApplications, null, Timeout.Infinite, true);
+                    AppDomain updater = AppDomain.CreateDomain("SELREFEN.I2.Updater");
+                    updater.SetData("TWCI2Service", new ApplicationsService());
+                    try
+                    {
+                        updater.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SELREFEN.I2.Updater.exe"), args);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("The updater failed: {0}", e);
+                    }
+                    stopping.Unregister(null);
+                    AppDomain.Unload(updater);
+                }
+            }).Start();
+        }
+
+        private static void StopApplications(object state, bool timedOut)
+        {
+            try
+            {
+                Log.Info("Stopping the applications for the install");
+                SimpleApp.TaskManager.StopTask(I2ServiceApp.Monitor);
+            }
+            catch (Exception e)
+            {
+                Log.Error("Stopping the applications failed: {0}", e);
+            }
+        }
+
+        /// <summary>
+        /// The service "TWCI2Service" as the Updater sees it: the applications of the process
+        /// monitor, running while the monitor is one of the service's tasks.
+        /// </summary>
+        private class ApplicationsService : MarshalByRefObject, IService
+        {
+            public bool Running
+            {
+                get { return SimpleApp.TaskManager.Tasks.Contains(I2ServiceApp.Monitor); }
+            }
+
+            public void Start()
+            {
+                Log.Info("Starting the applications after the install");
+                I2ServiceApp.Monitor = new I2ProcessMonitor(null);
+                SimpleApp.TaskManager.StartTask(I2ServiceApp.Monitor);
+            }
+
+            public override object InitializeLifetimeService()
+            {
+                return null;
+            }
         }
 
         /// <summary>

@@ -87,6 +87,15 @@ namespace SELREFEN.Tests.Images
             }
         }
 
+        private static void GenerateLocalPlaylist()
+        {
+            string root = (string)AppDomain.CurrentDomain.GetData("root");
+            Config.LoadConfigFile(Path.Combine(root, "Config", "I2AppConfig.xml"));
+            Toolbox.SetRoot(root);
+            XmlDocument playlist = new PlaylistBuilder(new DataAccessLayer(), new PlaylistParameters("p1", "Local", 300)).GeneratePlaylist();
+            AppDomain.CurrentDomain.SetData("imageRef", playlist.SelectSingleNode("//Ref[@type='LocalImageSequence']/LocalImageSequence/Images/Image") != null);
+        }
+
         [Fact]
         public void PlaylistGenerationCutsTheImagesOfAMapProduct()
         {
@@ -106,8 +115,19 @@ namespace SELREFEN.Tests.Images
                 using (var image = new Bitmap(400, 489))
                     image.Save(Path.Combine(images, name), ImageFormat.Tiff);
 
-            XmlDocument playlist = new PlaylistBuilder(new DataAccessLayer(), new PlaylistParameters("p1", "Local", 300)).GeneratePlaylist();
-            Assert.NotNull(playlist.SelectSingleNode("//Ref[@type='LocalImageSequence']/LocalImageSequence/Images/Image"));
+            // The builder binds its image tables to the install tree of its first use, as a program has one:
+            // the generation runs in an application domain of its own.
+            AppDomain domain = AppDomain.CreateDomain("playlist", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("root", root);
+                domain.DoCallBack(GenerateLocalPlaylist);
+                Assert.True((bool)domain.GetData("imageRef"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
             string cuts = Path.Combine(Config.ImageCutsRoot, "Radar.se", "W85-N35-301");
             Assert.Equal(new[] { "r2.tif", "r3.tif" }, Directory.GetFiles(cuts).Select(Path.GetFileName).OrderBy(n => n).ToArray());
         }

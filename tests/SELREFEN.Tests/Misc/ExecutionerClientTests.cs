@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using SELREFEN.I2.Util;
+using SELREFEN.I2.Util.DataAccess;
 using SELREFEN.Tests.I2;
 using Xunit;
 
@@ -50,6 +51,8 @@ namespace SELREFEN.Tests.Misc
                     File.WriteAllText(file, "movie");
                     Wait(new ExecutionerClient("storeOCMMovieFile", new NameValueCollection { { "Location", location }, { "FileName", "LOCM_Movie.ts" }, { "File", file } }, true));
                     Assert.True(File.Exists(Path.Combine(location, "LOCM_Movie.ts")));
+                    // stored by this tree's Executioner
+                    Assert.NotNull(new DataAccessLayer().Get("OCMMovie", "LOCM_Movie"));
                 }
                 finally
                 {

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using SELREFEN.I2.FS;
@@ -29,10 +31,14 @@ namespace SELREFEN.Tests.StarBundles
         /// </summary>
         private static void Stage(string name, string actions, params string[] entries) => StageAt(name, "", actions, entries);
 
-        private static void StageAt(string name, string applyTime, string actions, params string[] entries)
+        private static void StageAt(string name, string applyTime, string actions, params string[] entries) =>
+            Bundle(Path.Combine(Config.StarBundleStaging, name + ".zip"), applyTime, actions, entries);
+
+        private static void Bundle(string file, string applyTime, string actions, params string[] entries)
         {
-            Directory.CreateDirectory(Config.StarBundleStaging);
-            using (var zip = new ZipOutputStream(File.Create(Path.Combine(Config.StarBundleStaging, name + ".zip"))))
+            string name = Path.GetFileNameWithoutExtension(file);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            using (var zip = new ZipOutputStream(File.Create(file)))
             {
                 entries = new[] { "Manifest.xml", $"<StarBundle type='Managed' version='{name}' applyTime='{applyTime}'>{actions}</StarBundle>" }.Concat(entries).ToArray();
                 for (int i = 0; i < entries.Length; i += 2)
@@ -140,6 +146,46 @@ namespace SELREFEN.Tests.StarBundles
             Assert.Equal("H42", new MachineConfigManager().GetHeadendId());
             XmlElement change = (XmlElement)Assert.Single(Events("identity-change")).SelectSingleNode("change");
             Assert.Equal("headendId 000001 H42", $"{change.GetAttribute("name")} {change.GetAttribute("old-value")} {change.GetAttribute("new-value")}");
+        }
+    
+        private static Process Mono(string program, string args, string workingDir)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(InstallTree.Programs, program) + "\" " + args) { WorkingDirectory = workingDir, UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        [Fact]
+        public void ProvUniverseStagesAndAppliesTheManagedBundleOfTheProvisioningServer()
+        {
+            string root = Root();
+            string server = Path.Combine(root, "ProvServer");
+            Bundle(Path.Combine(server, "universe", "U1", "managed", "Managed_7.zip"), "", Action("Add", "Themes/U1/u.txt", "2024-01-01T00:00:00"), "Themes/U1/u.txt", "universe");
+            Directory.CreateDirectory(Config.VolatileRoot);
+            using (var executioner = Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
+            using (var provServer = Mono("StarProvisioningServer.exe", "\"" + server + "\"", root))
+            {
+                try
+                {
+                    Thread.Sleep(3000);
+                    using (var prov = Mono("prov.exe", "universe -u U1 -l 127.0.0.1 -r 127.0.0.1 -m -t 1", root))
+                    {
+                        prov.StandardOutput.ReadToEnd();
+                        prov.WaitForExit();
+                    }
+                    string file = Managed("Themes/U1/u.txt");
+                    for (int i = 0; i < 50 && !File.Exists(file); i++) Thread.Sleep(100);
+                    Assert.Equal("universe", File.ReadAllText(file));
+                    Assert.Contains("U1", new MachineConfigManager().GetFlags());
+                }
+                finally
+                {
+                    executioner.Kill();
+                    // SIGTERM: the stand-in stops its FTP server too.
+                    Process.Start("kill", "-TERM " + provServer.Id).WaitForExit();
+                    provServer.WaitForExit(5000);
+                }
+            }
         }
     }
 }

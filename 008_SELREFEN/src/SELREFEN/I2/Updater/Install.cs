@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 
 using System.IO;
 using System.Collections;
@@ -375,7 +374,7 @@ namespace SELREFEN.I2.Updater
                     {
                         if (output != null)
                         {
-                            Log.Debug(output.ToString());
+                            Log.Debug("{0}", output);
                         }
                     }
 
@@ -392,7 +391,7 @@ namespace SELREFEN.I2.Updater
                                 var record = error.BaseObject as ErrorRecord;
                                 string errorString = string.Format("Error message: {0}\nFullyQualified ErrorId: {1}\nLine: {2}\nLine message: {3}",
                                     record.Exception.Message, record.FullyQualifiedErrorId, record.InvocationInfo.Line, record.InvocationInfo.PositionMessage);
-                                Log.Error(errorString);
+                                Log.Error("{0}", errorString);
                             }
                         }
 

@@ -22,34 +22,24 @@ namespace SELREFEN.I2.Updater
     /// </summary>
     internal class Program
     {
-        private const uint EVENT_ALL_ACCESS = 0x1F0003;
-
-        [DllImport("Kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenEvent(uint dwDesiredAccess, bool bInheritHandle, string lpName);
-
-        private static ManualResetEvent GetEvent(string name)
+        private static EventWaitHandle GetEvent(string name)
         {
-            ManualResetEvent result = null;
+            EventWaitHandle result = null;
 
             if (!string.IsNullOrEmpty(name))
             {
                 // Named events are only opened, never created; if the other side has not created
                 // them the handle is null and the code falls back to starting the service
-                // directly.
-                IntPtr eventPointer = OpenEvent(EVENT_ALL_ACCESS, false, name);
-
-                if (eventPointer != IntPtr.Zero)
-                {
-                    result = new ManualResetEvent(false);
-                    // The wrapping SafeWaitHandle owns the native handle and closes it.
-                    result.SafeWaitHandle = new SafeWaitHandle(eventPointer, true);
-                }
+                // directly. Under Mono a named event is shared within its process only: the
+                // I2Service creates them and runs the Updater in its process.
+                EventWaitHandle.TryOpenExisting(name, out result);
             }
             return result;
         }
 
         private static void Main(string[] args)
         {            
+            Configure.Load();
             Log.AddHandler(new LogFileLogHandler(Path.Combine(Configure.RootPath, "Logs/SELREFEN.Updater"), "log", 24, 10));
             Log.SetLogLevel(Log.EntryType.Debug);
             bool pause = false;
@@ -65,9 +55,9 @@ namespace SELREFEN.I2.Updater
                 pause = (args[0] == "pause");
                 if (pause)
                     Log.AddHandler(new ConsoleLogHandler());
-                ManualResetEvent I2InstallEvent = GetEvent("I2Install");
-                ManualResetEvent I2InstallNoStopEvent = GetEvent("I2InstallNoStop");
-                ManualResetEvent stopCheckingEvent = GetEvent("I2NoInstall");
+                EventWaitHandle I2InstallEvent = GetEvent("I2Install");
+                EventWaitHandle I2InstallNoStopEvent = GetEvent("I2InstallNoStop");
+                EventWaitHandle stopCheckingEvent = GetEvent("I2NoInstall");
 
                 string releaseName = string.Empty;
                 bool continuing = false;

@@ -42,7 +42,7 @@ namespace SELREFEN.I2.I2Service
             Directory.SetCurrentDirectory(Config.RootPath);
             Toolbox.RootFromAssembly();
             Directory.CreateDirectory(Config.LogRoot);
-            Log.AddHandler(new LogFileLogHandler(Path.Combine(Config.LogRoot, "I2Service")));
+            Log.AddHandler(new LogFileLogHandler(Path.Combine(Path.GetFullPath(Config.LogRoot), "I2Service")));
 
             Monitor = new I2ProcessMonitor(null);
             SimpleApp.TaskManager.StartTask(new WCFTask(typeof(I2ServiceWCFService), typeof(II2Service), Config.I2Service.RemotingUri, new NetTcpBinding()));

@@ -161,7 +161,6 @@ namespace SELREFEN.Tests.StarBundles
             string root = Root();
             string server = Path.Combine(root, "ProvServer");
             Bundle(Path.Combine(server, "universe", "U1", "managed", "Managed_7.zip"), "", Action("Add", "Themes/U1/u.txt", "2024-01-01T00:00:00"), "Themes/U1/u.txt", "universe");
-            Directory.CreateDirectory(Config.VolatileRoot);
             using (var executioner = Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
             using (var provServer = Mono("StarProvisioningServer.exe", "\"" + server + "\"", root))
             {

@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using SELREFEN.I2.Util;
 
 namespace SELREFEN.Tests.I2
@@ -20,6 +23,31 @@ namespace SELREFEN.Tests.I2
             File.WriteAllText(config, File.ReadAllText(config).Replace("<RootPath>.</RootPath>", "<RootPath>" + root + "</RootPath>"));
             Config.LoadConfigFile(config);
             return root;
+        }
+
+        /// <summary>
+        /// A program of the build started with mono in the given folder, as its user starts it; the
+        /// caller reads its output.
+        /// </summary>
+        public static Process Mono(string program, string args, string workingDir)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Programs, program) + "\" " + args)
+            {
+                WorkingDirectory = workingDir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         private static void Copy(string from, string to)

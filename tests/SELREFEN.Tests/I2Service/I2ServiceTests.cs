@@ -16,21 +16,12 @@ namespace SELREFEN.Tests.I2Service
 {
     public class I2ServiceTests
     {
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private const string Fake = "SELREFEN.Tests.ProcessMonitor.FakeProcess, SELREFEN.Tests";
 
         // the monitor's config in the install tree
         private static void WriteMonitorConfig(string root, int serviceModeAttempts, string applications)
         {
-            File.WriteAllText(Path.Combine(root, "Config", "ProcessMonitorConfig.xml"), "<ProcessMonitorConfig><ProcessMonitorWCFPort>" + FreePort()
+            File.WriteAllText(Path.Combine(root, "Config", "ProcessMonitorConfig.xml"), "<ProcessMonitorConfig><ProcessMonitorWCFPort>" + InstallTree.FreePort()
                 + "</ProcessMonitorWCFPort><StartupMode>0</StartupMode><StartupWait>0</StartupWait><StartupDuration>100</StartupDuration>"
                 + "<ShutdownDuration>100</ShutdownDuration><ServiceModeAttempts>" + serviceModeAttempts + "</ServiceModeAttempts><RestartAttempts>5</RestartAttempts>"
                 + "<MaxFailedPingCount>3</MaxFailedPingCount><AllowReboot>false</AllowReboot><AppRestartAfterDays>1</AppRestartAfterDays>"
@@ -56,7 +47,7 @@ namespace SELREFEN.Tests.I2Service
 
             FakeProcess.Slots["SvcA"] = new FakeProcess.Slot();
             var monitor = I2ServiceApp.Monitor = new I2ProcessMonitor(null);
-            string address = "net.tcp://localhost:" + FreePort() + "/I2Service/";
+            string address = "net.tcp://localhost:" + InstallTree.FreePort() + "/I2Service/";
             var host = new WCFTask(typeof(I2ServiceWCFService), typeof(II2Service), address, new NetTcpBinding());
             host.Start();
             try

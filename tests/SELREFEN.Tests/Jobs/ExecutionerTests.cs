@@ -13,22 +13,9 @@ namespace SELREFEN.Tests.Jobs
     /// </summary>
     public class ExecutionerTests
     {
-        private static Process Mono(string program, string args, string workingDir)
-        {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(InstallTree.Programs, program) + "\" " + args)
-            {
-                WorkingDirectory = workingDir,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            return Process.Start(info);
-        }
-
         private static string Exec(string root, string request, out int exitCode)
         {
-            using (var p = Mono("exec.exe", "-config: Config/I2AppConfig.xml \"" + request + "\"", root))
+            using (var p = InstallTree.Mono("exec.exe", "-config: Config/I2AppConfig.xml \"" + request + "\"", root))
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
@@ -51,7 +38,7 @@ namespace SELREFEN.Tests.Jobs
         public void ExecRunsJobsOnTheExecutionerWhichStopsOnSigterm()
         {
             string root = InstallTree.Make();
-            using (var executioner = Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
+            using (var executioner = InstallTree.Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
             {
                 try
                 {

@@ -25,14 +25,7 @@ namespace SELREFEN.Tests.Misc
         public void ARequestIsDoneOnceItsOutFileIsWrittenOrItHasLeftTheQueue()
         {
             string root = InstallTree.Make();
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(InstallTree.Programs, "SELREFEN.Executioner.exe") + "\" /c Config/I2AppConfig.xml")
-            {
-                WorkingDirectory = root,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var executioner = Process.Start(info))
+            using (var executioner = InstallTree.Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
             {
                 try
                 {

@@ -12,6 +12,7 @@ using SELREFEN.ProcessMonitor;
 using SELREFEN.SE.Util;
 using SELREFEN.SE.Util.BackChannelEvents;
 using Monitor = SELREFEN.ProcessMonitor.Monitor;
+using SELREFEN.Tests.I2;
 using Xunit;
 
 namespace SELREFEN.Tests.ProcessMonitor
@@ -103,18 +104,9 @@ namespace SELREFEN.Tests.ProcessMonitor
             EventLogger.EventFolder = Path.Combine(TestMonitor.Dir, "Events");
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private static string Settings(int startupDuration, int shutdownDuration, bool allowReboot, int restartAttempts, params uint[] delays)
         {
-            return "<ProcessMonitorWCFPort>" + FreePort() + "</ProcessMonitorWCFPort><StartupMode>0</StartupMode><StartupWait>0</StartupWait>"
+            return "<ProcessMonitorWCFPort>" + InstallTree.FreePort() + "</ProcessMonitorWCFPort><StartupMode>0</StartupMode><StartupWait>0</StartupWait>"
                 + "<StartupDuration>" + startupDuration + "</StartupDuration><ShutdownDuration>" + shutdownDuration + "</ShutdownDuration>"
                 + "<ServiceModeAttempts>1</ServiceModeAttempts><RestartAttempts>" + restartAttempts + "</RestartAttempts><MaxFailedPingCount>3</MaxFailedPingCount>"
                 + "<AllowReboot>" + (allowReboot ? "true" : "false") + "</AllowReboot><AppRestartAfterDays>1</AppRestartAfterDays>"
@@ -265,7 +257,7 @@ namespace SELREFEN.ProcessMonitor {
     System.IO.File.WriteAllText(args[1], ""stopped"");
   } } }");
             Process.Start(new ProcessStartInfo("mcs", "-r:System.ServiceModel -r:Mono.Posix -out:\"" + exe + "\" \"" + source + "\"") { UseShellExecute = false }).WaitForExit();
-            int port = FreePort();
+            int port = InstallTree.FreePort();
             string stopped = Path.Combine(TestMonitor.Dir, "stopped.txt");
             var m = Create(Settings(500, 2000, false, 5, 1000),
                 "<ServiceMode Name='Full'><Application Name='Pinged' Path='" + exe + "' Arguments='net.tcp://localhost:" + port + "/II2Process/ " + stopped

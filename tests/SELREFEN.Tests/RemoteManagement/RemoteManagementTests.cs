@@ -32,15 +32,6 @@ namespace SELREFEN.Tests.RemoteManagement
 
         private static string Text(Response response) => new StreamReader(response.Data).ReadToEnd();
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private static string Entry(DateTime time, string process, string message) =>
             string.Format("<Info dateTime=\"{0}\" process=\"{1}\">{2}</Info>\0\n",
                 time.ToString("M/dd/yyyy hh:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture), process, message);
@@ -103,7 +94,7 @@ namespace SELREFEN.Tests.RemoteManagement
 
             var executioner = new RecordingExecutioner();
             int savedPort = Config.Executioner.RemotingPort;
-            Config.Executioner.RemotingPort = FreePort();
+            Config.Executioner.RemotingPort = InstallTree.FreePort();
             var host = new ServiceHost(executioner);
             host.AddServiceEndpoint(typeof(IExecutioner), new NetTcpBinding(), Config.Executioner.RemotingUri);
             host.Open();
@@ -131,19 +122,12 @@ namespace SELREFEN.Tests.RemoteManagement
         public void RemoteManagementServesItsPagesFromConfigPortsAndRefusesPastTheDosLimit()
         {
             string root = InstallTree.Make();
-            int port = FreePort();
+            int port = InstallTree.FreePort();
             string config = Path.Combine(root, "Config", "I2AppConfig.xml");
             File.WriteAllText(config, File.ReadAllText(config)
-                .Replace("status=\"8080\" support=\"9090\" admin=\"9091\"", $"status=\"{port}\" support=\"{FreePort()}\" admin=\"{FreePort()}\"")
+                .Replace("status=\"8080\" support=\"9090\" admin=\"9091\"", $"status=\"{port}\" support=\"{InstallTree.FreePort()}\" admin=\"{InstallTree.FreePort()}\"")
                 .Replace("requestLimit=\"15\"", "requestLimit=\"4\""));
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(InstallTree.Programs, "SELREFEN.RemoteManagement.exe") + "\" /c Config/I2AppConfig.xml")
-            {
-                WorkingDirectory = root,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var program = Process.Start(info))
+            using (var program = InstallTree.Mono("SELREFEN.RemoteManagement.exe", "/c Config/I2AppConfig.xml", root))
             using (var web = new WebClient())
             {
                 try

@@ -12,6 +12,7 @@ using SELREFEN.SE.Util.MapTools;
 using SELREFEN.SE.Util.Web;
 using SELREFEN.SE.Util.Web.Applications;
 using SELREFEN.SE.Util.Zip;
+using SELREFEN.Tests.I2;
 using Xunit;
 
 namespace SELREFEN.Tests.SEUtil
@@ -23,15 +24,6 @@ namespace SELREFEN.Tests.SEUtil
             string dir = Path.Combine(Path.GetTempPath(), "seutil-" + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             return dir;
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         [Fact]
@@ -79,7 +71,7 @@ namespace SELREFEN.Tests.SEUtil
         {
             string dir = NewDir();
             File.WriteAllText(Path.Combine(dir, "page.html"), "<p>hello</p>");
-            int port = FreePort();
+            int port = InstallTree.FreePort();
             var server = new Server(port);
             server.AddApplication(new FileWebApplication(dir));
             server.Start();
@@ -104,7 +96,7 @@ namespace SELREFEN.Tests.SEUtil
         [Fact]
         public void HttpListenerTaskAnswersAndLimitsRequests()
         {
-            int port = FreePort();
+            int port = InstallTree.FreePort();
             var task = new HttpListenerTask(port, true, 2, TimeSpan.FromMinutes(1));
             task.AddApplication(new EchoApplication());
             task.Start();

@@ -148,26 +148,19 @@ namespace SELREFEN.Tests.StarBundles
             Assert.Equal("headendId 000001 H42", $"{change.GetAttribute("name")} {change.GetAttribute("old-value")} {change.GetAttribute("new-value")}");
         }
     
-        private static Process Mono(string program, string args, string workingDir)
-        {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(InstallTree.Programs, program) + "\" " + args) { WorkingDirectory = workingDir, UseShellExecute = false, RedirectStandardOutput = true };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            return Process.Start(info);
-        }
-
         [Fact]
         public void ProvUniverseStagesAndAppliesTheManagedBundleOfTheProvisioningServer()
         {
             string root = Root();
             string server = Path.Combine(root, "ProvServer");
             Bundle(Path.Combine(server, "universe", "U1", "managed", "Managed_7.zip"), "", Action("Add", "Themes/U1/u.txt", "2024-01-01T00:00:00"), "Themes/U1/u.txt", "universe");
-            using (var executioner = Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
-            using (var provServer = Mono("StarProvisioningServer.exe", "\"" + server + "\"", root))
+            using (var executioner = InstallTree.Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
+            using (var provServer = InstallTree.Mono("StarProvisioningServer.exe", "\"" + server + "\"", root))
             {
                 try
                 {
                     Thread.Sleep(3000);
-                    using (var prov = Mono("prov.exe", "universe -u U1 -l 127.0.0.1 -r 127.0.0.1 -m -t 1", root))
+                    using (var prov = InstallTree.Mono("prov.exe", "universe -u U1 -l 127.0.0.1 -r 127.0.0.1 -m -t 1", root))
                     {
                         prov.StandardOutput.ReadToEnd();
                         prov.WaitForExit();

@@ -30,7 +30,7 @@ namespace SELREFEN.I2.MsgEncode
         public string Decode(string msgFile)
         {
             XmlDocument descriptors = new XmlDocument();
-            string payloadFile = Toolbox.GetTempFileName(Path.GetDirectoryName(msgFile), Path.GetFileNameWithoutExtension(msgFile) + "-", ".payload");
+            string payloadFile = Toolbox.GetTempFileName(Path.GetDirectoryName(msgFile), Path.GetFileNameWithoutExtension(msgFile) + "-", ".i2m");
             using (FileStream input = File.OpenRead(msgFile))
             {
                 BinaryReader reader = new BinaryReader(input);

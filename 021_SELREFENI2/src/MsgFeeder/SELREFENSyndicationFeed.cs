@@ -208,11 +208,11 @@ namespace SELREFEN.I2.MsgFeeder {
         }
 
         /// <summary>
-        /// Builds the Atom feed for one type. On any exception it logs the error and returns an
-        /// empty formatter instead of throwing.
+        /// Builds the Atom feed for one type. On any exception it logs the error and returns a
+        /// feed with no entries instead of throwing.
         /// </summary>
         public Atom10FeedFormatter GetAtomFeed() {
-            Atom10FeedFormatter atomFeed = new Atom10FeedFormatter();
+            Atom10FeedFormatter atomFeed = new Atom10FeedFormatter( new SyndicationFeed( feedType, "", null ) );
 
             try {
                 DirectoryInfo dir = new DirectoryInfo( feedDir );

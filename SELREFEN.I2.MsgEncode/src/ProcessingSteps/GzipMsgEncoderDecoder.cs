@@ -18,7 +18,7 @@ namespace SELREFEN.I2.MsgEncode.ProcessingSteps
 
         public string Decode(string payloadFile, XmlElement descriptor)
         {
-            string outFile = Toolbox.GetTempFileName(Path.GetDirectoryName(payloadFile), "gunzip-", ".payload");
+            string outFile = Toolbox.GetTempFileName(Path.GetDirectoryName(payloadFile), "gunzip-", ".i2m");
             using (Stream input = new GZipStream(File.OpenRead(payloadFile), CompressionMode.Decompress))
             using (Stream output = File.Create(outFile))
             {

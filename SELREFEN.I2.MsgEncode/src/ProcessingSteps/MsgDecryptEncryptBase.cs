@@ -8,8 +8,9 @@ using SELREFEN.Util;
 namespace SELREFEN.I2.MsgEncode.ProcessingSteps
 {
     /// <summary>
-    /// Base of the cipher steps; TempFolder is where they write their work files (the
-    /// application's config sets it to its VolatileRoot).
+    /// Base of the cipher steps; TempFolder is where encryption writes its output (the
+    /// application's config sets it to its VolatileRoot); decryption writes beside its input, as
+    /// the other decode steps do.
     /// Descriptor &lt;Decrypt keyFile="..." iv="..."/&gt;: the payload is AES (CBC, PKCS7) encrypted
     /// with the key in keyFile (its raw bytes; a relative path is under the install root) and the
     /// initialization vector iv (base64), which encryption writes into the descriptor.
@@ -36,7 +37,7 @@ namespace SELREFEN.I2.MsgEncode.ProcessingSteps
                 {
                     aes.IV = Convert.FromBase64String(descriptor.GetAttribute("iv"));
                 }
-                string outFile = Toolbox.GetTempFileName(TempFolder, encrypt ? "encrypt-" : "decrypt-", ".payload");
+                string outFile = Toolbox.GetTempFileName(encrypt ? TempFolder : Path.GetDirectoryName(payloadFile), encrypt ? "encrypt-" : "decrypt-", ".i2m");
                 using (Stream input = File.OpenRead(payloadFile))
                 using (Stream output = new CryptoStream(File.Create(outFile), encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor(), CryptoStreamMode.Write))
                 {

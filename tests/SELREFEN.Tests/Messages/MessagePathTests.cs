@@ -25,21 +25,21 @@ namespace SELREFEN.Tests.Messages
     /// </summary>
     public class MessagePathTests
     {
-        private class ExecutionerStandIn : IExecutioner
+        internal class ExecutionerStandIn : IExecutioner
         {
             public readonly List<string> Requests = new List<string>();
             public void ExecuteAsync(string workRequest) { Requests.Add(workRequest); }
             public void Execute(string workRequest) { Requests.Add(workRequest); }
         }
 
-        private static byte[] Payload(int size)
+        internal static byte[] Payload(int size)
         {
             var bytes = new byte[size];
             new Random(size).NextBytes(bytes);
             return bytes;
         }
 
-        private static string Message(string dir, string descriptors, byte[] payload)
+        internal static string Message(string dir, string descriptors, byte[] payload)
         {
             string payloadFile = Path.Combine(dir, Guid.NewGuid() + ".xml");
             string msgFile = Path.ChangeExtension(payloadFile, ".i2m");

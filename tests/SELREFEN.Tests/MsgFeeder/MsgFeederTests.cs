@@ -1,11 +1,19 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.ServiceModel.Syndication;
+using System.Threading;
 using System.Xml;
+using SELREFEN.I2.MsgEncode.FEC;
 using SELREFEN.I2.MsgFeeder;
+using SELREFEN.I2.MsgProcessor;
 using SELREFEN.I2.Util;
 using SELREFEN.Tests.I2;
+using SELREFEN.Tests.Messages;
+using SELREFEN.Util.JobProcessor;
+using SELREFEN.Util.JobProcessor.JobFactories;
 using Xunit;
 
 namespace SELREFEN.Tests.MsgFeeder
@@ -61,6 +69,73 @@ namespace SELREFEN.Tests.MsgFeeder
             Assert.Equal(new[] { "BEUrgentTO_W_0042_KFFC", "BEUrgentSV_W_0042_KOKX" }, feed.Items.Select(i => i.Id));
             XmlNode merged = Node(((TextSyndicationContent)feed.Items.First().Content).Text);
             Assert.Equal(new[] { "GAC089", "GAC121" }, merged.SelectNodes("BEHdr/bLocations/bLocCd").Cast<XmlNode>().Select(n => n.InnerText));
+        }
+
+        [Fact]
+        public void FeedRequestBeforeAnyMessageAnswersAnEmptyFeedAndTheFeederKeepsServing()
+        {
+            string root = InstallTree.Make();
+            using (var program = InstallTree.Mono("SELREFEN.MsgFeeder.exe", "/c Config/I2AppConfig.xml", root))
+            using (var web = new WebClient())
+            {
+                try
+                {
+                    string url = "http://localhost:8000/MsgFeederWCFService/GetFeed?feedType=BEUrgent", first = null;
+                    for (int i = 0; i < 100 && first == null; i++)
+                    {
+                        try { first = web.DownloadString(url); }
+                        catch (WebException) { Thread.Sleep(200); }
+                    }
+                    foreach (string answer in new[] { first, web.DownloadString(url) })
+                    {
+                        SyndicationFeed feed = SyndicationFeed.Load(XmlReader.Create(new StringReader(answer)));
+                        Assert.Equal("BEUrgent", feed.Title.Text);
+                        Assert.Empty(feed.Items);
+                    }
+                }
+                finally
+                {
+                    Process.Start("kill", "-TERM " + program.Id).WaitForExit();
+                }
+                Assert.True(program.WaitForExit(20000), "MsgFeeder did not stop on SIGTERM");
+            }
+        }
+
+        [Fact]
+        public void EncryptedMessageOnAnI2STVHeadendIsServed()
+        {
+            string root = Root();
+            string inbox = Path.Combine(Config.VolatileRoot, "MsgIngester-7787");
+            Directory.CreateDirectory(inbox);
+            string payload = Path.Combine(root, "alert.xml");
+            Write(root, "alert.xml", DateTime.Now, Alert("TO", "W", "KFFC", "NEW", "TOR", "GAC121", "GA", DateTime.Now));
+            string keyFile = Path.Combine(root, "msg.key");
+            File.WriteAllBytes(keyFile, MessagePathTests.Payload(32));
+            string msg = MessagePathTests.Message(inbox, "<Descriptors><Decrypt keyFile=\"" + keyFile + "\"/><Gzip/>"
+                + "<Exec workRequest=\"storeData(filename={0}, datatype=BEUrgent)\"/></Descriptors>", File.ReadAllBytes(payload));
+            FecEncoder.EncodeFile(1405, 4, msg, root);
+
+            var platform = Config.Platform;
+            Config.Platform = Config.HeadendProvisionEnum.I2STV;   // as <SelrefenPlatform>I2STV</SelrefenPlatform> sets it
+            var processor = new JobProcessor();
+            try
+            {
+                processor.AddJobQueue("Routine");
+                var factories = new JobTypeFactoryDictionary();
+                factories.Add("processMsg", "Routine", typeof(MsgProcessorJob), new MsgContext());
+                processor.AddJobFactory(factories);
+                processor.Start();
+                ((JobQueue)processor.GetQueue("Routine")).Properties["ExecutionerProxy"] = new MessagePathTests.ExecutionerStandIn();
+                processor.EnqueueJobAndWait("processMsg(MsgFile=" + msg + ")");
+            }
+            finally
+            {
+                processor.Stop();
+                Config.Platform = platform;
+            }
+
+            SyndicationFeed feed = new SELREFENSyndicationFeed { feedType = "BEUrgent", feedDir = inbox + @"\..\twcfeeds\BEUrgent\" }.GetAtomFeed().Feed;
+            Assert.Equal(new[] { "BEUrgentTO_W_0042_KFFC" }, feed.Items.Select(i => i.Id));
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration.Install;
 using System.IO;
-using System.Xml;
 
 using SELREFEN.I2.Util;
 using SELREFEN.I2.RemoteManagement.WebApplications;
@@ -34,9 +33,6 @@ namespace SELREFEN.I2.RemoteManagement
 		public const int ADMIN_PORT = 9091;
 		public readonly string[] SUPPORT_USERS = new string[] { "i2Admin", "i2Support" };
 		public readonly string[] ADMIN_USERS = new string[] { "i2Admin" };
-		private int statusPort = STATUS_PORT;
-		private int supportPort = SUPPORT_PORT;
-		private int adminPort = ADMIN_PORT;
 		private HttpListenerTask webserver1;
 		private HttpListenerTask webserver2;
 		private HttpListenerTask webserver3;
@@ -50,7 +46,6 @@ namespace SELREFEN.I2.RemoteManagement
 
 			// Do the base types initialization
 			base.Setup(args);
-			ReadPorts(args);
 
 			#region Start Webserver 1 - Status
 
@@ -59,7 +54,7 @@ namespace SELREFEN.I2.RemoteManagement
 
 			//Create and add the HttpListenerTask
 			webserver1 = new HttpListenerTask(
-				statusPort,
+				STATUS_PORT,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
 				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
@@ -75,7 +70,7 @@ namespace SELREFEN.I2.RemoteManagement
 			#endregion
 
 			webserver2 = new HttpListenerTask(
-				supportPort,
+				SUPPORT_PORT,
 				true, SUPPORT_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
@@ -89,7 +84,7 @@ namespace SELREFEN.I2.RemoteManagement
 			webserver2.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.Support));
 
 			webserver3 = new HttpListenerTask(
-				adminPort,
+				ADMIN_PORT,
 				true, ADMIN_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
@@ -104,25 +99,6 @@ namespace SELREFEN.I2.RemoteManagement
 			TaskManager.StartTask(webserver1);
 			TaskManager.StartTask(webserver2);
 			TaskManager.StartTask(webserver3);
-		}
-
-		/// <summary>
-		/// The ports may be set in the config file given with "/c":
-		/// &lt;RemoteManagement&gt;&lt;Ports status="8080" support="9090" admin="9091" /&gt;&lt;/RemoteManagement&gt;
-		/// </summary>
-		private void ReadPorts(string[] args)
-		{
-			int c = Array.IndexOf(args, "/c");
-			if (c < 0 || c + 1 >= args.Length)
-				return;
-			XmlDocument doc = new XmlDocument();
-			doc.Load(SELREFEN.Util.Toolbox.GetFilePath(args[c + 1]));
-			XmlElement ports = (XmlElement)doc.SelectSingleNode("/Config/RemoteManagement/Ports");
-			if (ports == null)
-				return;
-			statusPort = Convert.ToInt32(ports.GetAttribute("status"));
-			supportPort = Convert.ToInt32(ports.GetAttribute("support"));
-			adminPort = Convert.ToInt32(ports.GetAttribute("admin"));
 		}
 
 	}

@@ -116,6 +116,7 @@ namespace SELREFEN.Tests.DataIngest
             Assert.Equal(5, phases.Count);
             Assert.Contains("Full Moon", phases);
             Assert.Equal(today, Text(dal, "DerivedDFRecord", "DF0001", "DerivedDFRecord/DFData/locValDay"));
+            Assert.Equal(today, Text(dal, "DFRecord", "DF0001", "DFRecord/DFData/locValDay"));
         }
 
         [Fact]

@@ -119,40 +119,36 @@ namespace SELREFEN.Tests.RemoteManagement
         }
 
         [Fact]
-        public void RemoteManagementServesItsPagesFromConfigPortsAndRefusesPastTheDosLimit()
+        public void RemoteManagementServesItsPagesAndRefusesPastTheDosLimit()
         {
             string root = InstallTree.Make();
-            int port = InstallTree.FreePort();
             string config = Path.Combine(root, "Config", "I2AppConfig.xml");
-            File.WriteAllText(config, File.ReadAllText(config)
-                .Replace("status=\"8080\" support=\"9090\" admin=\"9091\"", $"status=\"{port}\" support=\"{InstallTree.FreePort()}\" admin=\"{InstallTree.FreePort()}\"")
-                .Replace("requestLimit=\"15\"", "requestLimit=\"4\""));
-            using (var program = InstallTree.Mono("SELREFEN.RemoteManagement.exe", "/c Config/I2AppConfig.xml", root))
-            using (var web = new WebClient())
+            File.WriteAllText(config, File.ReadAllText(config).Replace("requestLimit=\"15\"", "requestLimit=\"4\""));
+            // its ports (80, 9090, 9091) in a network namespace of its own, as the README runs it
+            string script = "ip link set lo up; mono \"$0\" /c Config/I2AppConfig.xml >/dev/null 2>&1 & "
+                + "for i in $(seq 100); do curl -sf http://127.0.0.1/ && break; sleep 0.2; done; "
+                + "for p in /status /exec/noSuchJob /status/heid /status/heid; do echo \"== $p\"; curl -s -w ' %{http_code}' http://127.0.0.1$p; echo; done; "
+                + "kill -TERM $!; wait $!; echo \"== exit $?\"";
+            var info = new ProcessStartInfo("unshare", "-rn sh -c '" + script.Replace("'", "'\\''") + "' \"" + Path.Combine(InstallTree.Programs, "SELREFEN.RemoteManagement.exe") + "\"")
             {
-                try
-                {
-                    string url = "http://127.0.0.1:" + port;
-                    string index = null;
-                    for (int i = 0; i < 100 && index == null; i++)
-                    {
-                        try { index = web.DownloadString(url + "/"); }
-                        catch (WebException) { Thread.Sleep(200); }
-                    }
-                    Assert.Contains("<h1>I2 Status</h1>", index);
-                    var e = Assert.Throws<WebException>(() => web.DownloadString(url + "/status"));
-                    Assert.Contains("I2Service is not running", new StreamReader(e.Response.GetResponseStream()).ReadToEnd());
-                    e = Assert.Throws<WebException>(() => web.DownloadString(url + "/exec/noSuchJob"));
-                    Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)e.Response).StatusCode);
-                    Assert.Contains(" : ", web.DownloadString(url + "/status/heid"));
-                    Assert.Equal("Access Denied", web.DownloadString(url + "/status/heid"));
-                }
-                finally
-                {
-                    Process.Start("kill", "-TERM " + program.Id).WaitForExit();
-                }
-                Assert.True(program.WaitForExit(20000), "RemoteManagement did not stop on SIGTERM");
+                WorkingDirectory = root,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            string output;
+            using (var run = Process.Start(info))
+            {
+                output = run.StandardOutput.ReadToEnd();
+                Assert.True(run.WaitForExit(60000));
             }
+            string[] answers = output.Split(new[] { "== " }, StringSplitOptions.None);
+            Assert.Contains("<h1>I2 Status</h1>", answers[0]);
+            Assert.Contains("I2Service is not running", answers[1]);
+            Assert.EndsWith(" 404\n", answers[2]);
+            Assert.EndsWith("000001 : Test Headend 200\n", answers[3]);
+            Assert.EndsWith("Access Denied 200\n", answers[4]);
+            Assert.Equal("exit 0\n", answers[5]);
         }
     }
 }

@@ -87,7 +87,7 @@ namespace SELREFEN.ProcessMonitor
                 try
                 {
                     bool found = (Environment.OSVersion.Platform == PlatformID.Unix)
-                        ? File.ReadAllText("/proc/" + candidate.Id + "/cmdline").Split('\0').Contains(fileName)
+                        ? File.ReadAllText("/proc/" + candidate.Id + "/cmdline").Split('\0').Where(Path.IsPathRooted).Select(Path.GetFullPath).Contains(fileName)
                         : String.Equals(candidate.ProcessName, Path.GetFileNameWithoutExtension(fileName), StringComparison.OrdinalIgnoreCase);
                     if (found && !candidate.HasExited)
                     {

@@ -11,6 +11,7 @@ using System.Threading;
 using SELREFEN.ProcessMonitor;
 using SELREFEN.SE.Util;
 using SELREFEN.SE.Util.BackChannelEvents;
+using Toolbox = SELREFEN.Util.Toolbox;
 using Monitor = SELREFEN.ProcessMonitor.Monitor;
 using SELREFEN.Tests.I2;
 using Xunit;
@@ -274,6 +275,33 @@ namespace SELREFEN.ProcessMonitor {
             }
             finally { if (!m.IsStopCalled) m.Stop(); }
             Assert.True(File.Exists(stopped));
+        }
+
+        [Fact]
+        public void AProgramStartedThroughARelativePathIsAdoptedNotStartedAgain()
+        {
+            // The program is left running from "<root>/../run.sh", as a killed I2Service leaves the pipeline.
+            string root = Toolbox.Root, starts = Path.Combine(TestMonitor.Dir, "starts"), script = Path.Combine(TestMonitor.Dir, "run.sh");
+            File.WriteAllText(script, "#!/bin/sh\necho $$ >> " + starts + "\ntrap 'exit 0' INT TERM\nwhile :; do sleep 1; done\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            Toolbox.SetRoot(Directory.CreateDirectory(Path.Combine(TestMonitor.Dir, "bin")).FullName);
+            var running = Process.Start(new ProcessStartInfo(Toolbox.GetFilePath("../run.sh")) { UseShellExecute = false });
+            var m = Create(Settings(100, 100, false, 5, 1000), "<ServiceMode Name='Full'><Application Name='Rel' Path='../run.sh'/></ServiceMode>", null);
+            try
+            {
+                WaitFor(() => File.Exists(starts));
+                m.Start();
+                WaitFor(() => m.CurrentState == Monitor.State.Running);
+                Assert.Equal(new[] { running.Id.ToString() }, File.ReadAllLines(starts));
+                m.Stop();
+                Assert.True(running.WaitForExit(5000)); // the monitor stops the program it adopted
+            }
+            finally
+            {
+                if (!m.IsStopCalled) m.Stop();
+                if (!running.HasExited) running.Kill();
+                Toolbox.SetRoot(root);
+            }
         }
     }
 }

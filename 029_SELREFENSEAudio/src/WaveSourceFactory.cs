@@ -49,7 +49,7 @@ namespace SELREFEN.SE.Audio
             br.Close();
             fs.Close();
 
-            // Accepts only RIFF/WAVE files whose little-endian word at bytes 22-23 is 1, 2 or 6.
+            // Accepts only RIFF/WAVE files whose little-endian word at bytes 22-23 is 2 or 6.
             // Everything else gives false and is left to the MP3 check.
             if (header.Length < 24)
                 return false;
@@ -59,7 +59,7 @@ namespace SELREFEN.SE.Audio
                 header[8] == 'W' && header[9] == 'A' && header[10] == 'V' && header[11] == 'E')
             {
                 // Now check for N channels and PCM format
-                if (header[22] == 6 || header[22] == 2 || header[22] == 1)
+                if (header[22] == 6 || header[22] == 2)
                     return header[23] == 0;
             }
 

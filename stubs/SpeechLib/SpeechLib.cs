@@ -1,15 +1,17 @@
 // Stand-in for SAPI's SpeechLib, the OS speech service that TextToSpeechInterface calls: only the
 // members it uses. The voices are espeak-ng's, and Speak hands the text to espeak-ng, which writes
-// the wave file (22 kHz 16 bit mono, its own format).
+// 22 kHz 16 bit mono; NAudio turns that into the stream's format (22 kHz 16 bit, its channels).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace SpeechLib
 {
-    public enum SpeechAudioFormatType { SAFT22kHz16BitMono = 22 }
+    public enum SpeechAudioFormatType { SAFT22kHz16BitStereo = 23 }
 
     public enum SpeechStreamFileMode { SSFMOpenForRead = 0, SSFMCreateForWrite = 3 }
 
@@ -129,6 +131,12 @@ namespace SpeechLib
             if (Voice != null)
                 arguments = "-v " + Voice.Language + " " + arguments;
             RunEspeak(arguments, Text);
+            int channels = AudioOutputStream.Format == null ? 1 : 1 + ((int)AudioOutputStream.Format.Type & 1);
+            string speech = AudioOutputStream.FileName + ".mono";
+            File.Move(AudioOutputStream.FileName, speech);
+            using (var reader = new WaveFileReader(speech))
+                WaveFileWriter.CreateWaveFile16(AudioOutputStream.FileName, new MultiplexingSampleProvider(new[] { reader.ToSampleProvider() }, channels));
+            File.Delete(speech);
             return 1;
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the satellite uplink that feeds MsgIngester: makes a message from a descriptor
-// document and a payload file (SELREFEN.I2.MsgEncode: the Gzip and Decrypt descriptors are
+// document and a payload file (MsgEncoder: the Gzip and Decrypt descriptors are
 // encoded, a relative keyFile is under the working folder), FEC-encodes it in groups of 8 packets
 // and sends it as DgPacket datagrams to a multicast group through the loopback interface.
 // Packets named after the payload file (1 = the first data packet) are left out, as if lost.
@@ -32,7 +32,7 @@ namespace UplinkSender
             MsgDecryptEncryptBase.TempFolder = Path.GetTempPath();
             string msgFile = Path.GetTempFileName();
             MsgEncoder encoder = new MsgEncoder();
-            encoder.UpdateEncodeChain(new IMsgEncodeStep[] { new GzipMsgEncoderDecoder(), new MsgEncryptStep() });
+            encoder.UpdateEncodeChain(new IMsgEncodeStep[] { new GzipEncodeStep(), new MsgEncryptStep() });
             encoder.Encode(descriptors.DocumentElement, args[3], msgFile);
             FecEncoder.EncodeFile(PacketSize, FecGroupSize, msgFile, Path.GetTempPath());
             byte[] message = File.ReadAllBytes(msgFile);

@@ -16,7 +16,7 @@ namespace TextToSpeechInterface {
         }
 
         /// <summary>
-        /// Speaks text into fileName as a 22 kHz 16 bit mono wave file, with the voice whose
+        /// Speaks text into fileName as a 22 kHz 16 bit stereo wave file, with the voice whose
         /// description is voice (the default voice when it is empty or not found), rate -10..10 and
         /// volume 0..100. A failure is reported with the SapiInterfaceStatus of the failed step.
         /// </summary>
@@ -44,7 +44,7 @@ namespace TextToSpeechInterface {
                 spVoice.Volume = volume;
                 status = SapiInterfaceStatus.Error_AssignFormat;
                 SpAudioFormat format = new SpAudioFormat();
-                format.Type = SpeechAudioFormatType.SAFT22kHz16BitMono;
+                format.Type = SpeechAudioFormatType.SAFT22kHz16BitStereo;
                 SpFileStream stream = new SpFileStream();
                 stream.Format = format;
                 status = SapiInterfaceStatus.Error_BindToFile;

@@ -2,17 +2,24 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 
 using SELREFEN.Util.Logging;
 
 namespace SELREFEN.I2.MsgEncode.FEC
 {
     /// <summary>
-    /// Rebuilds the blocks of a FecEncoder file that were lost (zero or missing, so failing their
-    /// MD5) and replaces the file with the data alone.
+    /// Forward error correction in packet-sized blocks. Each block is the MD5 of the rest of the
+    /// block (16 bytes), the length of the data (4 bytes, network byte order), the group size
+    /// (4 bytes, network byte order) and content. After every group of data blocks (the last
+    /// group may be shorter) comes a parity block whose content is the XOR of theirs, so a group
+    /// survives the loss of any one of its blocks. Rebuilds the blocks that were lost (zero or
+    /// missing, so failing their MD5) and replaces the file with the data alone.
     /// </summary>
     public static class FecDecoder
     {
+        public const int HeaderSize = 24;
+
         /// <returns>false when a group lost more blocks than its parity rebuilds</returns>
         public static bool DecodeFile(int packetSize, string file, string workDir)
         {
@@ -33,7 +40,7 @@ namespace SELREFEN.I2.MsgEncode.FEC
                     }
                     int remaining = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(block, 16));
                     int groupSize = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(block, 20));
-                    int content = packetSize - FecEncoder.HeaderSize;
+                    int content = packetSize - HeaderSize;
                     byte[][] group = Enumerable.Range(0, groupSize + 1).Select(i => new byte[packetSize]).ToArray();
 
                     input.Position = 0;
@@ -46,7 +53,7 @@ namespace SELREFEN.I2.MsgEncode.FEC
                         {
                             if (ReadBlock(input, group[i]))
                             {
-                                FecEncoder.Xor(parity, group[i]);
+                                Xor(parity, group[i]);
                             }
                             else if (lost >= 0)
                             {
@@ -65,7 +72,7 @@ namespace SELREFEN.I2.MsgEncode.FEC
                         for (int i = 0; i < count; i++)
                         {
                             int length = Math.Min(content, remaining);
-                            output.Write(group[i], FecEncoder.HeaderSize, length);
+                            output.Write(group[i], HeaderSize, length);
                             remaining -= length;
                         }
                     }
@@ -84,7 +91,23 @@ namespace SELREFEN.I2.MsgEncode.FEC
         {
             int read = input.Read(block, 0, block.Length);
             Array.Clear(block, read, block.Length - read);
-            return FecEncoder.Hash(block).SequenceEqual(block.Take(16));
+            return Hash(block).SequenceEqual(block.Take(16));
+        }
+
+        public static byte[] Hash(byte[] block)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                return md5.ComputeHash(block, 16, block.Length - 16);
+            }
+        }
+
+        public static void Xor(byte[] into, byte[] block)
+        {
+            for (int i = HeaderSize; i < block.Length; i++)
+            {
+                into[i] ^= block[i];
+            }
         }
     }
 }

@@ -9,7 +9,7 @@ namespace SELREFEN.I2.MsgEncode.ProcessingSteps
     /// <summary>
     /// Descriptor &lt;Gzip/&gt;: the payload is gzip compressed.
     /// </summary>
-    public class GzipMsgEncoderDecoder : IMsgDecodeStep, IMsgEncodeStep
+    public class GzipMsgEncoderDecoder : IMsgDecodeStep
     {
         public string Tag
         {

@@ -53,7 +53,7 @@ namespace SELREFEN.Tests.Audio
         [Fact]
         public void ClipsAndPausesAreJoinedInTheWritersFormatAndTimed()
         {
-            string mono = Tone(22050, 1, 0.5), stereo = Tone(44100, 2, 0.25);
+            string first = Tone(22050, 2, 0.5), stereo = Tone(44100, 2, 0.25), mono = Tone(22050, 1, 0.1);
             string output = Path.Combine(Path.GetTempPath(), "composed-" + Guid.NewGuid().ToString("N") + ".wav");
             try
             {
@@ -62,7 +62,7 @@ namespace SELREFEN.Tests.Audio
                 Assert.InRange(mp3Only.TotalTime.TotalSeconds, 0.4, 0.55);
 
                 var composer = new AudioComposer();
-                composer.AddClip(mono);
+                composer.AddClip(first);
                 composer.AddPause(300);
                 composer.AddClip(stereo);
                 composer.AddClip(Mp3);
@@ -74,7 +74,7 @@ namespace SELREFEN.Tests.Audio
                 {
                     Assert.Equal(new WaveFormat(48000, 16, 6), reader.WaveFormat);
                     Assert.InRange((reader.TotalTime - composer.TotalTime).TotalMilliseconds, -10, 10);
-                    // Read on from where the last read stopped. The mono clip (0 - 0.5 s), resampled
+                    // Read on from where the last read stopped. The first clip (0 - 0.5 s), resampled
                     // and spread to all 6 channels, keeps its 440 Hz and its level.
                     ISampleProvider samples = reader.ToSampleProvider();
                     float[] clip = Samples(samples, 0.1, 0.4);
@@ -87,9 +87,11 @@ namespace SELREFEN.Tests.Audio
                 }
 
                 Assert.Throws<FormatException>(() => composer.AddClip(Path.Combine(SELREFEN.Tests.I2.InstallTree.Shipped, "Config", "I2AppConfig.xml")));
+                Assert.Throws<FormatException>(() => composer.AddClip(mono));   // a wave of 2 or 6 channels only
             }
             finally
             {
+                File.Delete(first);
                 File.Delete(mono);
                 File.Delete(stereo);
                 File.Delete(output);

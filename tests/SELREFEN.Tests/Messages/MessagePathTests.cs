@@ -47,7 +47,7 @@ namespace SELREFEN.Tests.Messages
             var doc = new XmlDocument();
             doc.LoadXml(descriptors);
             var encoder = new MsgEncoder();
-            encoder.UpdateEncodeChain(new IMsgEncodeStep[] { new GzipMsgEncoderDecoder(), new MsgEncryptStep() });
+            encoder.UpdateEncodeChain(new IMsgEncodeStep[] { new GzipEncodeStep(), new MsgEncryptStep() });
             encoder.Encode(doc.DocumentElement, payloadFile, msgFile);
             return msgFile;
         }

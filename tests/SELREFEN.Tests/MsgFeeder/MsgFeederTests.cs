@@ -6,7 +6,7 @@ using System.Net;
 using System.ServiceModel.Syndication;
 using System.Threading;
 using System.Xml;
-using SELREFEN.I2.MsgEncode.FEC;
+using UplinkSender;
 using SELREFEN.I2.MsgFeeder;
 using SELREFEN.I2.MsgProcessor;
 using SELREFEN.I2.Util;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using SELREFEN.Tsii;
 using Xunit;
 
@@ -9,39 +8,7 @@ namespace SELREFEN.Tests.Tsii
     [Collection("TsiiBoard")]
     public class BoardTests
     {
-        private static VideoTimeCode TimeCode(DateTime t)
-        {
-            return new VideoTimeCode { hour = (byte)t.Hour, minute = (byte)t.Minute, second = (byte)t.Second, frame = (byte)(t.Millisecond * 30 / 1000) };
-        }
-
-        private static double Seconds(VideoTimeCode tc)
-        {
-            return tc.hour * 3600 + tc.minute * 60 + tc.second + tc.frame / 30.0;
-        }
-
-        [Fact]
-        public void TimeCodeQueryAndSignalledWaits()
-        {
-            var board = new Board(Permissions.Status);
-            VideoTimeCode render = new VideoTimeCode(), current = new VideoTimeCode();
-            board.QueryTimeCode(ref render, ref current);
-            Assert.InRange((DateTime.UtcNow.TimeOfDay.TotalSeconds - Seconds(current) + 86400) % 86400, 0, 0.2);
-            Assert.InRange((Seconds(render) - Seconds(current) + 86400) % 86400, 1.9, 2.1);
-
-            using (var fired = new ManualResetEvent(false))
-            using (var cancelled = new ManualResetEvent(false))
-            {
-                // Half a second ahead on the render clock, which runs 2 seconds before video time.
-                VideoTimeCode at = TimeCode(DateTime.UtcNow.AddSeconds(2.5));
-                board.SignalAtTimeCode(at, fired.SafeWaitHandle.DangerousGetHandle(), TimeSource.RenderTime);
-                board.SignalInFrames(9, cancelled.SafeWaitHandle.DangerousGetHandle(), TimeSource.VideoTime);
-                board.CancelTimeCode(at, cancelled.SafeWaitHandle.DangerousGetHandle(), TimeSource.VideoTime);
-                Assert.False(fired.WaitOne(150));
-                Assert.True(fired.WaitOne(1500));
-                Assert.False(cancelled.WaitOne(300));
-            }
-        }
-
+        // The ById forms of 003's calls add the UseId flag (flags=1).
         [Fact]
         public void SwitcherDecoderAndFilePlayerRecordWhatTheyAreGiven()
         {

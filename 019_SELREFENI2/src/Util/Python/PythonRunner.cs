@@ -151,55 +151,28 @@ public class PythonRunner : Disposable
       Log.Error(ex.Message);
       return null;
     }
-    finally
-    {
-    }
 
     return module;
   }
 
   public void Execute(string code)
   {
-    try
-    {
-      pe.Execute(code, defaultModule);
-    }
-    finally
-    {
-    }
+    pe.Execute(code, defaultModule);
   }
 
   public void Execute(string code, ScriptScope mod)
   {
-    try
-    {
-      pe.Execute(code, mod);
-    }
-    finally
-    {
-    }
+    pe.Execute(code, mod);
   }
 
   public T EvaluateAs<T>(string expression)
   {
-    try
-    {
-      return pe.Execute<T>(expression, defaultModule);
-    }
-    finally
-    {
-    }
+    return pe.Execute<T>(expression, defaultModule);
   }
 
   public T EvaluateAs<T>(string expression, ScriptScope mod)
   {
-    try
-    {
-      return pe.Execute<T>(expression, mod);
-    }
-    finally
-    {
-    }
+    return pe.Execute<T>(expression, mod);
   }
 
   static OnError ax;

@@ -138,7 +138,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 		protected void OpenAndInitDb()
 		{
 			string connStr = string.Format(
-				"data source={0}; Cache Size=250; page size=32768;Synchronous=Full;Enlist=False;",
+				"data source={0}; Cache Size=250; page size=32768;Synchronous=Full;",
 				dbFile);
 
 			try

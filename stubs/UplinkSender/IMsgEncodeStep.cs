@@ -1,6 +1,7 @@
+// Part of the uplink stand-in (stubs/UplinkSender): the encode steps of its MsgEncoder.
 using System.Xml;
 
-namespace SELREFEN.I2.MsgEncode
+namespace UplinkSender
 {
     /// <summary>
     /// The inverse of the decode step with the same Tag; it may add what decoding needs to the descriptor.

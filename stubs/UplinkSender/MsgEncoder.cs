@@ -1,3 +1,4 @@
+// Part of the uplink stand-in (stubs/UplinkSender): makes the message files that MsgDecoder (SELREFEN.I2.MsgEncode) reads.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,7 +8,7 @@ using System.Xml;
 
 using SELREFEN.Util;
 
-namespace SELREFEN.I2.MsgEncode
+namespace UplinkSender
 {
     /// <summary>
     /// Makes the message files that MsgDecoder reads: the payload goes through the encode step of

@@ -1,20 +1,19 @@
+// Part of the uplink stand-in (stubs/UplinkSender): FEC-encodes a message for the packets it sends.
 using System;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 
-namespace SELREFEN.I2.MsgEncode.FEC
+using SELREFEN.I2.MsgEncode.FEC;
+
+namespace UplinkSender
 {
     /// <summary>
-    /// Forward error correction in packet-sized blocks. Each block is the MD5 of the rest of the
-    /// block (16 bytes), the length of the data (4 bytes, network byte order), the group size
-    /// (4 bytes, network byte order) and content. After every group of data blocks (the last
-    /// group may be shorter) comes a parity block whose content is the XOR of theirs, so a group
-    /// survives the loss of any one of its blocks.
+    /// The blocks that FecDecoder reads: after every group of data blocks (the last group may be
+    /// shorter) a parity block whose content is the XOR of theirs.
     /// </summary>
     public static class FecEncoder
     {
-        internal const int HeaderSize = 24;
+        private const int HeaderSize = FecDecoder.HeaderSize;
 
         /// <summary>Replaces the file with its FEC blocks.</summary>
         public static void EncodeFile(int packetSize, int groupSize, string file, string workDir)
@@ -30,7 +29,7 @@ namespace SELREFEN.I2.MsgEncode.FEC
                 while (input.Read(block, HeaderSize, packetSize - HeaderSize) > 0)
                 {
                     Seal(block, dataLength, groupSize, output);
-                    Xor(parity, block);
+                    FecDecoder.Xor(parity, block);
                     Array.Clear(block, 0, packetSize);
                     if (++inGroup == groupSize || input.Position == dataLength)
                     {
@@ -48,24 +47,8 @@ namespace SELREFEN.I2.MsgEncode.FEC
         {
             Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(dataLength)), 0, block, 16, 4);
             Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(groupSize)), 0, block, 20, 4);
-            Array.Copy(Hash(block), block, 16);
+            Array.Copy(FecDecoder.Hash(block), block, 16);
             output.Write(block, 0, block.Length);
-        }
-
-        internal static byte[] Hash(byte[] block)
-        {
-            using (MD5 md5 = MD5.Create())
-            {
-                return md5.ComputeHash(block, 16, block.Length - 16);
-            }
-        }
-
-        internal static void Xor(byte[] into, byte[] block)
-        {
-            for (int i = HeaderSize; i < block.Length; i++)
-            {
-                into[i] ^= block[i];
-            }
         }
     }
 }

@@ -143,6 +143,10 @@ namespace SELREFEN.Util
                 {
                     signalThread = new Thread(WaitForSignals) { IsBackground = true, Name = "Signals" };
                     signalThread.Start();
+                    // Mono's Environment.Exit ends the process only once every other managed thread
+                    // is suspended, which a thread serving a WCF call never is: the process ends
+                    // here, after the exit handlers, with the exit code.
+                    AppDomain.CurrentDomain.ProcessExit += (s, e) => Stdlib.exit(Environment.ExitCode);
                 }
             }
             return true;

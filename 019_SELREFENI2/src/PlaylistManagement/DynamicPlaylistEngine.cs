@@ -213,11 +213,22 @@ namespace SELREFEN.I2.PlaylistManagement
                 ? new DirectoryInfo(source).GetFiles().OrderByDescending(f => f.Name).Take(dataRef.ImageSeq.MaxImages).OrderBy(f => f.Name)
                 : Enumerable.Empty<FileInfo>();
             XmlDocument doc = new XmlDocument();
-            XmlElement list = XmlUtil.CreateElement(XmlUtil.CreateElement(doc, ImageSequenceType), "Images");
+            XmlElement sequence = XmlUtil.CreateElement(doc, ImageSequenceType);
+            XmlElement list = XmlUtil.CreateElement(sequence, "Images");
             foreach (FileInfo image in images)
             {
-                XmlUtil.CreateAttribute(XmlUtil.CreateElement(list, "Image"), "path", Path.Combine(Config.ImageCutsRoot, folder, dataRef.ResolvedKey, image.Name));
+                XmlUtil.CreateAttribute(XmlUtil.CreateElement(list, "Image"), "path", Path.GetFullPath(Path.Combine(Config.ImageCutsRoot, folder, dataRef.ResolvedKey, image.Name)));
             }
+            // The render controller's image clip plays the loop file (the cuts in order, one a line)
+            // from the first image's time to the last's (UTC); loopValidTime "0" (no image) hides it.
+            string loopFile = Path.GetFullPath(Path.Combine(Config.ImageCutsRoot, folder, dataRef.ResolvedKey + ".vln"));
+            Directory.CreateDirectory(Path.GetDirectoryName(loopFile));
+            File.WriteAllLines(loopFile, list.ChildNodes.Cast<XmlElement>().Select(i => i.GetAttribute("path")));
+            var times = images.Select(i => i.LastWriteTimeUtc.ToString("yyyyMMddHHmm")).ToList();
+            XmlUtil.CreateElement(sequence, "VlnFile", loopFile);
+            XmlUtil.CreateElement(sequence, "firstImageTime", times.FirstOrDefault() ?? "");
+            XmlUtil.CreateElement(sequence, "lastImageTime", times.LastOrDefault() ?? "");
+            XmlUtil.CreateElement(sequence, "loopValidTime", times.LastOrDefault() ?? "0");
             dataRef.Data = doc;
         }
     }

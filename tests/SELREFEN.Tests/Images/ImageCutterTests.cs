@@ -93,13 +93,15 @@ namespace SELREFEN.Tests.Images
             Config.LoadConfigFile(Path.Combine(root, "Config", "I2AppConfig.xml"));
             Toolbox.SetRoot(root);
             XmlDocument playlist = new PlaylistBuilder(new DataAccessLayer(), new PlaylistParameters("p1", "Local", 300)).GeneratePlaylist();
-            AppDomain.CurrentDomain.SetData("imageRef", playlist.SelectSingleNode("//Ref[@type='LocalImageSequence']/LocalImageSequence/Images/Image") != null);
+            AppDomain.CurrentDomain.SetData("imageRef", playlist.SelectSingleNode("//Ref[@type='LocalImageSequence']/LocalImageSequence").OuterXml);
         }
 
-        [Fact]
-        public void PlaylistGenerationCutsTheImagesOfAMapProduct()
+        /// <summary>
+        /// A radar map product (Theme Local) of 300 frames over the 2 newest of three source images,
+        /// r1..r3.tif, made at 12:10, 12:20 and 12:30 UTC; returns their folder.
+        /// </summary>
+        private static string RadarProduct(string root)
         {
-            string root = NewInstall();
             string managed = Path.Combine(root, "Managed");
             File.WriteAllText(Path.Combine(managed, "Config", "ImageSequenceDefs.xml"), @"<ImageSequenceDefs><ImageSequenceDef type='Radar' area='se'>
                 <LowerLeftLong>-90</LowerLeftLong><LowerLeftLat>30</LowerLeftLat><UpperRightLong>-80</UpperRightLong><UpperRightLat>40</UpperRightLat>
@@ -111,18 +113,30 @@ namespace SELREFEN.Tests.Images
             File.WriteAllText(Path.Combine(managed, "Themes", "Local.xml"), "<Theme><Window id='Main' repeat='false'><ProdGroup>RadarMap</ProdGroup></Window></Theme>");
             string images = Path.Combine(Config.ImageRoot, "Radar.se");
             Directory.CreateDirectory(images);
-            foreach (string name in new[] { "r1.tif", "r2.tif", "r3.tif" })
+            for (int i = 1; i <= 3; i++)
+            {
                 using (var image = new Bitmap(400, 489))
-                    image.Save(Path.Combine(images, name), ImageFormat.Tiff);
+                    image.Save(Path.Combine(images, "r" + i + ".tif"), ImageFormat.Tiff);
+                File.SetLastWriteTimeUtc(Path.Combine(images, "r" + i + ".tif"), new DateTime(2025, 6, 1, 12, 10 * i, 0, DateTimeKind.Utc));
+            }
+            return images;
+        }
+
+        [Fact]
+        public void PlaylistGenerationCutsTheImagesOfAMapProduct()
+        {
+            string root = NewInstall();
+            RadarProduct(root);
 
             // The builder binds its image tables to the install tree of its first use, as a program has one:
             // the generation runs in an application domain of its own.
             AppDomain domain = AppDomain.CreateDomain("playlist", null, AppDomain.CurrentDomain.SetupInformation);
+            var sequence = new XmlDocument();
             try
             {
                 domain.SetData("root", root);
                 domain.DoCallBack(GenerateLocalPlaylist);
-                Assert.True((bool)domain.GetData("imageRef"));
+                sequence.LoadXml((string)domain.GetData("imageRef"));
             }
             finally
             {
@@ -130,6 +144,37 @@ namespace SELREFEN.Tests.Images
             }
             string cuts = Path.Combine(Config.ImageCutsRoot, "Radar.se", "W85-N35-301");
             Assert.Equal(new[] { "r2.tif", "r3.tif" }, Directory.GetFiles(cuts).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+
+            // The render controller's image clip gets the loop file of the cuts in order and their times.
+            var data = new[] { "VlnFile", "firstImageTime", "lastImageTime", "loopValidTime" }.Select(n => sequence.DocumentElement[n]?.InnerText).ToArray();
+            Assert.Equal(new[] { Path.Combine(cuts, "r2.tif"), Path.Combine(cuts, "r3.tif") }, File.ReadAllLines(data[0]));
+            Assert.Equal(new[] { "202506011220", "202506011230", "202506011230" }, data.Skip(1));
+        }
+
+        [Fact]
+        public void ABadSourceImageEndsTheExecutionerWithCode1WhileLoadPresWaits()
+        {
+            string root = NewInstall();
+            File.WriteAllText(Path.Combine(RadarProduct(root), "r4.tif"), "not an image");
+            using (var executioner = InstallTree.Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
+            {
+                try
+                {
+                    SELREFEN.Tests.Jobs.ExecutionerTests.WaitForPort(8082);
+                    using (var exec = InstallTree.Mono("exec.exe", "-config: Config/I2AppConfig.xml \"loadPres(PresentationId=p1,Flavor=Local,Duration=300)\"", root))
+                    {
+                        // GDI+ reports a file that is no image as out of memory: the image cutter ends the
+                        // process, for the process monitor to start a new one.
+                        Assert.True(executioner.WaitForExit(60000), "the Executioner did not exit");
+                        Assert.Equal(1, executioner.ExitCode);
+                        Assert.True(exec.WaitForExit(60000));
+                    }
+                }
+                finally
+                {
+                    if (!executioner.HasExited) executioner.Kill();
+                }
+            }
         }
 
         [Fact]

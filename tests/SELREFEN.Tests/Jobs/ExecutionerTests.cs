@@ -24,7 +24,7 @@ namespace SELREFEN.Tests.Jobs
             }
         }
 
-        private static void WaitForPort(int port)
+        internal static void WaitForPort(int port)
         {
             for (int i = 0; i < 100; i++)
             {

@@ -90,7 +90,10 @@ namespace SELREFEN.Tests.RenderController
         public void PlaylistFileModeRunsThePlaylistOnTheEngineAndExits()
         {
             File.WriteAllText(Path.Combine(fixture.Root, "bad.xml"), "<RenderControl><LoadPlaylist id=\"bad\"><Window id=\"1\"/></LoadPlaylist></RenderControl>");
-            File.WriteAllText(Path.Combine(fixture.Root, "playlist.xml"), "<RenderControl>" + Playlist("file", 30, "h0") +
+            // A radar loop as playlist generation writes it for an ImageClip ref
+            string loop = "<Ref name=\"ImageClip.map.1/3.\" type=\"LocalImageSequence\" resolvedKey=\"W85-N35-301\"><LocalImageSequence><Images/>" +
+                "<VlnFile>/cuts/loop.vln</VlnFile><firstImageTime>202506011220</firstImageTime><lastImageTime>202506011230</lastImageTime><loopValidTime>202506011230</loopValidTime></LocalImageSequence></Ref>";
+            File.WriteAllText(Path.Combine(fixture.Root, "playlist.xml"), "<RenderControl>" + Playlist("file", 30, "h0").Replace("</Ref></Refs></Scene><Scene id=\"crawl\"", "</Ref>" + loop + "</Refs></Scene><Scene id=\"crawl\"") +
                 "<RunPlaylist id=\"file\" startTime=\"" + At(DateTime.UtcNow.AddSeconds(5)) + "\"/></RenderControl>");
             foreach (string file in new[] { "bad.xml", "playlist.xml" })
             {
@@ -110,6 +113,8 @@ namespace SELREFEN.Tests.RenderController
             Assert.Contains("Error processing RenderControl document bad.xml", File.ReadAllText(Path.Combine(fixture.Root, "Logs", "RenderController.log")));
             var log = fixture.Engine.Log;
             Assert.Contains(log, l => l.Contains("headlines[h0] = {{text = \"\"h0\"\";}};"));
+            foreach (string clip in new[] { "imageLoadFileName SET /cuts/loop.vln", "sStartTime SET 2025_06_01_12:20", "sEndTime SET 2025_06_01_12:30", "init INVOKE" })
+                Assert.Contains(log, l => l.Contains("*TREE*1/3*FUNCTION*imageClip*" + clip));
             Assert.Contains(log, l => l.Contains("timed command") && l.Contains("runs: RENDERER*1*OBJECT SET SCENE*#"));
             Assert.Contains(log, l => l.Contains("runs: RENDERER*1*OBJECT SET =>"));
             Assert.Contains(log, l => l.Contains(" UNLOAD"));

@@ -118,7 +118,8 @@ namespace SELREFEN.Tests.StarBundles
                 {
                     Config.DeleteStarBundleOnHookFailure = deleteOnFailure;
                     string name = "Managed_" + deleteOnFailure;
-                    Stage(name, Action("Update", "Config/StarFlags.xml", DateTime.Now.ToString("s")), "Config/StarFlags.xml", "<StarFlags><Flag>x</Flag></StarFlags>");
+                    // a later version of other bad flags each time, so the hook checks it again
+                    Stage(name, Action("Update", "Config/StarFlags.xml", deleteOnFailure ? "2024-01-02T00:00:00" : "2024-01-01T00:00:00"), "Config/StarFlags.xml", $"<StarFlags><Flag>{name}</Flag></StarFlags>");
                     Apply();
                     Assert.Empty(StarBundleManager.listPendingStarBundles());
                     Assert.Equal(!deleteOnFailure, File.Exists(Path.Combine(Config.StarBundleInvalidBundles, name + ".zip")));

@@ -483,7 +483,7 @@ class DirectorSoundClipReader
 	}
 }
 
-class DirectorSoundTrack : IDirectorSoundTrack
+partial class DirectorSoundTrack : IDirectorSoundTrack
 {
 	private int channel;
 	private int id;
@@ -557,7 +557,7 @@ partial class Director : IDirector
 	}
 }
 
-class Stage : IStage
+partial class Stage : IStage
 {
 	private int id;
 	private IScene scene;
@@ -824,7 +824,7 @@ partial class Scene : IScene
 	}
 }
 
-public class I2SceneExporter : ISceneExporter
+public partial class I2SceneExporter : ISceneExporter
 {
 	private unsafe CPathRename* exporter;
 	private SharpSceneExport.SharpSceneExport sharpExporter;

@@ -1,10 +1,10 @@
 // Stand-in for the render engine (a host program), doing the engine's part for the scene tools:
 //   mono SceneHost.exe export <scene.xml> [x y width height]
-//       the scene plug-in's export (as 006 runs SharpSceneExport): Save over the scene file's path
-//       (writes <scene>_SceneRefs.xml, _SceneLayout.xml, _SceneDataGraph.xml), then Dump and DumpFull;
-//       the window is 0 0 1920 1080 unless given
+//       loads the scene plug-in (006) on the scene and calls its I2SceneExporter: Save over the scene
+//       file's path (writes <scene>_SceneRefs.xml, _SceneLayout.xml, _SceneDataGraph.xml), then Dump
+//       and DumpFull; the window is 0 0 1920 1080 unless given
 //   mono SceneHost.exe sdpath <scene.xml> <oldPath> <newPath>
-//       the plug-in's path rename (SDPath); the renamed scene is saved back to its file
+//       the plug-in's path rename (I2SceneExporter.SDPath); the renamed scene is saved back to its file
 //   mono SceneHost.exe remoting <dataFolder> [port]
 //       the engine's remoting service (038) on tcp://localhost:2901/Galvavik (or the port given),
 //       serving the folders image, scene, ... under dataFolder, until stopped
@@ -16,15 +16,6 @@ namespace SceneHost
     using System.Linq;
     using System.Runtime.Remoting.Channels.Tcp;
     using System.Threading;
-    using ISceneExport;
-
-    public class SceneExporter : ISceneExporter
-    {
-        public SceneExporter(IScene scene) { Scene = scene; }
-
-        public IScene Scene { get; private set; }
-        public void Log(string msg) { Console.WriteLine("engine log: " + msg); }
-    }
 
     static class Program
     {
@@ -33,7 +24,7 @@ namespace SceneHost
             if (args.Length >= 2 && args[0] == "export")
             {
                 SceneFile scene = new SceneFile(args[1]);
-                var export = new global::SharpSceneExport.SharpSceneExport(new SceneExporter(scene));
+                I2SceneExporter export = scene.LoadPlugin();
                 float[] window = (args.Length >= 6 ? args.Skip(2).Take(4) : new[] { "0", "0", "1920", "1080" }).Select(a => float.Parse(a, CultureInfo.InvariantCulture)).ToArray();
                 Console.WriteLine(export.Save(scene.Path, window[0], window[1], window[2], window[3]));
                 export.Dump();
@@ -45,7 +36,7 @@ namespace SceneHost
             if (args.Length == 4 && args[0] == "sdpath")
             {
                 SceneFile scene = new SceneFile(args[1]);
-                Console.WriteLine(new global::SharpSceneExport.SharpSceneExport(new SceneExporter(scene)).SDPath(args[2], args[3]));
+                Console.WriteLine(scene.LoadPlugin().SDPath(args[2], args[3]));
                 scene.Save();
                 return 0;
             }

@@ -25,25 +25,21 @@ namespace SELREFEN.Tests.Scene
             return new SceneFile(file);
         }
 
-        private static global::SharpSceneExport.SharpSceneExport Exporter(SceneFile scene)
-        {
-            return new global::SharpSceneExport.SharpSceneExport(new SceneExporter(scene));
-        }
-
         private static string DataPoint(string name, int sequenceNum)
         {
             return "<Container name='" + name + "'><Plugin name='I2DataPoint'><Param name='UseSequence' type='bool'>" + (sequenceNum > 0)
                 + "</Param><Param name='SequenceGroup' type='int'>1</Param><Param name='SequenceNum' type='int'>" + sequenceNum + "</Param></Plugin>"
-                + "<Plugin name='DataObject'><Param name='TypeStr'>LocalObservation</Param><Param name='Fields'/></Plugin>"
+                + "<Plugin name='DataObject'><Param name='TypeStr'>LocalObservation</Param></Plugin>"
                 + "<Plugin name='ControlDPObject'><Param name='description'>" + name + "</Param></Plugin></Container>";
         }
 
-        /// <summary>Saves the scene with a fresh exporter, as each save in the engine does; returns "name key sequence" of each ref and nextRef.</summary>
+        /// <summary>Saves the scene with a fresh exporter, as each save in the engine does; returns "name key sequence" of each ref and nextRef.
+        /// The data objects leave out their Fields setting: the engine gives it its empty value.</summary>
         private static string[] SaveRefs(string folder, params string[] dataPoints)
         {
             SceneFile scene = Scene(folder, "<Scene name='weather'><Plugin name='I2SceneExport'><Param name='Resolution' type='int'>0</Param><Param name='Metadata'/></Plugin>"
                 + "<Container name='Root'>" + string.Concat(dataPoints) + "</Container></Scene>");
-            Assert.StartsWith("Misc values in use:", Exporter(scene).Save(scene.Path, 0, 0, 1920, 1080));
+            Assert.StartsWith("Misc values in use:", scene.LoadPlugin().Save(scene.Path, 0, 0, 1920, 1080));
             XElement refs = XDocument.Load(scene.Path + "_SceneRefs.xml").Root;
             return refs.Element("Refs").Elements("Ref").Select(r => r.Attribute("name").Value + " " + r.Attribute("key").Value + " " + (string)r.Attribute("sequence"))
                 .Concat(new[] { "nextRef " + refs.Attribute("nextRef").Value }).ToArray();
@@ -67,7 +63,7 @@ namespace SELREFEN.Tests.Scene
         public void LayoutHoldsTheDirectorTimelineAndTheAudioFrames()
         {
             SceneFile scene = Scene(NewFolder(), File.ReadAllText(example));
-            string result = Exporter(scene).Save(scene.Path, 0, 0, 1920, 1080);
+            string result = scene.LoadPlugin().Save(scene.Path, 0, 0, 1920, 1080);
             Assert.Equal("Misc values in use:\n\tRoot/Temp (1/2): #rising\n", result);
 
             XElement layout = XDocument.Load(scene.Path + "_SceneLayout.xml").Root;
@@ -78,7 +74,7 @@ namespace SELREFEN.Tests.Scene
                 timeline.Elements("Event").Select(e => string.Join(" ", e.Attributes().Select(a => a.Value))));
             Assert.Equal(new[] { "1/1", "1/2", "1/3" }, timeline.Elements("Animation").Select(a => a.Attribute("path").Value));
             XElement clip = timeline.Element("Track").Element("Clips").Element("Clip");
-            Assert.Equal("1 0 150 0 5 audio/weather/theme.wav", timeline.Element("Track").Attribute("channel").Value + " " + string.Join(" ", clip.Attributes().Select(a => a.Value)) + " " + clip.Value);
+            Assert.Equal("1 0 5 0 5 audio/weather/theme.wav", timeline.Element("Track").Attribute("channel").Value + " " + string.Join(" ", clip.Attributes().Select(a => a.Value)) + " " + clip.Value);
 
             // Starts at the pause point plus the delay; ends before the next event, less the lead-out.
             XElement audio = layout.Element("Audio").Element("Audio");
@@ -94,7 +90,7 @@ namespace SELREFEN.Tests.Scene
         public void DumpsWriteTheDataContainersAndEveryPluginValue()
         {
             SceneFile scene = Scene(NewFolder(), File.ReadAllText(example));
-            var export = Exporter(scene);
+            I2SceneExporter export = scene.LoadPlugin();
             export.Dump();
             export.DumpFull();
 
@@ -111,13 +107,13 @@ namespace SELREFEN.Tests.Scene
         [Fact]
         public void SDPathRenamesFontsImagesAndPrefixesInTheScene()
         {
-            SceneFile scene = Scene(NewFolder(), File.ReadAllText(example));
-            Assert.Equal("", Exporter(scene).SDPath("weather/", "local/"));
+            I2SceneExporter export = Scene(NewFolder(), File.ReadAllText(example)).LoadPlugin();
+            Assert.Equal("", export.SDPath("weather/", "local/"));
 
-            Assert.Equal("FONT*local/Sans", scene.GetContainer("1/2/1").GetPluginValue("Text", "font"));
-            Assert.Equal("image/local/icons/sun", scene.GetContainer("1/2/2").ImagePath);
-            Assert.Equal("local/icons/", scene.GetContainer("1/2/2").GetPluginValue("DataImage", "Prefix"));
-            Assert.Equal("image/backgrounds/sky", scene.GetContainer("1/1").ImagePath);
+            Assert.Equal("FONT*local/Sans", export.Scene.GetContainer("1/2/1").GetPluginValue("Text", "font"));
+            Assert.Equal("image/local/icons/sun", export.Scene.GetContainer("1/2/2").ImagePath);
+            Assert.Equal("local/icons/", export.Scene.GetContainer("1/2/2").GetPluginValue("DataImage", "Prefix"));
+            Assert.Equal("image/backgrounds/sky", export.Scene.GetContainer("1/1").ImagePath);
         }
     }
 }

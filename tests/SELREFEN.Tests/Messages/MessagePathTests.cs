@@ -119,6 +119,31 @@ namespace SELREFEN.Tests.Messages
             Assert.False(FecDecoder.DecodeFile(Program.PacketSize, file, dir));
         }
 
+        /// <summary>
+        /// FEC-encodes each message and runs MsgProcessor's job on it, as the service queues it.
+        /// </summary>
+        internal static ExecutionerStandIn Process(string root, params string[] msgs)
+        {
+            var executioner = new ExecutionerStandIn();
+            var processor = new JobProcessor();
+            processor.AddJobQueue("Routine");
+            var factories = new JobTypeFactoryDictionary();
+            factories.Add("processMsg", "Routine", typeof(MsgProcessorJob), new MsgContext());
+            processor.AddJobFactory(factories);
+            processor.Start();
+            ((JobQueue)processor.GetQueue("Routine")).Properties["ExecutionerProxy"] = executioner;
+            try
+            {
+                foreach (string msg in msgs)
+                {
+                    FecEncoder.EncodeFile(1405, 4, msg, root);
+                    processor.EnqueueJobAndWait("processMsg(MsgFile=" + msg + ")");
+                }
+            }
+            finally { processor.Stop(); }
+            return executioner;
+        }
+
         [Fact]
         public void ProcessorJobSendsTheWorkOfMessagesForThisHeadendAndItsStarFlagsOnly()
         {
@@ -137,23 +162,7 @@ namespace SELREFEN.Tests.Messages
                        Message(root, "<Descriptors><Exec workRequest=\"b(File={0})\"/></Descriptors>", payload)));
 
             Directory.CreateDirectory(Path.Combine(root, "Logs")); // as the service's log file makes it
-            var executioner = new ExecutionerStandIn();
-            var processor = new JobProcessor();
-            processor.AddJobQueue("Routine");
-            var factories = new JobTypeFactoryDictionary();
-            factories.Add("processMsg", "Routine", typeof(MsgProcessorJob), new MsgContext());
-            processor.AddJobFactory(factories);
-            processor.Start();
-            ((JobQueue)processor.GetQueue("Routine")).Properties["ExecutionerProxy"] = executioner;
-            try
-            {
-                foreach (string msg in new[] { mine, otherHeadend, otherStar, split })
-                {
-                    FecEncoder.EncodeFile(1405, 4, msg, root);
-                    processor.EnqueueJobAndWait("processMsg(MsgFile=" + msg + ")");
-                }
-            }
-            finally { processor.Stop(); }
+            ExecutionerStandIn executioner = Process(root, mine, otherHeadend, otherStar, split);
 
             Assert.Equal(3, executioner.Requests.Count);
             Assert.StartsWith("storeData(File=", executioner.Requests[0]);

@@ -6,14 +6,10 @@ using System.Net;
 using System.ServiceModel.Syndication;
 using System.Threading;
 using System.Xml;
-using UplinkSender;
 using SELREFEN.I2.MsgFeeder;
-using SELREFEN.I2.MsgProcessor;
 using SELREFEN.I2.Util;
 using SELREFEN.Tests.I2;
 using SELREFEN.Tests.Messages;
-using SELREFEN.Util.JobProcessor;
-using SELREFEN.Util.JobProcessor.JobFactories;
 using Xunit;
 
 namespace SELREFEN.Tests.MsgFeeder
@@ -113,24 +109,15 @@ namespace SELREFEN.Tests.MsgFeeder
             File.WriteAllBytes(keyFile, MessagePathTests.Payload(32));
             string msg = MessagePathTests.Message(inbox, "<Descriptors><Decrypt keyFile=\"" + keyFile + "\"/><Gzip/>"
                 + "<Exec workRequest=\"storeData(filename={0}, datatype=BEUrgent)\"/></Descriptors>", File.ReadAllBytes(payload));
-            FecEncoder.EncodeFile(1405, 4, msg, root);
 
             var platform = Config.Platform;
             Config.Platform = Config.HeadendProvisionEnum.I2STV;   // as <SelrefenPlatform>I2STV</SelrefenPlatform> sets it
-            var processor = new JobProcessor();
             try
             {
-                processor.AddJobQueue("Routine");
-                var factories = new JobTypeFactoryDictionary();
-                factories.Add("processMsg", "Routine", typeof(MsgProcessorJob), new MsgContext());
-                processor.AddJobFactory(factories);
-                processor.Start();
-                ((JobQueue)processor.GetQueue("Routine")).Properties["ExecutionerProxy"] = new MessagePathTests.ExecutionerStandIn();
-                processor.EnqueueJobAndWait("processMsg(MsgFile=" + msg + ")");
+                MessagePathTests.Process(root, msg);
             }
             finally
             {
-                processor.Stop();
                 Config.Platform = platform;
             }
 

@@ -136,6 +136,12 @@ namespace SELREFEN.Util
                 if (unixHandler == handler) unixHandler = null;
                 return true;
             }
+            // mono-service runs a service in an application domain of its own and, as the service
+            // control manager does, stops it on SIGINT or SIGTERM through OnStop alone.
+            if (!AppDomain.CurrentDomain.IsDefaultAppDomain())
+            {
+                return true;
+            }
             unixHandler = handler;
             lock (typeof(Toolbox))
             {

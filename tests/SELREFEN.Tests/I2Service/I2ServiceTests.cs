@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -78,6 +79,36 @@ namespace SELREFEN.Tests.I2Service
                 if (!monitor.IsStopCalled) monitor.Stop();
                 host.Stop();
             }
+        }
+
+        [Fact]
+        public void UnderMonoServiceAKillStopsTheServiceOnceThroughOnStopAndThenItsProcessEnds()
+        {
+            string root = InstallTree.Make(), script = Path.Combine(root, "run.sh");
+            File.WriteAllText(script, "#!/bin/sh\ntouch " + root + "/started\ntrap 'exit 0' INT TERM\nwhile :; do sleep 1; done\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            WriteMonitorConfig(root, 1, "<Application Name='Run' Path='" + script + "'/>");
+            // as the README runs it, in a network and pid namespace of its own; kill is the stop
+            string run = "ip link set lo up; mono-service -d:. -l:lock \"$0\"; "
+                + "for i in $(seq 150); do [ -e started ] && break; sleep 0.2; done; "
+                + "kill $(cat lock); for i in $(seq 100); do pgrep -f 'mono-service[.]exe|/run[.]sh' >/dev/null || break; sleep 0.2; done; "
+                + "echo left: $(pgrep -f 'mono-service[.]exe|/run[.]sh')";
+            var info = new ProcessStartInfo("unshare", "-rnpf --mount-proc sh -c '" + run.Replace("'", "'\\''") + "' \"" + Path.Combine(InstallTree.Programs, "SELREFEN.I2Service.exe") + "\"")
+            {
+                WorkingDirectory = root,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(info))
+            {
+                Assert.Equal("left:", process.StandardOutput.ReadToEnd().Trim());
+                Assert.True(process.WaitForExit(60000));
+            }
+            string log = File.ReadAllText(Path.Combine(root, "Logs", "I2Service.log"));
+            Assert.Contains("Process Run Uptime", log);
+            Assert.Contains("Exiting...", log);
+            Assert.DoesNotContain("CTRL_SHUTDOWN_EVENT", log);
         }
 
         [Fact]

@@ -88,12 +88,12 @@ namespace SELREFEN.Tests.I2Service
             File.WriteAllText(script, "#!/bin/sh\ntouch " + root + "/started\ntrap 'exit 0' INT TERM\nwhile :; do sleep 1; done\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
             WriteMonitorConfig(root, 1, "<Application Name='Run' Path='" + script + "'/>");
-            // as the README runs it, in a network and pid namespace of its own; kill is the stop
-            string run = "ip link set lo up; mono-service -d:. -l:lock \"$0\"; "
+            // as the README runs it, in a network namespace of its own; kill is the stop
+            string run = "ip link set lo up; mono-service -d:$PWD -l:$PWD/lock \"$0\"; "
                 + "for i in $(seq 150); do [ -e started ] && break; sleep 0.2; done; "
-                + "kill $(cat lock); for i in $(seq 100); do pgrep -f 'mono-service[.]exe|/run[.]sh' >/dev/null || break; sleep 0.2; done; "
-                + "echo left: $(pgrep -f 'mono-service[.]exe|/run[.]sh')";
-            var info = new ProcessStartInfo("unshare", "-rnpf --mount-proc sh -c '" + run.Replace("'", "'\\''") + "' \"" + Path.Combine(InstallTree.Programs, "SELREFEN.I2Service.exe") + "\"")
+                + "kill $(cat lock); for i in $(seq 100); do pgrep -f $PWD/ >/dev/null || break; sleep 0.2; done; "
+                + "echo left: $(pgrep -f $PWD/); pkill -9 -f $PWD/";
+            var info = new ProcessStartInfo("unshare", "-rn sh -c '" + run.Replace("'", "'\\''") + "' \"" + Path.Combine(InstallTree.Programs, "SELREFEN.I2Service.exe") + "\"")
             {
                 WorkingDirectory = root,
                 UseShellExecute = false,

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using SELREFEN.I2.Util;
+using Xunit;
 
 namespace SELREFEN.Tests.I2
 {
@@ -31,14 +32,34 @@ namespace SELREFEN.Tests.I2
         /// </summary>
         public static Process Mono(string program, string args, string workingDir)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Programs, program) + "\" " + args)
+            return Process.Start(Info("mono", "\"" + Path.Combine(Programs, program) + "\" " + args, workingDir));
+        }
+
+        /// <summary>
+        /// A shell script run in a network namespace of its own (the programs' fixed ports), in the
+        /// given folder with a program of the build as $0; returns its output once it has ended.
+        /// </summary>
+        public static string InNetworkNamespace(string script, string program, string workingDir)
+        {
+            string args = "-rn sh -c '" + script.Replace("'", "'\\''") + "' \"" + Path.Combine(Programs, program) + "\"";
+            using (var run = Process.Start(Info("unshare", args, workingDir)))
+            {
+                string output = run.StandardOutput.ReadToEnd();
+                Assert.True(run.WaitForExit(60000));
+                return output;
+            }
+        }
+
+        private static ProcessStartInfo Info(string file, string args, string workingDir)
+        {
+            var info = new ProcessStartInfo(file, args)
             {
                 WorkingDirectory = workingDir,
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            return Process.Start(info);
+            return info;
         }
 
         public static int FreePort()

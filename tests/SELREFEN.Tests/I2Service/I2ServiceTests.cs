@@ -93,18 +93,7 @@ namespace SELREFEN.Tests.I2Service
                 + "for i in $(seq 150); do [ -e started ] && break; sleep 0.2; done; "
                 + "kill $(cat lock); for i in $(seq 100); do pgrep -f $PWD/ >/dev/null || break; sleep 0.2; done; "
                 + "echo left: $(pgrep -f $PWD/); pkill -9 -f $PWD/";
-            var info = new ProcessStartInfo("unshare", "-rn sh -c '" + run.Replace("'", "'\\''") + "' \"" + Path.Combine(InstallTree.Programs, "SELREFEN.I2Service.exe") + "\"")
-            {
-                WorkingDirectory = root,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var process = Process.Start(info))
-            {
-                Assert.Equal("left:", process.StandardOutput.ReadToEnd().Trim());
-                Assert.True(process.WaitForExit(60000));
-            }
+            Assert.Equal("left:", InstallTree.InNetworkNamespace(run, "SELREFEN.I2Service.exe", root).Trim());
             string log = File.ReadAllText(Path.Combine(root, "Logs", "I2Service.log"));
             Assert.Contains("Process Run Uptime", log);
             Assert.Contains("Exiting...", log);

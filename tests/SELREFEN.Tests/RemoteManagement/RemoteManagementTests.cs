@@ -129,19 +129,7 @@ namespace SELREFEN.Tests.RemoteManagement
                 + "for i in $(seq 100); do curl -sf http://127.0.0.1/ && break; sleep 0.2; done; "
                 + "for p in /status /exec/noSuchJob /status/heid /status/heid; do echo \"== $p\"; curl -s -w ' %{http_code}' http://127.0.0.1$p; echo; done; "
                 + "kill -TERM $!; wait $!; echo \"== exit $?\"";
-            var info = new ProcessStartInfo("unshare", "-rn sh -c '" + script.Replace("'", "'\\''") + "' \"" + Path.Combine(InstallTree.Programs, "SELREFEN.RemoteManagement.exe") + "\"")
-            {
-                WorkingDirectory = root,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            string output;
-            using (var run = Process.Start(info))
-            {
-                output = run.StandardOutput.ReadToEnd();
-                Assert.True(run.WaitForExit(60000));
-            }
+            string output = InstallTree.InNetworkNamespace(script, "SELREFEN.RemoteManagement.exe", root);
             string[] answers = output.Split(new[] { "== " }, StringSplitOptions.None);
             Assert.Contains("<h1>I2 Status</h1>", answers[0]);
             Assert.Contains("I2Service is not running", answers[1]);

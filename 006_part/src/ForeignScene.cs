@@ -457,13 +457,13 @@ class DirectorSoundClipReader
 	}
 
 	/// <summary>
-	/// Parsed with the current culture, so a decimal point in the data may fail or misparse under
-	/// cultures that use a comma separator. The same missing-space rule applies as for ReadInt.
+	/// Parsed with the invariant culture, so a decimal point is expected whatever the machine's
+	/// culture. The same missing-space rule applies as for ReadInt.
 	/// </summary>
 	public float ReadFloat()
 	{
         int j = data.IndexOf(' ', index);
-		var ret = float.Parse(data.Substring(index, j - index));
+		var ret = float.Parse(data.Substring(index, j - index), System.Globalization.CultureInfo.InvariantCulture);
         index = j + 1;
 		return ret;
 	}

@@ -16,7 +16,7 @@ namespace ICSharpCode.SharpZipLib.Zip
 		/// <summary>
 		/// The entry is BZip2ed
 		/// </summary>
-		BZip2 = 11,
+		BZip2 = 12,
 		/// <summary>
 		/// Deflate64/Enhanced
 		/// </summary>

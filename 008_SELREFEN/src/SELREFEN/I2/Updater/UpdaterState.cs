@@ -89,6 +89,7 @@ namespace SELREFEN.I2.Updater
                         ReleaseName = state.ReleaseName;
                         WorkedOnStrings = state.WorkedOnStrings;
                         InProgressStrings = state.InProgressStrings;
+                        ForceAllowed = state.ForceAllowed;
                         return true;
                     }
                 }

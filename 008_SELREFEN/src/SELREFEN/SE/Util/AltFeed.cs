@@ -9,9 +9,10 @@ namespace SELREFEN.SE.Util
     public class AltFeed
     {
         /// <summary>
-        /// A shared static, overwritten by every call, so GetIrdError and the getters report on the
-        /// most recent IRD contacted. Calls from several threads can overwrite each other's object.
+        /// A per-thread static, overwritten by every call on that thread, so GetIrdError and the getters
+        /// report on the most recent IRD contacted by the calling thread.
         /// </summary>
+        [ThreadStatic]
         private static SELREFEN.SE.SNMP.IrdInterface IrdObject;
         
         /// <summary>

@@ -503,8 +503,8 @@ namespace SELREFEN.SE.Util
 
             try
             {
-                fs1 = new FileStream(file1, FileMode.Open);
-                fs2 = new FileStream(file2, FileMode.Open);
+                fs1 = new FileStream(file1, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                fs2 = new FileStream(file2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 if (fs1.Length != fs2.Length)
                 {

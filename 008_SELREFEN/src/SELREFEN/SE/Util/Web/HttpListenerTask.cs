@@ -160,7 +160,18 @@ namespace SELREFEN.SE.Util.Web
             // After Stop the listener completes the pending BeginGetContext, and this check
             // returns before EndGetContext is called on a closed listener.
             if (!httpListener.IsListening) return;
-            HttpListenerContext context = httpListener.EndGetContext(result);
+            HttpListenerContext context;
+            try
+            {
+                context = httpListener.EndGetContext(result);
+            }
+            catch (Exception ex)
+            {
+                if (!httpListener.IsListening) return;
+                Log.Error("Exception in EndGetContext: " + ex.Message);
+                httpListener.BeginGetContext(WebRequestCallback, null);
+                return;
+            }
             // The next accept is started before this request is handled, so a slow or failing
             // request never stops the listener from taking further connections.
             httpListener.BeginGetContext(WebRequestCallback, null);

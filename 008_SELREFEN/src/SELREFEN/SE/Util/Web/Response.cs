@@ -19,13 +19,13 @@ namespace SELREFEN.SE.Util.Web
         [DllImport(@"urlmon.dll", CharSet = CharSet.Auto)]
         private static extern UInt32 FindMimeFromData(
             UInt32 pBC,
-            [MarshalAs(UnmanagedType.LPStr)] string pwzUrl,
+            [MarshalAs(UnmanagedType.LPWStr)] string pwzUrl,
             [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.I1, SizeParamIndex = 3)] 
             byte[] pBuffer,
             UInt32 cbSize,
             [MarshalAs(UnmanagedType.LPStr)] string pwzMimeProposed,
             UInt32 dwMimeFlags,
-            out UInt32 ppwzMimeOut,
+            out IntPtr ppwzMimeOut,
             UInt32 dwReserved
             );
 
@@ -160,12 +160,12 @@ namespace SELREFEN.SE.Util.Web
                     {
                         if(File.Exists(path))
                         {
-                            UInt32 mimetype;
+                            IntPtr mimetype;
                             // Only the URL is passed with no buffer, so urlmon guesses from the
                             // path alone; a nonzero result leaves the type Unknown.
                             if (FindMimeFromData(0, path, null, 0, null, 0, out mimetype, 0) == 0)
                             {
-                                IntPtr mimeTypePtr = new IntPtr(mimetype);
+                                IntPtr mimeTypePtr = mimetype;
                                 string mimeType = Marshal.PtrToStringUni(mimeTypePtr);
                                 // urlmon allocates the returned string with the COM allocator, so
                                 // it is freed here once copied.

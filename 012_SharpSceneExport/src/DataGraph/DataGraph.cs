@@ -93,7 +93,7 @@ namespace SharpSceneExport.DataGraph
 
                     // Every $(name) reference in the expression becomes an input field under the
                     // current key, added once per key and name; "$(a)+$(b)" gives inputs a and b.
-                    Regex r = new Regex(@"\$\(([^ ]+)\)");
+                    Regex r = new Regex(@"\$\(([^ ]+?)\)");
 
                     foreach (Match m in r.Matches(parts[1]))
                     {
@@ -343,10 +343,10 @@ namespace SharpSceneExport.DataGraph
                     {
                         // Each field line is assumed to have nine characters of prefix and one of
                         // suffix around the name, so a 10-character line yields a 0-length name
-                        // and f[0] then throws; only lines of 11 or more characters give a
+                        // that is skipped; only lines of 11 or more characters give a
                         // non-empty name.
                         string f = s.Substring(9, s.Length - 10);
-                        if (f[0] != '#')
+                        if (f.Length > 0 && f[0] != '#')
                             objNode.OutputFields.Add(new DataGraphNode.DataField(objKey, f));
                     }
                 }

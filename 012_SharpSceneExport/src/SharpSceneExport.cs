@@ -113,7 +113,7 @@ namespace SharpSceneExport
 
             // The paths are derived only for a valid scene. On an invalid one they stay null until
             // Save sets them.
-            if (Scene.Valid)
+            if (Scene != null && Scene.Valid)
             {
                 string path = Scene.Path;
                 scene_refs_path = path + "_SceneRefs.xml";
@@ -396,8 +396,9 @@ namespace SharpSceneExport
                 // The dialog runs on its own thread so Save returns without waiting for the user
                 // to close it. DefaultDesktopOnly shows it on the active desktop even though this
                 // thread owns no window.
+                string errorText = errors.ToString();
                 ThreadStart ts = new ThreadStart(() =>
-                     System.Windows.Forms.MessageBox.Show(errors.ToString(), "I2SceneExport Errors",
+                     System.Windows.Forms.MessageBox.Show(errorText, "I2SceneExport Errors",
                          System.Windows.Forms.MessageBoxButtons.OK,
                          System.Windows.Forms.MessageBoxIcon.Error,
                          System.Windows.Forms.MessageBoxDefaultButton.Button1,
@@ -1127,7 +1128,13 @@ namespace SharpSceneExport
                 {
                     refNode = (ISceneExport.IContainer)node.GetPluginValue("I2Audio", "DataPointContainer");
 
-                    // Mode 3 reads the container without a null check, unlike mode 0.
+                    if (refNode == null)
+                    {
+                        AddError(node, "I2Audio", "missing Data Point Container value");
+                        return;
+                    }
+
+                    // Mode 3 needs a container that carries a DataObject.
                     if (!refNode.HasPlugin("DataObject"))
                     {
                         AddError(node, "I2Audio", "Data Container must contain DataObject for Text To Speech");
@@ -3763,13 +3770,17 @@ namespace SharpSceneExport
 
         private static void ResetLog()
         {
+            if (!Directory.Exists(Path.GetDirectoryName(LOG_NAME)))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(LOG_NAME));
+            }
             File.WriteAllText(LOG_NAME, "");
         }
 
         private static void Log(string msg)
         {
             // The folder is created on each write, so Log works even if ResetLog was never called.
-            // ResetLog itself does not create the folder.
+            // ResetLog creates the folder as well.
             if (!Directory.Exists(Path.GetDirectoryName(LOG_NAME)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(LOG_NAME));

@@ -182,9 +182,9 @@ namespace ShellDotNet
             {
                 Process newProcess = newprocesses.First();
                 newProcess.EnableRaisingEvents = true;
-                // Exited is raised on a thread-pool thread, so RemoveIcon must marshal its menu
-                // changes to the UI thread.
-                newProcess.Exited += (sender, args) => RemoveIcon();
+                // Exited is raised on a thread-pool thread, so RemoveIcon is marshalled to the
+                // UI thread.
+                newProcess.Exited += (sender, args) => BeginInvoke((MethodInvoker) RemoveIcon);
                 AddIcon(item, newProcess);
             }
             catch (InvalidOperationException)
@@ -199,6 +199,11 @@ namespace ShellDotNet
                 // "Notepad(2)".
                 int sum = runningProcesses.Keys.Count(p => p.StartsWith(item.Text));
                 string key = sum > 0 ? item.Text + "(" + sum + ")" : item.Text;
+                while (runningProcesses.ContainsKey(key))
+                {
+                    sum++;
+                    key = item.Text + "(" + sum + ")";
+                }
                 if (tag == null)
                 {
                     return;
@@ -221,28 +226,30 @@ namespace ShellDotNet
         private void RemoveIcon()
         {
             var list = new List<ToolStripMenuItem>();
-            foreach (ToolStripMenuItem t in menuStrip2.Items)
+            lock (Locker)
             {
-                var proc = (Process) t.Tag;
-                if (proc == null || !proc.HasExited)
+                foreach (ToolStripMenuItem t in menuStrip2.Items)
                 {
-                    continue;
-                }
-                list.Add(t);
-                IEnumerable<KeyValuePair<string, Process>> query = runningProcesses.Where(p => p.Value.Equals(proc));
-                try
-                {
-                    string key = query.First().Key;
-                    //throws an invalidoperation exception if q is empty
-                    runningProcesses.Remove(key);
-                }
-                catch (InvalidOperationException)
-                {
+                    var proc = (Process) t.Tag;
+                    if (proc == null || !proc.HasExited)
+                    {
+                        continue;
+                    }
+                    list.Add(t);
+                    IEnumerable<KeyValuePair<string, Process>> query = runningProcesses.Where(p => p.Value.Equals(proc));
+                    try
+                    {
+                        string key = query.First().Key;
+                        //throws an invalidoperation exception if q is empty
+                        runningProcesses.Remove(key);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
             }
 
-            // Removal goes through Invoke because this runs from the Exited handler, not the UI
-            // thread.
+            // Removal goes through Invoke on the menu strip's thread.
             list.ForEach(i => menuStrip2.Invoke(removeListItem, i));
             list.Clear();
         }

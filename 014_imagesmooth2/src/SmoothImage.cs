@@ -88,7 +88,9 @@ namespace imagesmooth2
             {
                 Marshal.FreeHGlobal(ptr);
                 ptr = IntPtr.Zero;
-                Module1.destroySmoothImage(smoothImage);
+                if (smoothImage != null)
+                    Module1.destroySmoothImage(smoothImage);
+                smoothImage = null;
             }
             else
             {

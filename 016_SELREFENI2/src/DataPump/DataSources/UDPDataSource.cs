@@ -15,7 +15,7 @@ namespace SELREFEN.I2.DataPump.DataSources
 		{
 			ipAddr = addr;
 			udpPort = port;
-			udpClient = new UdpClient();
+			udpClient = new UdpClient(port);
 			ipEndPoint = new IPEndPoint(ipAddr, port);
 		}
 

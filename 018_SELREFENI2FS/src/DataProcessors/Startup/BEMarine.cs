@@ -197,9 +197,11 @@ namespace SELREFEN.I2.FS.DataProcessors {
         // phrase is then treated as the first one.
         if (string.Equals(acc, ""))
           return tp;
+        // An empty phrase, which happens with text like "A......B" or text ending in "...", is
+        // skipped.
+        if (string.Equals(tp, ""))
+          return acc;
         string prefix = acc + ", ";
-        // tp[0] throws on an empty phrase, which happens with text like "A......B" or text ending
-        // in "...".
         char first = char.ToLower(tp[0]);
         return prefix + first.ToString() + tp.Substring(1);
       }

@@ -171,7 +171,11 @@ namespace SELREFEN.I2.AirportDelay
                 if (indexesNeeded < config.NumberOfTopAirports)
                     {
                     // Only keep as many as will fill the columns for the delay cluster
-                    sortedList = sortedList.Take(indexesNeeded).ToList();
+                    sortedList = sortedList.OrderBy(a => a.Value).
+                                            ThenBy(a => config.Airports[a.Key].Priority).
+                                            Take(indexesNeeded).
+                                            OrderBy(a => config.Airports[a.Key].AirportCode).
+                                            ToList();
 
                     // Make sure the airport list has something in it
                     if (sortedList.Count() == 0)

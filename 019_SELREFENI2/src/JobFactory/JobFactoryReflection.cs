@@ -334,7 +334,7 @@ namespace SELREFEN.I2.JobFactory
                                     // The text after "REM" becomes the display name; for example
                                     // "REM Nightly reload" gives "Nightly reload". A bare "REM"
                                     // keeps the file name.
-                                    string rem = firstLine.Substring(4).Trim();
+                                    string rem = firstLine.Substring(Math.Min(4, firstLine.Length)).Trim();
                                     if (rem.Length > 0)
                                     {
                                         shortFileNameWithoutExtension = rem;

@@ -146,8 +146,8 @@ namespace SELREFEN.I2.Jobs
                 Stream requestStream = webRequest.GetRequestStream();
                 requestStream.Write(data, 0, data.Length);
                 requestStream.Close();
-                // Failures while sending are only logged. The response object is not disposed.
-                webRequest.GetResponse();
+                // Failures while sending are only logged. The response object is closed once received.
+                webRequest.GetResponse().Close();
             }
 
             catch (Exception e)

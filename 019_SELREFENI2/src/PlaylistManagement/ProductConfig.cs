@@ -236,7 +236,7 @@ namespace SELREFEN.I2.PlaylistManagement {
             if(m.Length > 0) {
                // Placeholders are replaced one at a time, the leftmost first. The loop runs again
                // while any placeholder remains.
-               string subKey = FindKey(m.Value.Substring(1, m.Value.Length - 2), ++i);
+               string subKey = FindKey(m.Value.Substring(1, m.Value.Length - 2), i);
                if(subKey == null) {
                   return null;
                }

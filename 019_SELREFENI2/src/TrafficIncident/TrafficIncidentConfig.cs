@@ -35,8 +35,8 @@ namespace SELREFEN.I2.TrafficIncident {
         private double locLat = 0;
         private double locLon = 0;
         /// <summary>
-        /// These defaults are overwritten by LoadTrafficConfig in the constructor. A missing or
-        /// non-numeric option becomes 0, not the value shown here.
+        /// These defaults are overwritten by LoadTrafficConfig in the constructor when the option
+        /// is present. A non-numeric option becomes 0, not the value shown here.
         /// </summary>
         private int trafficIncidentNumberToStore = 3;
         private int trafficIncidentPrimaryRadius = 15;
@@ -198,17 +198,20 @@ namespace SELREFEN.I2.TrafficIncident {
                 doc.Load(machineConfigPath);
             }
 
-            // Every option is read even when missing, and missing integers become 0, replacing the
-            // field defaults.
-            trafficIncidentNumberToStore = GetTrafficConfigOptionInt(doc, "IncidentNumberToStore");
-            trafficIncidentPrimaryRadius = GetTrafficConfigOptionInt(doc, "IncidentPrimaryRadius");
-            trafficIncidentSecondaryRadius = GetTrafficConfigOptionInt(doc, "IncidentSecondaryRadius");
-            trafficIncidentCriteriaOrder = GetTrafficConfigOptionString(doc, "IncidentCriteriaOrder");
-            trafficIncidentType1EventCodesToInclude = GetTrafficConfigOptionString(doc, "IncidentType1EventCodesToInclude");
-            trafficIncidentType2EventCodesToInclude = GetTrafficConfigOptionString(doc, "IncidentType2EventCodesToInclude");
-            trafficIncidentType3EventCodesToExclude = GetTrafficConfigOptionString(doc, "IncidentType3EventCodesToExclude");
-            trafficIncidentStartTimeThresholdMinutes1 = GetTrafficConfigOptionInt(doc, "IncidentStartTimeThresholdMinutes1");
-            trafficIncidentStartTimeThresholdMinutes2 = GetTrafficConfigOptionInt(doc, "IncidentStartTimeThresholdMinutes2");
+            // Only options present in the file are read; missing options keep the field defaults.
+            if (HasTrafficConfigOption(doc, "IncidentNumberToStore")) trafficIncidentNumberToStore = GetTrafficConfigOptionInt(doc, "IncidentNumberToStore");
+            if (HasTrafficConfigOption(doc, "IncidentPrimaryRadius")) trafficIncidentPrimaryRadius = GetTrafficConfigOptionInt(doc, "IncidentPrimaryRadius");
+            if (HasTrafficConfigOption(doc, "IncidentSecondaryRadius")) trafficIncidentSecondaryRadius = GetTrafficConfigOptionInt(doc, "IncidentSecondaryRadius");
+            if (HasTrafficConfigOption(doc, "IncidentCriteriaOrder")) trafficIncidentCriteriaOrder = GetTrafficConfigOptionString(doc, "IncidentCriteriaOrder");
+            if (HasTrafficConfigOption(doc, "IncidentType1EventCodesToInclude")) trafficIncidentType1EventCodesToInclude = GetTrafficConfigOptionString(doc, "IncidentType1EventCodesToInclude");
+            if (HasTrafficConfigOption(doc, "IncidentType2EventCodesToInclude")) trafficIncidentType2EventCodesToInclude = GetTrafficConfigOptionString(doc, "IncidentType2EventCodesToInclude");
+            if (HasTrafficConfigOption(doc, "IncidentType3EventCodesToExclude")) trafficIncidentType3EventCodesToExclude = GetTrafficConfigOptionString(doc, "IncidentType3EventCodesToExclude");
+            if (HasTrafficConfigOption(doc, "IncidentStartTimeThresholdMinutes1")) trafficIncidentStartTimeThresholdMinutes1 = GetTrafficConfigOptionInt(doc, "IncidentStartTimeThresholdMinutes1");
+            if (HasTrafficConfigOption(doc, "IncidentStartTimeThresholdMinutes2")) trafficIncidentStartTimeThresholdMinutes2 = GetTrafficConfigOptionInt(doc, "IncidentStartTimeThresholdMinutes2");
+        }
+
+        private bool HasTrafficConfigOption(XmlDocument doc, string option) {
+            return doc.SelectSingleNode(String.Format("/TrafficConfig/{0}", option)) != null;
         }
 
         // helper methods

@@ -314,12 +314,12 @@ namespace SELREFEN.I2.TrafficIncident
                         
             try
             {
-                // An empty or non-numeric svrty, type or event_cd makes Convert throw. This aborts
+                // An empty or non-numeric svrty or type makes Convert throw. This aborts
                 // the whole run, not just this node. Empty string throws FormatException too,
                 // because the helper returns "" for a missing element.
                 int severity = Convert.ToInt32(GetIncidentNodeValue(node, "svrty"));
                 int type = Convert.ToInt32(GetIncidentNodeValue(node, "type"));
-                int eventCode = Convert.ToInt32(GetIncidentNodeValue(node, "event_cd"));
+                string eventCode = GetIncidentNodeValue(node, "event_cd");
 
                 // start_time_gmt is given in seconds since the epoch
                 string srcStartTime = GetIncidentNodeValue(node, "start_time_gmt");
@@ -388,9 +388,8 @@ namespace SELREFEN.I2.TrafficIncident
                         if (type == 1 && severity != 4 && config.Type1EventCodesToInclude.Length > 0)
                         {
                             string[] eventCodes = config.Type1EventCodesToInclude;
-                            // The match is a substring test on the integer code, so a configured
-                            // "11" matches 110 and 211. Codes with a dot never match, because
-                            // eventCode is an int.
+                            // The match is a substring test on the code text, so a configured
+                            // "11" matches 110 and 211. Codes with a dot are matched as text too.
                             bool hasTheEventCode = eventCodes.Any(e => eventCode.ToString().Contains(e));
 
                             if (hasTheEventCode &&

@@ -20,8 +20,11 @@ namespace SELREFEN.I2.Util
 
             try
             {
-                DataAccessLayer dal = new DataAccessLayer();
-                XmlDocument auditDoc = dal.Get("AdAudit", playlistId);
+                XmlDocument auditDoc;
+                using (DataAccessLayer dal = new DataAccessLayer())
+                {
+                    auditDoc = dal.Get("AdAudit", playlistId);
+                }
                 logged = auditDoc != null;
                 if (logged)
                 {

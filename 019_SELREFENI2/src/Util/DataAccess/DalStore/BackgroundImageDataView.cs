@@ -215,8 +215,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 		/// <summary>
 		/// Each config entry is Part1\Part2\Part3 with tokens. On any error, including a missing
 		/// Part element, a fixed order from most specific to generic is used. A missing or invalid
-		/// config returns null here and leaves the list empty, so paths are looked up again on each
-		/// call.
+		/// config also falls back to that fixed order.
 		/// </summary>
 		private static void InitLocalBackgroundImagePaths() {
 			try {
@@ -229,6 +228,8 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 					foreach (string bgImageConfigItem in bgImageConfigQuery) {
 						localBackgroundImagePaths.Add(bgImageConfigItem);
 					}
+				} else {
+					throw new InvalidOperationException("Background image config file is missing or invalid.");
 				}
 			} catch (Exception ex) {
 				localBackgroundImagePaths.Clear();

@@ -226,7 +226,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 					string xsl;
 					string xPath;
 					if (ParsePath(((DataViewField)node).Path, parameters, out dataType, out fieldKey, out xsl, out xPath)) {
-						xField = CreateDataViewNode(xDoc, ((DataViewField)node).Name, ((DataViewField)node).Attributes, dataType, fieldKey, xsl, xPath, areAllFieldsRequired, true);
+						xField = CreateDataViewNode(xDoc, ((DataViewField)node).Name, ((DataViewField)node).Attributes, dataType, fieldKey, xsl, xPath, areAllFieldsRequired, useCache);
 					} else {
 						throw new DataAccessException(
 							"DataViewDescriptor '{0}' is invalid. Field node '{1}' has invalid Path '{2}'.",

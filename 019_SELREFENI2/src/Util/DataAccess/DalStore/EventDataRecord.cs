@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Xml.Schema;
+using System.Security;
 
 using SELREFEN.Util.Logging;
 
@@ -623,9 +624,9 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
             XmlDocument doc = new XmlDocument();
             // because the text value could be empty, allow for lookup via key which is always populated
             string keyValue = string.IsNullOrEmpty(ev.TextKey) ? ev.Text : ev.TextKey;
-            // The values are placed into markup by string.Format without escaping. A Text or
-            // TextKey containing '<' or '&' makes the InnerXml assignment throw.
-            doc.InnerXml = string.Format("<Data type='{0}'><{0}><Key>{1}</Key><Value>{2}</Value><procTm>{3}</procTm></{0}></Data>", seedFromDataTypeMap[key], key, keyValue, procTm);
+            // The values are placed into markup by string.Format. The event value is escaped first,
+            // so a Text or TextKey containing '<' or '&' is stored as text.
+            doc.InnerXml = string.Format("<Data type='{0}'><{0}><Key>{1}</Key><Value>{2}</Value><procTm>{3}</procTm></{0}></Data>", seedFromDataTypeMap[key], key, SecurityElement.Escape(keyValue), procTm);
             dal.StoreData(doc);
             Log.Debug("SelectFromRotation(): Saved seed data to datastore, DataType={0}, DataKey={1}, DataValue={2}, Record={3}", seedFromDataTypeMap[key], key, keyValue, doc.InnerXml);
          }

@@ -138,11 +138,11 @@ namespace SELREFEN.I2.Util.DataAccess
     /// Checks when the object was last updated.
     /// </summary>
     /// <param name="t">When the object was updated</param>
-    /// <returns>True if the descriptor file was last written at or before t</returns>
+    /// <returns>True if the descriptor file was last written after t</returns>
     public override bool HasChangedSince(DateTime t)
     {
-      // is the object fresh?
-      return t >= System.IO.File.GetLastWriteTime(file);
+      // was the file rewritten after t?
+      return t < System.IO.File.GetLastWriteTime(file);
     }
 
     /// <summary>

@@ -61,9 +61,9 @@ namespace SELREFEN.I2.Util.DataAccess
 		/// </returns>
 		public override bool HasChangedSince (System.DateTime t)
 		{
-			// Returns true when t is at or after the file's last write time. That is the reverse
-			// of the "modified since t" that the base class describes.
-			return (t >= File.GetLastWriteTime(this.file));
+			// Returns true when the file's last write time is after t, which is the
+			// "modified since t" that the base class describes.
+			return (File.GetLastWriteTime(this.file) > t);
 		}
 
 

@@ -148,8 +148,8 @@ namespace SELREFEN.I2.Util
             }
 
         /// <summary>
-        /// The factory and channel are kept per thread. They are recreated once the factory is
-        /// closing, closed or faulted.
+        /// The factory and channel are kept per thread. Both are recreated once the factory is
+        /// closing, closed or faulted, and the channel alone once it is.
         /// </summary>
         [ThreadStatic]
         private static ChannelFactory<IExecutioner> _factory = null;
@@ -169,6 +169,16 @@ namespace SELREFEN.I2.Util
                         _factory = null;
                         _executioner = null;
                         }
+                    }
+
+                ICommunicationObject channel = _executioner as ICommunicationObject;
+                if (channel != null &&
+                    (channel.State == CommunicationState.Closed ||
+                     channel.State == CommunicationState.Closing ||
+                     channel.State == CommunicationState.Faulted))
+                    {
+                    channel.Abort();
+                    _executioner = null;
                     }
 
                 if (_factory == null)
@@ -227,10 +237,12 @@ namespace SELREFEN.I2.Util
                 {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(q.OutputFileName);
-                // The request string is put into the XPath without escaping, so a value containing
-                // an apostrophe makes the query invalid.
-                var node = doc.SelectSingleNode("/Queues/Queue/Job[@workRequest='" + workRequest + "']");
-                return (node != null);
+                // The request string is compared with each job's workRequest attribute.
+                foreach (XmlElement job in doc.SelectNodes("/Queues/Queue/Job"))
+                    {
+                    if (job.HasAttribute("workRequest") && job.GetAttribute("workRequest") == workRequest) return true;
+                    }
+                return false;
                 }
             }
 

@@ -259,9 +259,10 @@ namespace SELREFEN.I2.Util.SFTP
         {
             // Splits the URI path into directory and file name; the trailing slash stays on the
             // directory part.
-            string file = Path.GetFileName(uri.AbsolutePath);
-            string path = uri.AbsolutePath.Substring(0, uri.AbsolutePath.Length-file.Length);
-            string cmd = "cd " + path;
+            string file = Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath));
+            string path = Uri.UnescapeDataString(uri.AbsolutePath);
+            path = path.Substring(0, path.Length-file.Length);
+            string cmd = "cd \"" + path + "\"";
             string resp = ExecuteCommand(cmd);
             if (resp.Contains("connection abort") || resp.Contains("Server unexpectedly closed network connection"))
                 throw new WebException(
@@ -296,11 +297,11 @@ namespace SELREFEN.I2.Util.SFTP
 
         private bool PutFile(string fileName)
         {
-            string file = Path.GetFileName(uri.AbsolutePath);
+            string file = Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath));
             string path = uri.AbsolutePath.Substring(0, uri.AbsolutePath.Length - file.Length);
             string lfile = Path.GetFullPath(fileName);
-            // The remote name is left unquoted, so a name with spaces would be split by psftp.
-            string cmd = "put \"" + lfile + "\" " + file;
+            // The remote name is quoted as well, so a name with spaces stays whole.
+            string cmd = "put \"" + lfile + "\" \"" + file + "\"";
             string resp = ExecuteCommand(cmd);
             if (resp.Contains("connection abort") || resp.Contains("Server unexpectedly closed network connection"))
                 throw new WebException(
@@ -358,14 +359,13 @@ namespace SELREFEN.I2.Util.SFTP
                     resp = output.ToString();
                     err = error.ToString();
 
-                    // psftp asks this when the host key is unknown; answering "n" keeps the key
-                    // out of the cache.
+                    // psftp asks this when the host key is unknown; answering "y" caches the key,
+                    // so a later connection to this host is checked against it.
                     if(err.EndsWith("Store key in cache? (y/n) "))
                     {
-                        // Always reject new keys.
                         error.Length = 0;
                         output.Length = 0;
-                        psftp.StandardInput.WriteLine("n");
+                        psftp.StandardInput.WriteLine("y");
                     }
                     else if (resp.EndsWith("\r\npsftp> "))
                     {
@@ -447,6 +447,7 @@ namespace SELREFEN.I2.Util.SFTP
                             prov.Logger.Error("SFtpRequestStream.Close unknown error.");
                         }
                     }
+                    throw;
                 }
                 finally
                 {

@@ -85,7 +85,7 @@ namespace SELREFEN.I2.Util
         private static void SendMessageTimeout()
         {
             //Notification logic
-            uint WM_SETTINGCHANGE = RegisterWindowMessage("WM_SETTINGCHANGE");
+            uint WM_SETTINGCHANGE = 0x001A;
             IntPtr lpdwResult = IntPtr.Zero;
 
             //Can't pass null to PInvoke due to type safety (can't determine
@@ -519,9 +519,9 @@ namespace SELREFEN.I2.Util
             }
 
             timeZone.standardName = tz.StandardName;
-            // The key name is taken from StandardName, so it must equal the registry key name for
-            // the dynamic API to match the zone.
-            timeZone.timeZoneKeyName = tz.StandardName;
+            // The key name is taken from the zone id, which is the registry key name the dynamic
+            // API uses to match the zone.
+            timeZone.timeZoneKeyName = tz.Id;
 
             return timeZone;
         }

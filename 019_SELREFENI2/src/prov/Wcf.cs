@@ -38,31 +38,49 @@ namespace prov
         public void StoreContentBundles(string universe, StarProvisioningResult result)
         {
             Logger.Info("Starting StoreContentBundles");
-            var receivedFiles = StoreData(result);
-            ShowFiles("Received File", receivedFiles);
-            Logger.Info("Received Content Bundles");
-            CallExecutioner(receivedFiles, FileType.Bundle);
-            are.Set();
+            try
+            {
+                var receivedFiles = StoreData(result);
+                ShowFiles("Received File", receivedFiles);
+                Logger.Info("Received Content Bundles");
+                CallExecutioner(receivedFiles, FileType.Bundle);
+            }
+            finally
+            {
+                are.Set();
+            }
         }
 
         public void StoreDataFiles(StarProvisioningResult result)
         {
             Logger.Info("Starting StoreDataFiles");
-            var receivedFiles = StoreData(result);
-            ShowFiles("Received File", receivedFiles);
-            Logger.Info("Received Data Files");
-            CallExecutioner(receivedFiles, FileType.Data);
-            are.Set();
+            try
+            {
+                var receivedFiles = StoreData(result);
+                ShowFiles("Received File", receivedFiles);
+                Logger.Info("Received Data Files");
+                CallExecutioner(receivedFiles, FileType.Data);
+            }
+            finally
+            {
+                are.Set();
+            }
         }
 
         public void StoreManagedBundle(string headendId, StarProvisioningResult result)
         {
             Logger.Info("Starting StoreManagedBundle");
-            var receivedFiles = StoreData(result);
-            ShowFiles("Received File", receivedFiles);
-            Logger.Info("Received Managed Bundles");
-            CallExecutioner(receivedFiles, FileType.Bundle);
-            are.Set();
+            try
+            {
+                var receivedFiles = StoreData(result);
+                ShowFiles("Received File", receivedFiles);
+                Logger.Info("Received Managed Bundles");
+                CallExecutioner(receivedFiles, FileType.Bundle);
+            }
+            finally
+            {
+                are.Set();
+            }
         }
         #endregion
 
@@ -236,6 +254,8 @@ namespace prov
 
             foreach (string file in receivedFiles)
             {
+                if (((ICommunicationObject)proxy).State == CommunicationState.Faulted)
+                    proxy = CreateProxy<IExecutioner>(EXECUTIONER_WCF, true);
                 Logger.Info("Processing File {0}", file);
                 switch (fileType)
                 {
@@ -294,6 +314,8 @@ namespace prov
                                 Toolbox.CopyStream(zf.GetInputStream(entry), fs);
                             }
 
+                            if (((ICommunicationObject)proxy).State == CommunicationState.Faulted)
+                                proxy = CreateProxy<IExecutioner>(EXECUTIONER_WCF, true);
                             SendStoreData(proxy, filename);
                         }
                     }

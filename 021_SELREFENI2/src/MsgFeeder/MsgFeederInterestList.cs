@@ -103,7 +103,7 @@ namespace SELREFEN.I2.MsgFeeder {
                                 // selectNodes returns an empty object if there is no such node
                                 if ( docWatch.SelectNodes( "Watch/Event" ) != null ) {  // should use while loop, but prefer not to change the loop
                                     XmlNodeList nodes = docWatch.SelectNodes( "Watch/Event" );
-                                    foreach ( XmlNode node in nodes ) {
+                                    foreach ( XmlNode node in nodes.Cast<XmlNode>().ToList() ) {
                                         // Events whose procTm is older than 26 hours are pruned
                                         // from the loaded copy. They persist on disk only if a new
                                         // event is saved.

@@ -106,9 +106,8 @@ namespace SELREFEN.I2.MsgFeeder {
                             // Note: Unsaved Content Issue - http://social.msdn.microsoft.com/Forums/en/wcf/thread/e90520de-9b9e-45a2-93c1-76e2c7405104
                             // To make modified items saved in the .NET SyndicationItem list? => Make the processing code more efficently through updating the parent node here.
                             foreach ( SyndicationItem item in items ) {
-                                // Substring match on the id. An id that is contained in a longer
-                                // id will also merge into that item.
-                                if ( item.Id.Contains( id ) ) {
+                                // Exact match on the item id.
+                                if ( item.Id == si.Id ) {
                                     bool isUnique = true;
                                     item.LastUpdatedTime = file.LastWriteTime;
                                     XmlDocument doc_tmp = new XmlDocument();

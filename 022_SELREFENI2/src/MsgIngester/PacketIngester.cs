@@ -271,6 +271,10 @@ namespace SELREFEN.I2.MsgIngester
                 {
                     ProcessHeaderPacket(msgInfo, buff, ref buffOffset);
                 }
+                else if (msgInfo.pcktCnt != 0 && phdr.pktNum > msgInfo.pcktCnt)
+                {
+                    Log.Debug("received packet {0} beyond packet count {1} for msg {2}; ignoring", phdr.pktNum, msgInfo.pcktCnt, phdr.msgId);
+                }
                 else
                 {
                     StorePacketPayload(msgInfo.payloadStream, phdr.pktNum, buff, buffOffset);

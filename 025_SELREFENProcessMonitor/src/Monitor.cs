@@ -40,6 +40,7 @@ namespace SELREFEN.ProcessMonitor
             bool waiting;
             DateTime startAt;
             int restartAfterDays;
+            ChannelFactory<II2Process> channelFactory;
 
             public MonitoredProcess(String name, IProcess process, String remotingAddress, int startupMode = 0)
             {
@@ -163,10 +164,15 @@ namespace SELREFEN.ProcessMonitor
                 {
                     return null;
                 }
+                // A factory is not reused: under Mono, aborting a channel disposes its factory.
+                if (channelFactory != null)
+                {
+                    channelFactory.Abort();
+                }
                 var uri = new Uri(process.RemotingAddress);
-                ChannelFactory<II2Process> cf = new ChannelFactory<II2Process>((Binding)new NetTcpBinding(), new EndpointAddress(uri));
+                channelFactory = new ChannelFactory<II2Process>((Binding)new NetTcpBinding(), new EndpointAddress(uri));
                 Log.Debug("Created Proxy for port {0} for name {1}", process.RemotingAddress, process.Name);
-                return cf.CreateChannel();
+                return channelFactory.CreateChannel();
             }
         }
 
@@ -275,6 +281,12 @@ namespace SELREFEN.ProcessMonitor
             StopProcesses();
 
             SignalStop();
+
+            // On the watch thread itself, the thread ends only after the processes are stopped.
+            if (Thread.CurrentThread == watchThread)
+            {
+                Thread.CurrentThread.Abort();
+            }
         }
 
         /// <summary>
@@ -399,6 +411,9 @@ namespace SELREFEN.ProcessMonitor
 
         public bool RestartProcessesIfDue()
         {
+            try
+            {
+            System.Threading.Monitor.Enter(locked);
             // build a list of processes that need to be restarted
             var processesToRestart = new List<MonitoredProcess>();
             foreach (var process in this.processes.Values)
@@ -448,6 +463,11 @@ namespace SELREFEN.ProcessMonitor
             }
 
             return true;
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(locked);
+            }
             
         }
         
@@ -550,7 +570,10 @@ namespace SELREFEN.ProcessMonitor
                 state = State.Stopped;
 
                 // Stop checking
-                watchThread.Abort();
+                if (watchThread != Thread.CurrentThread)
+                {
+                    watchThread.Abort();
+                }
 
                 // Stop processes
                 foreach (MonitoredProcess process in this.processStack.ToArray())
@@ -993,11 +1016,12 @@ namespace SELREFEN.ProcessMonitor
         {
             Boolean pingSuccess = false; //var to capture and log exception cases in ping
             int ftCount;
+            II2Process proxy = null;
             try
             {
                 // Created inside the try: Mono's net.tcp channel connects as it is created, so a
                 // refused connection is a failed ping.
-                II2Process proxy = process.GetProcessProxy();
+                proxy = process.GetProcessProxy();
                 if (proxy == null)
                 {
                     return;
@@ -1012,6 +1036,10 @@ namespace SELREFEN.ProcessMonitor
             catch (Exception ex)
             {
                 Log.Error("Error communicating with process {0}, {1}", processName.Name, ex);
+            }
+            finally
+            {
+                if (proxy != null) ((ICommunicationObject)proxy).Abort();
             }
 
 

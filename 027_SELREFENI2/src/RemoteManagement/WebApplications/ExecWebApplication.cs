@@ -199,7 +199,8 @@ internal class ExecWebApplication : IApplication
 		}
 		finally
 		{
-			Log.Debug("Need to delete statusOutFile {0}", statusOutFile);
+			Log.Debug("Deleting statusOutFile {0}", statusOutFile);
+			File.Delete(statusOutFile);
 		}
 
 	}

@@ -25,10 +25,14 @@ namespace SELREFEN.I2.RenderController.Galvavik.DataRef
 		{
 			// Hemisphere letters become signs, so "75W" becomes "-75" and "40N" becomes "40".
 			string lon = DataTable["longitude"];
-			lon = lon.Replace("E", "").Replace("W", "-");
+			lon = lon.Replace("E", "");
+			if (lon.Contains("W"))
+				lon = "-" + lon.Replace("W", "");
 
 			string lat = DataTable["latitude"];
-			lat = lat.Replace("N", "").Replace("S", "-");
+			lat = lat.Replace("N", "");
+			if (lat.Contains("S"))
+				lat = "-" + lat.Replace("S", "");
 
 			string distance = DataTable["distance"];
 			string cmr = DataTable["cmr"];

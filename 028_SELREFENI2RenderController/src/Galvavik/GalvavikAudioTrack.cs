@@ -26,8 +26,8 @@ namespace SELREFEN.I2.RenderController.Galvavik
             GalvavikAudioTrack vGalvavik = (GalvavikAudioTrack)this.MemberwiseClone();
 
             // The copy gets its own director, so changing one track's director never touches the
-            // other; a null director makes this throw.
-            vGalvavik.director = (GalvavikDirector)this.director.Clone();
+            // other; a null director stays null in the copy.
+            vGalvavik.director = this.director == null ? null : (GalvavikDirector)this.director.Clone();
             return vGalvavik;
         }
         public string ClipChannel

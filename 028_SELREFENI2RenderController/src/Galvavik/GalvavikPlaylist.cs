@@ -327,7 +327,7 @@ namespace SELREFEN.I2.RenderController.Galvavik {
 
                     Match m = r.Match(response);
 
-                    if (m != null) {
+                    if (m.Success) {
                         cmdNumber = m.Groups["cmdNumber"].Value;
                         t.Id = cmdNumber;
                         GalvavikCommandLog.Instance.Include(Id, t);
@@ -374,7 +374,7 @@ namespace SELREFEN.I2.RenderController.Galvavik {
                 string cmdNumber = null;
                 Match m = r.Match(response);
 
-                if (m != null) {
+                if (m.Success) {
                     cmdNumber = m.Groups["cmdNumber"].Value;
                     cmd.Id = m.Groups["cmdNumber"].Value;
                     commandNumber = cmdNumber;

@@ -275,14 +275,16 @@ namespace SELREFEN.I2.RenderController.RenderingEngines
         {
             Log.Info("Sending command to Executioner:" + command);
             IExecutioner proxy;
+            ChannelFactory<IExecutioner> cf = null;
             try
             {
-                ChannelFactory<IExecutioner> cf = new ChannelFactory<IExecutioner>(new NetTcpBinding(), Config.Executioner.RemotingUri);
+                cf = new ChannelFactory<IExecutioner>(new NetTcpBinding(), Config.Executioner.RemotingUri);
                 proxy = cf.CreateChannel();
             }
             catch (Exception ex)
             {
                 Log.Error("Connecting to Executioner: " + ex);
+                if (cf != null) cf.Abort();
                 return false;
             }
             try
@@ -301,7 +303,23 @@ namespace SELREFEN.I2.RenderController.RenderingEngines
                 Log.Error("Error sending commands to executioner: " + ex);
                 return false;
             }
+            finally
+            {
+                CloseFactory(cf);
+            }
             return true;
+        }
+
+        private static void CloseFactory(ChannelFactory<IExecutioner> cf)
+        {
+            try
+            {
+                cf.Close();
+            }
+            catch (Exception)
+            {
+                cf.Abort();
+            }
         }
     }    
 }

@@ -18,9 +18,9 @@ namespace SELREFEN.SE.Util
         /// </summary>
         public static DateTime UnixTimeToDateTime(uint timet)
         {
-            // 10000000 is an int and timet a uint, so the product is computed as uint and wraps
-            // for timet above 429. Keep that in mind when changing the types.
-            long i64 = 10000000 * timet + 116444736000000000;
+            // 10000000L is a long, so the product is computed as long and does not wrap
+            // for any uint timet. Keep that in mind when changing the types.
+            long i64 = 10000000L * timet + 116444736000000000;
             return DateTime.FromFileTimeUtc(i64);
         }
         

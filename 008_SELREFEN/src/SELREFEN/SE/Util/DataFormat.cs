@@ -9,7 +9,7 @@ namespace SELREFEN.SE.Util
         {
             // unix time in 1sec resolution
             // .NET DateTime.Ticks in 100ns resolution (1ns = 1000ps)
-            long time = (10000000 * timet) + 116444736000000000;
+            long time = (10000000L * timet) + 116444736000000000;
             DateTime dt = DateTime.FromFileTimeUtc(time);
 
             return dt;

@@ -35,8 +35,8 @@ namespace SELREFEN.SE.Util.MapTools
             k0 = Math.Cos(mapNaturalOrigin.Latitude * DEGREES_TO_RADIANS);
             lam0 = mapNaturalOrigin.Longitude * DEGREES_TO_RADIANS;
 
-            // Pixels per radian of longitude, e.g. 1000 px over 10 degrees gives about 5730.
-            m_params[0] = (pixelUpperRight.X - pixelLowerLeft.X) / ((mapUpperRight.Longitude - mapLowerLeft.Longitude) * DEGREES_TO_RADIANS);
+            // Pixels per radian of k0-scaled longitude, e.g. with k0 = 1, 1000 px over 10 degrees gives about 5730.
+            m_params[0] = (pixelUpperRight.X - pixelLowerLeft.X) / ((mapUpperRight.Longitude - mapLowerLeft.Longitude) * DEGREES_TO_RADIANS * k0);
             m_params[1] = m_params[0];
             // Offsets must be zero while MapToPixel computes the raw lower-left position below.
             m_params[2] = m_params[3] = 0;

@@ -59,9 +59,9 @@ namespace SELREFEN.SE.Util.MapTools {
 				this.lam0 = mapNaturalOrigin.Longitude  * MapConstants.Deg2Rad;
 				
 				// Figure out the pixels per radian for each
-				m_params[0] = deltaX / ( deltaLong * MapConstants.Deg2Rad );
+				m_params[0] = deltaX / ( deltaLong * MapConstants.Deg2Rad * k0 );
 				// y reuses the x scale so pixels stay square; deltaY is not used. Example: 1000 px
-				// across 10° of longitude gives about 5729.6 px per radian.
+				// across 10° of longitude with k0 = 1 gives about 5729.6 px per radian.
 				m_params[1] = m_params[0];
 
 				// Figure out our offset

@@ -118,7 +118,7 @@ namespace SELREFEN.SE.Util
                     zipOut.Finish();
                 }
             }
-            catch (Exception ex) { Console.WriteLine(ex); }
+            catch (Exception ex) { Console.WriteLine(ex); throw; }
         }
         //END ZipSingleFile
 
@@ -301,7 +301,7 @@ namespace SELREFEN.SE.Util
             XmlReaderSettings settings = new XmlReaderSettings();
             // Each call builds its own reader settings, so the captured err and msg flags belong
             // to this call only.
-            settings.Schemas.Add(xsd);
+            lock (_locker) settings.Schemas.Add(xsd);
             settings.ValidationType = ValidationType.Schema;
             settings.ValidationEventHandler += delegate(object o, ValidationEventArgs e)
             {
@@ -315,10 +315,10 @@ namespace SELREFEN.SE.Util
             };
 
             T result;
-            // The lock on the shared cached schema serializes every deserialization that uses it,
-            // since the reader validates against that instance.
+            // The global lock serializes every deserialization with the other validated loads,
+            // since the reader validates against the shared cached schema instance.
+            lock (_locker)
             using (XmlReader r = XmlReader.Create(xmlFile, settings))
-            lock (xsd)
             {
                 //create the xml serializer
                 XmlSerializer s = new XmlSerializer(typeof(T));
@@ -723,10 +723,10 @@ namespace SELREFEN.SE.Util
 
             try
             {
-                // FileMode.Open without a FileAccess value asks for read and write access, so
-                // read-only files fail to open.
-                sf1 = new FileStream(file1, FileMode.Open);
-                sf2 = new FileStream(file2, FileMode.Open);
+                // The files are opened for reading only and shared with other processes, so
+                // read-only files can be compared.
+                sf1 = new FileStream(file1, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                sf2 = new FileStream(file2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 // Files of different length cannot be equal.
                 if (sf1.Length != sf2.Length)
                 {

@@ -109,6 +109,7 @@ namespace SELREFEN.SE.Util
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
         }
 
@@ -226,7 +227,7 @@ namespace SELREFEN.SE.Util
             bool valErr = false;
             StringBuilder msg = new StringBuilder();
             XmlReaderSettings rs = new XmlReaderSettings();
-            rs.Schemas.Add(schema);
+            lock (_locker) rs.Schemas.Add(schema);
             rs.ValidationType = ValidationType.Schema;
             rs.ValidationEventHandler += delegate(object o, ValidationEventArgs e)
                                          {
@@ -237,9 +238,9 @@ namespace SELREFEN.SE.Util
                                                  msg.Append('\n');
                                              }
                                          };
-            using (XmlReader xmlReader = XmlReader.Create(xmlFile, rs))
+            lock (_locker)
             {
-                lock (schema)
+                using (XmlReader xmlReader = XmlReader.Create(xmlFile, rs))
                 {
                     XmlSerializer ser = new XmlSerializer(typeof(T));
                     T t = (T)ser.Deserialize(xmlReader);

@@ -269,6 +269,10 @@ namespace SELREFEN.I2.Updater
                     state.Clear();
                 }
                 catch { }
+
+                // Restart the I2Service if we stopped it
+                if (i2ServiceStopped)
+                    StartI2Service();
             }
 
             // Let's just keep this around in case we need to debug this process

@@ -211,6 +211,8 @@ namespace SELREFEN.I2.Updater
                 catch
                 {
                 }
+                if (shutdownI2)
+                    StartI2Service();
             }
             if (pause)
             {

@@ -86,7 +86,7 @@ namespace SELREFEN.I2.Updater
                     var nonready = (from u in updates where (!u.IsNeeded() || !u.IsReady()) select u).ToList();
                     foreach (var item in nonready)
                     {
-                        // Removed packages are not disposed here, so their zips remain open.
+                        // DisposableList.Remove disposes the removed packages, so their zips do not remain open.
                         updates.Remove(item);
                     }
                 }
@@ -154,6 +154,7 @@ namespace SELREFEN.I2.Updater
                                 foreach (var item in nonready)
                                 {
                                     needed.Remove(item);
+                                    item.Dispose();
                                 }
 
                                 return new DisposableList<Install>(needed.ToArray());

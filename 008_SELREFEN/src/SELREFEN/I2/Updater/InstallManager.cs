@@ -117,7 +117,10 @@ namespace SELREFEN.I2.Updater
 
                                 // Check every install is ready to be installed
                                 foreach (Install ready in notReady)
+                                {
                                     needed.Remove(ready);
+                                    ready.Dispose();
+                                }
                             }
 
                             return new DisposableList<Install>(needed.ToArray());

@@ -46,6 +46,7 @@ namespace SELREFEN.I2.Updater
                     {
                         this.RebootCount = state.RebootCount;
                         this.ReleaseName = state.ReleaseName;
+                        this.ForceAllowed = state.ForceAllowed;
                         // These setters replace the list contents, so the lists created in the
                         // field initializers stay the same objects.
                         this.WorkedOnStrings = state.WorkedOnStrings;

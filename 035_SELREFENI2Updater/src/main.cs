@@ -224,9 +224,8 @@ namespace SELREFEN.I2.Updater
                 // The previous entry becomes the head of the history list, followed by its own
                 // older history, so newest comes first.
                 InstalledProduct existing = SETools.DeserializeObject<InstalledProduct>(catalogFileName);
-                product.History = existing.History;
-                // Concat on a null History would throw, which happens when the previous entry had
-                // no history yet.
+                product.History = existing.History ?? new List<InstalledProduct>();
+                // A previous entry with no history yet is treated as having an empty history.
                 product.History = new InstalledProduct[] { existing }.Concat(product.History).ToList();
             }
 
@@ -465,7 +464,7 @@ namespace SELREFEN.I2.Updater
                 {
                     // A full package is skipped, but reported as satisfied, when the chain already
                     // holds a higher version of the same product.
-                    if (manifest.Name.ToLower() == item.Name.ToLower() && manifest.Version < item.Manifest.Version)
+                    if (manifest.Name.ToLower() == item.Manifest.Name.ToLower() && manifest.Version < item.Manifest.Version)
                     {
                         // A higher version is already part of the list
                         return true;
@@ -530,7 +529,7 @@ namespace SELREFEN.I2.Updater
                     var installedProduct = InstallCatalog.FindProduct(item.Name);
                     // An installed dependency still lets the loop below run, but it breaks at once
                     // because found is already set.
-                    if (installedProduct != null && installedProduct.Valid && installedProduct.Version >= item.Version)
+                    if (installedProduct != null && installedProduct.Valid && (item.Version == null || installedProduct.Version >= item.Version))
                     {
                         found = true;
                     }
@@ -548,12 +547,13 @@ namespace SELREFEN.I2.Updater
                         // reached twice is not pulled in a second time.
                         searchUpdates.AddRange(current);
                         searchUpdates.AddRange(needed);
+                        searchUpdates.Add(this);
 
                         // Any package of the dependency's product at or above the required version
                         // will do; every such package whose chain resolves is added, so one
                         // dependency can contribute several.
                         if (item.Name.ToLower() == section.Manifest.Name.ToLower() &&
-                            section.Manifest.Version >= item.Version &&
+                            (item.Version == null || section.Manifest.Version >= item.Version) &&
                             section.FindNeeded(updates, searchUpdates, out checkInstalls))
                         {
                             needed.AddRange(checkInstalls);

@@ -239,7 +239,7 @@ namespace SELREFEN.I2.Updater
                     var satisfied = false;
 
                     var currentMatch = InstallCatalog.FindProduct(require.Name);
-                    if (currentMatch != null && currentMatch.Valid && currentMatch.Version >= require.Version)
+                    if (currentMatch != null && currentMatch.Valid && (require.Version == null || currentMatch.Version >= require.Version))
                         satisfied = true;
 
                     foreach (var update in updates)
@@ -250,9 +250,10 @@ namespace SELREFEN.I2.Updater
                         var currentUpdate = new List<Install>();
                         currentUpdate.AddRange(current);
                         currentUpdate.AddRange(needed);
+                        currentUpdate.Add(this);
 
                         List<Install> previous;
-                        if (require.Name.ToLower() == update.Manifest.Name.ToLower() && update.Manifest.Version >= require.Version && update.FindNeeded(updates, currentUpdate, out previous))
+                        if (require.Name.ToLower() == update.Manifest.Name.ToLower() && (require.Version == null || update.Manifest.Version >= require.Version) && update.FindNeeded(updates, currentUpdate, out previous))
                         {
                             needed.AddRange(previous);
                             satisfied = true;

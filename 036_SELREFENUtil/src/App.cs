@@ -64,16 +64,18 @@ namespace SELREFEN.Util
 		
         public static string ServiceName, ConfigFile, ConfigElement;
 
+        private static Toolbox.HandlerRoutine handlerRoutine;
+
         public static bool Setup()
         {
             try
             {
                 AppSupport.Setup();
 
-                // The handler delegate must stay referenced while native code can call it; Run
-                // keeps its own copy alive with GC.KeepAlive.
-                Toolbox.HandlerRoutine hr = Handler;
-                Toolbox.SetConsoleCtrlHandler(hr, true);
+                // The handler delegate must stay referenced while native code can call it, so it
+                // is held in a static field.
+                handlerRoutine = Handler;
+                Toolbox.SetConsoleCtrlHandler(handlerRoutine, true);
                 return true;
             }
             catch (Exception ex)

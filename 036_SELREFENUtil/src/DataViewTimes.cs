@@ -430,7 +430,7 @@ namespace SELREFEN.Util
             LoadAbsolute6hrDaypartEntries(dt, hour, result);
             LoadRelative6hrDaypartEntries(dt, hour, result);
             LoadRelative12hrDaypartEntries(dt, hour, result);
-            LoadRelative24hrDaypartEntries(dt, result);
+            LoadRelative24hrDaypartEntries(hour >= 17 ? dt.AddDays(1) : dt, result);
 
             return result;
         }
@@ -670,6 +670,10 @@ namespace SELREFEN.Util
             else if (hour >= 17 && hour < 23)
             {
                 dt = dt.AddHours(18);
+            }
+            else if (hour >= 23)
+            {
+                dt = dt.AddHours(24);
             }
 
             int pos = 160;

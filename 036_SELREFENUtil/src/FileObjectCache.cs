@@ -136,8 +136,13 @@ namespace SELREFEN.Util
                     }
                 }
 
-                // looks like this one is out of date so clear it from cache
-                Remove(fname);
+                // looks like this one is out of date so clear it from cache, unless another thread already replaced it
+                if (((ICollection<KeyValuePair<string, ObjInfo>>)_itemsConcurrentDictCache).Remove(new KeyValuePair<string, ObjInfo>(fname, info)))
+                {
+                    IDisposable disp = info.value as IDisposable;
+                    if (disp != null)
+                        disp.Dispose();
+                }
             }
             while (true);
         }

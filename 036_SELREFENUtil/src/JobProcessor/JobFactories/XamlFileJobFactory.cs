@@ -13,6 +13,7 @@ namespace SELREFEN.Util.JobProcessor.JobFactories
     public sealed class XamlFileJobFactory : IJobFactory
     {
         public XamlFileJobFactory()
+            : this(null)
         {
         }
 
@@ -22,7 +23,7 @@ namespace SELREFEN.Util.JobProcessor.JobFactories
             Directory = dir;
 
             xamlCache = new FileObjectCache<byte[]>(
-                key => System.Text.Encoding.ASCII.GetBytes(File.ReadAllText(key)));
+                key => File.ReadAllBytes(key));
         }
 
         public string Directory { get; set; }

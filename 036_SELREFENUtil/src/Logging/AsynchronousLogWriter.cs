@@ -83,7 +83,12 @@ namespace SELREFEN.Util.Logging
             Stop(stop);
             // The wait comes before the semaphores are disposed, so that a consumer still blocked
             // on them can exit first.
-            this.WaitTillDone(DISPOSETIME_SHUTDOWN_TIMEOUT);
+            if (!this.WaitTillDone(DISPOSETIME_SHUTDOWN_TIMEOUT))
+            {
+                // The consumer is still running and still uses the semaphores and the canceller.
+                base.DisposeManaged();
+                return;
+            }
             if (queueInSemaphore != null)
             {
                 queueInSemaphore.Dispose();
@@ -167,8 +172,8 @@ namespace SELREFEN.Util.Logging
         /// </returns>
         public bool WaitTillDone(int timeoutInMs)
         {
-            // This returns false when no consumer thread exists, whether or not one ran before.
-            return (consumerThread != null && IsDone.WaitOne(timeoutInMs));
+            // This returns true at once when no consumer thread is running.
+            return IsDone.WaitOne(timeoutInMs);
         }
 
         /// <summary>

@@ -178,7 +178,7 @@ namespace SELREFEN.Util.Logging
             if (!WillLogEntry(type)) return;
 
             XmlDocument doc = MakeEmptyLogEntry(type);
-            doc.DocumentElement.InnerText = string.Format(format, args);
+            doc.DocumentElement.InnerText = args.Length == 0 ? format : string.Format(format, args);
 
             lock (writeToHandlers)
             {
@@ -208,7 +208,7 @@ namespace SELREFEN.Util.Logging
             }
             while (e != null);
 
-            Write(EntryType.Debug, msg.ToString());
+            Write(EntryType.Debug, "{0}", msg.ToString());
         }
 
         public static void Debug(XmlDocument doc)
@@ -261,7 +261,7 @@ namespace SELREFEN.Util.Logging
             if (!WillLogEntry(type)) return;
 
             // Generate Log Text and pass to writeLogTextHandler
-            Write(type, generator());
+            Write(type, "{0}", generator());
         }
 
         public static void Debug(GenLogText generator)

@@ -42,7 +42,7 @@ namespace SELREFEN.Util
 		/// </summary>
 		public override void WriteStartAttribute(string prefix, string localName, string ns)
 		{
-			if (prefix == "xmlns")
+			if (prefix == "xmlns" || (string.IsNullOrEmpty(prefix) && localName == "xmlns"))
 			{
 				this.skip = true;
 				return;

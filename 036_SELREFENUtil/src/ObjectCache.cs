@@ -25,6 +25,8 @@ namespace SELREFEN.Util
 
         public void AddItem(string key, object value)
         {
+            lock (this)
+            {
             if (cache.ContainsKey(key))
             {
                 this.cache[key] = value;
@@ -33,23 +35,30 @@ namespace SELREFEN.Util
             {
                 cache.Add(key, value);
             }
+            }
         }
 
         public bool ContainsKey(string key)
         {
-            return cache.ContainsKey(key);
+            lock (this)
+            {
+                return cache.ContainsKey(key);
+            }
         }
 
         public object GetItem(string key)
         {
             // Throws KeyNotFoundException for an absent key, including one just evicted by the
             // watcher.
-            return cache[key]; 
+            lock (this)
+            {
+                return cache[key];
+            }
         }
 
         private void fsw_Changed(object sender, FileSystemEventArgs e)
         {
-            // Eviction runs on the watcher's thread. AddItem and GetItem do not take this lock.
+            // Eviction runs on the watcher's thread. AddItem and GetItem take the same lock.
             lock (this)
             {
                 cache.Remove(e.FullPath);

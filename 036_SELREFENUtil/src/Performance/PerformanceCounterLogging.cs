@@ -252,7 +252,7 @@ namespace SELREFEN.Util.Performance {
                 _stopPerformanceCounterMonitor = new AutoResetEvent(false);
                 // The lock and null check keep a second call from starting another thread while
                 // one is running.
-                new Thread(MonitorPerformanceCounters).Start();
+                new Thread(MonitorPerformanceCounters) { IsBackground = true }.Start(_stopPerformanceCounterMonitor);
             }
         }
     }
@@ -280,14 +280,16 @@ namespace SELREFEN.Util.Performance {
     // The loop run by the monitor thread.
     //
     // ASSUMES: that this is used internally by PerformanceCounterLogging only.
-    private static void MonitorPerformanceCounters() {
+    // stopEvent is the event made by the Start call that began this thread, since
+    // StopMonitoringPerformanceCounters clears the field after signalling.
+    private static void MonitorPerformanceCounters(object stopEvent) {
       bool endThread = false;
 
       LogPerformanceCounters("Periodic performance counter", Log.EntryType.Debug);
 
       do {
         // We wait for a one minute or until we are signalled to stop.
-        var waitHandles = new WaitHandle[] {_stopPerformanceCounterMonitor};
+        var waitHandles = new WaitHandle[] {(AutoResetEvent)stopEvent};
         // Returns 0 when signalled and WaitTimeout after one minute; a final sample is logged in
         // both cases.
         var result= WaitHandle.WaitAny(waitHandles, 60 * 1000);

@@ -35,9 +35,9 @@ namespace SELREFEN.Util.Performance
 
 		public PerformanceCounter GetCounter(string counterName, string counterCategory, string instanceName, bool isReadOnly)
 		{
-			// The key leaves out instanceName. The first call for a name and category fixes the
-			// instance, and later calls get the cached counter.
-			var key = counterName + "/" + counterCategory;
+			// The key holds name, category, instanceName and the read-only flag, so each
+			// combination gets its own cached counter.
+			var key = counterName + "/" + counterCategory + "/" + instanceName + "/" + isReadOnly;
 			if(!counterMap.ContainsKey(key))
 			{
 				// An empty instanceName creates a single-instance counter.
@@ -57,7 +57,7 @@ namespace SELREFEN.Util.Performance
             bool bRet = false;
 			try
 			{
-				var counterMap = new Dictionary<string, PerformanceCounter>();
+				var counterMap = new Dictionary<string, long>();
 				var counterCreationData = new CounterCreationDataCollection();
 				bool needsToAdd = false;
 
@@ -73,7 +73,7 @@ namespace SELREFEN.Util.Performance
 						// they survive recreation.
 						foreach(var counter in cat.GetCounters())
 						{
-							counterMap.Add(counter.CounterName, counter);
+							counterMap.Add(counter.CounterName, counter.RawValue);
 							counterCreationData.Add(new CounterCreationData
 							{
 								CounterName = counter.CounterName,
@@ -112,7 +112,7 @@ namespace SELREFEN.Util.Performance
 					// Writes back the raw values read before the delete.
 					foreach(var counter in counterMap)
 					{
-						var counterObject = new PerformanceCounter(counterCategory, counter.Key, false) { RawValue = counter.Value.RawValue };
+						var counterObject = new PerformanceCounter(counterCategory, counter.Key, false) { RawValue = counter.Value };
 					}
 				}
 

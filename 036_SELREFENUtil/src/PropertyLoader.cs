@@ -55,7 +55,7 @@ namespace SELREFEN.Util {
 		}
 
 		public static T LoadObject<T>(T objectToLoad, System.Xml.XmlNode data, bool checkingRequired){
-			return LoadObject(objectToLoad, checkingRequired, delegate(string name){ return data[name];});
+			return LoadObject(objectToLoad, checkingRequired, delegate(string name){ return data[name].InnerText;});
 		}
 
 

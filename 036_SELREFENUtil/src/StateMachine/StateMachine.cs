@@ -60,7 +60,10 @@ namespace SELREFEN.Util.StateMachine
                     this.ExitCurrentState(this.currentState, this);
                 }
 
-                this.EnterNewState(value, this);
+                if (value != null)
+                {
+                    this.EnterNewState(value, this);
+                }
             }
         }
 

@@ -69,9 +69,10 @@ namespace SELREFEN.Util.Task {
 				return;
 			}
 
-			// Only the first address returned by DNS is tried, over IPv4 TCP.
-			IPAddress localSocket = Dns.GetHostAddresses( this.address )[0];
-			Socket client = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
+			// Only one address returned by DNS is tried over TCP: the first IPv4 one, else the first one.
+			IPAddress[] addresses = Dns.GetHostAddresses( this.address );
+			IPAddress localSocket = Array.Find( addresses, a => a.AddressFamily == AddressFamily.InterNetwork ) ?? addresses[0];
+			Socket client = new Socket( localSocket.AddressFamily, SocketType.Stream, ProtocolType.Tcp );
 			client.BeginConnect( new IPEndPoint( localSocket, port ), OnConnect, client );
 		}
 

@@ -106,6 +106,7 @@ namespace SELREFEN.Util.Task {
 				//see if this ip address is white-listed
 				if(!ipRegex.IsMatch(ipAddress)) {
 					s.Close();
+					StartIO();
 					return;
 				}
 

@@ -35,6 +35,7 @@ namespace SELREFEN.Util.Task
         bool WriteInProgress;
         int WriteOffset;
         bool deferClose;
+        Timer closeTimer;
 
         /// <summary>
         /// An iSize or oSize of 0 or less disables reading or writing. MaxOutputBuffer limits the
@@ -304,6 +305,7 @@ namespace SELREFEN.Util.Task
             lock (this)
             {
                 buff.Clear();
+                WriteInProgress = false;
                 doClose();
             }
         }
@@ -326,15 +328,15 @@ namespace SELREFEN.Util.Task
 
                 OnWrite = null;
 
-                if (buff != null && buff.Length > 0 && deferClose == false)
+                if (buff != null && (buff.Length > 0 || WriteInProgress) && deferClose == false && dsocket.Connected)
                 {
                     deferClose = true;
                     dsocket.Shutdown(SocketShutdown.Receive);
-                    Timer timer = new Timer(this.OnCloseTimeout, null, 10 * 1000, -1);
+                    closeTimer = new Timer(this.OnCloseTimeout, null, 10 * 1000, -1);
                     return;
                 }
 
-                if (buff != null && buff.Length > 0 && deferClose == true)
+                if (buff != null && (buff.Length > 0 || WriteInProgress) && deferClose == true)
                     return;
                 try
                 {

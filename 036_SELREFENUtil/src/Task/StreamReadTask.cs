@@ -90,7 +90,13 @@ namespace SELREFEN.Util.Task
                 stream.BeginRead(ChunkBuffer, 0, ChunkBuffer.Length,
                     new AsyncCallback(ReadComplete), null);
             }
-            catch (System.ObjectDisposedException) { }
+            catch (System.ObjectDisposedException)
+            {
+                lock (this)
+                {
+                    doStop();
+                }
+            }
             catch (Exception e)
             {
                 SignalException(e);

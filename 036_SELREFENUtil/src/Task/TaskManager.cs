@@ -75,7 +75,16 @@ namespace SELREFEN.Util.Task {
 				// still reaches TaskStopped and removes it.
 				stop.Reset();
 				t.Stopped += TaskStopped;
-                t.Start();
+                try {
+                    t.Start();
+                } catch {
+                    t.Stopped -= TaskStopped;
+                    tasks.Remove(t);
+                    if (tasks.Count == 0) {
+                        stop.Set();
+                    }
+                    throw;
+                }
 			}
 		}
 

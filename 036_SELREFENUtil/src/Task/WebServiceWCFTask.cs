@@ -81,7 +81,7 @@ namespace SELREFEN.Util.Task
         {
             try
             {
-                // Exception details are sent in faults to every client of this host.
+                // Exception details are not sent in faults to clients of this host.
                 SetExceptionDetailBehavior ();
                 foreach (var def in endPointDefinitions)
                 {
@@ -109,7 +109,7 @@ namespace SELREFEN.Util.Task
                 var debugBehavior = iServiceBehavior as ServiceDebugBehavior;
                 if (debugBehavior != null)
                 {
-                    debugBehavior.IncludeExceptionDetailInFaults = true;
+                    debugBehavior.IncludeExceptionDetailInFaults = false;
                     found = true;
                 }
             }
@@ -117,7 +117,7 @@ namespace SELREFEN.Util.Task
             // of the same type in the collection would throw.
             if (!found)
             {
-                var debugBehavior = new ServiceDebugBehavior {IncludeExceptionDetailInFaults = true};
+                var debugBehavior = new ServiceDebugBehavior {IncludeExceptionDetailInFaults = false};
                 svcHost.Description.Behaviors.Add(debugBehavior);
             }
         }

@@ -90,10 +90,10 @@ namespace SELREFEN.Util
                 if (doc == null)
                     throw new ArgumentException("The parent node must be a document, or attached to a document.");
             }
-            // Without a parent, the element goes under doc.FirstChild. That is the root element
-            // only if nothing, such as an XML declaration, comes before it.
+            // Without a parent, the element goes under the root element, or becomes the root
+            // element when the document has none yet.
             if (parentNode == null)
-                parentNode = doc.FirstChild;
+                parentNode = (XmlNode)doc.DocumentElement ?? doc;
             var node = doc.CreateElement(name);
             if (value != null)
                 node.InnerText = value.ToString();

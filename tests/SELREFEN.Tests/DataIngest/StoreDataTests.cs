@@ -79,6 +79,14 @@ namespace SELREFEN.Tests.DataIngest
         }
 
         [Fact]
+        public void MarineDaypartTextEndingInAnEllipsisIsStillFormatted()
+        {
+            InstallTree.Make();
+            DataAccessLayer dal = Ingest(Bulletin("0904", "AMZ352", "<bLn>.TONIGHT...Winds 10 kt...Seas 2 ft...</bLn>"));
+            Assert.Equal("Winds 10 kt, seas 2 ft", Text(dal, "DerivedBEMarine", "AMZ352_ENG", "//bNarrTxt/Group[@index='0']/Text"));
+        }
+
+        [Fact]
         public void DaypartRecordsGetTheIntroAndTheirVocalCodesAsVocalSequences()
         {
             string root = InstallTree.Make();

@@ -63,6 +63,16 @@ namespace SELREFEN.Tests.Playlist
         }
 
         [Fact]
+        public void ConfigResolvesTextWithFivePlaceholders()
+        {
+            InstallTree.Make();
+            ProductConfig.ResetMachineConfig();
+            ProductConfig config = ProductConfig.LoadConfig(new string[0], null, new DataAccessLayer());
+            Assert.Equal("Test Headend: GAC121 GAC089 USGA0028 84W-33N",
+                config.FindKey("{HeadendName}: {primaryCounty} {secondaryCounties} {primaryLocation} {PrimaryLatitudeLongitude}"));
+        }
+
+        [Fact]
         public void EngineFitsProductsToTheDurationOrFails()
         {
             var dal = StoreLocalData();

@@ -199,5 +199,19 @@ namespace SELREFEN.Tests.Updater
             Assert.True(Catalog("Driver").Valid);
             Assert.False(state.Load());
         }
+
+        [Fact]
+        public void AForcedInstallIsStillForcedWhenItGoesOnAfterTheRestart()
+        {
+            string root = InstallTree.Make();
+            Package(Upgrades, "driver", "<Name>Driver</Name><Version>2.0</Version><ApplyDate>2099-01-01</ApplyDate>",
+                "if ($continueFlag -eq 'True') { $install_result = 1 } else { $install_result = 3 }");
+
+            RunUpdater(root, "install driver false force");
+            Assert.Null(Catalog("Driver"));
+            RunUpdater(root, "install \"\" true");
+            Assert.True(Catalog("Driver").Valid);
+        }
+
     }
 }

@@ -213,5 +213,16 @@ namespace SELREFEN.Tests.Updater
             Assert.True(Catalog("Driver").Valid);
         }
 
+        [Fact]
+        public void ARequirementWithoutVersionIsMetByAnyPackageOfTheProduct()
+        {
+            InstallTree.Make();   // the catalog has I2 1.0.0.0
+            Package(Upgrades, "radar", "<Name>Radar</Name><Version>1.0</Version><Requires><Product version='1.0'>I2</Product></Requires>");
+            Package(Upgrades, "sky", "<Name>Sky</Name><Version>1.0</Version><Requires><Product>Radar</Product></Requires>");
+
+            using (var installs = InstallManager.FindUpdates(false, "sky"))
+                Assert.Equal(new[] { "radar.zip" }, installs.Select(i => i.Name));
+        }
+
     }
 }

@@ -224,5 +224,15 @@ namespace SELREFEN.Tests.Updater
                 Assert.Equal(new[] { "radar.zip" }, installs.Select(i => i.Name));
         }
 
+        [Fact]
+        public void PackagesThatRequireEachOtherAreResolvedWithoutEndlessSearch()
+        {
+            InstallTree.Make();
+            Package(Upgrades, "maps", "<Name>Maps</Name><Version>1.0</Version><Requires><Product version='1.0'>Crawl</Product></Requires>");
+            Package(Upgrades, "crawl", "<Name>Crawl</Name><Version>1.0</Version><Requires><Product version='1.0'>Maps</Product></Requires>");
+
+            using (var installs = InstallManager.FindUpdates(false, "maps"))
+                Assert.Empty(installs);
+        }
     }
 }

@@ -180,5 +180,34 @@ namespace SELREFEN.Tests.StarBundles
                 }
             }
         }
+
+        [Fact]
+        public void ProvUniverseEndsWhenADataArchiveOfTheProvisioningServerIsCorrupt()
+        {
+            string root = Root();
+            string data = Path.Combine(root, "ProvServer", "universe", "U1", "data");
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "Data_7.zip"), "not a zip");
+            using (var executioner = InstallTree.Mono("SELREFEN.Executioner.exe", "/c Config/I2AppConfig.xml", root))
+            using (var provServer = InstallTree.Mono("StarProvisioningServer.exe", "ProvServer", root))
+            {
+                try
+                {
+                    Thread.Sleep(3000);
+                    using (var prov = InstallTree.Mono("prov.exe", "universe -u U1 -l 127.0.0.1 -r 127.0.0.1 -d", root))
+                    {
+                        bool ended = prov.WaitForExit(60000);
+                        if (!ended) prov.Kill();
+                        Assert.True(ended);
+                    }
+                }
+                finally
+                {
+                    executioner.Kill();
+                    Process.Start("kill", "-TERM " + provServer.Id).WaitForExit();
+                    provServer.WaitForExit(5000);
+                }
+            }
+        }
     }
 }

@@ -178,6 +178,15 @@ namespace SELREFEN.Tests.DataIngest
         }
 
         [Fact]
+        public void ATrafficIncidentWithADecimalEventCodeIsKeptByTheDefaultsOfAMissingTrafficConfig()
+        {
+            File.Delete(Path.Combine(InstallTree.Make(), "Managed", "Config", "TrafficConfig.xml"));
+            Ingest("<TNRecord><incidents><incident><incident_id>D0</incident_id><type>1</type><svrty>4</svrty><event_cd>401.1</event_cd><lat>33.05</lat><lon>-84.0</lon>" +
+                $"<short_desc>Crash</short_desc><start_time_gmt>{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}</start_time_gmt></incident></incidents></TNRecord>");
+            Assert.Equal("D0", Text(new DataAccessLayer(), "DerivedTNRecord", "0", "DerivedTNRecord/incident/incident_id"));
+        }
+
+        [Fact]
         public void StormsJoinTheHurricaneTrackerAndOtherDataIsStoredAsItComes()
         {
             InstallTree.Make();

@@ -186,6 +186,25 @@ namespace SELREFEN.Tests.ProcessMonitor
         }
 
         [Fact]
+        public void ARebootFromTheWatchThreadStopsTheApplicationsAndEndsTheThread()
+        {
+            FakeProcess.Slots["WatchB"] = new FakeProcess.Slot { Broken = true };
+            int reboots = 0;
+            var m = Create(Settings(300, 100, true, 0, 100),
+                "<ServiceMode Name='Full'><Application Name='WatchA' Type='" + Fake + "'/><Application Name='WatchB' Type='" + Fake + "'/></ServiceMode>", () => reboots++);
+            try
+            {
+                m.Start();
+                var watchThread = (Thread)typeof(Monitor).GetField("watchThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m);
+                WaitFor(() => reboots == 1);
+                Assert.True(watchThread.Join(5000));
+                Assert.Equal(1, FakeProcess.Slots["WatchA"].Stops);
+                Assert.False(FakeProcess.Slots["WatchA"].Running);
+            }
+            finally { if (!m.IsStopCalled) m.Stop(); }
+        }
+
+        [Fact]
         public void ARebootIsAskedOfTheShutdownCommandAndStopsTheApplications()
         {
             Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs/WindowsTools") + ":" + Environment.GetEnvironmentVariable("PATH"));

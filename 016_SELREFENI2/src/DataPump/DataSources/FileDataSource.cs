@@ -269,7 +269,7 @@ namespace SELREFEN.I2.DataPump.DataSources
 			while (count-- > 0)
 			{
 				// Transport Stream signature
-				packet[packetOffset++] = 0x47;
+				packet[packetOffset++] = TransportStreamFileSignature1;
 
 				// PID and marker bit
 				packet[packetOffset++] = (byte) (pid >> 8);

@@ -136,7 +136,7 @@ namespace exec
             {
                 XslCompiledTransform transform = new XslCompiledTransform();
                 transform.Load(new XmlTextReader(xsltStream));
-                transform.Transform((IXPathNavigable)doc, writer);
+                transform.Transform(doc, writer);
             }
             else
             {

@@ -67,8 +67,8 @@ namespace TextToSpeechInterface {
         /// violations.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool h) {
-            if (!h) {
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+            if (!disposing) {
                 try {
                 } finally {
                 }

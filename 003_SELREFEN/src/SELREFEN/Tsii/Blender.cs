@@ -94,9 +94,9 @@ namespace SELREFEN.Tsii
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (b)
+            if (disposing)
             {
                 ReleaseResources();
                 return;

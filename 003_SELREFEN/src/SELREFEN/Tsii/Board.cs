@@ -158,9 +158,9 @@ namespace SELREFEN.Tsii
             return ret;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (b)
+            if (disposing)
             {
                 ReleaseResources();
                 return;

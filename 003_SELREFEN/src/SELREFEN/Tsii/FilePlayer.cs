@@ -41,9 +41,9 @@ namespace SELREFEN.Tsii
             fp->loadFile(Board.Ansi(filePath), ((int)fmt), ((int)enc), bcstPgm, ((int)flags), id);
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (b)
+            if (disposing)
             {
                 ReleaseResources();
                 return;

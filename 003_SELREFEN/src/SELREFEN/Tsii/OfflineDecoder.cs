@@ -32,9 +32,9 @@ namespace SELREFEN.Tsii
         /// Dispose(true) only calls ReleaseResources. Dispose(false) returns without doing
         /// anything.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (b)
+            if (disposing)
             {
                 ReleaseResources();
                 return;

@@ -57,9 +57,9 @@ namespace SELREFEN.Tsii
             return _switcher->SwitchProgram(((int)flags), *(tsii.VideoTimeCode*)&switchTime, nielsenId, programId);
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (b)
+            if (disposing)
             {
                 ReleaseResources();
                 return;

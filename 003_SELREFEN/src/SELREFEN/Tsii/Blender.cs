@@ -38,8 +38,7 @@ namespace SELREFEN.Tsii
         {
             get
             {
-                IntPtr ret = new IntPtr((void*)(videoPtr));
-                return ret;
+                return new IntPtr((void*)(videoPtr));
             }
         }
 

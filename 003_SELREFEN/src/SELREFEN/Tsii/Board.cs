@@ -128,34 +128,29 @@ namespace SELREFEN.Tsii
         internal unsafe tsii.Blender* GetBlender(Permissions p)
         {
             // Permissions reach the native call as plain integers: Status 0, Control 1.
-            tsii.Blender* ret = _board->GetBlender(((uint)p));
-            return ret;
+            return _board->GetBlender(((uint)p));
         }
 
         internal unsafe tsii.Switcher* GetSwitcher(Permissions p)
         {
-            tsii.Switcher* ret = _board->GetSwitcher(((uint)p));
-            return ret;
+            return _board->GetSwitcher(((uint)p));
         }
 
         internal unsafe tsii.OfflineDecoder* GetOfflineDecoder(Permissions p)
         {
-            tsii.OfflineDecoder* ret = _board->GetOfflineDecoder(((uint)p));
-            return ret;
+            return _board->GetOfflineDecoder(((uint)p));
         }
 
         internal unsafe tsii.BoardInfo* GetBoardInfo()
         {
-            tsii.BoardInfo* ret = _board->GetBoardInfo();
-            return ret;
+            return _board->GetBoardInfo();
         }
 
         internal unsafe tsii.FilePlayer* GetFilePlayer()
         {
             // The file player is always requested in control mode. No permissions argument applies
             // here.
-            tsii.FilePlayer* ret = _board->GetFilePlayer(tsii.Mode.Control);
-            return ret;
+            return _board->GetFilePlayer(tsii.Mode.Control);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -440,8 +440,7 @@ class DirectorSoundClipReader
 		// The second brace-wrapped field is read only to advance past it; its value is discarded.
 		string id = ReadFilename();
 
-		var clip = new DirectorSoundClip(i,frame,start,end,file);
-		return clip;
+		return new DirectorSoundClip(i,frame,start,end,file);
     }
 
 	/// <summary>
@@ -702,8 +701,7 @@ partial class Scene : IScene
 	[return:MarshalAs(UnmanagedType.U1)]
 	public virtual bool HasPlugin(string pluginName)
 	{
-		bool ret = false;
-		return ret;
+		return false;
 	}
 
 	/// <summary>
@@ -717,8 +715,7 @@ partial class Scene : IScene
 	/// <seealso cref="IContainer.GetPluginValue(string,string)"/>
 	public virtual object GetPluginValue(string pluginName, string paramName)
 	{
-		object val = null;
-		return val;
+		return null;
 	}
 
 	/// <summary>
@@ -733,8 +730,7 @@ partial class Scene : IScene
 	[return:MarshalAs(UnmanagedType.U1)]
 	public virtual bool SetPluginValue(string pluginName, string paramName, object value)
 	{
-		bool success = false;
-		return success;
+		return false;
 	}
 
 	/// <summary>
@@ -745,9 +741,7 @@ partial class Scene : IScene
 		[return:MarshalAs(UnmanagedType.U1)]
 		get
 		{
-			bool valid = false;
-			valid = true;
-			return valid;
+			return true;
 		}
 	}
 
@@ -852,8 +846,7 @@ public partial class I2SceneExporter : ISceneExporter
 	/// <returns>The text returned by the exporter.</returns>
 	public string Save(string path, float x, float y, float width, float height)
 	{
-		string trace = sharpExporter.Save(path,x,y,width,height);
-		return trace;
+		return sharpExporter.Save(path,x,y,width,height);
 	}
 
 	/// <summary>
@@ -890,8 +883,7 @@ public partial class I2SceneExporter : ISceneExporter
 	/// <returns>The resulting path.</returns>
 	public string SDPath(string oldPath, string newPath)
 	{
-		var retval = sharpExporter.SDPath(oldPath, newPath);
-		return retval;
+		return sharpExporter.SDPath(oldPath, newPath);
 	}
 
 	/// <summary>

@@ -474,10 +474,10 @@ class DirectorSoundClipReader
 	/// </summary>
 	public string ReadFilename()
 	{
-        int i1 = data.IndexOf('}', index);
-        string filename = data.Substring(index + 1, i1 - index - 1);
+        int closeBrace = data.IndexOf('}', index);
+        string filename = data.Substring(index + 1, closeBrace - index - 1);
     
-        index = i1 + 2;
+        index = closeBrace + 2;
         return filename;
 	}
 }

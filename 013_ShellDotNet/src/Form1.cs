@@ -92,7 +92,7 @@ namespace ShellDotNet
                             // This snapshot must be taken before the launch so the new process can
                             // be found by difference.
                             Process[] processesBefore = Process.GetProcesses();
-                            HandeButtonClick(i);
+                            HandleButtonClick(i);
                             // The second snapshot is taken 250 ms after the launch call returns.
                             Thread.Sleep(250);
                             AddRemoveToolstripIcon(i, processesBefore);
@@ -113,7 +113,7 @@ namespace ShellDotNet
             }
         }
 
-        private static void HandeButtonClick(MenuItem item)
+        private static void HandleButtonClick(MenuItem item)
         {
             Process p = null;
             // Reboot and shutdown are chosen by a case-insensitive substring of the item text, not

@@ -40,7 +40,7 @@ namespace SELREFEN.Util.Configuration.Logging
         public override SELREFEN.Util.Logging.Log.IHandler Make()
         {
             // Host name and service name stay null when not configured and are passed on as null.
-            return base.Make(new SELREFEN.Util.Logging.UdpSendLogHandler((string)this.hostName, this.port, (string)this.serviceName));
+            return base.Make(new SELREFEN.Util.Logging.UdpSendLogHandler(this.hostName, this.port, this.serviceName));
         }
     }
 }

@@ -275,9 +275,7 @@ namespace SELREFEN.I2.Updater
         public InstallResult Apply(bool inProgress)
         {
             string manifestFile = ExtractManifest(false);
-            InstallResult res = Apply(manifestFile, inProgress);
-
-            return res;
+            return Apply(manifestFile, inProgress);
         }
 
         public void Delete()

@@ -203,12 +203,12 @@ namespace SELREFEN.I2.Updater
                     }
                 }
 
-                foreach (var range in manifest.Updates)
+                foreach (var fromVersion in manifest.Updates)
                 {
                     if (update)
                         break;
 
-                    var version = ParseVersion(range);
+                    var version = ParseVersion(fromVersion);
 
                     foreach (var upgrade in updates)
                     {

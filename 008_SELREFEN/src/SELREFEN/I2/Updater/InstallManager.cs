@@ -116,10 +116,10 @@ namespace SELREFEN.I2.Updater
                                 var notReady = needed.Where(upd => !upd.IsReady()).ToList();
 
                                 // Check every install is ready to be installed
-                                foreach (Install ready in notReady)
+                                foreach (Install notReadyUpdate in notReady)
                                 {
-                                    needed.Remove(ready);
-                                    ready.Dispose();
+                                    needed.Remove(notReadyUpdate);
+                                    notReadyUpdate.Dispose();
                                 }
                             }
 

@@ -411,7 +411,7 @@ namespace SELREFEN.I2.Updater
                         else if (res.BaseObject.GetType() == typeof(int))
                         {
                             int value = (int)res.BaseObject;
-                            if (value < 0 || value > 4)
+                            if (value < 0 || value > (int)InstallResult.SuccessWithScriptErrors)
                             {
                                 Log.Error("$install_result out of range: {0}", value);
                                 // Exit without setting any exit code (blank) so 
@@ -423,7 +423,7 @@ namespace SELREFEN.I2.Updater
                             // hadError = true, then ignore the return value and exit
                             // with a failure code.
                             if (hadError &&
-                                value != 4)
+                                value != (int)InstallResult.SuccessWithScriptErrors)
                                 break;
 
                             result = (InstallResult)value;

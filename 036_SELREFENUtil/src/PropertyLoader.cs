@@ -76,9 +76,9 @@ namespace SELREFEN.Util {
 				return;
 			}
 			//if object is native type
-			MethodInfo pimi = pi.PropertyType.GetMethod("Parse", BindingFlags.Static|BindingFlags.Public, null, new Type[]{typeof(string)},null);
-			if(pimi!= null){
-				pi.SetValue(objectToLoad, pimi.Invoke(objectToLoad, new object[]{value.ToString()}), null);
+			MethodInfo parseMethod = pi.PropertyType.GetMethod("Parse", BindingFlags.Static|BindingFlags.Public, null, new Type[]{typeof(string)},null);
+			if(parseMethod!= null){
+				pi.SetValue(objectToLoad, parseMethod.Invoke(objectToLoad, new object[]{value.ToString()}), null);
 				return;
 			}
 			//if it's just an object

@@ -499,12 +499,12 @@ namespace SELREFEN.I2.Updater
                     // Otherwise look for a package in the folder that produces one of the
                     // from-versions; the first one whose own chain resolves is used and its chain
                     // is placed before this one.
-                    foreach (var section in updates)
+                    foreach (var update in updates)
                     {
                         List<Install> checkInstalls;
-                        if (manifest.Name.ToLower() == section.Manifest.Name.ToLower() &&
-                            version == section.Manifest.Version &&
-                            section.FindNeeded(updates, current, out checkInstalls))
+                        if (manifest.Name.ToLower() == update.Manifest.Name.ToLower() &&
+                            version == update.Manifest.Version &&
+                            update.FindNeeded(updates, current, out checkInstalls))
                         {
                             needed.AddRange(checkInstalls);
                             found = true;
@@ -535,7 +535,7 @@ namespace SELREFEN.I2.Updater
                     }
 
                     // Look if dependency appers in the updates list
-                    foreach (var section in updates)
+                    foreach (var update in updates)
                     {
                         List<Install> checkInstalls;
                         if (found)
@@ -552,9 +552,9 @@ namespace SELREFEN.I2.Updater
                         // Any package of the dependency's product at or above the required version
                         // will do; every such package whose chain resolves is added, so one
                         // dependency can contribute several.
-                        if (item.Name.ToLower() == section.Manifest.Name.ToLower() &&
-                            (item.Version == null || section.Manifest.Version >= item.Version) &&
-                            section.FindNeeded(updates, searchUpdates, out checkInstalls))
+                        if (item.Name.ToLower() == update.Manifest.Name.ToLower() &&
+                            (item.Version == null || update.Manifest.Version >= item.Version) &&
+                            update.FindNeeded(updates, searchUpdates, out checkInstalls))
                         {
                             needed.AddRange(checkInstalls);
                             found = true;

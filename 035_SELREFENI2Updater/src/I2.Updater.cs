@@ -414,10 +414,10 @@ namespace SELREFEN.I2.Updater
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 // Just log it
-                Log.Error(string.Format("Error starting I2Service: '{0}'.", ex2.Message), ex2);
+                Log.Error(string.Format("Error starting I2Service: '{0}'.", ex.Message), ex);
             }
         }
 
@@ -438,10 +438,10 @@ namespace SELREFEN.I2.Updater
 
                 return true;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 // Just log it
-                Log.Error(string.Format("Error Waiting for I2Service to Stop: '{0}'.", ex2.Message), ex2);
+                Log.Error(string.Format("Error Waiting for I2Service to Stop: '{0}'.", ex.Message), ex);
 
                 return false;
             }

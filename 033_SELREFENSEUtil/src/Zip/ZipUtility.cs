@@ -53,9 +53,8 @@ namespace SELREFEN.SE.Util.Zip
         public void ExtractAll(string destination)
         {
             Directory.CreateDirectory(destination);
-            foreach (ZipEntry o in ZipFile)
+            foreach (ZipEntry e in ZipFile)
             {
-                ZipEntry e = (ZipEntry)o;
                 if (e.IsDirectory)
                 {
                     // Every entry name passes through CombineEntryPath, so entries resolving
@@ -82,9 +81,8 @@ namespace SELREFEN.SE.Util.Zip
         {
             List<string> matches = new List<string>();
             Directory.CreateDirectory(destination);
-            foreach (ZipEntry o in ZipFile)
+            foreach (ZipEntry e in ZipFile)
             {
-                ZipEntry e = (ZipEntry)o;
                 if (test(e))
                 {
                     if (e.IsDirectory)

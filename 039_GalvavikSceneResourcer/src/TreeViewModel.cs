@@ -35,7 +35,7 @@ namespace GalvavikSceneResourcer
         /// the catalog folders under it and their folders under each; returns the root as the tree's
         /// only item.
         /// </summary>
-        public List<TreeViewModel> CreateFoos(string sceneRoot)
+        public List<TreeViewModel> CreateTree(string sceneRoot)
         {
             Name = sceneRoot;
             foreach (string catalogFolder in Directory.GetDirectories(sceneRoot))

@@ -275,7 +275,7 @@ namespace GalvavikSceneResourcer
 
             // Replacing the DataContext rebuilds the catalog tree from the current scene root,
             // which drops any earlier check marks.
-            DataContext = tvm.CreateFoos(txtSceneRoot.Text);
+            DataContext = tvm.CreateTree(txtSceneRoot.Text);
         }
 
         private void GetCheckedNodes(TreeViewModel node, List<TreeViewModel> checkedNodes)

@@ -33,9 +33,9 @@ namespace SELREFEN.I2.RemoteManagement
 		public const int ADMIN_PORT = 9091;
 		public readonly string[] SUPPORT_USERS = new string[] { "i2Admin", "i2Support" };
 		public readonly string[] ADMIN_USERS = new string[] { "i2Admin" };
-		private HttpListenerTask webserver1;
-		private HttpListenerTask webserver2;
-		private HttpListenerTask webserver3;
+		private HttpListenerTask statusServer;
+		private HttpListenerTask supportServer;
+		private HttpListenerTask adminServer;
 
 		protected override void Setup(string[] args)
 		{
@@ -53,52 +53,52 @@ namespace SELREFEN.I2.RemoteManagement
 			string htmlPath = Path.Combine(Config.RootPath, "html");
 
 			//Create and add the HttpListenerTask
-			webserver1 = new HttpListenerTask(
+			statusServer = new HttpListenerTask(
 				STATUS_PORT,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
 				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
 
 			//      Create web site for this webapp
-			webserver1.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Status")));
+			statusServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Status")));
 			// Let all sites have access to graphics.
-			webserver1.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
+			statusServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
 
-			webserver1.AddApplication(new StatusWebApplication());
-			webserver1.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.Status));
+			statusServer.AddApplication(new StatusWebApplication());
+			statusServer.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.Status));
 
 			#endregion
 
-			webserver2 = new HttpListenerTask(
+			supportServer = new HttpListenerTask(
 				SUPPORT_PORT,
 				true, SUPPORT_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
 				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
 
-			webserver2.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Support")));
-			webserver2.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
+			supportServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Support")));
+			supportServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
 
-			webserver2.AddApplication(new StatusWebApplication());
-			webserver2.AddApplication(new LogWebApplication());
-			webserver2.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.Support));
+			supportServer.AddApplication(new StatusWebApplication());
+			supportServer.AddApplication(new LogWebApplication());
+			supportServer.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.Support));
 
-			webserver3 = new HttpListenerTask(
+			adminServer = new HttpListenerTask(
 				ADMIN_PORT,
 				true, ADMIN_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
 				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
-			webserver3.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Admin")));
-			webserver3.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
+			adminServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Admin")));
+			adminServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
 
-			webserver3.AddApplication(new StatusWebApplication());
-			webserver3.AddApplication(new LogWebApplication());
-			webserver3.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.None));
+			adminServer.AddApplication(new StatusWebApplication());
+			adminServer.AddApplication(new LogWebApplication());
+			adminServer.AddApplication(new ExecWebApplication(JobFactory.JobSecurityLevel.None));
 
-			TaskManager.StartTask(webserver1);
-			TaskManager.StartTask(webserver2);
-			TaskManager.StartTask(webserver3);
+			TaskManager.StartTask(statusServer);
+			TaskManager.StartTask(supportServer);
+			TaskManager.StartTask(adminServer);
 		}
 
 	}

@@ -57,7 +57,7 @@ namespace SELREFEN.I2.RemoteManagement
 				STATUS_PORT,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
-				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
+				TimeSpan.FromMilliseconds(Config.WebRequestDosDelay));
 
 			//      Create web site for this webapp
 			statusServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Status")));
@@ -74,7 +74,7 @@ namespace SELREFEN.I2.RemoteManagement
 				true, SUPPORT_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
-				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
+				TimeSpan.FromMilliseconds(Config.WebRequestDosDelay));
 
 			supportServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Support")));
 			supportServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
@@ -88,7 +88,7 @@ namespace SELREFEN.I2.RemoteManagement
 				true, ADMIN_USERS, true,
 				Config.WebRequestDosProtect,
 				Config.WebRequestDosRequestLimit,
-				TimeSpan.FromMilliseconds((Double)Config.WebRequestDosDelay));
+				TimeSpan.FromMilliseconds(Config.WebRequestDosDelay));
 			adminServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Admin")));
 			adminServer.AddApplication(new FileWebApplication(Path.Combine(htmlPath, "Common")));
 

@@ -1012,7 +1012,7 @@ namespace SELREFEN.ProcessMonitor
 
         #endregion
 
-        private void PingProcess(Config.Application processName, MonitoredProcess process)
+        private void PingProcess(Config.Application app, MonitoredProcess process)
         {
             Boolean pingSuccess = false; //var to capture and log exception cases in ping
             int ftCount;
@@ -1029,13 +1029,13 @@ namespace SELREFEN.ProcessMonitor
                 pingSuccess = proxy.Ping();
                 if (pingSuccess == true)
                 {
-                    Log.Debug("Successfully pinged {0} at {1}", processName.Name, DateTime.Now);
+                    Log.Debug("Successfully pinged {0} at {1}", app.Name, DateTime.Now);
                     process.FailedPingCount = 0;
                 }
             }
             catch (Exception ex)
             {
-                Log.Error("Error communicating with process {0}, {1}", processName.Name, ex);
+                Log.Error("Error communicating with process {0}, {1}", app.Name, ex);
             }
             finally
             {
@@ -1046,7 +1046,7 @@ namespace SELREFEN.ProcessMonitor
             if (pingSuccess == false)
             {
                 process.FailedPingCount += 1;
-                Log.Error("Ping of {0} was not successful, failed ping count is now {1}", processName.Name, process.FailedPingCount);
+                Log.Error("Ping of {0} was not successful, failed ping count is now {1}", app.Name, process.FailedPingCount);
             }
 
             // Only every MaxFailedPingCount-th consecutive failure reaches the restart branch.

@@ -414,9 +414,9 @@ namespace SELREFEN.I2.RenderController
             }
             catch (Exception ex)
             {
-                string not = "Error running playlist " + id + ". Reason: " + ex;
-                Log.Error(not);
-                AdAuditRecord.LogEvent(id, false, not);
+                string message = "Error running playlist " + id + ". Reason: " + ex;
+                Log.Error(message);
+                AdAuditRecord.LogEvent(id, false, message);
                 EventLogger.LogEvent(new PlaylistGalvavikEndEvent(id, false));
                 // A failed run is reported as failed and removed; CancelPlaylist logs its own end
                 // event as well.

@@ -131,11 +131,11 @@ namespace SELREFEN.SE.Audio
 
             //first make certain we are dealing with PCM
 
-            WaveStream du = WaveFormatConversionStream.CreatePcmStream(wfr);
+            WaveStream pcmStream = WaveFormatConversionStream.CreatePcmStream(wfr);
 
-            totalTime = du.TotalTime;
-            format = du.WaveFormat;
-            du.Close();
+            totalTime = pcmStream.TotalTime;
+            format = pcmStream.WaveFormat;
+            pcmStream.Close();
             wfr.Close();
         }
 

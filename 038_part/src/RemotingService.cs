@@ -20,8 +20,7 @@ public class RemotingService
 
   public void Start()
   {
-    AppDomain domain = null;
-    domain = AppDomain.CurrentDomain;
+    AppDomain domain = AppDomain.CurrentDomain;
     // The resolve handler must be attached before the channel starts receiving calls that
     // deserialize service types.
     domain.AssemblyResolve += new ResolveEventHandler(RemotingResolveEventHandler);

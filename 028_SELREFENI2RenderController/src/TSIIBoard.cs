@@ -44,22 +44,22 @@ namespace SELREFEN.I2.RenderController
 
       events = new Dictionary<ManualResetEvent, RenderControllerTimer>();
       eventNotifications = new AutoResetEvent(false);
-      timerThread = new Thread(s_timerThread);
+      timerThread = new Thread(RunTimers);
       // The thread loops forever and is not a background thread, so Shutdown must abort it or it
       // keeps the process alive.
       timerThread.Start(this);
     }
 
-    private static void s_timerThread(object parameter)
+    private static void RunTimers(object parameter)
     {
-      TSIIBoard s = (TSIIBoard)parameter;
+      TSIIBoard board = (TSIIBoard)parameter;
 
       while (true)
       {
         // The handle array is rebuilt on every pass, so timers added or removed while waiting only
         // take effect after eventNotifications wakes the wait. WaitAny accepts at most 64 handles,
         // which caps this at 63 scheduled timers.
-        int index = WaitHandle.WaitAny(s.WaitHandles);
+        int index = WaitHandle.WaitAny(board.WaitHandles);
         //If not 0, then an event was signalled. 0 is for the event list having changed
         if (index > 0)
         {
@@ -67,9 +67,9 @@ namespace SELREFEN.I2.RenderController
           List<ManualResetEvent> firedEvents = new List<ManualResetEvent>();
 
           //Determine which events were signalled
-          lock (s.events)
+          lock (board.events)
           {
-            foreach (KeyValuePair<ManualResetEvent, RenderControllerTimer> ke in s.events)
+            foreach (KeyValuePair<ManualResetEvent, RenderControllerTimer> ke in board.events)
             {
               // Several events may be signalled by the time of the check; a zero timeout collects
               // all of them without blocking.
@@ -84,7 +84,7 @@ namespace SELREFEN.I2.RenderController
             {
               // Removed outside the enumeration because the dictionary cannot change while it is
               // being iterated.
-              s.events.Remove(fe);
+              board.events.Remove(fe);
             }
           }
 

@@ -32,12 +32,12 @@ namespace SELREFEN.I2.RenderController.Galvavik
         {
             lock (updatedDpFiles)
             {
-                GalvavikConnection vc = GalvavikConnection.Instance();
+                GalvavikConnection connection = GalvavikConnection.Instance();
                 foreach (string dpFile in updatedDpFiles)
                 {
                     Log.Info("Sending data pool file {0}", dpFile);
                     string content = File.ReadAllText(Path.Combine(Config.GalvavikDataRoot, dpFile));
-                    vc.SendGenericCmd(string.Format("{0}*PARAMETER*Data SET {1}", vc.DataDevice, content), vc.ConnectionSessionId);
+                    connection.SendGenericCmd(string.Format("{0}*PARAMETER*Data SET {1}", connection.DataDevice, content), connection.ConnectionSessionId);
                 }
                 updatedDpFiles.Clear();
             }

@@ -13,7 +13,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
     /// <summary>
     /// GalvavikConnection instance corresponding to this machine
     /// </summary>
-    private GalvavikConnection vc;
+    private GalvavikConnection connection;
 
     /// <summary>
     /// Constructor
@@ -21,7 +21,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
     public GalvavikEngine()
     {
       // Every engine object shares the one connection from GalvavikConnection.Instance().
-      vc = GalvavikConnection.Instance();
+      connection = GalvavikConnection.Instance();
     }
 
     /// <summary>
@@ -30,9 +30,9 @@ namespace SELREFEN.I2.RenderController.Galvavik
     /// </summary>
     ~GalvavikEngine()
     {
-      if (vc != null)
+      if (connection != null)
       {
-        vc.Close();
+        connection.Close();
       }
     }
 
@@ -40,27 +40,27 @@ namespace SELREFEN.I2.RenderController.Galvavik
 
     public string Name
     {
-      get { return vc.Name; }
+      get { return connection.Name; }
     }
 
     public string DataDevice
     {
-      get { return vc.DataDevice; }
+      get { return connection.DataDevice; }
     }
 
     public string AudioDevice
     {
-      get { return vc.AudioDevice; }
+      get { return connection.AudioDevice; }
     }
 
     public ulong ConnectionSessionId
     {
-      get { return vc.ConnectionSessionId; }
+      get { return connection.ConnectionSessionId; }
     }
 
     public void ForceConnect()
     {
-      vc.SendForceConnect();
+      connection.SendForceConnect();
     }
 
     public void LoadPlaylist(RenderingEngines.Playlist p)

@@ -113,12 +113,12 @@ namespace SELREFEN.I2.RenderController.Galvavik
 
         public void Load()
         {
-            GalvavikConnection vc = GalvavikConnection.Instance();
+            GalvavikConnection connection = GalvavikConnection.Instance();
             XmlDocument layoutDoc = new XmlDocument();
             layoutDoc.Load(Path.Combine(Config.GalvavikSceneRoot, ScenePath + "_SceneLayout.xml"));
             XmlElement layout = layoutDoc.DocumentElement;
 
-            galvavikPath = "SCENE*" + vc.SendGenericCmd(string.Format("SCENE*{0} LOAD", ScenePath), ConnectionSessionId);
+            galvavikPath = "SCENE*" + connection.SendGenericCmd(string.Format("SCENE*{0} LOAD", ScenePath), ConnectionSessionId);
 
             foreach (XmlElement e in layout.SelectNodes("Timeline"))
             {
@@ -162,7 +162,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
             {
                 GalvavikScroller s = new GalvavikScroller(e.GetAttribute("name"), e.GetAttribute("type"), e.GetAttribute("key"), e.GetAttribute("linkedObject"),
                     e.GetAttribute("ttsAudioDirector"), e.GetAttribute("ttsAudioPath"), e.GetAttribute("mode") == "Single", this);
-                s.GalvavikNodeId = vc.SendGenericCmd(string.Format("{0}*TREE*{1}*GEOM GET", galvavikPath, s.RefContainer), ConnectionSessionId).TrimStart('#');
+                s.GalvavikNodeId = connection.SendGenericCmd(string.Format("{0}*TREE*{1}*GEOM GET", galvavikPath, s.RefContainer), ConnectionSessionId).TrimStart('#');
                 s.Duration = Duration / 30;
                 s.TTSAudio = audio.Find(a => a.Path == s.TTSAudioPath);
                 scrollers.Add(s);

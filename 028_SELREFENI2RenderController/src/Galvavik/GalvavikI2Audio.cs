@@ -33,7 +33,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
             this.mode = mode;
         }
 
-        public void ResolveAudioClip(GalvavikDirector director, long durationLimit, GalvavikDataReference vdr)
+        public void ResolveAudioClip(GalvavikDirector director, long durationLimit, GalvavikDataReference dataReference)
         {
             double startTime = director.CalcAbsoluteTime(StartFrame, durationLimit);
             double endTime = director.CalcAbsoluteTime(EndFrame, durationLimit, true);
@@ -56,10 +56,10 @@ namespace SELREFEN.I2.RenderController.Galvavik
                 string audioClipField = String.Format("vocalClip{0}", vocalClipIndex);
                 string lengthField = String.Format("vocalClip{0}Length", vocalClipIndex);
 
-                if (vdr.DataTable.ContainsKey(audioClipField) && vdr.DataTable.ContainsKey(lengthField))
+                if (dataReference.DataTable.ContainsKey(audioClipField) && dataReference.DataTable.ContainsKey(lengthField))
                 {
-                    string testAudioClip = vdr.DataTable[audioClipField];
-                    string testLength = vdr.DataTable[lengthField];
+                    string testAudioClip = dataReference.DataTable[audioClipField];
+                    string testLength = dataReference.DataTable[lengthField];
 
                     if (!String.IsNullOrEmpty(testAudioClip) && !String.IsNullOrEmpty(testLength))
                     {

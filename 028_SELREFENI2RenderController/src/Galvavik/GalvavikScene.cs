@@ -146,12 +146,12 @@ namespace SELREFEN.I2.RenderController.Galvavik
                 GalvavikI2Audio a = new GalvavikI2Audio(e.GetAttribute("path"), Convert.ToDouble(e.GetAttribute("level")), Convert.ToDouble(e.GetAttribute("balance")),
                     Convert.ToInt32(e.GetAttribute("startFrame")), Convert.ToInt32(e.GetAttribute("endFrame")), track, Convert.ToDouble(e.GetAttribute("mix")),
                     Convert.ToBoolean(e.GetAttribute("truncate")), Convert.ToInt32(e.GetAttribute("mode")), this);
-                GalvavikDataReference vdr = GetDataReference(e.GetAttribute("refName")) as GalvavikDataReference;
-                if (vdr != null && directors.Count > 0)
+                GalvavikDataReference dataReference = GetDataReference(e.GetAttribute("refName")) as GalvavikDataReference;
+                if (dataReference != null && directors.Count > 0)
                 {
                     double offset;
                     trackOffsets.TryGetValue(track, out offset);
-                    a.ResolveAudioClip(directors[0], Duration, vdr);
+                    a.ResolveAudioClip(directors[0], Duration, dataReference);
                     offset = a.LoadAudioClip(offset);
                     if (offset > 0) trackOffsets[track] = offset;
                 }

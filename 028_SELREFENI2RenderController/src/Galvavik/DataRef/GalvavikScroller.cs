@@ -140,19 +140,19 @@ namespace SELREFEN.I2.RenderController.Galvavik.DataRef
 
         #endregion Overrides
 
-        public void AddDataElement( GalvavikDataReference vdr )
+        public void AddDataElement( GalvavikDataReference dataReference )
         {
             string vocalClipKey = null;
             string vocalClipLength = null;
-            if ( vdr.DataTable.ContainsKey("vocalClip0") )
+            if ( dataReference.DataTable.ContainsKey("vocalClip0") )
             {
-                vocalClipKey = vdr.DataTable["vocalClip0"];
+                vocalClipKey = dataReference.DataTable["vocalClip0"];
                 // If vocalClip0 is present, vocalClip0Length must be present too or this lookup
                 // throws.
-                vocalClipLength = vdr.DataTable["vocalClip0Length"];
+                vocalClipLength = dataReference.DataTable["vocalClip0Length"];
             }
             // TemplateName fills both Design and DataObject.
-            ScrollElement sde = new ScrollElement(vdr.TemplateName, vdr.TemplateName, vdr.RefData, vdr.Key,
+            ScrollElement sde = new ScrollElement(dataReference.TemplateName, dataReference.TemplateName, dataReference.RefData, dataReference.Key,
                                                   vocalClipKey, vocalClipLength );
             elementList.Add( sde );
         }

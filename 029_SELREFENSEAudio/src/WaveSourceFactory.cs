@@ -15,8 +15,7 @@ namespace SELREFEN.SE.Audio
         {
             try
             {
-                IAudioSource s = new WaveSource(fn);
-                return s;
+                return new WaveSource(fn);
             }
             catch (FormatException)
             {

@@ -101,8 +101,7 @@ namespace SELREFEN.SE.Build
 		private XmlWriter GetXmlWriter(string file) 
 		{
 			TextWriter writer = new StreamWriter(file);
-			XmlTextWriter xmlWriter = new XmlTextWriter(writer);
-			return xmlWriter;
+			return new XmlTextWriter(writer);
 		}
 		private TextReader GetTextReader(string file) 
 		{

@@ -295,8 +295,7 @@ namespace SELREFEN.SE.SNMP
             get
             {
                 // This is read on every access, with no caching. The setter ignores its value.
-                string result = GetStringOidValue(mibSystemUptimeOid);
-                return result;
+                return GetStringOidValue(mibSystemUptimeOid);
             }
             set
             {
@@ -887,14 +886,12 @@ namespace SELREFEN.SE.SNMP
         }
         public string GetVersions()
         {
-            string rv = "";
-            return rv;
+            return "";
         }
 
         public string GetSignalStats()
         {
-            string rv = "";
-            return rv;
+            return "";
         }
 
 

@@ -39,8 +39,7 @@ namespace SELREFEN.I2.RenderController.RenderingEngines
 
         public virtual object Clone()
         {
-            Scene scene = new Scene(this);
-            return scene;
+            return new Scene(this);
         }
 
         #endregion

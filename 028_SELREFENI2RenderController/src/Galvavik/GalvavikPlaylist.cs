@@ -59,7 +59,7 @@ namespace SELREFEN.I2.RenderController.Galvavik {
         public GalvavikPlaylist(String id, long duration, ulong sessionId) : base(id, duration, sessionId) {
         }
 
-        public List<GalvavikTimedCommand> InitalTimedCommands {
+        public List<GalvavikTimedCommand> InitialTimedCommands {
             get {
                 return initalTimedCommands;
             }

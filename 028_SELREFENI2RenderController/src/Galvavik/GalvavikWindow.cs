@@ -99,7 +99,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
         public override void Run(DateTimeFrames startTime, long startDelay)
         {
             Log.Info("Window {0}: {1} scenes from {2} to {3}", Id, SceneSequence.Count, startTime, EndTime);
-            List<GalvavikTimedCommand> cmds = ((GalvavikPlaylist)ParentPlaylist).InitalTimedCommands;
+            List<GalvavikTimedCommand> cmds = ((GalvavikPlaylist)ParentPlaylist).InitialTimedCommands;
             DateTimeFrames sceneStart = startTime;
             foreach (SceneRef r in SceneSequence)
             {

@@ -172,14 +172,14 @@ namespace SELREFEN.I2.RenderController.Galvavik {
                     PlaylistCancellationTimer.Elapsed += delegate(object o, ElapsedEventArgs a) {
                         // The handler runs later on the timer's callback, outside the outer lock,
                         // so it takes the lock itself.
-                        bool lockWasTaken2 = false;
+                        bool innerLockWasTaken = false;
                         try {
-                            Monitor.Enter(lockObject, ref lockWasTaken2);
+                            Monitor.Enter(lockObject, ref innerLockWasTaken);
                                 
                             this.isCancelled = true;
                             this.isCancelPending = false;
                         } finally {
-                            if (lockWasTaken2) Monitor.Exit(lockObject);
+                            if (innerLockWasTaken) Monitor.Exit(lockObject);
                         }
                     };
 
@@ -189,14 +189,14 @@ namespace SELREFEN.I2.RenderController.Galvavik {
                     Log.Warning("Cancel time of {0} has passed. Can't set timer. Cancelling now at {1}", cancelTime, TSIIBoard.Instance.RenderTime);
                     // The outer lock is still held here; Monitor is reentrant, so this nested
                     // Enter and Exit pair is balanced.
-                    bool lockWasTaken2 = false;
+                    bool innerLockWasTaken = false;
                     try {
-                        Monitor.Enter(lockObject, ref lockWasTaken2);
+                        Monitor.Enter(lockObject, ref innerLockWasTaken);
 
                         this.isCancelled = true;
                         this.isCancelPending = false;
                     } finally {
-                        if (lockWasTaken2) Monitor.Exit(lockObject);
+                        if (innerLockWasTaken) Monitor.Exit(lockObject);
                     }
                 }
 

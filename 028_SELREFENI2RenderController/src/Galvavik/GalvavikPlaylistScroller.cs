@@ -210,13 +210,13 @@ namespace SELREFEN.I2.RenderController.Galvavik
                         if (pos >= 0)
                         {
                             string key = clean.Substring(0, pos).Trim().ToLower();
-                            int pos2 = key.IndexOf(".");
-                            if (pos2 >= 0)
+                            int dotPos = key.IndexOf(".");
+                            if (dotPos >= 0)
                             {
-                                string section = key.Substring(0, pos2).Trim().ToLower();
+                                string section = key.Substring(0, dotPos).Trim().ToLower();
                                 if (section != this.type.ToString().ToLower())
                                     continue;
-                                key = key.Substring(pos2 + 1).Trim();
+                                key = key.Substring(dotPos + 1).Trim();
                             }
                             string value = clean.Substring(pos + 1).Trim().ToLower();
                             Log.Debug("Overriding {0} = {1}", key, value);

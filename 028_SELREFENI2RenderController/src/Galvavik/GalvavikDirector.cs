@@ -281,9 +281,7 @@ namespace SELREFEN.I2.RenderController.Galvavik
         long lengthInFrames = sceneDuration - eventList[0].Position;
 
         DateTimeFrames cmdTime = startTime.AddFrames(lengthInFrames);
-        GalvavikTimedCommand cmd = new GalvavikTimedCommand(cmdTime, Continue("T" + cmdTime.Time));
-
-        return cmd;
+        return new GalvavikTimedCommand(cmdTime, Continue("T" + cmdTime.Time));
       }
       return null;
     }

@@ -124,7 +124,7 @@ namespace SELREFEN.I2.FS.StarBundle
     /// The data type that a descriptor or mapping file names: its file name without extension.
     /// </summary>
     [Serializable]
-    internal sealed class qr : FSharpFunc<string, string>
+    internal sealed class DataTypeOfFile : FSharpFunc<string, string>
     {
         public override string Invoke(string path)
         {
@@ -133,7 +133,7 @@ namespace SELREFEN.I2.FS.StarBundle
     }
 
     [Serializable]
-    internal sealed class om : FSharpFunc<string, ZipUtility>
+    internal sealed class OpenZipArchive : FSharpFunc<string, ZipUtility>
     {
         public override ZipUtility Invoke(string key)
         {
@@ -142,7 +142,7 @@ namespace SELREFEN.I2.FS.StarBundle
     }
 
     [Serializable]
-    internal sealed class oo : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
+    internal sealed class McPreProcessingHook : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
     {
         public override FSharpList<WorkRequest> Invoke(StarBundleInfo.FileAction fa, bool isDiff)
         {
@@ -151,7 +151,7 @@ namespace SELREFEN.I2.FS.StarBundle
     }
 
     [Serializable]
-    internal sealed class op : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
+    internal sealed class MpcPreProcessingHook : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
     {
         public override FSharpList<WorkRequest> Invoke(StarBundleInfo.FileAction fa, bool isDiff)
         {
@@ -160,7 +160,7 @@ namespace SELREFEN.I2.FS.StarBundle
     }
 
     [Serializable]
-    internal sealed class oq : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
+    internal sealed class SfPreProcessingHook : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
     {
         public override FSharpList<WorkRequest> Invoke(StarBundleInfo.FileAction fa, bool isDiff)
         {
@@ -169,7 +169,7 @@ namespace SELREFEN.I2.FS.StarBundle
     }
 
     [Serializable]
-    internal sealed class ot : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
+    internal sealed class DpGenerateHook : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
     {
         public override FSharpList<WorkRequest> Invoke(StarBundleInfo.FileAction fa, bool isDiff)
         {
@@ -178,7 +178,7 @@ namespace SELREFEN.I2.FS.StarBundle
     }
 
     [Serializable]
-    internal sealed class ou : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
+    internal sealed class MoveMappingToDalHook : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
     {
         public override FSharpList<WorkRequest> Invoke(StarBundleInfo.FileAction fa, bool isDiff)
         {
@@ -187,7 +187,7 @@ namespace SELREFEN.I2.FS.StarBundle
     }
 
     [Serializable]
-    internal sealed class ov : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
+    internal sealed class MpcPostProcessingHook : OptimizedClosures.FSharpFunc<StarBundleInfo.FileAction, bool, FSharpList<WorkRequest>>
     {
         public override FSharpList<WorkRequest> Invoke(StarBundleInfo.FileAction fa, bool isDiff)
         {
@@ -199,7 +199,7 @@ namespace SELREFEN.I2.FS.StarBundle
     /// addVersion: the list with the version in place of any of the same name.
     /// </summary>
     [Serializable]
-    internal sealed class pi : OptimizedClosures.FSharpFunc<FSharpList<VersionInfo.Version>, VersionInfo.Version, FSharpList<VersionInfo.Version>>
+    internal sealed class ReplaceVersion : OptimizedClosures.FSharpFunc<FSharpList<VersionInfo.Version>, VersionInfo.Version, FSharpList<VersionInfo.Version>>
     {
         public override FSharpList<VersionInfo.Version> Invoke(FSharpList<VersionInfo.Version> list, VersionInfo.Version version)
         {
@@ -211,11 +211,11 @@ namespace SELREFEN.I2.FS.StarBundle
     /// MergeVersionLists: the versions of the second list added to the first, one by one.
     /// </summary>
     [Serializable]
-    internal sealed class pj : OptimizedClosures.FSharpFunc<FSharpList<VersionInfo.Version>, FSharpList<VersionInfo.Version>, FSharpList<VersionInfo.Version>>
+    internal sealed class MergeVersions : OptimizedClosures.FSharpFunc<FSharpList<VersionInfo.Version>, FSharpList<VersionInfo.Version>, FSharpList<VersionInfo.Version>>
     {
         public FSharpFunc<FSharpList<VersionInfo.Version>, FSharpFunc<VersionInfo.Version, FSharpList<VersionInfo.Version>>> addVersion;
 
-        internal pj(FSharpFunc<FSharpList<VersionInfo.Version>, FSharpFunc<VersionInfo.Version, FSharpList<VersionInfo.Version>>> addVersion)
+        internal MergeVersions(FSharpFunc<FSharpList<VersionInfo.Version>, FSharpFunc<VersionInfo.Version, FSharpList<VersionInfo.Version>>> addVersion)
         {
             this.addVersion = addVersion;
         }

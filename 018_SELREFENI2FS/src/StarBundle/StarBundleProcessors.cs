@@ -14,7 +14,7 @@ namespace SELREFEN.I2.FS.StarBundle
         static StarBundleProcessors()
         {
             // Readonly field can only be assigned here or at declaration.
-            textTransform = new qr();
+            textTransform = new DataTypeOfFile();
         }
     }
 }

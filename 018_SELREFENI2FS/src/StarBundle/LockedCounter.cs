@@ -4,13 +4,13 @@ using Microsoft.FSharp.Core;
 namespace SELREFEN.I2.FS.StarBundle {
   public static class LockedCounter {
     [Serializable]
-    public class rp {
+    public class Counter {
       internal object counterType;
       internal object _lock;
       internal int count;
       internal decimal sum;
 
-      public rp(object counterType)
+      public Counter(object counterType)
       {
         this.counterType = counterType;
         // Each instance gets its own lock object, separate from every other counter's.

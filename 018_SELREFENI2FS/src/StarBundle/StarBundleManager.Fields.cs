@@ -16,8 +16,8 @@ namespace SELREFEN.I2.FS.StarBundle {
     /// Counters are shared across all bundle work; the string is the name each counter is created
     /// with.
     /// </summary>
-    internal static readonly LockedCounter.rp FilesCounter = new LockedCounter.rp("filesCounter");
-    internal static readonly LockedCounter.rp ThroughputCounter = new LockedCounter.rp("throughputCounter");
+    internal static readonly LockedCounter.Counter FilesCounter = new LockedCounter.Counter("filesCounter");
+    internal static readonly LockedCounter.Counter ThroughputCounter = new LockedCounter.Counter("throughputCounter");
     /// <summary>
     /// Each entry is (path regex, processor name, handler); the handler takes the file action and a
     /// flag and returns work requests. The regexes are anchored at both ends, so they match only

@@ -51,7 +51,7 @@ namespace SELREFEN.I2.FS.StarBundle
         }
 
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static LockedCounter.rp filesCounter
+        public static LockedCounter.Counter filesCounter
         {
             get
             {
@@ -60,7 +60,7 @@ namespace SELREFEN.I2.FS.StarBundle
         }
 
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static LockedCounter.rp thruputCounter
+        public static LockedCounter.Counter thruputCounter
         {
             get
             {

@@ -61,7 +61,7 @@ namespace  SELREFEN.I2.FS
                 // The intro nodes are selected once while the list is built, so every record of
                 // this call sees the same set; an empty selection gives an empty list rather than
                 // null.
-                XmlNodeList aicNodes = ((XmlNode)DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig)).SelectNodes("AudioIntroConfig/DDRecord/intro");
+                XmlNodeList aicNodes = DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig).SelectNodes("AudioIntroConfig/DDRecord/intro");
                 return FSharpList<FSharpFunc<ProcessingContext, FSharpFunc<a, FSharpList<Action>>>>.Cons(new DDProcessor<a>(aicNodes), FSharpList<FSharpFunc<ProcessingContext, FSharpFunc<a, FSharpList<Action>>>>.Empty);
             }
             if (string.Equals(_arg2, "DFRecord"))
@@ -79,7 +79,7 @@ namespace  SELREFEN.I2.FS
             }
             if (string.Equals(_arg2, "MORecord"))
             {
-                XmlNodeList aicNodes = ((XmlNode)DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig)).SelectNodes("AudioIntroConfig/MORecord/intro");
+                XmlNodeList aicNodes = DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig).SelectNodes("AudioIntroConfig/MORecord/intro");
                 return FSharpList<FSharpFunc<ProcessingContext, FSharpFunc<a, FSharpList<Action>>>>.Cons(new MOProcessor<a>(aicNodes), FSharpList<FSharpFunc<ProcessingContext, FSharpFunc<a, FSharpList<Action>>>>.Empty);
             }
             if (string.Equals(_arg2, "WMRecord"))
@@ -118,7 +118,7 @@ namespace  SELREFEN.I2.FS
             }
             if (string.Equals(_arg2, "DailyForecast"))
             {
-                XmlNodeList aicNodes = ((XmlNode)DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig)).SelectNodes("AudioIntroConfig/DaypartForecast/intro");
+                XmlNodeList aicNodes = DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig).SelectNodes("AudioIntroConfig/DaypartForecast/intro");
                 // The daily forecast actions come before the sun almanac actions for the same
                 // record.
                 return FSharpList<FSharpFunc<ProcessingContext, FSharpFunc<a, FSharpList<Action>>>>.Cons(new DailyForecastProcessor<a>(aicNodes), FSharpList<FSharpFunc<ProcessingContext, FSharpFunc<a, FSharpList<Action>>>>.Cons(new SunAlmanacProcessor<a>(), FSharpList<FSharpFunc<ProcessingContext, FSharpFunc<a, FSharpList<Action>>>>.Empty));

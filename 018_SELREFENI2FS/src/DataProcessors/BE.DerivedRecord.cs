@@ -10,9 +10,9 @@ namespace SELREFEN.I2.FS.DataProcessors {
     /// </summary>
     internal static DataProcessor.Action makeDerivedRecord(XmlElement record) {
       Tuple<XmlDocument, XmlNode> tuple = XmlProcessor.createDocument("DerivedBERecord");
-      XmlNode bEvent = ((XmlNode)record).SelectSingleNode("BEHdr/bEvent");
+      XmlNode bEvent = record.SelectSingleNode("BEHdr/bEvent");
       XmlProcessor.appendAttribute(tuple.Item2, "beRecordKey", string.Join("_", bEvent.SelectSingleNode("eOfficeId").InnerText, bEvent.SelectSingleNode("ePhenom").InnerText, bEvent.SelectSingleNode("eSgnfcnc").InnerText, bEvent.SelectSingleNode("eETN").InnerText));
-      tuple.Item2.InnerXml = ((XmlNode)record).InnerXml;
+      tuple.Item2.InnerXml = record.InnerXml;
       return DataProcessor.Action.NewAdd("DerivedBERecord", (XmlElement)tuple.Item2);
     }
   }

@@ -16,7 +16,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
     [CompilationArgumentCounts(new int[] { 1, 1 })]
     public static FSharpList<DataProcessor.Action> processDerivedBERecord<a>(a ctx, XmlElement record) {
       // Only BERecord elements are processed; any other element yields no actions.
-      if (string.Equals(((XmlNode)record).Name, "BERecord")) {
+      if (string.Equals(record.Name, "BERecord")) {
         if (BECommon.issuedByNationalOffice(record)) {
           return FSharpList<DataProcessor.Action>.Empty;
         }

@@ -106,7 +106,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
       string innerText4 = bEvent.SelectSingleNode("eETN").InnerText;
       // The language comes from whichever root element the document has; "ENG" is used when
       // neither path matches.
-      XmlNode xmlNode = ((XmlNode) doc).SelectSingleNode("BERecord/BEData/bLang | DerivedBERecord/BEData/bLang");
+      XmlNode xmlNode = doc.SelectSingleNode("BERecord/BEData/bLang | DerivedBERecord/BEData/bLang");
       string innerText5;
       if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<XmlNode>(xmlNode, (XmlNode) null))
         innerText5 = "ENG";
@@ -175,11 +175,11 @@ namespace SELREFEN.I2.FS.DataProcessors {
     }
 
     internal static bool issuedByNationalOffice(XmlElement record) {
-      string name = ((XmlNode) record).Name;
+      string name = record.Name;
       // Only BERecord roots are checked; any other record name returns false without reading the
       // office id.
       if (string.Equals(name, "BERecord")) {
-        string innerText = ((XmlNode) record).SelectSingleNode("BEHdr/bEvent/eOfficeId").InnerText;
+        string innerText = record.SelectSingleNode("BEHdr/bEvent/eOfficeId").InnerText;
         return string.Equals(innerText, "KWNS");
       }
       return false;

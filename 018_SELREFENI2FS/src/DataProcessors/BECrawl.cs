@@ -22,7 +22,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
         XmlDocument item = BECrawl.transformDocument(doc, bEvent, bLocCd, crawlXsl);
         // A transform result with no bLang node yields no action, so that location gets no crawl
         // record.
-        if (!object.ReferenceEquals(((XmlNode)item).SelectSingleNode("DerivedBECrawl/BEData/bLang"), null)) {
+        if (!object.ReferenceEquals(item.SelectSingleNode("DerivedBECrawl/BEData/bLang"), null)) {
           return FSharpOption<DataProcessor.Action>.Some(DataProcessor.Action.NewAdd("DerivedBECrawl", item.DocumentElement));
         }
         return null;
@@ -45,7 +45,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
         }
         return null;
       };
-      return SeqModule.Choose<XmlNode, string>(FuncConvert.ToFSharpFunc<XmlNode, FSharpOption<string>>(_arg1), SeqModule.Cast<XmlNode>(((XmlNode)record).SelectNodes("BEHdr/bLocations/bLocCd")));
+      return SeqModule.Choose<XmlNode, string>(FuncConvert.ToFSharpFunc<XmlNode, FSharpOption<string>>(_arg1), SeqModule.Cast<XmlNode>(record.SelectNodes("BEHdr/bLocations/bLocCd")));
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1 })]
@@ -53,10 +53,10 @@ namespace SELREFEN.I2.FS.DataProcessors {
       if (BECommon.issuedByNationalOffice(record)) {
         return FSharpList<DataProcessor.Action>.Empty;
       }
-      string nodeArrtibuteValue = JobCommon.getNodeArrtibuteValue(((XmlNode)mpc).SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryCounty", "']")));
-      string nodeArrtibuteValue2 = JobCommon.getNodeArrtibuteValue(((XmlNode)mpc).SelectSingleNode(string.Concat("//ConfigItem[@key='", "secondaryCounties", "']")));
-      string nodeArrtibuteValue3 = JobCommon.getNodeArrtibuteValue(((XmlNode)mpc).SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryZone", "']")));
-      string nodeArrtibuteValue4 = JobCommon.getNodeArrtibuteValue(((XmlNode)mpc).SelectSingleNode(string.Concat("//ConfigItem[@key='", "secondaryZones", "']")));
+      string nodeArrtibuteValue = JobCommon.getNodeArrtibuteValue(mpc.SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryCounty", "']")));
+      string nodeArrtibuteValue2 = JobCommon.getNodeArrtibuteValue(mpc.SelectSingleNode(string.Concat("//ConfigItem[@key='", "secondaryCounties", "']")));
+      string nodeArrtibuteValue3 = JobCommon.getNodeArrtibuteValue(mpc.SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryZone", "']")));
+      string nodeArrtibuteValue4 = JobCommon.getNodeArrtibuteValue(mpc.SelectSingleNode(string.Concat("//ConfigItem[@key='", "secondaryZones", "']")));
       // Every entry, the last one too, ends in a comma; for example, "A" and "B, C" give "A,B,C,"
       // once spaces are removed below.
       string interestLocations = string.Concat(nodeArrtibuteValue, ",", nodeArrtibuteValue2, ",", nodeArrtibuteValue3, ",", nodeArrtibuteValue4, ",");

@@ -7,7 +7,7 @@ using SELREFEN.SE.Util;
 namespace SELREFEN.I2.FS.DataProcessors {
   public static partial class BEHeadline {
     internal static Tuple<IEnumerable<string>, IEnumerable<string>> getMatchingLocations(string primaryCounty, string primaryZone, string primaryMarineZone, XmlElement record) {
-      return BEHeadline.separateLandAndMarineLocations(primaryCounty, primaryZone, primaryMarineZone, ((XmlNode)record).SelectNodes("BEHdr/bLocations/bLocCd"));
+      return BEHeadline.separateLandAndMarineLocations(primaryCounty, primaryZone, primaryMarineZone, record.SelectNodes("BEHdr/bLocations/bLocCd"));
     }
 
     /// <summary>

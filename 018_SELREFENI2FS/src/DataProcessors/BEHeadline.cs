@@ -21,7 +21,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
       // The record is imported into a private document, so the XSL transforms can run without
       // touching the caller's record.
       XmlDocument val_doc = new XmlDocument();
-      XmlNode item = ((XmlNode)val_doc).AppendChild(val_doc.ImportNode(record, true));
+      XmlNode item = val_doc.AppendChild(val_doc.ImportNode(record, true));
       IEnumerable<DataProcessor.Action> result;
       try {
         FSharpFunc<int, FSharpFunc<XmlNode, IEnumerable<DataProcessor.Action>>> _arg2 = FuncConvert.ToFSharpFunc<int, FSharpFunc<XmlNode, IEnumerable<DataProcessor.Action>>>(idx => {
@@ -34,7 +34,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
         });
         // Yields one action for each pair of bEvent and location, in that nesting order; for
         // example, 2 events and 3 locations give 6 actions.
-        result = JobCommon.collecti<XmlNode, IEnumerable<DataProcessor.Action>, DataProcessor.Action>(_arg2, SeqModule.Cast<XmlNode>(((XmlNode)val_doc.DocumentElement).SelectNodes("BEHdr/bEvent")));
+        result = JobCommon.collecti<XmlNode, IEnumerable<DataProcessor.Action>, DataProcessor.Action>(_arg2, SeqModule.Cast<XmlNode>(val_doc.DocumentElement.SelectNodes("BEHdr/bEvent")));
       } catch (Exception ex) {
         JobCommon.logError<FSharpFunc<Exception, Unit>>(new PrintfFormat<FSharpFunc<Exception, Unit>, Unit, string, Unit, Exception>("could not store derived be headline %A")).Invoke(ex);
         result = SeqModule.Empty<DataProcessor.Action>();
@@ -69,9 +69,9 @@ namespace SELREFEN.I2.FS.DataProcessors {
       if (BECommon.issuedByNationalOffice(record)) {
         return FSharpList<DataProcessor.Action>.Empty;
       }
-      string nodeArrtibuteValue = JobCommon.getNodeArrtibuteValue(((XmlNode)mpc).SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryCounty", "']")));
-      string nodeArrtibuteValue2 = JobCommon.getNodeArrtibuteValue(((XmlNode)mpc).SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryZone", "']")));
-      string nodeArrtibuteValue3 = JobCommon.getNodeArrtibuteValue(((XmlNode)mpc).SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryMarineZone", "']")));
+      string nodeArrtibuteValue = JobCommon.getNodeArrtibuteValue(mpc.SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryCounty", "']")));
+      string nodeArrtibuteValue2 = JobCommon.getNodeArrtibuteValue(mpc.SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryZone", "']")));
+      string nodeArrtibuteValue3 = JobCommon.getNodeArrtibuteValue(mpc.SelectSingleNode(string.Concat("//ConfigItem[@key='", "primaryMarineZone", "']")));
       Tuple<IEnumerable<string>, IEnumerable<string>> tuple = BEHeadline.getMatchingLocations(nodeArrtibuteValue, nodeArrtibuteValue2, nodeArrtibuteValue3, record);
       IEnumerable<string> item = tuple.Item2;
       IEnumerable<string> item2 = tuple.Item1;

@@ -18,7 +18,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
     /// of it.
     /// </summary>
     internal static Tuple<string, AudioCodeParser> getAudioParser(XmlDocument doc, XmlElement ddData) {
-      string vocalCode = XmlUtil.GetNodeValue(((XmlNode)ddData).SelectSingleNode("vocalCd"));
+      string vocalCode = XmlUtil.GetNodeValue(ddData.SelectSingleNode("vocalCd"));
       XmlNode vocalSeq = XmlProcessor.appendElement(ddData, "vocalSeq");
       return new Tuple<string, AudioCodeParser>(vocalCode ?? "", new AudioCodeParser(doc, vocalSeq));
     }

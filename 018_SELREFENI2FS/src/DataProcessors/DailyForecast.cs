@@ -18,7 +18,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
   public static class DailyForecast {
     [CompilationArgumentCounts(new int[] { 1, 1 })]
     internal static Tuple<string, AudioCodeParser> getAudioParser(XmlElement dfData, string nodeName) {
-      XmlDocument ownerDocument = ((XmlNode)dfData).OwnerDocument;
+      XmlDocument ownerDocument = dfData.OwnerDocument;
       string item = string.Concat(nodeName, "/");
       // An empty date string means the period has no valid local time; an empty code and a null
       // parser are returned and no vocalLocal element is added.
@@ -31,7 +31,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
       XmlElement val_destination = ownerDocument.CreateElement("vocalLocal");
       val_destination.SetAttribute("locValDay", datePartStr);
       val_destination.SetAttribute("locValTm", DataProcessor.getDateTimeStr(dfData, string.Concat(item, "fcst_valid_local"), "HHmmss"));
-      string nodeValue = XmlUtil.GetNodeValue(((XmlNode)dfData).SelectSingleNode(string.Concat(item, "vocal_key")));
+      string nodeValue = XmlUtil.GetNodeValue(dfData.SelectSingleNode(string.Concat(item, "vocal_key")));
       XmlNode val_destination2 = val_destination;
       XmlNode item2 = XmlProcessor.appendTextElement(val_destination2, "vocalCd", nodeValue);
       // From here val_destination2 points at the new vocalSeq child, which is the node the parser
@@ -39,7 +39,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
       val_destination2 = XmlProcessor.appendElement(val_destination, "vocalSeq");
       // vocalLocal is attached only after vocalCd and vocalSeq exist, so it always holds both
       // children.
-      item2 = ((XmlNode)dfData).AppendChild(((XmlNode)val_destination));
+      item2 = dfData.AppendChild(val_destination);
       return new Tuple<string, AudioCodeParser>(nodeValue, new AudioCodeParser(ownerDocument, val_destination2));
     }
 
@@ -66,8 +66,8 @@ namespace SELREFEN.I2.FS.DataProcessors {
       XmlDocumentFragment fragment = item2.CreateDocumentFragment();
       // Only the children of record are copied, by InnerXml; the record element itself is left
       // out, so the new DailyForecast root stands in for it.
-      fragment.InnerXml = ((XmlNode)record).InnerXml;
-      ((XmlNode)item2.DocumentElement).AppendChild(fragment);
+      fragment.InnerXml = record.InnerXml;
+      item2.DocumentElement.AppendChild(fragment);
       XmlProcessor.appendTextElement(item, "key", key);
       // procTm is the record's expiry time in GMT, formatted like 20240101120000 (yyyyMMddHHmmss).
       string procTm = DataProcessor.getDateTimeFromEpoch(record, "metadata/expire_time_gmt").ToString("yyyyMMddHHmmss");

@@ -9,7 +9,7 @@ namespace SELREFEN.I2.FS.DataProcessors {
     public static partial class CurrentObservations {
 
         internal static XmlNodeList getAicNodes() {
-            return ((XmlNode)DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig)).SelectNodes("AudioIntroConfig/CurrentObservations/intro");
+            return DataProcessor.aicCache.Get(DataProcessor.audioIntroConfig).SelectNodes("AudioIntroConfig/CurrentObservations/intro");
         }
 
         /// <summary>

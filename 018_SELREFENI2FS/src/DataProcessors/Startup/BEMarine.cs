@@ -231,13 +231,13 @@ namespace SELREFEN.I2.FS.DataProcessors {
         // and language pair maps to one derived record.
         XmlProcessor.appendAttribute(derivedNode, "derivedKey", bLocCd.InnerText + "_" + this.lang);
         XmlElement expTimeNode = this.doc.CreateElement("eExpTmUTC");
-        XmlNode appended = ((XmlNode) expTimeNode).AppendChild(this.doc.CreateTextNode(this.eventNode.SelectSingleNode("eExpTmUTC").InnerText));
-        appended = ((XmlNode) derivedNode).AppendChild(expTimeNode);
+        XmlNode appended = expTimeNode.AppendChild(this.doc.CreateTextNode(this.eventNode.SelectSingleNode("eExpTmUTC").InnerText));
+        appended = derivedNode.AppendChild(expTimeNode);
         // bHdln is imported from the source record into doc; a record lacking BEData/bHdln makes
         // SelectSingleNode return null here.
-        appended = ((XmlNode) derivedNode).AppendChild(this.doc.ImportNode(this.@record.SelectSingleNode("BEData/bHdln"), true));
+        appended = derivedNode.AppendChild(this.doc.ImportNode(this.@record.SelectSingleNode("BEData/bHdln"), true));
         // Cloned per location so each derived record owns its own bNarrTxt subtree.
-        appended = ((XmlNode) derivedNode).AppendChild(this.newNarrTxtNode.Clone());
+        appended = derivedNode.AppendChild(this.newNarrTxtNode.Clone());
         return DataProcessor.Action.NewAdd("DerivedBEMarine", derivedNode);
       }
     }
@@ -265,14 +265,14 @@ namespace SELREFEN.I2.FS.DataProcessors {
       XmlElement xmlElement = doc.CreateElement("Group");
       // The index comes from IterateIndexed and is zero-based, counting only the daypart groups
       // that passed the validity filters.
-      XmlProcessor.appendAttribute((XmlElement) xmlElement, "index", idx.ToString());
-      XmlNode newChild1 = XmlProcessor.appendTextElement((XmlElement) xmlElement, "Daypart", daypart);
+      XmlProcessor.appendAttribute(xmlElement, "index", idx.ToString());
+      XmlNode newChild1 = XmlProcessor.appendTextElement(xmlElement, "Daypart", daypart);
       string newInnerText = BEMarine.formatWithLowerCase(txt);
-      XmlNode newChild2 = XmlProcessor.appendTextElement((XmlElement) xmlElement, "Text", newInnerText);
+      XmlNode newChild2 = XmlProcessor.appendTextElement(xmlElement, "Text", newInnerText);
       // Re-appending the Text element, which is already a child, moves it to the end; the Daypart
       // then Text order is unchanged.
-      newChild1 = ((XmlNode) xmlElement).AppendChild(newChild2);
-      newChild1 = newNarrTxtNode.AppendChild((XmlNode) xmlElement);
+      newChild1 = xmlElement.AppendChild(newChild2);
+      newChild1 = newNarrTxtNode.AppendChild(xmlElement);
     }
 
     internal class AddDaypartGroup : OptimizedClosures.FSharpFunc<int, Tuple<string, string>, Unit>

@@ -18,7 +18,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 	/// Read-only store that builds XML data views from other cached records; every write operation
 	/// throws InvalidOperationException.
 	/// </summary>
-	class DalViewStore : AbtsractDalStore {
+	class DalViewStore : AbstractDalStore {
 
 		private const char KeyPartSeparator = '-';
 		/// <summary>

@@ -16,7 +16,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
 	/// This will store/managing all the Records stored locally in a SQLite database
 	/// </summary>
 	/// <remarks>The SQlite data file will be located ad <see cref="Config.DataAccessLayerRoot" /></remarks>
-	public class SqliteStore : AbtsractDalStore
+	public class SqliteStore : AbstractDalStore
 	{
 		#region Constants
 

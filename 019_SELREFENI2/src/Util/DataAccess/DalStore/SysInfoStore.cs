@@ -13,7 +13,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
     /// <summary>
     /// Provide system info records. A store for system info data.
     /// </summary>
-    public class SysInfoStore : AbtsractDalStore
+    public class SysInfoStore : AbstractDalStore
     {
         static SysInfoStore()
         {

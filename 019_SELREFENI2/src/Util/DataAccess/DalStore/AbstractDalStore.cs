@@ -6,7 +6,7 @@ using SELREFEN.Util;
 
 namespace SELREFEN.I2.Util.DataAccess.DalStore
 {
-	public abstract class AbtsractDalStore : Disposable, IDalStore
+	public abstract class AbstractDalStore : Disposable, IDalStore
 	{
 		/// <summary>
 		/// Initialiaze the object by associating it with a DataAccesslayer that owns this store.

@@ -45,7 +45,7 @@ namespace SELREFEN.I2.Util
       }
     }
     private static bool ocmOn8Enabled = false;
-    private static System.Collections.Generic.Dictionary<string, string> machineProdutConfigDictionary =
+    private static System.Collections.Generic.Dictionary<string, string> machineProductConfigDictionary =
                           new System.Collections.Generic.Dictionary<string, string>();
     private static bool machineProductConfigLoaded = false;
 
@@ -614,7 +614,7 @@ namespace SELREFEN.I2.Util
     /// </summary>
     public static void LoadOcmOn8ConfigFile()
     {
-      LoadMachineProdutConfigFile();
+      LoadMachineProductConfigFile();
 
       string tempValueStr = null;
 
@@ -639,17 +639,17 @@ namespace SELREFEN.I2.Util
         ocmOn8Enabled = (tempValueStr == "true");
       }
 
-      String OcmOn8MsgIngesterMulitcastIpAddress = GetMachineProductConfigValueByKey("OcmOn8MsgIngesterMulticastIpAddress");
-      if (OcmOn8MsgIngesterMulitcastIpAddress == null)
+      String OcmOn8MsgIngesterMulticastIpAddress = GetMachineProductConfigValueByKey("OcmOn8MsgIngesterMulticastIpAddress");
+      if (OcmOn8MsgIngesterMulticastIpAddress == null)
       {
         ocmOn8Enabled = false;
       }
 
-      String OcmOn8MsgIngesterMulitcastPort = GetMachineProductConfigValueByKey("OcmOn8MsgIngesterMulticastPort");
-      if (OcmOn8MsgIngesterMulitcastPort == null)
+      String OcmOn8MsgIngesterMulticastPort = GetMachineProductConfigValueByKey("OcmOn8MsgIngesterMulticastPort");
+      if (OcmOn8MsgIngesterMulticastPort == null)
       {
         // 7789 is the port used when none is configured.
-        OcmOn8MsgIngesterMulitcastPort = "7789";
+        OcmOn8MsgIngesterMulticastPort = "7789";
       }
 
       if (OcmOn8Enabled)
@@ -657,10 +657,10 @@ namespace SELREFEN.I2.Util
         Multicast multicast = new Multicast()
         {
           Name = "LocalOCM",
-          Address = OcmOn8MsgIngesterMulitcastIpAddress,
+          Address = OcmOn8MsgIngesterMulticastIpAddress,
           IfAddress = "127.0.0.1",
           SrcAddress = null,
-          Port = OcmOn8MsgIngesterMulitcastPort,
+          Port = OcmOn8MsgIngesterMulticastPort,
           Priority = false,
           AltVolatileRoot = true
         };
@@ -679,7 +679,7 @@ namespace SELREFEN.I2.Util
     public static string GetMachineProductConfigValueByKey(String key)
     {
       String returnString = null;
-      Dictionary<String,String> dictionary = machineProdutConfigDictionary;
+      Dictionary<String,String> dictionary = machineProductConfigDictionary;
       if (dictionary.ContainsKey(key))
       {
         String tempStr = dictionary[key];
@@ -696,7 +696,7 @@ namespace SELREFEN.I2.Util
     /// flag, so a later call retries. Other load errors propagate. The fname argument is ignored
     /// once a load has succeeded.
     /// </summary>
-    public static void LoadMachineProdutConfigFile(string fname = null)
+    public static void LoadMachineProductConfigFile(string fname = null)
     {
       if (machineProductConfigLoaded)
       {
@@ -727,7 +727,7 @@ namespace SELREFEN.I2.Util
 
       String key = null;
       String value = null;
-      Dictionary<String, String> dict = machineProdutConfigDictionary;
+      Dictionary<String, String> dict = machineProductConfigDictionary;
       foreach (XmlElement cs in doc.SelectNodes("Config/ConfigDef/ConfigItems/ConfigItem"))
       {
         if (cs.Name == "ConfigItem")

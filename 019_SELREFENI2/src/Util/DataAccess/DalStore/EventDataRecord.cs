@@ -142,7 +142,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore
          }
 
          // load machine.product.config file in case CSV's are loaded before config files and configuration is lost.
-         Config.LoadMachineProdutConfigFile(null);
+         Config.LoadMachineProductConfigFile(null);
 
          // All other params come from the config file
          eventParams[EVENT_PARAMS_SYSTEM_ID] = Config.GetMachineProductConfigValueByKey(EVENT_PARAMS_SYSTEM_ID);

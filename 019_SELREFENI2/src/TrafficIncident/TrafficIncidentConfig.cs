@@ -231,19 +231,19 @@ namespace SELREFEN.I2.TrafficIncident {
                     string[] tokens = val.Split('-');
 
                     // get latitude
-                    string locLat = tokens[0];  // "77W"
-                    string locLat2 = tokens[1]; // "39N"
+                    string lonToken = tokens[0];  // "77W"
+                    string latToken = tokens[1];  // "39N"
                     // Trim removes only upper-case N, S, E and W, while the sign checks are
                     // case-insensitive. A lower-case letter is left on the number, so parsing
                     // fails.
-                    lat = Convert.ToDouble(locLat2.Trim(DIRECTION_CHARS));
-                    if (locLat2.ToLower().Contains("s")) {
+                    lat = Convert.ToDouble(latToken.Trim(DIRECTION_CHARS));
+                    if (latToken.ToLower().Contains("s")) {
                         lat = lat * -1;
                     }
 
                     // get longitude
-                    lon = Convert.ToDouble(locLat.Trim(DIRECTION_CHARS));
-                    if (locLat.ToLower().Contains("w")) {
+                    lon = Convert.ToDouble(lonToken.Trim(DIRECTION_CHARS));
+                    if (lonToken.ToLower().Contains("w")) {
                         lon = lon * -1;
                     }
                 }

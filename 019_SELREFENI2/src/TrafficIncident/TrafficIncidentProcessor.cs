@@ -79,7 +79,7 @@ namespace SELREFEN.I2.TrafficIncident
                 // If total from the primary radius is less than what we store (3), 
                 //      then check secondary radius
                 // If both are < what we store (3), then keep them all
-                while (!hasDetectedFinalRecording && (i < 2))
+                while (!hasDetectedFinalRecording && (i < TrafficIncidentConfig.NUM_RADII))
                 {
                     // j is both the position in ConfigCriteria and the stored CriterionIndex, so
                     // config order decides priority within a radius.
@@ -158,7 +158,7 @@ namespace SELREFEN.I2.TrafficIncident
                         hasDetectedFinalRecording = true;
                     }
                     // If we still haven't found the minimum amount, then go on to the secondary radius distance and continue
-                    else if (i < 2)
+                    else if (i < TrafficIncidentConfig.NUM_RADII)
                     {
                         // Select ALL incidents within secondary radius
                         xpathSearch = String.Format(@"//DerivedTNRecord[Extensions:GetIncidentDistance(., $locLat, $locLon) <= {0}]", config.SecondaryRadius);
@@ -370,19 +370,19 @@ namespace SELREFEN.I2.TrafficIncident
 
                 switch (criterion)
                 {
-                    case "Sev4":
+                    case TrafficIncidentConfig.SEV4:
                         // for sev4 criterion, we ignore the event code (no filtering on that)
                         if (severity == 4)
                             retVal = true;
 
                         break;
-                    case "Type4":
+                    case TrafficIncidentConfig.TYPE4:
                         // Check against incidents that have type 4 with sev no worse than 3
                         if (type == 4 && severity == 3)
                             retVal = true;
                         break;
 
-                    case "Type1":
+                    case TrafficIncidentConfig.TYPE1:
                         // Check against incidents with type 1 that have event codes in the Type1EventCodesToInclude list 
                         // and sev no worse than 2, having started no more than StartTimeThreshold1 ago
                         if (type == 1 && severity != 4 && config.Type1EventCodesToInclude.Length > 0)
@@ -400,7 +400,7 @@ namespace SELREFEN.I2.TrafficIncident
                         }
                         break;
 
-                    case "Type2":
+                    case TrafficIncidentConfig.TYPE2:
                         // Check against incidents with type 2 that have sev no better than 2, if the event codes are in the 
                         // Type2EventCodesToInclude list
                         if (type == 2 && severity != 4 && config.Type2EventCodesToInclude.Length > 0)
@@ -413,7 +413,7 @@ namespace SELREFEN.I2.TrafficIncident
                         }
                         break;
 
-                    case "Type3":
+                    case TrafficIncidentConfig.TYPE3:
                         // Check against incidents with type 3 that have sev no better than 2
                         // Check event code against configured exclusions.
                         if (type == 3 && severity != 4)
@@ -434,7 +434,7 @@ namespace SELREFEN.I2.TrafficIncident
                         }
                         break;
 
-                    case "Type1Older":
+                    case TrafficIncidentConfig.TYPE1OLDER:
                         // Check against incidents with type 1 that have event codes in the Type1EventCodesToInclude list 
                         // and sev no worse than 2
                         // having a start time between StartTimeThreshold1 and StartTimeThreshold2                        
@@ -462,10 +462,10 @@ namespace SELREFEN.I2.TrafficIncident
                 {
                     switch (criterion)
                     {
-                        case "Sev4":
-                        case "Type4":
-                        case "Type1":
-                        case "Type1Older":
+                        case TrafficIncidentConfig.SEV4:
+                        case TrafficIncidentConfig.TYPE4:
+                        case TrafficIncidentConfig.TYPE1:
+                        case TrafficIncidentConfig.TYPE1OLDER:
                             double distanceToIncident = GetIncidentDistance(node, locLat, locLon);
 
                             // Our ranking here will be an inverse distance,  so it will be closer to 1 the closer it is to our location
@@ -474,7 +474,7 @@ namespace SELREFEN.I2.TrafficIncident
 
                             break;
 
-                        case "Type2":
+                        case TrafficIncidentConfig.TYPE2:
 
                             // ranking here is logical, but their event codes are not set to be processed since Python already orders these event codes in 
                             // this order. Once python prioritizes types as well, then we can delete this
@@ -499,7 +499,7 @@ namespace SELREFEN.I2.TrafficIncident
                             }
                             break;
 
-                        case "Type3":
+                        case TrafficIncidentConfig.TYPE3:
                             // ranking is just the from_typical_mins value provided by the data for Type3, so just keep this as is
                             string srcMinDelay = GetIncidentNodeValue(node, "from_typical_mins");
                             // A missing from_typical_mins makes Convert throw and aborts the run.

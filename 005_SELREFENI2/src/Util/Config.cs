@@ -1543,7 +1543,7 @@ namespace SELREFEN.I2.Util
     /// </summary>
     public static bool MachineIsProvisioned()
     {
-      bool flag = false;
+      bool isProvisioned = false;
       string pathConfig;
       XmlDocument doc;
       XmlNode node;
@@ -1627,15 +1627,15 @@ namespace SELREFEN.I2.Util
           Log.Warning("No universe is specified in " + pathConfig);
         }
 
-        flag = true;
+        isProvisioned = true;
       }
       catch (Exception ex)
       {
         Log.Error(ex.Message);
-        flag = false;
+        isProvisioned = false;
       }
 
-      return flag;
+      return isProvisioned;
     }
 
     /// <summary>

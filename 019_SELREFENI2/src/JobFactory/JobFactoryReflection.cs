@@ -320,9 +320,9 @@ namespace SELREFEN.I2.JobFactory
                         // cycle through the file names
                         string shortFileName = Path.GetFileName(file);
                         string shortFileNameWithoutExtension = Path.GetFileNameWithoutExtension(shortFileName);
-                        string extension1 = Path.GetExtension(shortFileName).ToUpper();
+                        string extension = Path.GetExtension(shortFileName).ToUpper();
 
-                        if ((extension1 == ".BAT") || (extension1 == ".PS1"))
+                        if ((extension == ".BAT") || (extension == ".PS1"))
                         {
                             // look for a REM statement on first line of file
                             var line1File = File.OpenText(file);

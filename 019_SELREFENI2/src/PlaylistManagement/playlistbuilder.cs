@@ -276,9 +276,9 @@ namespace SELREFEN.I2.PlaylistManagement
             // Keep track of geoImage requests so duplicate requests don't need to be made
             Dictionary<string, DataRef> geoImageRefDic = new Dictionary<string, DataRef>();
 
-            int num = 0;    // theme iteration
+            int themeNumber = 0;    // theme iteration
             foreach (string themePath in themeFiles) {
-                num++;
+                themeNumber++;
 
                 // skip invalid themes
                 if (string.IsNullOrEmpty(themePath) || (themePath == COPY_SPLIT_THEME))
@@ -319,7 +319,7 @@ namespace SELREFEN.I2.PlaylistManagement
                         // A build failure on the first theme always propagates. On later themes,
                         // the engine's duration-shortfall message is swallowed, so that window is
                         // left out; any other error still propagates.
-                        if ((num == 1) || (ex.Message != "DynamicPlaylistEngine unable to build playlist at requested duration"))
+                        if ((themeNumber == 1) || (ex.Message != "DynamicPlaylistEngine unable to build playlist at requested duration"))
                             throw new Exception(string.Format("Failed to build playlist for theme: '{0}' window: '{1}'.", themePath, info.Id), ex);
                     } finally {
                         EventLogger.LogEvent(new PlaylistWindowGenEndEvent(info.Id, themePath, success));

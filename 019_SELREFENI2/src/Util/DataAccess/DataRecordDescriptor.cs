@@ -121,15 +121,15 @@ namespace SELREFEN.I2.Util.DataAccess
     public static DataRecordDescriptor Make(string dataType)
     {
       // The path is built with a backslash, so it resolves only on Windows-style paths.
-      string dataDecriptor = string.Format("{0}\\{1}.xml", Toolbox.GetFilePath(Config.DataRecordDescriptorsRoot),dataType);
+      string descriptorFile = string.Format("{0}\\{1}.xml", Toolbox.GetFilePath(Config.DataRecordDescriptorsRoot),dataType);
 
       // The descriptor comes from a shared file cache, so dataType and file are set on the shared
       // instance. A missing descriptor file gives null, which callers must handle.
-      DataRecordDescriptor drd = (DataRecordDescriptor)DataRecordDescriptor.cache.Get(dataDecriptor);
+      DataRecordDescriptor drd = (DataRecordDescriptor)DataRecordDescriptor.cache.Get(descriptorFile);
       if (drd != null)
       {
         drd.dataType = dataType;
-        drd.file = dataDecriptor;
+        drd.file = descriptorFile;
       }
       return drd;
     }

@@ -133,21 +133,21 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 						fileName = fileFromXml;
 					}
 
-					int index2 = 0;
+					int pathIndex = 0;
 					// With no alert bucket, the first two patterns are skipped; this relies on
 					// them being the alert ones, as in the fallback order.
 					if (string.IsNullOrEmpty(alertbucket)) {
-						index2 = 2;
+						pathIndex = 2;
 					}
 					string imageFile = "";
-					while (!foundFileOnDisk && index2 < localBackgroundImagePaths.Count) {
-						string partialpath = localBackgroundImagePaths[index2].Replace(TOKEN_LOC, locbucket).Replace(TOKEN_ALERT, alertbucket).Replace(TOKEN_WX, wxBucket).Replace(TOKEN_SEASON, season).Replace(TOKEN_GENERIC, "generic");
+					while (!foundFileOnDisk && pathIndex < localBackgroundImagePaths.Count) {
+						string partialpath = localBackgroundImagePaths[pathIndex].Replace(TOKEN_LOC, locbucket).Replace(TOKEN_ALERT, alertbucket).Replace(TOKEN_WX, wxBucket).Replace(TOKEN_SEASON, season).Replace(TOKEN_GENERIC, "generic");
 						imageFile = Path.Combine(backgroundImageFilePrefix, partialpath, fileName);
 						if (DoesLocalBackgroundImageFileExist(imageFile)) {
 							SetBackgroundImagePathNameInRecord(doc, imageFile);
 							foundFileOnDisk = true;
 						} else {
-							index2++;
+							pathIndex++;
 						}
 					}
 

@@ -1026,31 +1026,31 @@ namespace SELREFEN.I2.Util
             // The optional attributes priority, altVolatileRoot, ifAddress and srcAddress default
             // to false, false, null and null when absent or empty. A non-boolean priority or
             // altVolatileRoot throws FormatException.
-            XmlAttribute priorityNode = cs2.Attributes["priority"] as XmlAttribute;
+            XmlAttribute priorityNode = cs2.Attributes["priority"];
             if(priorityNode != null && !String.IsNullOrEmpty(priorityNode.InnerText))
             {
               priorityDataSource = Convert.ToBoolean(priorityNode.InnerText);
             }
 
             bool useVolatileRootAlt = false;
-            XmlAttribute altVolatileRootNode = cs2.Attributes["altVolatileRoot"] as XmlAttribute;
+            XmlAttribute altVolatileRootNode = cs2.Attributes["altVolatileRoot"];
             if(altVolatileRootNode != null && !String.IsNullOrEmpty(altVolatileRootNode.InnerText))
             {
               useVolatileRootAlt = Convert.ToBoolean(altVolatileRootNode.InnerText);
             }
 
-            XmlAttribute ifAddressNode = cs2.Attributes["ifAddress"] as XmlAttribute;
+            XmlAttribute ifAddressNode = cs2.Attributes["ifAddress"];
             string ifAddress = null;
             if (ifAddressNode != null && !String.IsNullOrEmpty(ifAddressNode.InnerText))
             {
-              ifAddress = Convert.ToString(ifAddressNode.InnerText);
+              ifAddress = ifAddressNode.InnerText;
             }
 
-            XmlAttribute srcAddressNode = cs2.Attributes["srcAddress"] as XmlAttribute;
+            XmlAttribute srcAddressNode = cs2.Attributes["srcAddress"];
             string srcAddress = null;
             if (srcAddressNode != null && !String.IsNullOrEmpty(srcAddressNode.InnerText))
             {
-              srcAddress = Convert.ToString(srcAddressNode.InnerText);
+              srcAddress = srcAddressNode.InnerText;
             }
 
             // name, address and port are required attributes. A missing one gives a null attribute
@@ -1397,9 +1397,9 @@ namespace SELREFEN.I2.Util
           // way.
           foreach (XmlNode cs2 in csNodeList)
           {
-            if (cs2 != (XmlNode)null)
+            if (cs2 != null)
             {
-              MsgFeederDataTypeStr = (String)cs2.InnerText.Clone();
+              MsgFeederDataTypeStr = cs2.InnerText;
               if (!String.IsNullOrEmpty(MsgFeederDataTypeStr))
               {
                 MsgFeederDataTypes.Add(MsgFeederDataTypeStr);

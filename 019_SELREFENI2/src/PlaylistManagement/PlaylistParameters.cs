@@ -52,13 +52,13 @@ namespace SELREFEN.I2.PlaylistManagement
                 }
             }
 
-            this.PresentationId = XmlUtil.GetChildNodeValue(element, "PresentationId", (string)null);
-            this.Flavor = XmlUtil.GetChildNodeValue(element, "Flavor", (string)null);
+            this.PresentationId = XmlUtil.GetChildNodeValue(element, "PresentationId", null);
+            this.Flavor = XmlUtil.GetChildNodeValue(element, "Flavor", null);
             this.Duration = XmlUtil.GetChildNodeValue(element, "Duration", 0);
             this.Iteration = XmlUtil.GetChildNodeValue(element, "Iteration", 0);
-            this.Logo = XmlUtil.GetChildNodeValue(element, "Logo", (string)null);
-            this.TagInstanceId = XmlUtil.GetChildNodeValue(element, "TagInstanceId", (string)null);
-            this.PreRoll = XmlUtil.GetChildNodeValue(element, "PreRoll", (string)null);
+            this.Logo = XmlUtil.GetChildNodeValue(element, "Logo", null);
+            this.TagInstanceId = XmlUtil.GetChildNodeValue(element, "TagInstanceId", null);
+            this.PreRoll = XmlUtil.GetChildNodeValue(element, "PreRoll", null);
             this.ReloadAndRepeat = XmlUtil.GetChildNodeValue(element, "ReloadAndRepeat", false);
         }
 

@@ -57,7 +57,7 @@ namespace SELREFEN.I2.Util
                 int frames = Duration % FPS;
                 DataPumpInterface dpInterface = new DataPumpInterface();
                 Log.Info("Setting up Input Switch: {0}:{1}; Duration: {2}s {3}f, PresentationId={4}", showtime, framedelay, seconds, frames, PresentationId);
-                dpInterface.SetupInputSwitch(context, showtime, Convert.ToInt32(framedelay), seconds, frames, PresentationId, -1, -1);
+                dpInterface.SetupInputSwitch(context, showtime, framedelay, seconds, frames, PresentationId, -1, -1);
             }
             else
             {

@@ -238,8 +238,8 @@ namespace SELREFEN.I2.Util.ImageConfig
       // coordinates displacement in case we have to correct the final image
       var tiePointmapTranslation = new MercatorMapTranslation(geoCoordinatesPoint);
       var distancePixel = tiePointmapTranslation.MapToPixel(geoCoordinatesPoint);
-      tieWidthDistance = (double)distancePixel.X;
-      tieHeightDistance = (double)distancePixel.Y;
+      tieWidthDistance = distancePixel.X;
+      tieHeightDistance = distancePixel.Y;
 
 
       // pixelPoint3 is the lower-left corner and becomes the cut origin. Width comes from the

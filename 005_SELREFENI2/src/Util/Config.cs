@@ -1444,7 +1444,7 @@ namespace SELREFEN.I2.Util
     /// </summary>
     private static Type[] GetLogHandlerTypes()
     {
-      Type[] array = new Type[]
+      return new Type[]
       {
         typeof(LogHandler),
         typeof(ConsoleLogHandler),
@@ -1455,7 +1455,6 @@ namespace SELREFEN.I2.Util
         typeof(SMTPLogHandler),
         typeof(FilteredLogHandler)
       };
-      return array;
     }
     /// <summary>
     /// Serializer choice is keyed on the XML element name under LogHandlers. Any other element

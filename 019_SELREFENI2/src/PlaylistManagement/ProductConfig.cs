@@ -306,8 +306,7 @@ namespace SELREFEN.I2.PlaylistManagement {
       /// <param name="resultNode">xml representation of result</param>
       /// <returns>the name of the selected config definition</returns>
       public static string ParseRuleResult(XmlNode resultNode) {
-         String resultName = ((XmlElement)resultNode).GetAttribute("name");
-         return resultName;
+         return ((XmlElement)resultNode).GetAttribute("name");
       }
 
       private static XmlNode GetConfigDef(ProductConfig config, XmlDocument doc, DataAccessLayer dal, string configFile) {

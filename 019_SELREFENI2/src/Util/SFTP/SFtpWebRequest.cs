@@ -101,9 +101,7 @@ namespace SELREFEN.I2.Util.SFTP
             // Create temp file to store upload content.
             string tempfile = Toolbox.GetTempFileName(Config.VolatileRoot, "UploadFile", ".bin");
             // Opens with FileMode.Open, so the temp file must already exist when it is created.
-            SFtpRequestStream  req = new SFtpRequestStream (this, tempfile);
-
-            return req;
+            return new SFtpRequestStream (this, tempfile);
         }
 
         public override WebResponse GetResponse()

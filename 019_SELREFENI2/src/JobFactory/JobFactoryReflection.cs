@@ -184,7 +184,7 @@ namespace SELREFEN.I2.JobFactory
         {
             JobFactorySecurityAttribute[] jfsecs = (JobFactorySecurityAttribute[])objs;
             JobFactorySecurityAttribute jfsec = jfsecs.Length > 0 ? jfsecs[0] : null;
-            if (jfsec == null) return 0;
+            if (jfsec == null) return (int)JobSecurityLevel.None;
             else return (int)jfsec.Security;
         }
 

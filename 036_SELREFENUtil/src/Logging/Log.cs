@@ -208,7 +208,7 @@ namespace SELREFEN.Util.Logging
             }
             while (e != null);
 
-            Write(EntryType.Debug, "{0}", msg.ToString());
+            Write(EntryType.Debug, msg.ToString());
         }
 
         public static void Debug(XmlDocument doc)
@@ -261,7 +261,7 @@ namespace SELREFEN.Util.Logging
             if (!WillLogEntry(type)) return;
 
             // Generate Log Text and pass to writeLogTextHandler
-            Write(type, "{0}", generator());
+            Write(type, generator());
         }
 
         public static void Debug(GenLogText generator)

@@ -346,9 +346,8 @@ namespace SELREFEN.I2.Util
             }
             else if (phi == 1 || phi == 3)
             {
-                // Quarter phases share a single series. Only the w correction below is applied,
-                // and only for the third quarter, with its sign flipped; for the first quarter w
-                // is computed but never added.
+                // Quarter phases share a single series. The w correction below is added for the
+                // first quarter and, with its sign flipped, for the third quarter.
                 jd = jd - 0.62801 * Sin(Mm) + 0.17172 * e * Sin(f) - 0.01183 * e * Sin(Mm + f) + 0.00862 * Sin(2 * Mm)
                     + 0.00804 * Sin(2 * F) + 0.00454 * e * Sin(Mm - f) + 0.00204 * e * e * Sin(2 * f)
                     - 0.00180 * Sin(Mm - 2 * F) - 0.00070 * Sin(Mm + 2 * F) - 0.00040 * Sin(3 * Mm)
@@ -364,8 +363,8 @@ namespace SELREFEN.I2.Util
                 if (phi == 3)
                 {
                     w = -w;
-                    jd += w;
                 }
+                jd += w;
 
                 // The planetary A terms are applied only in the quarter-phase branch; new and full
                 // moon return without them.

@@ -128,6 +128,16 @@ namespace SELREFEN.Tests.DataIngest
         }
 
         [Fact]
+        public void TheFirstQuarterMoonIsTimedWithItsCorrection()
+        {
+            // Published: first quarter 18 Jan 2024 03:52 UT and 16 Feb 2024 15:01 UT; the
+            // computed times are about a minute later (terrestrial time).
+            var quarters = SELREFEN.I2.Util.MoonPhaseProcessor.CalcPhases(new DateTime(2024, 1, 10), 8).Where(p => p.Phase == 1).Select(p => p.Date).ToList();
+            Assert.InRange((quarters[0] - new DateTime(2024, 1, 18, 3, 52, 0)).TotalMinutes, -1, 3);
+            Assert.InRange((quarters[1] - new DateTime(2024, 2, 16, 15, 1, 0)).TotalMinutes, -1, 3);
+        }
+
+        [Fact]
         public void ForecastsGetTheirVocalSequencesAndSunAlmanac()
         {
             InstallTree.Make();

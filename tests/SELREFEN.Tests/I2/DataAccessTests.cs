@@ -22,6 +22,7 @@ namespace SELREFEN.Tests.I2
                     <Field default='n/a'><Name>Temperature</Name><Path>TestObs:{0}_now/temp</Path></Field>
                     <Field default='n/a'><Name>Dew</Name><Path>TestObs:{0}_now/dew</Path></Field>
                     <ConstField><Name>Summary</Name><Value>{temp} and {feel}</Value></ConstField>
+                    <PyField><Name>Advisory</Name><Code>def Result(): return None</Code></PyField>
                   </DataViewDescriptor>");
             return root;
         }
@@ -61,6 +62,7 @@ namespace SELREFEN.Tests.I2
             Assert.Equal("75", view.SelectSingleNode("TestView/Temperature").InnerText);
             Assert.Equal("n/a", view.SelectSingleNode("TestView/Dew").InnerText);
             Assert.Equal("75 and windy", view.SelectSingleNode("TestView/Summary").InnerText);
+            Assert.Equal("", view.SelectSingleNode("TestView/Advisory").InnerText);
         }
     }
 }

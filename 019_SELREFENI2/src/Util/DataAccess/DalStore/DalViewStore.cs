@@ -467,7 +467,7 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 		/// <summary>
 		/// A PyNode either runs a script file with its parameters set as attributes of a "param"
 		/// object, or runs inline Code with values macro-substituted into the source; the result is
-		/// the ToString of calling EvaluateFunctionName.
+		/// the text of what EvaluateFunctionName returns.
 		/// </summary>
 		private string GetPyNodeValue(PyNode field, Dictionary<string, string> viewParameters) {
 			PythonRunner pyRunner;
@@ -491,8 +491,8 @@ namespace SELREFEN.I2.Util.DataAccess.DalStore {
 			if (module != null) {
 				string funcName = field.EvaluateFunctionName;
 				object val = pyRunner.EvaluateAs<object>(funcName, module);
-				// A function result of None makes val null here, so ToString throws.
-				return val.ToString();
+				// A function result of None makes val null here, and the text empty.
+				return Convert.ToString(val);
 			} else {
 				throw new DataAccessException("There was an error executing python script {0}", field.Script);
 			}

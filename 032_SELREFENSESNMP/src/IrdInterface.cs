@@ -190,9 +190,8 @@ namespace SELREFEN.SE.SNMP
         public IrdInterface(String irdIpAddress, string model, bool setReplySourceCheck = false)
         {
             noReplySourceCheck = setReplySourceCheck;
-            // The model-name OIDs are replaced here by the match strings used in the loop below,
-            // so ModelName on this instance reads with these values as the suffix.
-            modelOids = new string[] { "44", "45" };
+            // The match strings of the models, in the order of typeOids.
+            string[] modelNames = new string[] { "44", "45" };
             string[] result = irdIpAddress.Split(':');
             ErrorInfo = string.Empty;
             IpAddress ip = new IpAddress(result[0]);
@@ -200,9 +199,9 @@ namespace SELREFEN.SE.SNMP
             if (result.Length > 1)
                 Port = Convert.ToInt32(result[1]);
             AgentUdp = new UdpTarget(ip, Port, 2000, 1);
-            for (int ii = 0; ii < modelOids.Length; ii++)
+            for (int ii = 0; ii < modelNames.Length; ii++)
             {
-                if (model.Contains(modelOids[ii]))
+                if (model.Contains(modelNames[ii]))
                 {
                     myDsrIndex = ii;
                     break;
@@ -211,7 +210,7 @@ namespace SELREFEN.SE.SNMP
             if (myDsrIndex < 0)
             {
                 myDsrIndex = 0;
-                ErrorInfo = "Unknown DSR Model specified, defaulting to " + modelOids[myDsrIndex];
+                ErrorInfo = "Unknown DSR Model specified, defaulting to " + modelNames[myDsrIndex];
             }
         }
 
@@ -708,8 +707,9 @@ namespace SELREFEN.SE.SNMP
             result = GetOidValue(oid);
             if (result != null)
             {
-                // This returns an empty string when there is no reply.
-                octet = new OctetString(result.Pdu.VbList[0].Value.ToString());
+                // This returns an empty string when there is no reply. An octet string is taken as
+                // it is, any other value by its text.
+                octet = result.Pdu.VbList[0].Value as OctetString ?? new OctetString(result.Pdu.VbList[0].Value.ToString());
                 return octet.ToHexString();
             }
             else

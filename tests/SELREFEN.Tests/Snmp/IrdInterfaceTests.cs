@@ -60,6 +60,23 @@ namespace SELREFEN.Tests.Snmp
         }
 
         [Fact]
+        public void AReceiverNamedByItsModelIsReadWithThatModelsOids()
+        {
+            SnmpAgent agent = new SnmpAgent(0, dsr.Concat(new[] { "1.3.6.1.4.1.1166.1.621.19.3.0, OctetString, Nr\u00b01" }).ToArray());
+            try
+            {
+                IrdInterface ird = new IrdInterface("127.0.0.1:" + agent.Port, "DSR-4410");
+                Assert.Equal("DSR-4410", ird.ModelName);
+                // The octets of a value that is not plain text, in hex.
+                Assert.Equal("4E 72 C2 B0 31", ird.GetHexStringOidValue("1.3.6.1.4.1.1166.1.621.19.3.0"));
+            }
+            finally
+            {
+                agent.Close();
+            }
+        }
+
+        [Fact]
         public void SavedMibWalksToTheEndOfTheViewAndVerifies()
         {
             SnmpAgent agent = new SnmpAgent(0, dsr);

@@ -36,5 +36,13 @@ namespace System.ServiceProcess
         {
             service.Start();
         }
+
+        /// <summary>
+        /// The services offered here do not pause, so there is none to continue.
+        /// </summary>
+        public void Continue()
+        {
+            throw new InvalidOperationException("The service cannot be continued: it is not paused.");
+        }
     }
 }

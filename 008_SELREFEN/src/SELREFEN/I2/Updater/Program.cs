@@ -45,6 +45,7 @@ namespace SELREFEN.I2.Updater
             bool pause = false;
             UpdaterState state = new UpdaterState();
             bool shutdownI2 = true;
+            EventWaitHandle stopCheckingEvent = null;
             try
             {if (args.Length < 1)
                 {
@@ -57,7 +58,7 @@ namespace SELREFEN.I2.Updater
                     Log.AddHandler(new ConsoleLogHandler());
                 EventWaitHandle I2InstallEvent = GetEvent("I2Install");
                 EventWaitHandle I2InstallNoStopEvent = GetEvent("I2InstallNoStop");
-                EventWaitHandle stopCheckingEvent = GetEvent("I2NoInstall");
+                stopCheckingEvent = GetEvent("I2NoInstall");
 
                 string releaseName = string.Empty;
                 bool continuing = false;
@@ -211,6 +212,8 @@ namespace SELREFEN.I2.Updater
                 catch
                 {
                 }
+                if (null != stopCheckingEvent)
+                    stopCheckingEvent.Set();
                 if (shutdownI2)
                     StartI2Service();
             }
@@ -300,13 +303,16 @@ namespace SELREFEN.I2.Updater
                 }
                 if (control.Status == ServiceControllerStatus.Stopped || control.Status == ServiceControllerStatus.Paused)
                 {
-                    // Start is retried every 2 seconds until it succeeds or the status shows
-                    // running or start pending.
+                    // A paused service is continued, a stopped one started. This is retried every
+                    // 2 seconds until it succeeds or the status shows running or start pending.
                     while (control.Status != ServiceControllerStatus.Running && control.Status != ServiceControllerStatus.StartPending)
                     {
                         try
                         {
-                            control.Start();
+                            if (control.Status == ServiceControllerStatus.Paused)
+                                control.Continue();
+                            else
+                                control.Start();
                             break;
                         }
                         catch (Exception ex)

@@ -608,11 +608,13 @@ namespace SELREFEN.I2.RenderController.Galvavik
 
             #region Outro Frames Calculate
             // The outro counts scenes backwards from the last one, and stops once it runs past the
-            // first scene.
+            // first scene, or at once if the window has none.
             this.finalHiddenFrames = outroFrames;
             i = playlistWindow.SceneSequence.Count - 1;
             for (int j = 0; j < outroProducts; ++j)
             {
+                if (i < 0)
+                    break;
                 this.finalHiddenFrames += playlistWindow.SceneSequence[i].Duration;
 
                 if (--i < 0)
@@ -628,13 +630,14 @@ namespace SELREFEN.I2.RenderController.Galvavik
                 uint hide = (uint)this.finalHiddenFrames;
                 i = items.Count - 1;
                 // Hidden outro time is used up from the last item backwards, and each item keeps
-                // the intro already assigned to it. The break comes before the index is
+                // the intro already assigned to it, taking outro only from the frames that the
+                // intro leaves. The break comes before the index is
                 // decremented, so the index does not go below zero once all the hidden time has
                 // been placed.
                 for (int j = 0; j < items.Count; ++j)
                 {
                     GalvavikPlaylistItem item = this.items[i];
-                    uint used = Math.Min(item.Duration, hide);
+                    uint used = Math.Min(item.Duration - item.IntroFrames, hide);
                     this.items[i] = new GalvavikPlaylistItem(item.Name, item.Duration, item.IntroFrames, used);
                     hide -= used;
                     if (hide == 0)

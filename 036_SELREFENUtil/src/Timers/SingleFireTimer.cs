@@ -36,12 +36,20 @@ namespace SELREFEN.Util.Timers
             // here.
             if (TimeSpan.Compare(span, TimeSpan.Zero) > 0)
             {
-                base.Interval = span.TotalMilliseconds;
+                // The timer waits at most int.MaxValue ms (about 24.8 days), so a later date is
+                // waited for in steps of that length, and it fires only after the last one.
+                base.Reschedulable = span.TotalMilliseconds > int.MaxValue;
+                base.Interval = Math.Min(span.TotalMilliseconds, int.MaxValue);
             }
             else
             {
                 throw new ArgumentException(string.Format("The date provided, {0}, has already passed", DateTimeToRun));
             }
+        }
+
+        protected override bool IsDue
+        {
+            get { return !base.Reschedulable; }
         }
 
         private DateTime DateTimeToRun;

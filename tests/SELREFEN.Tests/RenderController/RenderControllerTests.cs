@@ -191,10 +191,45 @@ namespace SELREFEN.Tests.RenderController
             Assert.Equal("1/2", data.RefContainer);
             Assert.False(data.IsTemplate);
             Assert.IsType<GalvavikPlaylistScrollerRef>(engine.DataReferenceFactory("PlaylistScroller.1.1/3.", "LocalPlaylistScroller", "k", null));
+            Assert.Equal("GalvavikExternalImage", engine.DataReferenceFactory("ExternalImage.1.1/3.", "LocalImage", "k", null).Clone().GetType().Name);
 
             Assert.Throws<ApplicationException>(() => engine.DataReferenceFactory("DataObject.1.1/2", "t", "k", null));
             Assert.Throws<ApplicationException>(() => engine.DataReferenceFactory("Movie.1.1/2.", "t", "k", null));
             Assert.Throws<ArgumentException>(() => engine.DataReferenceFactory("DataTable.t.1/2.Item", "t", "k", "1/1"));
+        }
+
+        [Fact]
+        public void APlaylistScrollerListsWhatItsIntroAndOutroLeaveVisible()
+        {
+            File.WriteAllText(Path.Combine(Config.GalvavikSceneRoot, "list_SceneLayout.xml"), "<SceneLayout><PlaylistScrollers>" +
+                "<PlaylistScroller path=\"1/3\" timeline=\"Default\" dataTable=\"list\" offset=\"0\" scrollType=\"text\" delay=\"0\" delayOffset=\"50\" leadOutDelay=\"1\"" +
+                " leadOutDelayOffset=\"20\" delayVisibilityFrames=\"0\" initialTransitionFrames=\"0\" finalTruncatedFrames=\"0\" repeatedItemCount=\"0\"/></PlaylistScrollers>" +
+                "<Timeline name=\"Default\" start=\"0\" duration=\"300\"><Animation path=\"1/3\"/></Timeline></SceneLayout>");
+            string scroller = "<Scene id=\"list\" path=\"list\"><Refs><Ref name=\"PlaylistScroller.1.1/3.\" type=\"LocalPlaylistScroller\" resolvedKey=\"k\"><LocalPlaylistScroller><scroll>name</scroll></LocalPlaylistScroller></Ref></Refs></Scene>";
+            PlaylistManager plm = fixture.Manager;
+
+            // 50 intro frames, and the last scene (30 frames) and 20 frames as outro: the weather
+            // item's 60 frames have 50 hidden at the start and the other 10 at the end.
+            plm.LoadPlaylist("ps", Element(Playlist("ps", 60, "h1").Replace("</Scenes>", scroller + "</Scenes>")
+                .Replace("<SceneRef sceneId=\"crawl\" duration=\"30\"/>", "<SceneRef sceneId=\"list\" duration=\"30\"/>")), false);
+            Assert.True(plm.PlaylistActive("ps"));
+            Assert.DoesNotContain(fixture.Engine.Log, l => l.Contains("list[ps_1]"));
+            plm.UnloadPlaylist("ps", null);
+
+            // A scroller whose scroll window has no scenes loads with an empty list.
+            plm.LoadPlaylist("empty", Element(Playlist("empty", 60, "h1").Replace("</Scenes>", scroller + "</Scenes>")
+                .Replace("<SceneRef sceneId=\"crawl\" duration=\"30\"/>", "<SceneRef sceneId=\"list\" duration=\"30\"/>")
+                .Replace("<Window id=\"1\">", "<Window id=\"2\"><SceneSequence/></Window><Window id=\"1\" scrollWindow=\"2\">")), false);
+            Assert.Contains(fixture.Engine.Log, l => l.Contains("list[empty_0]"));
+            plm.UnloadPlaylist("empty", null);
+        }
+
+        [Fact]
+        public void ATimerAMonthAheadIsScheduled()
+        {
+            var timer = new RenderControllerTimer(new DateTimeFrames(DateTime.UtcNow.AddDays(30)), true);
+            timer.Start();
+            timer.Stop();
         }
 
         [Fact]

@@ -11,6 +11,16 @@ namespace SELREFEN.I2.RenderController.Galvavik.DataRef
         {
         }
 
+        public GalvavikExternalImage(GalvavikExternalImage v)
+            : base(v)
+        {
+        }
+
+        public override object Clone()
+        {
+            return new GalvavikExternalImage(this);
+        }
+
         public override void ExecuteLoadCommands()
         {
             if (DataTable.ContainsKey("fileName"))

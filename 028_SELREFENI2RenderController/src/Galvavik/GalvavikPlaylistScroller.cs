@@ -631,9 +631,8 @@ namespace SELREFEN.I2.RenderController.Galvavik
                 i = items.Count - 1;
                 // Hidden outro time is used up from the last item backwards, and each item keeps
                 // the intro already assigned to it, taking outro only from the frames that the
-                // intro leaves. The break comes before the index is
-                // decremented, so the index does not go below zero once all the hidden time has
-                // been placed.
+                // intro leaves. The break comes before the index is decremented, so the index does
+                // not go below zero once all the hidden time has been placed.
                 for (int j = 0; j < items.Count; ++j)
                 {
                     GalvavikPlaylistItem item = this.items[i];

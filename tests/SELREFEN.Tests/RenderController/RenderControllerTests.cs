@@ -206,19 +206,19 @@ namespace SELREFEN.Tests.RenderController
                 " leadOutDelayOffset=\"20\" delayVisibilityFrames=\"0\" initialTransitionFrames=\"0\" finalTruncatedFrames=\"0\" repeatedItemCount=\"0\"/></PlaylistScrollers>" +
                 "<Timeline name=\"Default\" start=\"0\" duration=\"300\"><Animation path=\"1/3\"/></Timeline></SceneLayout>");
             string scroller = "<Scene id=\"list\" path=\"list\"><Refs><Ref name=\"PlaylistScroller.1.1/3.\" type=\"LocalPlaylistScroller\" resolvedKey=\"k\"><LocalPlaylistScroller><scroll>name</scroll></LocalPlaylistScroller></Ref></Refs></Scene>";
+            Func<string, string> withScroller = id => Playlist(id, 60, "h1").Replace("</Scenes>", scroller + "</Scenes>")
+                .Replace("<SceneRef sceneId=\"crawl\" duration=\"30\"/>", "<SceneRef sceneId=\"list\" duration=\"30\"/>");
             PlaylistManager plm = fixture.Manager;
 
             // 50 intro frames, and the last scene (30 frames) and 20 frames as outro: the weather
             // item's 60 frames have 50 hidden at the start and the other 10 at the end.
-            plm.LoadPlaylist("ps", Element(Playlist("ps", 60, "h1").Replace("</Scenes>", scroller + "</Scenes>")
-                .Replace("<SceneRef sceneId=\"crawl\" duration=\"30\"/>", "<SceneRef sceneId=\"list\" duration=\"30\"/>")), false);
+            plm.LoadPlaylist("ps", Element(withScroller("ps")), false);
             Assert.True(plm.PlaylistActive("ps"));
             Assert.DoesNotContain(fixture.Engine.Log, l => l.Contains("list[ps_1]"));
             plm.UnloadPlaylist("ps", null);
 
             // A scroller whose scroll window has no scenes loads with an empty list.
-            plm.LoadPlaylist("empty", Element(Playlist("empty", 60, "h1").Replace("</Scenes>", scroller + "</Scenes>")
-                .Replace("<SceneRef sceneId=\"crawl\" duration=\"30\"/>", "<SceneRef sceneId=\"list\" duration=\"30\"/>")
+            plm.LoadPlaylist("empty", Element(withScroller("empty")
                 .Replace("<Window id=\"1\">", "<Window id=\"2\"><SceneSequence/></Window><Window id=\"1\" scrollWindow=\"2\">")), false);
             Assert.Contains(fixture.Engine.Log, l => l.Contains("list[empty_0]"));
             plm.UnloadPlaylist("empty", null);
